@@ -758,6 +758,21 @@ namespace BrariDex
             return (node != null && node.Label != null ? node.Label : ability.Id).ToUpperInvariant();
         }
 
+        /// How far a player's aim reaches: the same HoldRange the skill key's own scan uses, so the
+        /// tablet finds nothing the key couldn't act on.
+        internal static float LookRange(PlayerControllerB player)
+        {
+            return HoldRange;
+        }
+
+        /// What to do with the mouse to use the skill: a click for one with no real hold, otherwise
+        /// the hold and its length, e.g. "HOLD LMB 1.5 s".
+        internal static string Click(Ability ability)
+        {
+            if (ability == null) return "";
+            return ability.Hold <= TapSeconds ? "CLICK LMB" : "HOLD LMB " + ability.Hold.ToString("0.#") + " s";
+        }
+
         static void Chips(PlayerControllerB player)
         {
             var me = Client.Me;

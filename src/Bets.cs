@@ -346,7 +346,7 @@ namespace BrariDex
             Sfx.Play(Cue.Deny, 0.5f);
         }
 
-        static bool SpectatingEnemies()
+        internal static bool SpectatingEnemies()
         {
             // The lookup runs only once. It stops at the first assembly that has the type, even if
             // its properties can't be read.

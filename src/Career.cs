@@ -62,6 +62,10 @@ namespace BrariDex
         public int Run, Day;
         public string File = ""; // the JPEG's file name
         public string Clock = "", Moon = "", Why = ""; // the strip banner's three lines, as they were kept
+        // The clip kept with it: frame sheet, GIF and audio file names in the clips folder ("" when
+        // there is none), then the sheet's frame count, frames per row and playback rate.
+        public string Clip = "", Gif = "", Audio = "";
+        public int Frames, Columns, Fps;
     }
 
     internal sealed class Achievement

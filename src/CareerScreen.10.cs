@@ -14,6 +14,7 @@ using HarmonyLib;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using DradeBex;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -614,7 +615,7 @@ internal static partial class CareerScreen
                 _tab = Tab.Achievements;
                 // "file" shows the record view, "badges" the badges view and "achievements" the
                 // achievements view.
-                _careerView = name == "file" ? View.Record : name == "badges" ? View.Badges : View.Achievements;
+                _careerView = name == "file" ? View.File : name == "badges" ? View.Badges : View.Achievements;
                 _photoShown = null;
                 _tabChanged = true;
                 Rebuild();
@@ -653,11 +654,11 @@ internal static partial class CareerScreen
                 if (Host.IsHost) ShowTab(Tab.Host);
                 return;
 
-            // 8 the screen opened for settings only, without focus
+            // 8 the screen opened for settings only
             case "settingsonly":
-                // Hiding first lets Open run again with the settings-only flag and no focus.
+                // Hiding first lets Open run again with the settings-only flag.
                 if (_open) Hide();
-                Open(settings: true, focus: false);
+                Open(settingsOnly: true);
                 return;
 
             // 9 the last photo on its own page

@@ -387,8 +387,8 @@ namespace BrariDex
 
             // A passive's name, with how far it reaches.
             string passiveLabel(Node passive) => passive.Label + (passive.IsEscalator ? " · escalates"
-                                : passive.Branch != Tree.SharedDepartment && !Tree.SharedFrom(passive, department.Name) ? " · +1 to other left branches"
-                                : passive.Branch == Tree.SharedDepartment ? " · shared: anywhere a path leads" : "");
+                                : passive.Branch != Tree.Shared && !Tree.SharedFrom(passive, department.Name) ? " · +1 to other left branches"
+                                : passive.Branch == Tree.Shared ? " · shared: anywhere a path leads" : "");
             var passives = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(Tree.Nodes, node => DepartmentNode(node, department) && node.IsPassive));
             if (compact >= 2)
             {

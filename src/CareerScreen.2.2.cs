@@ -87,7 +87,7 @@ namespace BrariDex
                 () =>
                 {
                     if (me.Ready) ReadyCheck.HoldAuto();
-                    Client.Ask("ready", value: !me.Ready);
+                    Client.Ask("ready", flag: !me.Ready);
                 },
                 me.Ready);
             Lit(ready, width - 380f, 20f, 196f, 52f);
@@ -225,7 +225,7 @@ namespace BrariDex
                 _takeHand = HandKey(me);
                 _takeAt = Time.unscaledTime;
             }
-            Client.Ask("draft", id: offer[index].Id, index: index);
+            Client.Ask("draft", node: offer[index].Id, target: index);
         }
 
         /// <summary>

@@ -81,7 +81,7 @@ namespace BrariDex
 
             // Your own photo comes from `Photo.Load`; a crew shot uses its in-memory `Picture`.
             Texture2D pic = own != null ? Photo.Load(own) : shared?.Picture;
-            RectTransform frame = PhotoFrame(_body, pic, frameLeft, frameTop, frameW, frameH);
+            RectTransform frame = PhotoFrame(_body, pic, frameLeft, frameTop, frameW, frameH, null, null);
             Ui.Frame(frame, Ui.Main, 1.5f);
             RawImage still = PictureOf(frame);
             // `_viewerPlayer` is taken only when `Clips.Play` reports success. If playback fails
@@ -472,7 +472,7 @@ namespace BrariDex
                 Ui.Place(Ui.MenuButton(side, shared.Saved ? "SAVED TO YOUR CLIPS" : "SAVE TO MY CLIPS", 14f,
                     () =>
                     {
-                        if (!shared.Saved && PhotoSharing.Keep(shared)) Sfx.Play(Cue.Press);
+                        if (!shared.Saved && Photo.SaveFromCrew(shared)) Sfx.Play(Cue.Press);
                         else Sfx.Play(Cue.Error);
                         Refresh();
                     }, savable, savable).Fill, pad, y, sw, 36f);

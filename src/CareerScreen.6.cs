@@ -399,13 +399,13 @@ internal static partial class CareerScreen
             y += 60;
         }
         foreach (var stamp in report.Promotions.Where(promotion => promotion.Id == me.Id)
-                     .GroupBy(promotion => promotion.Type).ToList())
+                     .GroupBy(promotion => promotion.Id).ToList())
         {
             // A promotion note is 52px tall, so it is drawn only while 56px of room remain, and
             // each one advances 60px.
             if (y > bottom - 56)
                 break;
-            // Several promotions of one type make up one note, running from the lowest level
+            // Several promotions of one player make up one note, running from the lowest level
             // reached to the highest.
             var from = stamp.OrderBy(promotion => promotion.Level).First();
             var to = stamp.OrderBy(promotion => promotion.Level).Last();
@@ -515,7 +515,7 @@ internal static partial class CareerScreen
         y += 26;
         // The thumbnail has no caption, because the clock, moon and reason are laid out to its
         // right instead.
-        var thumb = PhotoFrame(card, shot, Gap, y, 160, 96, null, null);
+        var thumb = PhotoFrame(card, shot, Gap, y, 160, 96, false);
         if (Clips.Has(shot))
             Clips.ShowStatic(PictureOf(thumb), shot);
         Clickable(thumb, shot);

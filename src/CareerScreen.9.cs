@@ -55,7 +55,7 @@ internal static partial class CareerScreen
             Ui.Place(Ui.Label(_body, "No days worked this quota, so there's nothing to grade.", 18f, Ui.InkSoft, TextAlignmentOptions.TopLeft, wrap: true), 0f, 146f, width, LogLine);
             _reviewEnd = 0f;
             ReviewCrewStrip(day, h);
-            ApplyReview(float.MaxValue);
+            ApplyReview(float.MaxValue, false);
             return;
         }
 
@@ -145,7 +145,7 @@ internal static partial class CareerScreen
         // empty string.
         string feedback = string.Join("\n\n", (mine.Feedback ?? new List<int>()).Select(id => "> " + Reviews.Line(id)));
         // the comment appears after the stamp lands, so the page is read in order
-        _reviewFeedback = Ui.Place(Ui.Label(_body, feedback, 19f, Ui.Ink, TextAlignmentOptions.TopLeft, true, wrap: true), fx, 110f, width - fx, 260f);
+        _reviewFeedback = Ui.Place(Ui.Label(_body, feedback, 19f, Ui.Ink, TextAlignmentOptions.TopLeft, true, sans: true), fx, 110f, width - fx, 260f);
 
         // how many discs earned = how many segments carry colour now = where the cascade starts
         ReviewCrewStrip(day, h);
@@ -172,7 +172,7 @@ internal static partial class CareerScreen
 
         // A recorded start time replays from the elapsed unscaled time; without one the review is
         // shown complete.
-        ApplyReview(_reviewStart >= 0 ? Time.unscaledTime - _reviewStart : float.MaxValue);
+        ApplyReview(_reviewStart >= 0 ? Time.unscaledTime - _reviewStart : float.MaxValue, false);
     }
 
     /// <summary>
@@ -246,7 +246,7 @@ internal static partial class CareerScreen
         }
         // The footer note is placed from the card's bottom edge, so it stays clear of the rows at
         // any height.
-        Ui.Place(Ui.Label(card, "Kept on this PC. Editing it changes nothing in play.", 13f, Ui.InkFaint, TextAlignmentOptions.TopLeft, true, wrap: true), 20f, h - AccordionHeaderHeight, 320f, 36f);
+        Ui.Place(Ui.Label(card, "Kept on this PC. Editing it changes nothing in play.", 13f, Ui.InkFaint, TextAlignmentOptions.TopLeft, true, sans: true), 20f, h - AccordionHeaderHeight, 320f, 36f);
 
         // ---- records ----------------------------------------------------------------------
         float rx = 390f, ry = 0f, col = (width - 360f - 380f - 90f) / 2f;
@@ -417,7 +417,7 @@ internal static partial class CareerScreen
             y += ReadyPipSize;
         }
         for (int i = 0; i < shown.Count; i++)
-            Clickable(PhotoFrame(view, shown[i], i % columns * 252f, y + i / columns * 194f, 240f, 144f, trash: true), shown[i]);
+            Clickable(PhotoFrame(view, shown[i], i % columns * 252f, y + i / columns * 194f, 240f, 144f, caption: true), shown[i]);
     }
 
     /// <summary>
@@ -527,7 +527,7 @@ internal static partial class CareerScreen
     /// </summary>
     private static void EmptyView(string text)
     {
-        Ui.Place(Ui.Label(_body, text, 20f, Ui.InkSoft, TextAlignmentOptions.Center, true, wrap: true), 0f, 120f, _body.rect.width, 60f);
+        Ui.Place(Ui.Label(_body, text, 20f, Ui.InkSoft, TextAlignmentOptions.Center, true, sans: true), 0f, 120f, _body.rect.width, 60f);
     }
 
     // the crew tab earns a pip while you can commend someone on it

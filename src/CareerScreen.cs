@@ -13,7 +13,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using DradeBex;
-using DradeBex.Fx;
+using static DradeBex.Fx;
 using BepInEx.Configuration;
 using GameNetcodeStuff;
 using TMPro;
@@ -31,71 +31,35 @@ internal static partial class CareerScreen
     /// second time sets it back to null.
     /// </summary>
     private static string _profileId;
-    /// <summary>
-    /// Maps each signal to the pip label and hint text shown for it.
-    /// </summary>
-    private static readonly Dictionary<string, ReadyPip> ReadyPips = new()
-    {
-        [Signals.TestLoop] = new("FORCE TEST LOOP", "Steps through the next failure. Session only: nothing is written."),
-        [Signals.TimeFast] = new("8 X TIME", "Deadlines end sooner, time rewards slow down."),
-        [Signals.TimeSlow] = new("0.7 X TIME", "Deadlines end later, time rewards speed up."),
-        [Signals.TestTimeFactory] = new("FORCE TIME FACTORY", "Unlocks and starts Time Factory tomorrow. Session only: nothing is written."),
-    };
 
-    private static readonly List<ReadyPip> ReadyRowPips = [];
 
     private static TextMeshProUGUI _readyStatus;
     private static string _readyLine;
     private static ReadyPip _readyHover;
     private static bool _allReady;
-    private static int _readyFlashFrame;
-    private static float _testFacesUntil;
 
-    /// <summary>
-    /// Pairs each blurb id with the title and description shown on its card. Several entries share
-    /// one title and differ only in their description.
-    /// </summary>
-    private static readonly List<CardLook> Cards =
-    [
-        new(Blurbs.EqualChance, "EQUAL CHANCE", "Buy a random item at any price."),
-        new(Blurbs.ExtraQuota, "EXTRA QUOTA", "Max quota +5%."),
-        new(Blurbs.Commendation, "COMMENDATION", "Commend one more person a day."),
-        new(Blurbs.ExtraTreeAllPoint, "EXPANDED TRAINING", "+1 tree point at all levels."),
-        new(Blurbs.ExtraTreeLowPoint, "EXPANDED TRAINING", "+1 tree point below level 20."),
-        new(Blurbs.ExtraTreeHighPoint, "EXPANDED TRAINING", "+1 tree point at level 20 and above."),
-        new(Blurbs.ExtraTreeSelfPoint, "EXPANDED TRAINING", "+1 tree point unless you are factory legacy."),
-        new(Blurbs.ExtraPointLowHealth, "LAST STAND", "+1 point below 20% health."),
-    ];
     private static bool _perkAside;
 
-    private static readonly List<GameObject> Leaving = [];
 
     private static List<DraftCard> _testOffer;
-    private static int _testWaiting;
     private static bool _testPromotion;
     private static bool _skipDeal;
-    private static float _testLookUntil;
 
-    private static int _takeIndex = -1;
     private static string _takeHand;
     private static float _takeAt;
-    private static float _testPipsUntil;
 
     private static bool _scanning;
-    private static float _scanAsked;
     private static string _scanHand;
 
     private static string _cursorFor;
 
     private static HoverTile _rerollButton;
-    private static readonly List<Image> RerollTokens = [];
     private const float TokenX = 104f;
     private const float TokenStep = 14f;
     private static bool _skipDealFlip;
     private static string _joinName;
     private static string _joinFrom;
     private static float _joinAt;
-    private static readonly HashSet<string> NewAchievements = [];
     private static object _photoShown;
     private static PhotoFile _confirmDeletePhoto;
     private static string _shareNote;
@@ -104,19 +68,15 @@ internal static partial class CareerScreen
     private static ClipPlayer _viewerPlayer;
     private static RectTransform _viewerScrubTrack, _viewerScrubFill, _viewerVolFill;
     private static TextMeshProUGUI _viewerTime, _viewerPauseLbl, _viewerLoopLbl, _viewerSpeedLbl, _viewerVolLbl;
-    private static bool _viewerLoop;
-    private static float _viewerSpeed = 1f;
 
     private static RawImage _picture, _pictureLines, _barcode;
     private static TextMeshProUGUI _pictureLetter, _employee, _rate, _tenure, _nextPerk;
-    private static readonly Image[] PerkPips = new Image[Levels.PerkInterval];
     private const float PictureSize = 96f;
     private const float HeaderShift = PictureSize + 16f;
     private const float BarcodeWidth = 140f;
     private static Image _departmentIcon;
     private static RectTransform _rank;
     private static RectTransform _rankMark;
-    private static int _rankLevel;
     private static string _pictureFor, _barcodeFor;
     private static bool _nameTyped;
 
@@ -127,7 +87,6 @@ internal static partial class CareerScreen
     private static bool _showNotice;
     private static bool _logHooked;
     private static int _logTyped;
-    private static float _logCame;
     private static Notice _noticePrinted;
     private const float LineGap = 0.06f;
 
@@ -139,8 +98,6 @@ internal static partial class CareerScreen
     private static int _debriefPointsFrom, _debriefPointsTo, _debriefLevelsDone;
     private static float _debriefPoints;
 
-    private static readonly List<XpFill> Fills = [];
-    private static float _lastRows;
     private const float SegmentStep = 0.04f;
     private const float BarsFrom = 0.15f;
     private const float CharsPerSecond = 50f;
@@ -149,23 +106,16 @@ internal static partial class CareerScreen
 
     private static DayReport _reviewReport, _reviewKnown;
     private static bool _reviewPending;
-    private static float _reviewStart, _reviewCame;
+    private static float _reviewCame;
     private static int _reviewTicks, _reviewKeys, _reviewCrew;
     private static bool _reviewGraded;
-    private static readonly List<Image> ReviewFill = [];
-    private static readonly List<int> ReviewRowOf = [];
-    private static readonly int[] ReviewRowSegments = new int[5], ReviewRowScore = new int[5], ReviewRowLit = new int[5];
-    private static readonly TextMeshProUGUI[] ReviewNumbers = new TextMeshProUGUI[5];
-    private static readonly int[] ReviewMax = new int[5];
-    private static readonly List<CanvasGroup> ReviewCrewBoxes = [];
     private static CanvasGroup _reviewGradeGroup;
     private static CanvasGroup _reviewWriteUps;
     private static RectTransform _reviewGrade;
     private static Image _reviewFlash;
     private static TextMeshProUGUI _reviewFeedback;
-    private static string _reviewLetter;
     private static float _reviewGradeAt, _reviewTypeAt, _reviewCrewAt;
-    private static float _reviewEnd, _reviewCps;
+    private static float _reviewEnd;
     private static Vector2 _reviewGradeHome;
 
     /// <summary>
@@ -194,15 +144,8 @@ internal static partial class CareerScreen
     private static TextMeshProUGUI _name, _title, _level, _xp, _points, _pointsLabel, _department;
     private static string _dealtHand;
     private static Image _xpBar, _departmentChip, _tabBar;
-    private static readonly Dictionary<Tab, HoverTile> TabButtons = [];
-    private static readonly Dictionary<Tab, Image> TabPips = [];
-    private static readonly Dictionary<string, HoverTile> Tiles = [];
-    private static Tab _tab = Tab.Career;
-    private static View _reportsView;
-    private static View _careerView;
-    private static readonly HashSet<View> Missing = [];
     private static bool _open, _picking, _borrowing;
-    private static string _selected, _hint;
+    private static string _selected;
     private static float _xpShown, _xpTarget;
 
     private const float HoldTime = 0.6f;
@@ -241,21 +184,12 @@ internal static partial class CareerScreen
 
     private static DayReport _seenReport;
 
-    private static readonly (View, string)[] ReportViews = [(View.Badges, "PHOTO"), (View.Shelf, "NEWS"), (View.Logs, "LOG")];
-    private static readonly (View, string)[] CareerViews = [
-        (View.Shelf, "NEWS"),
-        (View.Tree, Departments.Career.Title.ToUpperInvariant()),
-        (View.Logs, Departments.Fixer.Title.ToUpperInvariant()),
-        (View.Departments, "LOGISTICS")];
     private static bool _spendable;
-    private static float _wipeStart;
     private const float WipeTime = 0.12f;
 
-    private static readonly Dictionary<string, TilePart> Parts = [];
     private static bool _pressed;
     private static bool _refusedThisPress;
     private static string _askedId;
-    private static float _askedAt;
     private static string _shownSelection;
     private static string _hoverId;
     private static float _hoverSince;
@@ -265,10 +199,7 @@ internal static partial class CareerScreen
     private static string _infoKey;
     private static bool _firstPrint;
     private static TextMeshProUGUI _blockText;
-    private static int _blockIndex;
     private static Image _chartNext;
-    private static readonly Regex Number;
-    private static readonly Regex Tags;
     private static Vector2 _tremble;
     private static RectTransform _trembled;
     private static float _nextTremble;
@@ -279,12 +210,8 @@ internal static partial class CareerScreen
     private static float _testUntil;
     private static Reply _pendingReply;
     private static string _lastDenied;
-    private static float _lastDeniedAt;
-    private static float _reasonUntil;
-    private static float _chipFlashStart;
     private static Image _chipFlash;
     private static Color _chipColor;
-    private static readonly Token[] Tokens;
     private const float FlightTime = 0.32f;
     private const float TokenGap = 0.06f;
     private static string _flightId;
@@ -297,7 +224,6 @@ internal static partial class CareerScreen
     private static float _xpStart;
     private static float _xpDuration;
     private static float _xpNextTick;
-    private static float _xpShownValue;
     private static int _xpLevel;
     private static bool _xpRolling;
     private static bool _xpSound;
@@ -311,23 +237,10 @@ internal static partial class CareerScreen
     private static Transform _settingsInto;
     private static float _settingsScrollY;
     private static float _hostScrollY;
-    private static readonly HashSet<string> OpenSections = [];
-    private static readonly List<AccordionItem> _accordions = [];
     private static float _accordionScrollH;
     private static bool _accordionAnimating;
-    private static readonly Perf[] PerfSettings;
-    private static readonly Perf[] ClientAudioSettings;
-    private static readonly Perf[] HostBaconCardsSettings;
-    private static readonly Perf[] HostBaconClipsSettings;
-    private static readonly Perf[] HostLethalMimicsSettings;
-    private static readonly Perf[] HostEnemyMimicsSettings;
-    private static readonly Perf[] HostLobbySettings;
-    private static readonly Dictionary<string, ConfigFile> ConfigByFile = [];
-    private static int _cachedPluginCount;
-    private static readonly string[] ClipPresetNames;
     private const float ArrowWidth = 34f;
     private static float _resetArmedUntil;
-    private static readonly Color Specialty;
 
     private static void BuildCrew()
     {

@@ -585,6 +585,23 @@ namespace BrariDex
                 : local.isPlayerDead && local.spectatedPlayerScript == target;
         }
 
+        // The spectator card's Ghost line for the player being watched: the warning running for them,
+        // else how many warnings this client has left today. Empty without the perk.
+        internal static string GhostLine(PlayerControllerB local, PlayerControllerB watched, out Color colour)
+        {
+            colour = Ui.InkSoft;
+            if (local == null || watched == null || !Client.Owns(local, "guardian_ghost")) return "";
+            if (_ghostTarget == watched && _ghostMonster != null && Time.time < _ghostUntil)
+            {
+                colour = Ui.Warn;
+                return "GHOST  ·  " + Upper(watched) + " WARNED ABOUT THE " + Name(_ghostMonster);
+            }
+            int left = Mathf.Max(0, GhostUses - _ghostUsed);
+            if (left == 0) return "GHOST  ·  NO WARNINGS LEFT TODAY";
+            colour = Ui.Main;
+            return "GHOST  ·  " + left + (left == 1 ? " WARNING" : " WARNINGS") + " LEFT  ·  AIM AT A MONSTER NEAR " + Upper(watched);
+        }
+
         static void ClearGhost()
         {
             _ghostTarget = null;
@@ -666,7 +683,7 @@ namespace BrariDex
             _arrowGroup.blocksRaycasts = _arrowGroup.interactable = false;
 
             Ui.Stretch(Ui.Panel(_arrow, "Back", new Color(0f, 0f, 0f, 0.55f)).rectTransform);
-            Hud.Corners(_arrow, 10f, 2f, Ui.Warn);
+            Hud.Corners(_arrow, 10f, 2f, Ui.Warn, null);
 
             _chevron = Ui.Empty(_arrow, "Chevron");
             _chevron.anchorMin = _chevron.anchorMax = new Vector2(0.5f, 0.5f);

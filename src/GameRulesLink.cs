@@ -19,8 +19,10 @@ internal static class GameRulesLink
     [MethodImpl(MethodImplOptions.NoInlining)]
     internal static void Register()
     {
-        RulesApi.AddChoice(Heading, "Career mode", "Pick your own: choose a department and spend points in the tree. Random draft: everyone gets a random department for the whole run, and each level-up deals three cards to pick one from.", file => Settings.CareerMode[file], "Pick your own", "Random draft");
-        RulesApi.LockOnceStarted(Heading, "Career mode");
+        RulesApi.AddChoice(Heading, "Departments", "Pick your own: everyone chooses a department. Random: everyone gets a random department for the whole run.", file => Settings.Departments[file], "Pick your own", "Random");
+        RulesApi.LockOnceStarted(Heading, "Departments");
+        RulesApi.AddChoice(Heading, "Upgrades", "Random cards: each level-up deals three cards to pick one from. Point tree: spend points in the tree.", file => Settings.Upgrades[file], "Random cards", "Point tree");
+        RulesApi.LockOnceStarted(Heading, "Upgrades");
         RulesApi.AddChoice(Heading, "Department slots", "How many players can share a department. Players left without one become Unemployed, which has passives of its own.", file => Settings.DepartmentSlots[file], "Unlimited", "One each", "Two each");
         RulesApi.AddChoice(Heading, "Late joiner level", "Where a player who joins a running save starts.", file => Settings.JoinerLevel[file], "Starting level", "Lowest level", "Average level");
         RulesApi.AddRule(Heading, "Level ceiling", "The highest level anyone can reach in this save.", file => Settings.Ceiling[file], 5, 0, 999, CeilingText);

@@ -1094,6 +1094,70 @@ namespace BrariDex
             return reached;
         }
 
+        // Gives everyone online the same number of perk picks: in Pick your own each is a hand of
+        // perks, in a draft a card to pick. Returns how many players it reached.
+        internal static int GivePerksAll(int count, string label)
+        {
+            if (!IsHost || _run == null || count <= 0) return 0;
+            int reached = 0;
+            foreach (var record in _run.Players)
+            {
+                if (!record.Online) continue;
+                if (Settings.Draft) record.Waiting += count;
+                else record.PerkPicks += count;
+                Deal(record);
+                reached++;
+            }
+            if (reached == 0) return 0;
+            Broadcast();
+            Save();
+            Plugin.Log.LogInfo($"Run: {label}: {count} perk pick{(count == 1 ? "" : "s")} for {reached} players");
+            return reached;
+        }
+
+        // Gives everyone online the same number of rerolls. Returns how many players it reached.
+        internal static int GiveRerollsAll(int count, string label)
+        {
+            if (!IsHost || _run == null || count <= 0) return 0;
+            int reached = 0;
+            foreach (var record in _run.Players)
+            {
+                if (!record.Online) continue;
+                record.Rerolls += count;
+                reached++;
+            }
+            if (reached == 0) return 0;
+            Broadcast();
+            Save();
+            Plugin.Log.LogInfo($"Run: {label}: {count} reroll{(count == 1 ? "" : "s")} for {reached} players");
+            return reached;
+        }
+
+        // Takes every file off its PIP, online or not. Returns how many were cleared.
+        internal static int ClearPipsAll(string label)
+        {
+            if (!IsHost || _run == null) return 0;
+            int cleared = 0;
+            foreach (var record in _run.Players)
+            {
+                if (!record.Pip) continue;
+                record.Pip = false;
+                cleared++;
+            }
+            // With nobody on a PIP, nothing is sent or saved.
+            if (cleared == 0) return 0;
+            Broadcast();
+            Save();
+            Plugin.Log.LogInfo($"Run: {label}: {cleared} PIP{(cleared == 1 ? "" : "s")} cleared");
+            return cleared;
+        }
+
+        // Whether any file, online or not, is on a PIP.
+        internal static bool HasAnyPip()
+        {
+            return IsHost && _run != null && _run.Players.Exists(record => record.Pip);
+        }
+
         // Pushes XP through the whole ordinary path, promotions included, in one report.
         internal static void TestAward(int xp)
         {

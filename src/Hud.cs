@@ -39,6 +39,15 @@ namespace BrariDex
 
         internal static readonly Color Gold = new Color(1f, 0.78f, 0.25f);
 
+        /// <summary>
+        /// How many lines sit on the skill tablet's readouts after the last Tick; 0 while they ride
+        /// the HUD canvas. The tablet keeps its lock label under them.
+        /// </summary>
+        internal static int TabletRows { get; private set; }
+
+        // The theme colour the canvas was built in, so Retheme can tell a line drawn in it.
+        private static Color _builtMain;
+
         // Rows measured down from the top of the screen.
         private static readonly float[] Rows = new float[] { -70f, -100f, -130f };
 
@@ -252,6 +261,7 @@ namespace BrariDex
         private static void Build()
         {
             _canvas = NewCanvas("BrariDex HUD", 70);
+            _builtMain = Ui.Main;
 
             _root = Ui.Empty(_canvas.transform, "Lines");
             Ui.Stretch(_root);
@@ -466,6 +476,35 @@ namespace BrariDex
                 // When dead or fading out, the real text is put back.
                 if (alpha > 0f && !death) Garble(line, now);
                 else if (line.Garbled) Clean(line);
+            }
+            TabletRows = onTablet ? tabletRows : 0;
+        }
+
+        // The terminal's theme changed: the canvas is built again in the new colour and every line
+        // that was on is put back as it was. A line drawn in the old theme colour takes the new one;
+        // one in a colour of its own (a warning, gold) keeps it.
+        internal static void Retheme()
+        {
+            if (_canvas == null) return;
+            var kept = (Line[])Lines.Clone();
+            // The lines' root may ride the tablet's readouts, outside the canvas, so it goes too.
+            if (_root != null) UnityEngine.Object.Destroy(_root.gameObject);
+            UnityEngine.Object.Destroy(_canvas.gameObject);
+            _canvas = null;
+            Color old = _builtMain;
+            Build();
+            for (int i = 0; i < kept.Length; i++)
+            {
+                var was = kept[i];
+                if (was == null || !was.On) continue;
+                var line = Lines[i];
+                line.Format = was.Format;
+                line.Value = was.Value;
+                line.Shown = was.Shown;
+                line.Changed = was.Changed;
+                if (was.Format != null) line.Text.SetText(was.Format, was.Shown);
+                else line.Text.text = was.Value;
+                Turn(line, (HudLine)i, true, was.Color == old ? (Color?)null : was.Color, false);
             }
         }
 

@@ -418,6 +418,18 @@ internal static class HudLane
         return t2;
     }
 
+    // ---- the theme ----
+    // The terminal's colour changed: the canvas goes, and the next word for the HUD builds it
+    // again in the new colour. A card that was up goes back to the front of the queue.
+    internal static void Retheme()
+    {
+        if (_canvas is null) return;
+        if (_showing != null) Waiting.Insert(0, _showing);
+        _showing = null;
+        UnityEngine.Object.Destroy(_canvas.gameObject);
+        _canvas = null;
+    }
+
     // ---- main ----
     internal static void Tick()
     {

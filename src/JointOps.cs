@@ -427,7 +427,7 @@ namespace BrariDex
             // The slot is used before paying, so a triage that pays nothing still counts toward
             // the three.
             TriageToday[medic.Id] = given + 1;
-            int paid = Host.Bonus(medic, "Triage", TriageXp, share: true);
+            int paid = Host.Bonus(medic, "Triage", TriageXp, capped: true);
             if (paid > 0) Net.SendNote(by.actualClientId, new Note { Label = "TRIAGE", Xp = paid });
             Plugin.Log.LogInfo($"JointOps: {by.playerUsername} triaged {target.playerUsername} ({given + 1}/{TriagesPerDay} today, {paid} XP)");
             Count(2);
@@ -511,7 +511,7 @@ namespace BrariDex
                 // 20 already given, a 30 becomes 5.
                 int left = Mathf.Min(each, EscortCap - given);
                 if (left <= 0) continue;
-                int paid = Host.Bonus(squad, "Escort pay", left, share: true);
+                int paid = Host.Bonus(squad, "Escort pay", left, capped: true);
                 if (paid <= 0) continue;
                 // The amount Bonus returned is recorded, not the amount asked for, so the daily
                 // cap tracks what was actually paid.

@@ -52,6 +52,16 @@ internal static class Lgu
     internal static int MaxLevels(CustomTerminalNode node) => 1 + Math.Max(0, node.MaxUpgrade);
 
     /// <summary>
+    /// The levels an upgrade named so has past its first: 0 for a one-time upgrade, and 0 too when
+    /// no name is given or LGU has no such upgrade.
+    /// </summary>
+    internal static int Levels(string upgrade)
+    {
+        var node = string.IsNullOrEmpty(upgrade) ? null : Find(upgrade);
+        return node != null ? Math.Max(0, node.MaxUpgrade) : 0;
+    }
+
+    /// <summary>
     /// What each level of the upgrade does, one line per level, level 1 first, read off its own
     /// description: LGU writes it one level per line as "LVL 1 - You can run 1 units faster." (or
     /// bullet points under a level ending in ":"). Lines that aren't a level collect into about.

@@ -6,9 +6,15 @@
  * in Career.Data and saved.
  */
 using System;
+using System.IO;
 using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Text.RegularExpressions;
+using BepInEx;
 using BepInEx.Bootstrap;
 using HarmonyLib;
+using LobbyCompatibility.Enums;
+using LobbyCompatibility.Features;
 using TMPro;
 using UnityEngine;
 
@@ -96,5 +102,48 @@ internal static class LobbyLinks
         {
             Plugin.Log.LogWarning("Couldn't turn on Validate Steam Sessions: " + e.Message);
         }
+    }
+}
+
+/// <summary>Kept apart and not inlined, so LobbyCompatibility's types are only loaded when that mod is installed.</summary>
+internal static class CompatibilityLink
+{
+    /// <summary>
+    /// The modpack whose version lobbies have to match when it is installed.
+    /// </summary>
+    internal const string Pack = "SyroRa";
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    internal static void Register()
+    {
+        // Minor strictness: lobbies must match this mod's major and minor version.
+        PluginHelper.RegisterPlugin("braridex", new Version("1.9.5"), CompatibilityLevel.Everyone,
+                                    VersionStrictness.Minor);
+        Version pack = PackVersion();
+        // Without the pack, only this mod is registered.
+        if (pack == null) return;
+        // Patch strictness: the pack's version must match in full.
+        PluginHelper.RegisterPlugin(Pack, pack, CompatibilityLevel.Everyone, VersionStrictness.Patch);
+        Plugin.Log.LogInfo($"LobbyCompatibility: lobbies need {Pack} {pack}, the version installed here");
+    }
+
+    /// <summary>
+    /// The installed pack's version, read from its manifest.json on disk (none when the pack isn't
+    /// here).
+    /// </summary>
+    private static Version PackVersion()
+    {
+        // Plugin folders whose name ends in "-SyroRa". The first one with a readable version
+        // wins.
+        foreach (string dir in Directory.GetDirectories(Paths.PluginPath, $"*-{Pack}"))
+        {
+            string manifest = Path.Combine(dir, "manifest.json");
+            if (!File.Exists(manifest)) continue;
+            // Only a three-part numeric version_number matches, such as "2.3.1". Any other value
+            // skips this folder.
+            Match m = Regex.Match(File.ReadAllText(manifest), "\"version_number\"\\s*:\\s*\"(\\d+\\.\\d+\\.\\d+)\"");
+            if (m.Success) return new Version(m.Groups[1].Value);
+        }
+        return null;
     }
 }

@@ -120,7 +120,7 @@ internal static class Photo
 
         // The clip is started before the still is read back, and it is handed the same gate as the
         // still.
-        Clips.Keep(info, tailSeconds: tailSeconds, deathTail: deathTail, survivalGate: gate);
+        Clips.Keep(info, tailSeconds: tailSeconds, deathTail: deathTail, gate: gate);
 
         // This temporary texture is released on both paths: in the readback callback's finally, or
         // in the synchronous finally.

@@ -20,6 +20,7 @@ internal sealed class Node {
 	internal int LaterCost;
 	internal string[] Levels;            // upgrade nodes with levels: one name per level, in order
 	internal bool Specialty;
+	internal string[] Also;              // other departments this card is offered to, or null
 
 	/// <summary>
 	/// This depends only on Upgrade, so a specialty with an Upgrade name also counts as an upgrade.
@@ -27,6 +28,10 @@ internal sealed class Node {
 	internal bool IsLgu => Upgrade != null;
 	internal bool IsPassive => Upgrade == null && !Specialty;
 	internal bool IsSpecialty => Specialty;
+	/// <summary>
+	/// A passive with more than one level: each level bought makes it stronger.
+	/// </summary>
+	internal bool IsEscalator => IsPassive && MaxLevels > 1;
 
 	// Without Levels a node has a single level.
 	internal bool HasLevels => Levels != null;

@@ -224,6 +224,18 @@ namespace BrariDex
             Plugin.Log.LogInfo("OpsConsole: closed");
         }
 
+        // The scene is going away. The canvas outlives it, so it is only hidden; the quick menu and
+        // the cursor go with the scene and are left alone. Nothing found in the old scene is kept.
+        internal static void SceneGone()
+        {
+            _open = false;
+            _hovered = null;
+            if (_canvas != null) _canvas.gameObject.SetActive(false);
+            Things.Clear();
+            _codes = new TerminalAccessibleObject[0];
+            _items = new GrabbableObject[0];
+        }
+
         private static void Build()
         {
             Ui.PrepareModern();

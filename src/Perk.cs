@@ -9,5 +9,9 @@ namespace BrariDex
         internal string Name;
         internal string Description;
         internal bool Cursed;
+        /// <summary>
+        /// The perk's tier, an index into Rarity's tables; Perks sets it from its tier list.
+        /// </summary>
+        internal int Rarity;
     }
 }

@@ -373,7 +373,7 @@ namespace BrariDex
         /// <summary>
         /// A null id is sent as empty, which the host takes as removing the badge.
         /// </summary>
-        internal static void Wear(string id) => Client.Ask("badge", id ?? "", ok: false);
+        internal static void Wear(string id) => Client.Ask("badge", id ?? "");
 
         // ---------- the cabinet ----------
 
@@ -480,7 +480,7 @@ namespace BrariDex
                 if (!earned.Contains(badge.Id))
                 {
                     Plugin.Log.LogInfo("Records: badge earned: " + badge.Name);
-                    HudLane.Lane("BADGE EARNED " + UiKit.Glyph('·') + " " + badge.Name.ToUpperInvariant(), "WEAR IT FROM CAREER > BADGES", Hud.Gold, hold: 4f);
+                    HudLane.Lane("BADGE EARNED " + UiKit.Glyph('·') + " " + badge.Name.ToUpperInvariant(), "WEAR IT FROM CAREER > BADGES", Hud.Gold, seconds: 4f);
                 }
         }
 
@@ -609,7 +609,7 @@ namespace BrariDex
             string record = file == null || file.Days == 0
                 ? "NO RECORD ON FILE. FIRST DAY HERE."
                 : $"{file.Days} DAY{(file.Days == 1 ? "" : "S")} WORKED {dot} BEST HAUL ${file.BestHaul} {dot} {(file.Deaths > 0 ? $"DIED HERE {file.Deaths}x" : "NEVER DIED HERE")}";
-            HudLane.Lane("SITE BRIEFING " + dot + " " + moon, record, Ui.Main, hold: 5f);
+            HudLane.Lane("SITE BRIEFING " + dot + " " + moon, record, Ui.Main, seconds: 5f);
             Plugin.Log.LogInfo($"Records: site briefing: {moon}: {record}");
         }
 

@@ -33,7 +33,8 @@ namespace BrariDex {
 	internal enum HighlightMode {
 		TabletAim,
 		Tablet,
-		Always
+		Always,
+		Personal
 	}
 
 	internal enum HudLine {
@@ -57,7 +58,9 @@ namespace BrariDex {
 		ItemUp,
 		Item,
 		Mayday,
+		Monster,
 		Stand,
+		Target,
 		Dead
 	}
 
@@ -68,7 +71,11 @@ namespace BrariDex {
 		Rerolled,
 		Joined,
 		ReadyChanged,
-		Dealt
+		Dealt,
+		/// <summary>
+		/// The career screen's name for a purchase: the same event as Bought.
+		/// </summary>
+		Spent = Bought
 	}
 
 	internal enum Who {

@@ -60,6 +60,27 @@ namespace BrariDex
             UiKit.Probe(Font);
         }
 
+        // The terminal's screen colour as it is now, at full alpha, or null with no terminal in
+        // the scene.
+        internal static Color? TerminalColor()
+        {
+            Terminal terminal = UnityEngine.Object.FindObjectOfType<Terminal>();
+            TMP_Text screen = terminal != null && terminal.screenText != null ? terminal.screenText.textComponent : null;
+            if (screen == null) return null;
+            return new Color(screen.color.r, screen.color.g, screen.color.b, 1f);
+        }
+
+        // Whether the terminal's colour is no longer the one given, a UI's build colour. With no
+        // terminal to read nothing has changed. Alpha is left out, and a difference under 1% per
+        // channel is the same colour.
+        internal static bool ThemeChanged(Color colour)
+        {
+            Color? now = TerminalColor();
+            if (!now.HasValue) return false;
+            return Mathf.Abs(now.Value.r - colour.r) > 0.01f || Mathf.Abs(now.Value.g - colour.g) > 0.01f
+                || Mathf.Abs(now.Value.b - colour.b) > 0.01f;
+        }
+
         // A screen-space canvas that scales with the window.
         internal static Canvas Canvas(string name, int order)
         {
@@ -285,6 +306,12 @@ namespace BrariDex
             return image;
         }
 
+        // A frame in the hairline colour, for callers that set its colours afterwards.
+        internal static Image Frame(Transform parent)
+        {
+            return Frame(parent, Line, 1f);
+        }
+
         // A text in the sans family — the caption tier. Falls back to the
         // pixel font if no sans font is set.
         internal static TextMeshProUGUI Label(Transform parent, string text, float size, Color color,
@@ -297,9 +324,12 @@ namespace BrariDex
 
         // The coloured button: text toned to sit on the fill, bold when a sans
         // family is loaded. `filled = false` is the outlined ghost variant.
+        // `active` draws it lit, as a filled one, for something under way (a key box waiting for
+        // its key); `framed` sets a ghost on a raised plate, a value box rather than a link.
         internal static HoverTile MenuButton(Transform parent, string text, float size,
-            Action onClick, bool filled = false, bool enabled = true)
+            Action onClick, bool filled = false, bool enabled = true, bool framed = false, bool active = false)
         {
+            if (active) filled = true;
             Image plate = Panel(parent, "Button", Window);
             plate.raycastTarget = true;
             HoverTile tile = plate.gameObject.AddComponent<HoverTile>();
@@ -327,7 +357,7 @@ namespace BrariDex
                 // The ghost plainly states its edge at rest. Not the whole
                 // body colour: against a lit row that reads as a light pill
                 // instead of a secondary button.
-                tile.Normal = Window;
+                tile.Normal = framed ? Surface : Window;
                 tile.Hover = SurfaceHover;
                 tile.FrameNormal = Line;
                 tile.FrameHover = Main;

@@ -292,7 +292,9 @@ namespace BrariDex
         /// <summary>
         /// The range check applies to every mode and is measured from the active camera, not the
         /// player body. Always ignores the tablet. Tablet needs the tablet up or spectating.
-        /// TabletAim needs the tablet up and the target on screen. Any other mode never shows.
+        /// TabletAim needs the tablet up and the target on screen. Personal needs only the local
+        /// player alive, tablet or not: it marks a danger they pinged themselves.
+        /// Any other mode never shows.
         /// </summary>
         private static bool ShouldShow(Entry e, Camera camera, bool tabletUp, bool deadSpectating)
         {
@@ -315,6 +317,11 @@ namespace BrariDex
             if (e.Mode == HighlightMode.Tablet)
             {
                 return tabletUp || deadSpectating;
+            }
+
+            if (e.Mode == HighlightMode.Personal)
+            {
+                return !deadSpectating;
             }
 
             if (e.Mode != HighlightMode.TabletAim)

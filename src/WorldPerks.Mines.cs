@@ -105,7 +105,7 @@ internal static partial class WorldPerks
         // The stepper already saw their own status line.
         if (by == null || local == null || by == local || local.isPlayerDead) return;
         HudLane.Lane("LUCKY STEP  ·  " + by.playerUsername.ToUpperInvariant(), "A mine they stepped on is a dud for the rest of the day.",
-            Ui.Main, secs: 3f);
+            Ui.Main, seconds: 3f);
     }
 
     /// <summary>Shows the reticle chip while the day's dud is still unused on the moon.</summary>

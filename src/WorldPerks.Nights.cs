@@ -159,6 +159,6 @@ internal static partial class WorldPerks
         // past Midnight shows only the +60% line.
         if (level <= _nightShown) return;
         _nightShown = level;
-        HudLane.Status(level == 2 ? "NIGHT SHIFT  ·  SCRAP XP +60%" : "NIGHT SHIFT  ·  SCRAP XP +30%", Hud.Gold, 3f, cue: Cue.Tip);
+        HudLane.Status(level == 2 ? "NIGHT SHIFT  ·  SCRAP XP +60%" : "NIGHT SHIFT  ·  SCRAP XP +30%", Hud.Gold, 3f, sound: Cue.Tip);
     }
 }

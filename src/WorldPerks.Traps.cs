@@ -110,6 +110,6 @@ internal static partial class WorldPerks
 
         int way = Way(local.gameplayCamera != null ? local.gameplayCamera.transform : local.transform, skill.A);
         // Index 3 reads BEHIND YOU instead of BEHIND.
-        HudLane.Status($"DOOR FORCED  ·  {Mathf.RoundToInt(range)} m  ·  {(way == 3 ? "BEHIND YOU" : Ways[way])}", Ui.Warn, 3f, cue: Cue.Warning);
+        HudLane.Status($"DOOR FORCED  ·  {Mathf.RoundToInt(range)} m  ·  {(way == 3 ? "BEHIND YOU" : Ways[way])}", Ui.Warn, 3f, sound: Cue.Warning);
     }
 }

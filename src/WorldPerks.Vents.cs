@@ -75,7 +75,7 @@ internal static partial class WorldPerks
 
         if (coming == null)
         {
-            if (_ventShown) Hud.SetLine(HudLine.Vent);
+            if (_ventShown) Hud.SetLine(HudLine.Vent, "");
             _ventShown = false;
             return;
         }

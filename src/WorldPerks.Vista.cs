@@ -94,7 +94,7 @@ internal static partial class WorldPerks
         if (_beaconUntil <= now || round.inShipPhase || round.elevatorTransform == null)
         {
             if (_beacon != null && _beacon.enabled) _beacon.enabled = false;
-            if (_shipShown) Hud.SetLine(HudLine.Ship);
+            if (_shipShown) Hud.SetLine(HudLine.Ship, "");
             _shipShown = false;
             return;
         }
@@ -109,7 +109,7 @@ internal static partial class WorldPerks
 
         if (local.isInsideFactory)
         {
-            if (_shipShown) Hud.SetLine(HudLine.Ship);
+            if (_shipShown) Hud.SetLine(HudLine.Ship, "");
             _shipShown = false;
             // The inside notice shows once per fresh beacon.
             if (!_calling)
@@ -127,7 +127,7 @@ internal static partial class WorldPerks
             && Physics.Linecast(view.position, ship + Vector3.up * 10, round.collidersRoomDefaultAndFoliage, QueryTriggerInteraction.Ignore);
         if (!blocked)
         {
-            if (_shipShown) Hud.SetLine(HudLine.Ship);
+            if (_shipShown) Hud.SetLine(HudLine.Ship, "");
             _shipShown = false;
             return;
         }

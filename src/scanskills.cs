@@ -269,7 +269,7 @@ static class ScanSkills
             taken.Add(at);
             // Keyed by instance id, so each refresh renews the same marker rather than adding one.
             Markers.Show("loot:" + item.GetInstanceID(), at, item.transform,
-                $"${item.scrapValue}", Hud.Gold, LootEvery + LootLinger, follow: true, width: 0.8f);
+                $"${item.scrapValue}", Hud.Gold, LootEvery + LootLinger, distance: true, world: 0.8f);
         }
     }
 
@@ -301,7 +301,7 @@ static class ScanSkills
             // the mate heals, leaves range or the tablet closes.
             Markers.Show("vital:" + mate.playerClientId, mate.transform.position, mate.transform,
                 $"{mate.playerUsername.ToUpperInvariant()}  ·  {mate.health} HP", color, VitalEvery + 0.6f,
-                follow: true, offset: Vector3.up * 1.1f);
+                distance: true, offset: Vector3.up * 1.1f);
         }
     }
 
@@ -360,7 +360,7 @@ static class ScanSkills
         Marked[monster] = (Time.time + skill.X, skill.Y);
         Critted.Remove(monster);
         Markers.Show("marktarget:" + skill.Id, monster.transform.position, monster.transform,
-            $"MARKED  ·  +{skill.Y * 100f:0}%", Ui.Warn, skill.X, follow: true, width: Comms.Width(monster.transform));
+            $"MARKED  ·  +{skill.Y * 100f:0}%", Ui.Warn, skill.X, distance: true, world: Comms.Width(monster.transform));
         WorldHighlight.ShowMonster("marktarget:" + skill.Id, monster.transform, skill.X, HighlightMode.Tablet);
         Plugin.Log.LogInfo($"ScanSkills: {(monster.enemyType != null ? monster.enemyType.enemyName : "a monster")} marked for {skill.X:0} s, +{skill.Y * 100f:0}% damage");
     }
@@ -512,7 +512,7 @@ static class ScanSkills
             // A contact destroyed before the pulse reached it is dropped without a marker.
             if (ping.Follow == null) continue;
             Markers.Show(ping.Key, ping.Follow.position + ping.Offset, ping.Follow, ping.Label,
-                ping.Color, SonarSeconds, follow: true, offset: ping.Offset, width: ping.Width);
+                ping.Color, SonarSeconds, distance: true, offset: ping.Offset, world: ping.Width);
             // A monster the pulse finds is highlighted for the time of the sweep.
             if (ping.Key.StartsWith("sonar:m:"))
                 WorldHighlight.ShowMonster(ping.Key, ping.Follow, SonarSeconds, HighlightMode.Tablet);

@@ -31,7 +31,16 @@ namespace DradeBex {
 		Select,
 		Press,
 		Cancel,
-		Tune
+		Tune,
+		Callout,
+		Confirm,
+		Critical,
+		Error,
+		Reveal,
+		RevealRare,
+		Success,
+		ToggleOn,
+		ToggleOff
 	}
 
 	internal enum Ease {
@@ -41,7 +50,9 @@ namespace DradeBex {
 		OutBack,
 		InOutSine,
 		Smooth,
-		Overshoot
+		Overshoot,
+		Front,
+		Back
 	}
 
 	internal enum FxMode {

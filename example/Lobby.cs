@@ -1,0 +1,61 @@
+// The host's part of a session: what the mod loader and the game do around the mod, on the
+// stand-ins. The example and the tests start the mod through it.
+using System;
+using BepInEx.Bootstrap;
+using GameNetcodeStuff;
+using Unity.Netcode;
+using UnityEngine;
+
+namespace BrariDex.Example
+{
+    public static class Lobby
+    {
+        public static StartOfRound Round { get; private set; }
+        public static PlayerControllerB[] Players { get; private set; }
+
+        // Loads the mod as the mod loader does: its hard dependencies listed, then Plugin added
+        // to a GameObject, so the engine calls its Awake.
+        public static void LoadMod()
+        {
+            Chainloader.List("com.malco.lethalcompany.moreshipupgrades", "MoreShipUpgrades", "3.0.0");
+            Chainloader.List("com.rune580.LethalCompanyInputUtils", "LethalCompanyInputUtils", "0.7.0");
+            var loader = new GameObject("BepInEx_Manager");
+            UnityEngine.Object.DontDestroyOnLoad(loader);
+            loader.AddComponent<Plugin>();
+        }
+
+        // A lobby hosted by this process: the local player and two more, the ship loaded.
+        public static void Host(params string[] names)
+        {
+            var network = new GameObject("NetworkManager").AddComponent<NetworkManager>();
+            network.StartHost();
+            var game = new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>();
+            game.disableSteam = true;
+            new GameObject("HUDManager").AddComponent<HUDManager>();
+            new GameObject("RoundManager").AddComponent<RoundManager>();
+            new GameObject("TimeOfDay").AddComponent<TimeOfDay>();
+            var ship = new GameObject("StartOfRound");
+            ship.AddComponent<NetworkObject>().Spawn();
+            Round = ship.AddComponent<StartOfRound>();
+            Players = new PlayerControllerB[names.Length];
+            Round.gameStats.allPlayerStats = new PlayerStats[names.Length];
+            for (int i = 0; i < names.Length; i++)
+            {
+                if (i > 0) network.AddClient((ulong)i);
+                var body = new GameObject(names[i]);
+                body.AddComponent<NetworkObject>().SpawnWithOwnership((ulong)i);
+                var player = body.AddComponent<PlayerControllerB>();
+                player.playerUsername = names[i];
+                player.playerClientId = player.actualClientId = (ulong)i;
+                player.isPlayerControlled = true;
+                player.isInHangarShipRoom = true;
+                Players[i] = player;
+                Round.gameStats.allPlayerStats[i] = new PlayerStats();
+            }
+            Round.allPlayerScripts = Players;
+            Round.localPlayerController = game.localPlayerController = Players[0];
+            // The ship's Start runs on the next frame, as the engine does.
+            Frames.Run(5);
+        }
+    }
+}

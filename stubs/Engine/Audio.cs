@@ -1,0 +1,103 @@
+// Stand-in for the engine's audio: AudioClip keeps its samples; AudioSource and AudioListener hold
+// what is set (Play marks a source playing, nothing is heard).
+using System;
+
+namespace UnityEngine
+{
+    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
+    public enum AudioDataLoadState { Unloaded, Loading, Loaded, Failed }
+
+    public sealed class AudioClip : Object
+    {
+        float[] _data;
+
+        public int samples { get; private set; }
+        public int channels { get; private set; }
+        public int frequency { get; private set; }
+        public float length { get { return frequency > 0 ? (float)samples / frequency : 0f; } }
+        public AudioDataLoadState loadState { get { return AudioDataLoadState.Loaded; } }
+
+        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
+        {
+            return new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, _data = new float[lengthSamples * channels] };
+        }
+
+        public bool SetData(float[] data, int offsetSamples)
+        {
+            int start = offsetSamples * channels;
+            if (start < 0 || start > _data.Length) return false;
+            Array.Copy(data, 0, _data, start, Math.Min(data.Length, _data.Length - start));
+            return true;
+        }
+
+        public bool GetData(float[] data, int offsetSamples)
+        {
+            int start = offsetSamples * channels;
+            if (start < 0 || start > _data.Length) return false;
+            Array.Clear(data, 0, data.Length);
+            Array.Copy(_data, start, data, 0, Math.Min(data.Length, _data.Length - start));
+            return true;
+        }
+
+        public bool LoadAudioData() { return true; }
+        public bool UnloadAudioData() { return true; }
+    }
+
+    public sealed class AudioSource : Behaviour
+    {
+        public AudioClip clip { get; set; }
+        public float volume { get; set; } = 1f;
+        public float pitch { get; set; } = 1f;
+        public bool loop { get; set; }
+        public bool mute { get; set; }
+        public bool playOnAwake { get; set; } = true;
+        public float spatialBlend { get; set; }
+        public float dopplerLevel { get; set; } = 1f;
+        public float minDistance { get; set; } = 1f;
+        public float maxDistance { get; set; } = 500f;
+        public float priority { get; set; } = 128f;
+        public bool bypassEffects { get; set; }
+        public AudioRolloffMode rolloffMode { get; set; }
+        public Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
+        public float time { get; set; }
+        public int timeSamples { get { return clip != null ? (int)(time * clip.frequency) : 0; } set { time = clip != null && clip.frequency > 0 ? (float)value / clip.frequency : 0f; } }
+        public bool isPlaying { get; private set; }
+
+        public void Play() { isPlaying = clip != null; }
+        public void Play(ulong delay) { Play(); }
+        public void PlayDelayed(float delay) { Play(); }
+        public void PlayOneShot(AudioClip clip) { }
+        public void PlayOneShot(AudioClip clip, float volumeScale) { }
+        public void Stop() { isPlaying = false; time = 0f; }
+        public void Pause() { isPlaying = false; }
+        public void UnPause() { isPlaying = clip != null; }
+
+        public static void PlayClipAtPoint(AudioClip clip, Vector3 position) { }
+        public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume) { }
+    }
+
+    public static class AudioSettings
+    {
+        public static int outputSampleRate { get; set; } = 48000;
+    }
+
+    public sealed class AudioListener : Behaviour
+    {
+        public static float volume { get; set; } = 1f;
+        public static bool pause { get; set; }
+    }
+}
+
+namespace UnityEngine.Audio
+{
+    public class AudioMixerGroup : Object
+    {
+        public AudioMixer audioMixer { get; set; }
+    }
+
+    public class AudioMixer : Object
+    {
+        public bool SetFloat(string name, float value) { return false; }
+        public bool GetFloat(string name, out float value) { value = 0f; return false; }
+    }
+}

@@ -1,0 +1,203 @@
+// Stand-in for the game's HUD and menus: HUDManager (+HUDElement), MenuManager, QuickMenuManager,
+// SteamLobbyManager, GameNetworkManager and ManualCameraRenderer (the ship's radar map). Each
+// singleton is set in Awake; methods the mod patches exist with the game's parameters.
+using GameNetcodeStuff;
+using Unity.Netcode;
+using UnityEngine;
+using Steamworks;
+using TMPro;
+using UnityEngine.InputSystem;
+using UnityEngine.UI;
+
+[System.Serializable]
+public class HUDElement
+{
+    public CanvasGroup canvasGroup;
+    public float targetAlpha = 1f;
+}
+
+public enum ScreenShakeType
+{
+    Small,
+    Big,
+    Long,
+    VeryStrong
+}
+
+public class HUDManager : NetworkBehaviour
+{
+    public static HUDManager Instance;
+
+    private bool hudHidden;
+    public HUDElement PlayerInfo;
+    public HUDElement Tooltips;
+    public HUDElement Clock;
+    public HUDElement Inventory;
+    public HUDElement InstabilityCounter;
+    public HUDElement Compass;
+    public GameObject HUDContainer;
+    public GameObject SpectateBoxesContainer;
+    public Image PTTIcon;
+    public AudioSource UIAudio;
+    public AudioClip scanSFX;
+    public Image[] itemSlotIconFrames = new Image[0];
+    public Image[] itemSlotIcons = new Image[0];
+    public Image itemOnlySlotIcon;
+    public Image holdingTwoHandedItem;
+    public TextMeshProUGUI[] controlTipLines = new TextMeshProUGUI[0];
+    public TextMeshProUGUI holdButtonToEndGameEarlyText;
+    public TextMeshProUGUI spectatingPlayerText;
+    public TextMeshProUGUI statusEffectText;
+    public bool displayingNewQuota;
+
+    private void Awake()
+    {
+        Instance = this;
+    }
+
+    public void Update()
+    {
+    }
+
+    public void PingHUDElement(HUDElement element, float delay = 2f, float startAlpha = 1f, float endAlpha = 0.2f)
+    {
+        if (element == null)
+            return;
+        element.targetAlpha = endAlpha;
+        if (element.canvasGroup != null)
+            element.canvasGroup.alpha = startAlpha;
+    }
+
+    public void PingScan_performed(InputAction.CallbackContext context)
+    {
+    }
+
+    public void DisplayGlobalNotification(string displayText)
+    {
+    }
+
+    public void DisplayTip(string headerText, string bodyText, bool isWarning = false, bool useSave = false, string prefsKey = "LC_Tip1")
+    {
+    }
+
+    public void ClearControlTips()
+    {
+        foreach (TextMeshProUGUI line in controlTipLines)
+        {
+            if (line != null)
+                line.text = "";
+        }
+    }
+
+    public void HideHUD(bool hide)
+    {
+        hudHidden = hide;
+    }
+
+    public void UpdateHealthUI(int health, bool hurtPlayer = true)
+    {
+    }
+
+    public void SetCracksOnVisor(float playerHealth)
+    {
+    }
+
+    public void ShakeCamera(ScreenShakeType shakeType)
+    {
+    }
+
+    // The clock text for a time of day, as the HUD shows it ("2:30\nPM").
+    public string GetClockTimeFormatted(float timeNormalized, float numberOfHours, bool createNewLine = true)
+    {
+        int minutes = (int)(timeNormalized * (60f * numberOfHours)) + 360;
+        int hours = minutes / 60;
+        string amPm = hours >= 24 ? "AM" : hours < 12 ? "AM" : "PM";
+        hours %= 12;
+        if (hours == 0)
+            hours = 12;
+        return hours + ":" + (minutes % 60).ToString("00") + (createNewLine ? "\n" : " ") + amPm;
+    }
+
+    public static void FillImageWithSteamProfile(RawImage image, SteamId steamId, bool large = true)
+    {
+    }
+}
+
+public class MenuManager : MonoBehaviour
+{
+    public bool isInitScene;
+    public GameObject menuNotification;
+    public TextMeshProUGUI menuNotificationText;
+    public TextMeshProUGUI menuNotificationButtonText;
+    public TMP_InputField lobbyTagInputField;
+
+    // Shows the notification box with its text and button label.
+    public void DisplayMenuNotification(string notificationText, string buttonText, bool important = false)
+    {
+        if (menuNotificationText != null)
+            menuNotificationText.text = notificationText;
+        if (menuNotificationButtonText != null)
+            menuNotificationButtonText.text = buttonText;
+        if (menuNotification != null)
+            menuNotification.SetActive(true);
+    }
+
+    private void Awake()
+    {
+    }
+
+    private void Start()
+    {
+    }
+
+    public void ClickHostButton()
+    {
+    }
+}
+
+public class QuickMenuManager : MonoBehaviour
+{
+    public bool isMenuOpen;
+    public GameObject menuContainer;
+
+    public void CloseQuickMenu()
+    {
+        isMenuOpen = false;
+        if (menuContainer != null)
+            menuContainer.SetActive(false);
+    }
+}
+
+public class SteamLobbyManager : MonoBehaviour
+{
+    public TMP_InputField serverTagInputField;
+
+    private void OnEnable()
+    {
+    }
+}
+
+public class GameNetworkManager : MonoBehaviour
+{
+    public static GameNetworkManager Instance;
+
+    public PlayerControllerB localPlayerController;
+    public string currentSaveFileName = "LCSaveFile1";
+    public bool disableSteam;
+    public int saveFileNum;
+
+    private void Awake()
+    {
+        Instance = this;
+    }
+
+    public void SaveGame()
+    {
+    }
+}
+
+public class ScanNodeProperties : MonoBehaviour
+{
+    public string headerText;
+    public int maxRange = 7;
+}
