@@ -57,5 +57,29 @@ namespace BrariDex.Example
             // The ship's Start runs on the next frame, as the engine does.
             Frames.Run(5);
         }
+
+        // The ship lands: the game's StartGame, then the crew steps out.
+        public static void Land()
+        {
+            Round.StartGame();
+            Round.inShipPhase = false;
+            Round.shipHasLanded = true;
+            foreach (var player in Players) player.isInHangarShipRoom = false;
+            Frames.Run(30);
+        }
+
+        // The crew back aboard, the ship leaves, the day ends (notes written) and the ship is in
+        // orbit again.
+        public static void EndDay()
+        {
+            foreach (var player in Players) player.isInHangarShipRoom = true;
+            foreach (var stats in Round.gameStats.allPlayerStats) stats.isActivePlayer = true;
+            Round.ShipLeave();
+            Round.WritePlayerNotes();
+            Round.inShipPhase = true;
+            Round.shipHasLanded = false;
+            Round.PassTimeToNextDay();
+            Frames.Run(120);
+        }
     }
 }

@@ -20,12 +20,7 @@ namespace BrariDex.Example
             var players = Lobby.Players;
             Frames.Run(30);
 
-            // Landing.
-            round.StartGame();
-            round.inShipPhase = false;
-            round.shipHasLanded = true;
-            foreach (var player in players) player.isInHangarShipRoom = false;
-            Frames.Run(30);
+            Lobby.Land();
 
             // Bo finds scrap outside; Cy carries it into the ship.
             var scrap = Item("Brass bell", 80);
@@ -45,15 +40,7 @@ namespace BrariDex.Example
             monster.HitEnemyServerRpc(1, 0, true);
             Frames.Run(60);
 
-            // The ship leaves and the day ends.
-            foreach (var player in players) player.isInHangarShipRoom = true;
-            foreach (var stats in round.gameStats.allPlayerStats) stats.isActivePlayer = true;
-            round.ShipLeave();
-            round.WritePlayerNotes();
-            round.inShipPhase = true;
-            round.shipHasLanded = false;
-            round.PassTimeToNextDay();
-            Frames.Run(120);
+            Lobby.EndDay();
 
             Console.WriteLine();
             Console.WriteLine("--- the mod's log ---");

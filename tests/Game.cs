@@ -22,4 +22,32 @@ internal static class Game
         Lobby.LoadMod();
         Lobby.Host("Ada", "Bo", "Cy");
     }
+
+    internal static GameNetcodeStuff.PlayerControllerB[] Players => Lobby.Players;
+
+    /// <summary>Back in orbit with the whole crew alive and aboard, as most tests begin.</summary>
+    internal static void InOrbit()
+    {
+        Start();
+        foreach (var player in Players)
+        {
+            player.isPlayerDead = false;
+            player.isPlayerControlled = true;
+            player.health = 100;
+            player.isInHangarShipRoom = true;
+        }
+        Lobby.Round.inShipPhase = true;
+        Lobby.Round.shipHasLanded = false;
+        Frames.Run(2);
+    }
+
+    /// <summary>Presses a key for one frame.</summary>
+    internal static void Press(UnityEngine.InputSystem.Key key)
+    {
+        var keyboard = UnityEngine.InputSystem.Keyboard.current;
+        keyboard.Press(key);
+        Frames.Step();
+        keyboard.Release(key);
+        Frames.Step();
+    }
 }
