@@ -34,9 +34,13 @@ namespace BrariDex.Example
             new GameObject("HUDManager").AddComponent<HUDManager>();
             new GameObject("RoundManager").AddComponent<RoundManager>();
             new GameObject("TimeOfDay").AddComponent<TimeOfDay>();
+            var quickMenu = new GameObject("QuickMenu").AddComponent<QuickMenuManager>();
+            quickMenu.menuContainer = new GameObject("MenuContainer");
+            quickMenu.menuContainer.SetActive(false);
             var ship = new GameObject("StartOfRound");
             ship.AddComponent<NetworkObject>().Spawn();
             Round = ship.AddComponent<StartOfRound>();
+            Round.elevatorTransform = ship.transform;
             Players = new PlayerControllerB[names.Length];
             Round.gameStats.allPlayerStats = new PlayerStats[names.Length];
             for (int i = 0; i < names.Length; i++)
@@ -49,6 +53,7 @@ namespace BrariDex.Example
                 player.playerClientId = player.actualClientId = (ulong)i;
                 player.isPlayerControlled = true;
                 player.isInHangarShipRoom = true;
+                player.quickMenuManager = quickMenu;
                 Players[i] = player;
                 Round.gameStats.allPlayerStats[i] = new PlayerStats();
             }

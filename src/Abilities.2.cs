@@ -165,12 +165,12 @@ namespace BrariDex
             return mine == null ? 0f : Wait(record, mine);
         }
 
-        /// The skill's wait for this player, scaled by fate perks.
+        /// The skill's wait for this player, scaled by fate perks and other mods' cooldown factors.
         internal static float Wait(PlayerRecord record, Ability ability)
         {
             // A null record uses the fixed Wait even when WaitFor is set. With a factor of 0.75,
             // heal's 20 s becomes 15 s.
-            return (ability.WaitFor != null && record != null ? ability.WaitFor(record) : ability.Wait) * FatePerks.WaitFactor(record, ability);
+            return (ability.WaitFor != null && record != null ? ability.WaitFor(record) : ability.Wait) * FatePerks.WaitFactor(record, ability) * RpgApi.CooldownFactor();
         }
 
         /// Once a frame: refreshes the chips and reads the skill and mayday keys.
@@ -334,7 +334,7 @@ namespace BrariDex
             {
                 if (other.Slot != Slot.Stand || other.Who == Who.Dead) continue;
                 if (other.Node != null && !Client.Owns(player, other.Node)) continue;
-                if (!other.Hints) break;
+                if (!other.Hints) continue;
                 Use held;
                 try
                 {
@@ -380,7 +380,7 @@ namespace BrariDex
                 }
                 return;
             }
-            Comms.Callout(player);
+            HudLane.Status(Comms.Callout(player), Ui.Warn);
         }
 
         /// The first usable skill for this aim, in sorted order up to `last`; failing that, the first

@@ -349,16 +349,16 @@ internal static partial class CareerScreen
         var y = 86f;
         var printed = 0;
         var lines = report.Lines.Where(line => line.Id == me.Id).ToList();
-        // Lines with non-negative XP come first. Each one needs 120px of room left, which keeps
+        // The day's own lines come first. Each one needs 120px of room left, which keeps
         // space for the total and the sections after it.
-        foreach (var line in lines.Where(line => line.Xp >= 0))
+        foreach (var line in lines.Where(line => !line.Bonus))
         {
             if (y < bottom - 120)
                 Row(card, line, ref y, inner, print, printed++);
         }
-        // Lines with negative XP are listed after them, under their own header, and only with
+        // Bonus lines are listed after them, under their own header, and only with
         // 140px to spare.
-        var bonus = lines.Where(line => line.Xp < 0).ToList();
+        var bonus = lines.Where(line => line.Bonus).ToList();
         if (bonus.Count > 0 && y < bottom - 140)
         {
             var header = Ui.Place(Ui.Empty(card, "Row"), 0, y + 4, cardWidth, 20);

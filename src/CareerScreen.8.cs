@@ -673,8 +673,8 @@ internal static partial class CareerScreen {
         tab.Hover = Ui.SurfaceHover;
         tab.FrameNormal = on ? Ui.Main : Ui.Line;
         tab.FrameHover = Ui.Main;
-        // Only the first label found under the button is recoloured.
-        TextMeshProUGUI label = tab.GetComponentInChildren<TextMeshProUGUI>();
+        // Only the first label found under the button is recoloured, a hidden tab's too.
+        TextMeshProUGUI label = tab.GetComponentInChildren<TextMeshProUGUI>(true);
         label.color = on ? Ui.Main : Ui.InkSoft;
         label.fontStyle = FontStyles.Normal;
     }

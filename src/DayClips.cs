@@ -341,6 +341,7 @@ namespace BrariDex
                 Clips.Clear();
             }
 
+            if (Host.IsHost) HostTick(round);
             // Unscaled time, so the waits below are unaffected by Time.timeScale.
             float now = Time.unscaledTime;
             if (!round.inShipPhase)

@@ -25,7 +25,7 @@ namespace BrariDex
         private const int StartPoints = 3;
         private const int StartRerolls = 2;
         private const int MaxRerolls = 3;
-        private const int PerkEvery = 5;
+        private const int PerkEvery = 3;
 
         // Veteran: one free skill point for every 5 levels of the best level reached, at most 4,
         // on top of the 3 everyone starts with after the crew is fired.
@@ -137,11 +137,11 @@ namespace BrariDex
                 if (record.ClientId == 0) record.Ping = 0;   // we are the host
             }
 
-            // Everyone here is in a department, so the host hands out cards now.
-            if (Settings.Draft) DrawAndDeal();
+            // With random departments the host deals those out first, then everyone's hand.
+            if (Settings.RandomDepartments) DrawAndDeal();
             else
             {
-                // Pick your own gets the same nudge as Draft picks get in DrawAndDeal, and for the
+                // Picked departments get the same nudge as random ones get in DrawAndDeal, and for the
                 // same reason: a save from 1.4.x can still owe someone a pick.
                 foreach (var record in _run.Players)
                     if (record.Online) Deal(record);
@@ -149,8 +149,8 @@ namespace BrariDex
             Broadcast();
         }
 
-        // In a draft, fill in the departments (dealt out at random, evenly spread) and send
-        // each player their hand of cards.
+        // With random departments, fill in the departments (dealt out at random, evenly spread)
+        // and send each player their hand of cards.
         private static void DrawAndDeal()
         {
             AssignDepartments();
@@ -185,7 +185,7 @@ namespace BrariDex
             // In a draft every start point is also a card waiting to be picked, so that joiner has
             // 7 cards coming.
             if (Settings.Draft) record.Waiting = record.Points;   // the start cards count as drawn cards
-            else record.PerkPicks = record.Level / PerkEvery;   // one perk pick for every 5 levels
+            else record.PerkPicks = record.Level / PerkEvery;   // one perk pick for every 3 levels
             _run.Players.Add(record);
             Plugin.Log.LogInfo($"Run: new employee file for {record.Name} at level {record.Level}");
             Save();
@@ -205,6 +205,8 @@ namespace BrariDex
             switch (ask.Kind)
             {
                 case "buy": error = Buy(record, ask.Node); break;
+                case "borrow": error = Buy(record, ask.Node); break;
+                case "reel_skip": ClipReel.HostSkipVote(sender, ask.Target); break;
                 case "draft": error = Pick(record, ask.Target, ask.Node); break;
                 case "reroll": error = Reroll(record); break;
                 case "dept": error = SetDepartment(record, ask.Department); break;
@@ -242,7 +244,8 @@ namespace BrariDex
         {
             var node = Tree.Get(id);
             if (node == null) return "UNKNOWN UPGRADE";
-            if (Settings.Draft) return "RANDOM DRAFT";   // hand cards are bought by picking them
+            // Hand cards are bought by picking them; in a draft only a borrow comes here.
+            if (Settings.Draft && !Tree.CanBorrow(record, node)) return "RANDOM DRAFT";
             if (!InOrbit) return "BUY IN ORBIT";
 
             // Department nodes need that department, shared nodes anyone may buy.
@@ -280,7 +283,7 @@ namespace BrariDex
                 if (level >= node.MaxLevels) return "MAX LEVEL";
                 if (node.Requires != null && record.LevelOf(node.Requires) <= 0)
                     return "NEEDS " + (Tree.Get(node.Requires)?.Label ?? node.Requires).ToUpperInvariant();
-                cost = Tree.CostOf(node, level, null);
+                cost = Settings.Draft ? 0 : Tree.CostOf(node, level, null);   // a borrow in a draft is free
             }
 
             if (record.Points < cost) return $"NEEDS {cost} POINT{(cost == 1 ? "" : "S")}";
@@ -310,7 +313,8 @@ namespace BrariDex
         {
             if (Tree.GetDepartment(name) == null) return "UNKNOWN DEPARTMENT";
             if (record.Department == name) return "ALREADY YOURS";
-            if (Settings.Draft) return "RANDOM DRAFT";           // departments get dealt out with the rest
+            // Random departments get dealt out; with cards the first pick is locked in for the run.
+            if (Settings.RandomDepartments || (Settings.Draft && record.Department != "")) return "RANDOM DRAFT";
             // Same as buying: departments are picked in the ship.
             if (!InOrbit) return "TRANSFER IN ORBIT";
             if (!HasRoom(name)) return "FULL";
@@ -330,6 +334,7 @@ namespace BrariDex
                 return true;
             });
             record.Department = name;
+            Deal(record);   // cards waiting for a department come now
             if (grants.Count > 0) SendGrants(record, grants.ToArray());
             Plugin.Log.LogInfo($"Run: {record.Name} is now in {name}{(old != "" ? ", moved from " + old : "")}, {record.Points} points");
             Save();
@@ -533,6 +538,7 @@ namespace BrariDex
         // passed card ids, while there are enough others around.
         private static void DealHand(PlayerRecord record, bool perksOnly, ICollection<string> skip)
         {
+            record.OfferPerks = perksOnly;
             var pool = Pool(record, perksOnly);
             int size = HandSize(record);
             // The shown cards are left out only when the rest can still fill a whole hand.
@@ -953,7 +959,7 @@ namespace BrariDex
                 record.Level += 1;
                 record.Points += 1;
                 // Each level gives a point. In a draft it also gives a card, otherwise a perk pick
-                // on every 5th level.
+                // on every 3rd level.
                 if (Settings.Draft) record.Waiting += 1;
                 else if (record.Level % PerkEvery == 0) record.PerkPicks += 1;
                 report.Promotions.Add(new Promotion { Id = record.Id, Name = record.Name, Level = record.Level, Title = Levels.Title(record.Level) });
@@ -1032,7 +1038,7 @@ namespace BrariDex
                 record.Nodes.Clear();
                 record.Ready = false;
                 // Department was just cleared, so Deal holds these cards back until DrawAndDeal
-                // below hands out departments.
+                // below hands out departments, or the player picks one.
                 record.Waiting = Settings.Draft ? fresh : 0;   // start cards dealt by the host below in draft mode
                 record.Rerolls = StartRerolls;
                 record.Offer.Clear();
@@ -1048,8 +1054,8 @@ namespace BrariDex
             Reviews.Fired(); Awards.Fired();
             _run.Started = false;
             Plugin.Log.LogInfo("Run: the crew was fired, so every employee file starts over");
-            // Everyone is back at level 1, so deal the new drafts out again.
-            if (Settings.Draft) DrawAndDeal();
+            // Everyone is back at level 1, so deal random departments and their hands out again.
+            if (Settings.RandomDepartments) DrawAndDeal();
             Save(force: true);
             Broadcast();
         }
@@ -1356,13 +1362,17 @@ namespace BrariDex
                 ReadyCheck = ReadyCheck.ShouldRun(_run.Players),
                 Ceiling = Settings.LevelCeiling,
                 Draft = Settings.Draft,
+                RandomDepartments = Settings.RandomDepartments,
                 Started = _run.Started,
                 SlotLimit = Settings.SlotLimit == int.MaxValue ? 0 : Settings.SlotLimit,
                 Speed = Settings.Speed,
                 Eotd = _run.Eotd,
                 Hall = _run.Hall,
                 Worked = _run.Worked,
-                BonusXp = Settings.BonusXp
+                BonusXp = Settings.BonusXp,
+                // 0 is UNLIMITED on the host's row, and DayClips reads 999 as unlimited and 0 as nothing sent.
+                ReelPerPlayer = Settings.DayClipsPerPlayer.Value > 0 ? Settings.DayClipsPerPlayer.Value : 999,
+                ClipAudioQuality = (int)Settings.ClipAudioQuality.Value
             });
             // The host is also a player, so it applies the state locally as well as sending it.
             Client.OnState(state);
@@ -1424,7 +1434,7 @@ namespace BrariDex
             run.Players.RemoveAll(record => record == null);
 
             // The run's own mode decides. When it has none, the chosen setting does.
-            bool draft = (run.Mode >= 0 ? run.Mode : Settings.ChosenMode) == 1;
+            bool draft = Settings.IsCards(run.Mode >= 0 ? run.Mode : Settings.ChosenMode);
             foreach (var record in run.Players)
             {
                 record.ClearLive();

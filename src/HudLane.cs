@@ -64,7 +64,7 @@ internal static class HudLane
 
     private static void Ready()
     {
-        if (_canvas is null) Build();
+        if (_canvas == null) Build();
         if (_subscribed) return;
         _subscribed = true;
         Client.Noted += OnNote;
@@ -423,7 +423,7 @@ internal static class HudLane
     // again in the new colour. A card that was up goes back to the front of the queue.
     internal static void Retheme()
     {
-        if (_canvas is null) return;
+        if (_canvas == null) return;
         if (_showing != null) Waiting.Insert(0, _showing);
         _showing = null;
         UnityEngine.Object.Destroy(_canvas.gameObject);

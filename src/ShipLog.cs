@@ -134,11 +134,11 @@ namespace BrariDex
         /// </summary>
         private static string NameOf(PlayerControllerB player) => (player != null ? player.playerUsername ?? "" : "").ToUpperInvariant();
 
-        [HarmonyPostfix, HarmonyPatch(typeof(StartOfRound), "StartGame")]
+        [HarmonyPrefix, HarmonyPatch(typeof(StartOfRound), "StartGame")]
         private static void Landed(StartOfRound __instance)
         {
-            // Returns unless this is the host, the file is not a challenge, and the round is still
-            // flagged as in the ship phase.
+            // A prefix, as StartGame leaves the ship phase. Returns unless this is the host, the
+            // file is not a challenge, and the round is still flagged as in the ship phase.
             if (!Host.IsHost || __instance.isChallengeFile || !__instance.inShipPhase) return;
             // Example: 3 days spent gives "Day 4".
             _day = (__instance.gameStats?.daysSpent ?? 0) + 1;

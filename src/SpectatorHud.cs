@@ -324,6 +324,7 @@ namespace BrariDex
             {
                 Deaths(round);
             }
+            if (round != null && Host.IsHost) HostTick(round);
             // Report runs before the canvas check, so the host learns the target even when the
             // overlay is turned off in settings or never built.
             Report(here, dead);

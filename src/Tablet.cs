@@ -416,8 +416,9 @@ namespace BrariDex
         /// </summary>
         static void RegisterAbilities ()
         {
-            // On the host, "tablet" asks are handled by HostTablet.
-            Abilities.OnAsk ("tablet", HostTablet);
+            // On the host, "tablet" asks are handled by HostTablet, from the dead too, so a tablet
+            // up at death is lowered for everyone.
+            Abilities.OnAsk ("tablet", HostTablet, Who.Any);
             // Every approved tablet skill shows or hides the pose for the player in By; X above
             // 0.5 means raised.
             Abilities.OnSkill ("tablet", skill => TabletPose.Show (skill.By, skill.X > 0.5f));

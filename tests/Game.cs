@@ -21,6 +21,17 @@ internal static class Game
         StandIn.DataRoot = Path.Combine(Path.GetTempPath(), "braridex-tests-" + Guid.NewGuid().ToString("N"));
         Lobby.LoadMod();
         Lobby.Host("Ada", "Bo", "Cy");
+        // The first shift's prompt opens the career screen once; the player closes it.
+        Frames.Run(240);
+        CloseScreens();
+    }
+
+    /// <summary>The player closes whatever screen the mod opened over the quick menu.</summary>
+    internal static void CloseScreens()
+    {
+        if (CareerScreen.IsOpen) CareerScreen.Close();
+        Frames.Run(30);
+        Players[0].quickMenuManager.isMenuOpen = false;
     }
 
     internal static GameNetcodeStuff.PlayerControllerB[] Players => Lobby.Players;
@@ -38,8 +49,11 @@ internal static class Game
         }
         Lobby.Round.inShipPhase = true;
         Lobby.Round.shipHasLanded = false;
-        Frames.Run(2);
+        CloseScreens();
     }
+
+    /// <summary>The returned action closes the career screen and the quick menu.</summary>
+    internal static Action QuickMenu() => CloseScreens;
 
     /// <summary>Presses a key for one frame.</summary>
     internal static void Press(UnityEngine.InputSystem.Key key)

@@ -57,6 +57,6 @@ namespace UnityEngine
 
     public static class SystemInfo
     {
-        public static bool supportsAsyncGPUReadback { get { return false; } }
+        public static bool supportsAsyncGPUReadback { get { return true; } }
     }
 }

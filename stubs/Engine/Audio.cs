@@ -1,5 +1,6 @@
 // Stand-in for the engine's audio: AudioClip keeps its samples; AudioSource and AudioListener hold
-// what is set (Play marks a source playing, nothing is heard).
+// what is set (Play marks a source playing); each frame the listener's object is handed the
+// mono mix of the playing sources (AudioListener.Mix).
 using System;
 
 namespace UnityEngine
@@ -85,6 +86,36 @@ namespace UnityEngine
     {
         public static float volume { get; set; } = 1f;
         public static bool pause { get; set; }
+
+        // Each frame: a mono block of the playing sources' clip samples, mixed at their play
+        // position, handed to OnAudioFilterRead on the listener's object; sources move on.
+        internal static void Mix(float deltaTime)
+        {
+            AudioListener listener = Object.FindObjectOfType<AudioListener>();
+            var block = new float[Math.Max(1, (int)Math.Round(deltaTime * AudioSettings.outputSampleRate))];
+            foreach (AudioSource source in Object.FindObjectsOfType<AudioSource>())
+            {
+                AudioClip clip = source.clip;
+                if (!source.isPlaying || clip == null || clip.samples == 0) continue;
+                var data = new float[clip.samples * clip.channels];
+                clip.GetData(data, 0);
+                float gain = source.mute ? 0f : source.volume;
+                for (int i = 0; i < block.Length; i++)
+                {
+                    int at = (int)((source.time + (float)i / AudioSettings.outputSampleRate * source.pitch) * clip.frequency);
+                    if (source.loop) at %= clip.samples;
+                    if (at < clip.samples) block[i] += data[at * clip.channels] * gain;
+                }
+                source.time += deltaTime * source.pitch;
+                if (source.time >= clip.length) { if (source.loop) source.time %= clip.length; else source.Stop(); }
+            }
+            if (listener == null || !listener.isActiveAndEnabled) return;
+            foreach (MonoBehaviour mb in listener.GetComponents<MonoBehaviour>())
+            {
+                var m = mb.GetType().GetMethod("OnAudioFilterRead", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
+                if (mb.isActiveAndEnabled && m != null) m.Invoke(mb, new object[] { block, 1 });
+            }
+        }
     }
 }
 

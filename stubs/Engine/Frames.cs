@@ -29,6 +29,7 @@ namespace UnityEngine
                 if (mb._started && Running(mb)) mb.Call("Update");
             foreach (MonoBehaviour mb in Behaviours())
                 if (mb._started && Running(mb)) mb.Call("LateUpdate");
+            AudioListener.Mix(deltaTime);
             foreach (MonoBehaviour mb in Behaviours())
                 foreach (Coroutine co in mb._coroutines.ToArray())
                     if (!mb._dead && mb._go != null && mb._go.activeInHierarchy) co.Step();

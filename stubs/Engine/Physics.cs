@@ -1,5 +1,6 @@
 // Stand-in for the engine's physics: colliders and bodies hold what is set; queries find nothing
-// (no ray hits, no overlaps), as in an empty world.
+// (no overlaps), as in an empty world, except RaycastNonAlloc, which hits each enabled collider as
+// a ball of its radius (0.5 m for a box or mesh) around its position.
 using System;
 using System.Collections.Generic;
 
@@ -134,10 +135,29 @@ namespace UnityEngine
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance) { hitInfo = default(RaycastHit); return false; }
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask) { hitInfo = default(RaycastHit); return false; }
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction q) { hitInfo = default(RaycastHit); return false; }
-        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction q) { return 0; }
-        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask) { return 0; }
-        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction q) { return 0; }
-        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance, int layerMask) { return 0; }
+        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction q)
+        {
+            int count = 0;
+            Vector3 look = direction.normalized;
+            foreach (Collider c in Object.FindObjectsOfType<Collider>())
+            {
+                if (count == results.Length) break;
+                if (!c.enabled || (layerMask & (1 << c.gameObject.layer)) == 0 || (c.isTrigger && q == QueryTriggerInteraction.Ignore)) continue;
+                float radius = c is SphereCollider sphere ? sphere.radius : c is CapsuleCollider capsule ? capsule.radius : c is CharacterController controller ? controller.radius : 0.5f;
+                Vector3 center = c.transform.position;
+                float along = Vector3.Dot(center - origin, look);
+                Vector3 nearest = origin + look * along;
+                float side = (center - nearest).magnitude;
+                if (side > radius) continue;
+                float distance = along - Mathf.Sqrt(radius * radius - side * side);
+                if (distance < 0f || distance > maxDistance) continue;
+                results[count++] = new RaycastHit { collider = c, distance = distance, point = origin + look * distance, normal = -look };
+            }
+            return count;
+        }
+        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask) { return RaycastNonAlloc(origin, direction, results, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal); }
+        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction q) { return RaycastNonAlloc(ray.origin, ray.direction, results, maxDistance, layerMask, q); }
+        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance, int layerMask) { return RaycastNonAlloc(ray.origin, ray.direction, results, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal); }
         public static bool Linecast(Vector3 start, Vector3 end) { return false; }
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask) { return false; }
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask, QueryTriggerInteraction q) { return false; }

@@ -83,16 +83,24 @@ namespace UnityEngine.AI
     {
         public const int AllAreas = -1;
 
+        // Stand-in for tests: while set, the level is one flat walkable floor (a point is on it,
+        // a path is the straight line); otherwise there is no navmesh.
+        public static bool StandInFloor;
+
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
         {
             hit = default(NavMeshHit);
-            return false;
+            if (StandInFloor) hit = new NavMeshHit { position = sourcePosition, hit = true };
+            return StandInFloor;
         }
 
         public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, int areaMask, NavMeshPath path)
         {
             path.ClearCorners();
-            return false;
+            if (!StandInFloor) return false;
+            path.corners = new[] { sourcePosition, targetPosition };
+            path.status = NavMeshPathStatus.PathComplete;
+            return true;
         }
     }
 }

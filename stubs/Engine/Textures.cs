@@ -385,21 +385,32 @@ namespace UnityEngine.Experimental.Rendering
 
 namespace UnityEngine.Rendering
 {
-    // The stand-in has no graphics card to read back from (SystemInfo.supportsAsyncGPUReadback is false);
-    // a request still answers, with an error, on the next frame.
+    // The stand-in reads the texture's pixels back at once (RGBA bytes, rows bottom-up, as the
+    // engine hands them); the callback answers at the end of the frame.
     public struct AsyncGPUReadbackRequest
     {
-        public bool hasError { get { return true; } }
+        internal byte[] _data;
+        public bool hasError { get { return _data == null; } }
         public bool done { get { return true; } }
-        public Unity.Collections.NativeArray<T> GetData<T>(int layer = 0) where T : struct { return new Unity.Collections.NativeArray<T>(new T[0]); }
+        public Unity.Collections.NativeArray<T> GetData<T>(int layer = 0) where T : struct { return new Unity.Collections.NativeArray<T>((T[])(object)(_data ?? new byte[0])); }
     }
 
     public static class AsyncGPUReadback
     {
         public static AsyncGPUReadbackRequest Request(Texture src, int mipIndex, TextureFormat dstFormat, Action<AsyncGPUReadbackRequest> callback)
         {
-            Frames.Later(Time.time, () => callback?.Invoke(default(AsyncGPUReadbackRequest)));
-            return default(AsyncGPUReadbackRequest);
+            var request = new AsyncGPUReadbackRequest();
+            if (src != null && src._pixels != null)
+            {
+                request._data = new byte[src._pixels.Length * 4];
+                for (int i = 0; i < src._pixels.Length; i++)
+                {
+                    Color32 c = src._pixels[i];
+                    request._data[i * 4] = c.r; request._data[i * 4 + 1] = c.g; request._data[i * 4 + 2] = c.b; request._data[i * 4 + 3] = c.a;
+                }
+            }
+            Frames.Later(Time.time, () => callback?.Invoke(request));
+            return request;
         }
     }
 }

@@ -113,8 +113,24 @@ namespace GameNetcodeStuff
             return Vector3.Distance(transform.position, pos) < range;
         }
 
+        // The body parts the player prefab carries: where held items sit and the eye.
+        private void Awake()
+        {
+            localItemHolder = new GameObject("LocalItemHolder").transform;
+            localItemHolder.SetParent(transform, false);
+            playerEye = new GameObject("PlayerEye").transform;
+            playerEye.SetParent(transform, false);
+        }
+
+        public float sprintMeter = 1f;
+        public bool isSprinting;
+        public bool isPlayerAlone;
+
+        // Sprinting drains the meter, a full one in sprintTime seconds.
         public virtual void Update()
         {
+            if (isSprinting)
+                sprintMeter = Mathf.Clamp(sprintMeter - Time.deltaTime / sprintTime, 0f, 1f);
         }
 
         public virtual void LateUpdate()
@@ -201,8 +217,11 @@ namespace GameNetcodeStuff
             fearLevel = targetFearLevel;
         }
 
+        // Being alone raises insanity by one a second.
         public void SetPlayerSanityLevel()
         {
+            if (isPlayerAlone)
+                insanityLevel += Time.deltaTime;
             insanityLevel = Mathf.Clamp(insanityLevel, 0f, maxInsanityLevel);
         }
 

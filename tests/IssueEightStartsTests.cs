@@ -1,0 +1,119 @@
+using System;
+using System.Linq;
+using BepInEx.Logging;
+using BrariDex.Example;
+using TMPro;
+using Unity.Collections;
+using Unity.Netcode;
+using UnityEngine;
+using Xunit;
+
+namespace BrariDex.Tests;
+
+/// <summary>Issue 8: parts nothing started or handed on, and plain slips.</summary>
+public class IssueEightStartsTests
+{
+    private static CustomMessagingManager.SentMessage[] SentSince(int from) =>
+        CustomMessagingManager.Sent.Skip(from).ToArray();
+
+    private static string Json(CustomMessagingManager.SentMessage message)
+    {
+        using var reader = new FastBufferReader(message.Bytes, Allocator.Temp);
+        reader.ReadValueSafe(out string json, false);
+        return json;
+    }
+
+    [Fact]
+    public void LandingIsLogged()
+    {
+        Game.InOrbit();
+        int before = Host.Run.Log.Count(entry => entry.Text.Contains("landed on"));
+        Lobby.Land();
+        Assert.Equal(before + 1, Host.Run.Log.Count(entry => entry.Kind == "day" && entry.Text.Contains("landed on")));
+        Game.InOrbit();
+    }
+
+    [Fact]
+    public void HostSendsTheWatchingMapToTheDead()
+    {
+        Game.InOrbit();
+        int before = CustomMessagingManager.Sent.Count;
+        Lobby.Round.inShipPhase = false;
+        Game.Players[1].isPlayerDead = true;
+        Frames.Run(40);
+        Assert.Contains(SentSince(before), message => message.Name == "BrariDex.Skill" &&
+            message.Targets.Contains(1ul) && Json(message).Contains("\"Kind\":\"watching\""));
+        Game.InOrbit();
+    }
+
+    [Fact]
+    public void TabletUpAtDeathIsLoweredForEveryone()
+    {
+        Game.InOrbit();
+        Plugin.Keys.Skill.Press();
+        Frames.Run(40);
+        int before = CustomMessagingManager.Sent.Count;
+        Game.Players[0].isPlayerDead = true;
+        Frames.Run(40);
+        Plugin.Keys.Skill.Release();
+        var lowered = SentSince(before).Where(message => message.Name == "BrariDex.Skill")
+            .Select(message => JsonUtility.FromJson<Skill>(Json(message)))
+            .Where(skill => skill.Kind == "tablet");
+        Game.InOrbit();
+        Assert.Contains(lowered, skill => skill.X == 0f);
+    }
+
+    [Fact]
+    public void CalloutTapSaysWhyOnARebuiltHud()
+    {
+        Game.InOrbit();
+        Frames.Run(200); // past any earlier ping's wait and the new employee's prompt
+        CareerScreen.CloseImmediate();
+        var ada = Game.Players[0];
+        ada.gameplayCamera = new GameObject("Ada's camera").AddComponent<Camera>();
+        HudLane.Status("BEFORE");
+        UnityEngine.Object.Destroy(GameObject.Find("BrariDex HUD Events")); // the scene went away
+        Plugin.Keys.Skill.Press();
+        Frames.Step();
+        Plugin.Keys.Skill.Release();
+        Frames.Step();
+        UnityEngine.Object.Destroy(ada.gameplayCamera.gameObject);
+        ada.gameplayCamera = null;
+        var hud = GameObject.Find("BrariDex HUD Events");
+        Assert.NotNull(hud);
+        Assert.Contains(hud.GetComponentsInChildren<TextMeshProUGUI>(true), text => text.text.StartsWith("PING") && text.text.Contains("NOTHING WITHIN"));
+    }
+
+    [Fact]
+    public void ClipReelStartsInOrbitOnceACrewClipIsIn()
+    {
+        Game.InOrbit();
+        var stats = Lobby.Round.gameStats;
+        var time = TimeOfDay.Instance;
+        int days = stats.daysSpent;
+        float deadline = time.timeUntilDeadline;
+        stats.daysSpent = Math.Max(1, days);
+        time.timeUntilDeadline = 1000f;
+        try
+        {
+            int before = ManualLogSource.Lines.Count;
+            var shared = new SharedPhoto { Data = Convert.ToBase64String(new byte[] { 255, 216, 1, 2, 3, 4 }), Why = "KILL", Daily = true, Day = stats.daysSpent, ClipId = 7 };
+            byte[] body = System.Text.Encoding.UTF8.GetBytes(JsonUtility.ToJson(shared));
+            using var writer = new FastBufferWriter(body.Length + 4, Allocator.Temp);
+            int length = body.Length;
+            writer.WriteValueSafe(in length);
+            writer.WriteBytesSafe(body);
+            NetworkManager.Singleton.CustomMessagingManager.ReceiveFrom(1, "BrariDex.Share", writer);
+            Frames.Run(900);
+            Assert.Contains(ManualLogSource.Lines.Skip(before), line => line.Contains("ClipReel: host started Day"));
+        }
+        finally
+        {
+            Lobby.Round.inShipPhase = false; // leaving orbit ends the reel
+            Frames.Run(3);
+            stats.daysSpent = days;
+            time.timeUntilDeadline = deadline;
+            Game.InOrbit();
+        }
+    }
+}

@@ -1,0 +1,166 @@
+using System.IO;
+using System.Linq;
+using BaconGameRules;
+using BepInEx.Bootstrap;
+using BepInEx.Logging;
+using HarmonyLib;
+using LobbyCompatibility.Enums;
+using LobbyCompatibility.Features;
+using MoreShipUpgrades.API;
+using MoreShipUpgrades.Misc.Upgrades;
+using MoreShipUpgrades.UI.TerminalNodes;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+namespace BrariDex.Tests;
+
+public class LinksTests
+{
+    [Fact]
+    public void ADraftedUpgradeLevelsTheShipUpgradeQuietlyAndRetiredOnesGoBack()
+    {
+        Game.InOrbit();
+        var shoes = new CustomTerminalNode { Name = "Running Shoes", OriginalName = "Running Shoes", MaxUpgrade = 1, UnlockPrice = 300,
+            Description = "Running Shoes - $300\nLVL 1 - You can run 1 units faster.\nLVL 2 - You can run 2 units faster." };
+        var locksmith = new CustomTerminalNode { Name = "Locksmith", OriginalName = "Locksmith", Unlocked = true };
+        UpgradeApi.Nodes.Add(shoes);
+        UpgradeApi.Nodes.Add(locksmith);
+        var me = Host.Find(Client.Me.Id);
+        string id = Tree.Nodes.First(node => node.Upgrade == "Running Shoes").Id;
+        var (offer, waiting) = (me.Offer, me.Waiting);
+        try
+        {
+            me.Offer = new() { new DraftCard { Kind = "upgrade", Id = id } };
+            me.Waiting = 1;
+            Net.ToHost(new Ask { Kind = "draft", Target = 0, Node = id });
+            Frames.Run(2);
+            Assert.True(shoes.Unlocked);
+            Assert.Contains(ManualLogSource.Lines, line => line.Contains("Lgu: Running Shoes +1, now level 1 of 2"));
+            Assert.Equal(new[] { "+1 run speed", "+2 run speed" }, Lgu.LevelEffects(shoes, out _));
+            var upgrade = new GameObject("Shoes").AddComponent<BaseUpgrade>();
+            Traverse.Create(upgrade).Field("upgradeName").SetValue("Running Shoes");
+            upgrade.ShowUpgradeNotification();
+            Assert.DoesNotContain("Running Shoes", BaseUpgrade.Notifications);
+            Assert.Empty(UpgradeApi.GetPurchaseableUpgradeNodes());
+            Assert.False(locksmith.Unlocked);
+        }
+        finally
+        {
+            UpgradeApi.Nodes.Remove(shoes);
+            UpgradeApi.Nodes.Remove(locksmith);
+            me.Nodes.RemoveAll(level => level.Node == id);
+            (me.Offer, me.Waiting) = (offer, waiting);
+            Host.Broadcast();
+        }
+    }
+
+    [Fact]
+    public void LobbyTagAndTheLobbyModsAreLinked()
+    {
+        Game.InOrbit();
+        Chainloader.List(LobbyLinks.CompatibilityGuid, "LobbyCompatibility", "1.0.0");
+        // The loader's plugin folder, where the mod itself is installed.
+        Directory.CreateDirectory(BepInEx.Paths.PluginPath);
+        new GameObject("LobbyImprovements").AddComponent<LobbyImprovements.PluginLoader>();
+        try
+        {
+            LobbyLinks.Register();
+            var mine = PluginHelper.Registered.Single(plugin => plugin.Guid == Plugin.Guid);
+            Assert.Equal(new System.Version(Plugin.Version), mine.Version);
+            Assert.Equal(VersionStrictness.Minor, mine.VersionStrictness);
+            Assert.DoesNotContain(ManualLogSource.Lines, line => line.Contains("LobbyCompatibility link failed"));
+
+            var menu = new GameObject("MenuManager").AddComponent<MenuManager>();
+            menu.lobbyTagInputField = new GameObject("Tag").AddComponent<TMP_InputField>();
+            menu.ClickHostButton();
+            Assert.Equal("careers1", menu.lobbyTagInputField.text);
+            Assert.True(LobbyImprovements.PluginLoader.steamSecureLobby);
+            Assert.Equal(true, LobbyImprovements.SaveLoadHandler.Saved["steamSecureLobby"]);
+            // Once: the player's own choice afterwards is left alone.
+            LobbyImprovements.PluginLoader.steamSecureLobby = false;
+            menu.lobbyTagInputField.text = "friends";
+            menu.ClickHostButton();
+            Assert.False(LobbyImprovements.PluginLoader.steamSecureLobby);
+            Assert.Equal("friends", menu.lobbyTagInputField.text);
+
+            var search = new GameObject("Lobbies");
+            search.SetActive(false);
+            search.AddComponent<SteamLobbyManager>().serverTagInputField = new GameObject("Search").AddComponent<TMP_InputField>();
+            search.SetActive(true);
+            Assert.Equal("careers1", search.GetComponent<SteamLobbyManager>().serverTagInputField.text);
+        }
+        finally
+        {
+            Chainloader.PluginInfos.Remove(LobbyLinks.CompatibilityGuid);
+            Chainloader.PluginInfos.Remove(LobbyLinks.ImprovementsGuid);
+            Career.Data.SecureLobbySet = false;
+        }
+    }
+
+    [Fact]
+    public void GameRuleRowsReadAndWriteTheSettings()
+    {
+        Game.InOrbit();
+        Chainloader.List(GameRulesLink.Guid, "BaconGameRules", "1.0.0");
+        int was = Settings.Ceiling[0].Value;
+        try
+        {
+            // The loader lists it before the mod wakes; Awake's own call does the rest.
+            GameRulesLink.Register();
+            var rows = RulesApi.Rules.Where(rule => rule.Heading == "CAREERS (BRARIDEX)").ToList();
+            Assert.Equal(7, rows.Select(rule => rule.Name).Distinct().Count());
+            var ceiling = rows.First(rule => rule.Name == "Level ceiling");
+            Assert.Equal("None", ceiling.Format(0));
+            ceiling.Entry(0).Value = 12;
+            Assert.Equal(12, Settings.LevelCeiling);
+            Assert.True(rows.First(rule => rule.Name == "Departments").LockedOnceStarted);
+        }
+        finally
+        {
+            Settings.Ceiling[0].Value = was;
+            Chainloader.PluginInfos.Remove(GameRulesLink.Guid);
+        }
+    }
+
+    [Fact]
+    public void TheMainMenuShowsTheLogoAndNamesADroppedMod()
+    {
+        Game.InOrbit();
+        bool was = Settings.MenuLogo.Value;
+        Settings.MenuLogo.Value = true;
+        File.WriteAllText(Path.Combine(BepInEx.Paths.ConfigPath, "SyroRa.removed.txt"), "# SyroRa\nOldAuthor-OldMod\n");
+        string mod = Path.Combine(BepInEx.Paths.PluginPath, "OldAuthor-OldMod");
+        Directory.CreateDirectory(mod);
+        File.WriteAllText(Path.Combine(mod, "OldMod.dll"), "");
+        try
+        {
+            var scene = new GameObject("Canvas");
+            var header = new GameObject("HeaderImage").AddComponent<Image>();
+            var buttons = new GameObject("MainButtons");
+            var container = new GameObject("MenuContainer");
+            container.transform.SetParent(scene.transform);
+            buttons.transform.SetParent(container.transform);
+            header.transform.SetParent(buttons.transform);
+            var holder = new GameObject("MenuManager");
+            holder.SetActive(false);
+            holder.transform.SetParent(scene.transform);
+            var menu = holder.AddComponent<MenuManager>();
+            menu.menuNotification = new GameObject("Notification");
+            menu.menuNotification.SetActive(false);
+            menu.menuNotificationText = new GameObject("Text").AddComponent<TextMeshProUGUI>();
+            holder.SetActive(true);
+            Frames.Run(2);
+            Assert.Equal("BrariDex MenuLogo", header.sprite?.name);
+            Assert.True(menu.menuNotification.activeSelf);
+            Assert.StartsWith("SyroRa dropped OldMod. Remove it", menu.menuNotificationText.text);
+        }
+        finally
+        {
+            Settings.MenuLogo.Value = was;
+            File.Delete(Path.Combine(BepInEx.Paths.ConfigPath, "SyroRa.removed.txt"));
+            Directory.Delete(mod, true);
+        }
+    }
+}
