@@ -33,7 +33,8 @@ namespace BrariDex.Example
             game.disableSteam = true;
             new GameObject("HUDManager").AddComponent<HUDManager>();
             new GameObject("RoundManager").AddComponent<RoundManager>();
-            new GameObject("TimeOfDay").AddComponent<TimeOfDay>();
+            // A fresh quota: three days to the deadline.
+            new GameObject("TimeOfDay").AddComponent<TimeOfDay>().timeUntilDeadline = 3000f;
             var quickMenu = new GameObject("QuickMenu").AddComponent<QuickMenuManager>();
             quickMenu.menuContainer = new GameObject("MenuContainer");
             quickMenu.menuContainer.SetActive(false);
