@@ -10,11 +10,13 @@ namespace BrariDex.Tests;
 /// <summary>The kit's effects as the mod's own screens use them: the promotion banner types its new title.</summary>
 public class KitTests
 {
-    // Promotes Ada from level 4 to 5 at the day's end and watches the banner's new title.
+    // Promotes Ada from level 4 to 5 at the day's end and watches the banner's new title (no
+    // debrief, which would take the banner over).
     private static (bool partial, bool whole) Promote(FxMode mode)
     {
         Game.InOrbit();
         Settings.Animations.Value = mode;
+        Settings.OpenAfterDay.Value = false;
         var ada = Host.Find(Host.IdOf(Game.Players[0]));
         int level = ada.Level, xp = ada.Xp;
         ada.Level = 4;
@@ -37,6 +39,7 @@ public class KitTests
         finally
         {
             Settings.Animations.Value = FxMode.Full;
+            Settings.OpenAfterDay.Value = true;
             ada.Level = level;
             ada.Xp = xp;
             Game.InOrbit();
