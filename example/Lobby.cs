@@ -75,8 +75,8 @@ namespace BrariDex.Example
         }
 
         // The crew back aboard, the ship leaves, the day ends (notes written) and the ship is in
-        // orbit again.
-        public static void EndDay()
+        // orbit again for the given frames.
+        public static void EndDay(int frames = 120)
         {
             foreach (var player in Players) player.isInHangarShipRoom = true;
             foreach (var stats in Round.gameStats.allPlayerStats) stats.isActivePlayer = true;
@@ -85,7 +85,7 @@ namespace BrariDex.Example
             Round.inShipPhase = true;
             Round.shipHasLanded = false;
             Round.PassTimeToNextDay();
-            Frames.Run(120);
+            Frames.Run(frames);
         }
     }
 }

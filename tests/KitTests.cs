@@ -26,7 +26,7 @@ public class KitTests
         try
         {
             Lobby.Land();
-            Lobby.EndDay();
+            Lobby.EndDay(0);
             for (int i = 0; i < 600 && !whole; i++)
             {
                 Frames.Step(0.02f);
