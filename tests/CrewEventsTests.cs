@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using BepInEx.Logging;
 using BrariDex.Example;
@@ -18,15 +19,6 @@ public class CrewEventsTests
     static PlayerControllerB Bo => Game.Players[1];
     static PlayerControllerB Cy => Game.Players[2];
     static PlayerRecord Record(PlayerControllerB player) => Host.Find(Host.IdOf(player));
-
-    /// <summary>An ask from another client's machine, written as the mod writes one, through the
-    /// messaging stand-in's delivery.</summary>
-    static void AskFrom(PlayerControllerB player, Ask ask)
-    {
-        using var writer = new FastBufferWriter(1024, Allocator.Temp, 0x100000);
-        writer.WriteValueSafe(JsonUtility.ToJson(ask), false);
-        NetworkManager.Singleton.CustomMessagingManager.ReceiveFrom(player.actualClientId, Net.AskMessage, writer);
-    }
 
     /// <summary>The text of the messages of this name sent since `from`.</summary>
     static List<string> Sent(string name, int from) =>
@@ -62,6 +54,10 @@ public class CrewEventsTests
 
     static void LiftOff() => new GameObject("Elevator").AddComponent<ElevatorAnimationEvents>().ElevatorFullyRunning();
 
+    /// <summary>The plaque looks for its wall once per ship; this makes it look again.</summary>
+    static void PlaqueSearchesAgain() =>
+        typeof(Plaque).GetField("_searched", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
+
     // --- 1. Day awards --------------------------------------------------------------------------
 
     [Fact]
@@ -69,6 +65,15 @@ public class CrewEventsTests
     {
         Back();
         int log = ManualLogSource.Lines.Count;
+        var round = Lobby.Round;
+        // A wall (layer 8) just behind the item charger, off the room's middle.
+        round.shipInnerRoomBounds = new GameObject("Ship room").AddComponent<BoxCollider>();
+        round.collidersAndRoomMask = 1 << 8;
+        var charger = new GameObject("Charger").AddComponent<ItemCharger>();
+        charger.transform.position = new Vector3(3f, 0f, 0f);
+        var wall = new GameObject("Wall") { layer = 8 }.AddComponent<BoxCollider>();
+        wall.transform.position = new Vector3(4f, 0.7f, 0f);
+        PlaqueSearchesAgain();
         try
         {
             Lobby.Land();
@@ -94,10 +99,19 @@ public class CrewEventsTests
             Assert.Equal("Ada", Host.Run.Hall[0].Name);
             Assert.Contains(Client.Reports[0].Events, e => e.Kind == "eotd" && e.Text == "$120 OF SCRAP");
             Assert.NotEqual("", Awards.Star(Record(Ada)));
+            Assert.Contains(lines, l => l.Contains("Plaque: on the wall above the item charger"));
+            var plaque = round.elevatorTransform.Find("BrariDex Plaque");
+            Assert.True(plaque.gameObject.activeSelf);
+            Assert.Contains(plaque.GetComponentsInChildren<TMPro.TextMeshProUGUI>(), t => t.text.StartsWith("ADA"));
         }
         finally
         {
             Lobby.Round.gameStats.allPlayerStats[0].profitable = 0;
+            foreach (var thing in new Component[] { round.shipInnerRoomBounds, charger, wall, round.elevatorTransform.Find("BrariDex Plaque") })
+                if (thing != null) Object.Destroy(thing.gameObject);
+            round.shipInnerRoomBounds = null;
+            round.collidersAndRoomMask = 0;
+            PlaqueSearchesAgain();
             Back();
         }
     }
@@ -111,8 +125,8 @@ public class CrewEventsTests
         Lobby.Land();
         Lobby.EndDay();
         int saved = Career.Data.StampSaved, log = ManualLogSource.Lines.Count;
-        AskFrom(Bo, new Ask { Kind = "commend", Node = "saved", Target = 0 });
-        AskFrom(Cy, new Ask { Kind = "commend", Node = "carried", Target = 0 });
+        Game.AskFrom(Bo.actualClientId, new Ask { Kind = "commend", Node = "saved", Target = 0 });
+        Game.AskFrom(Cy.actualClientId, new Ask { Kind = "commend", Node = "carried", Target = 0 });
         Frames.Run(5);
 
         Assert.Equal(new[] { "Bo", "Cy" }, Record(Ada).Commends.Select(c => c.Name));
@@ -127,7 +141,7 @@ public class CrewEventsTests
     {
         Back();
         Lobby.Land();
-        AskFrom(Bo, new Ask { Kind = "commend", Node = "saved", Target = 2 });   // on the moon
+        Game.AskFrom(Bo.actualClientId, new Ask { Kind = "commend", Node = "saved", Target = 2 });   // on the moon
         Lobby.EndDay();
         int log = ManualLogSource.Lines.Count;
         Client.Ask("commend", "saved", null, false, 0);          // herself
@@ -178,7 +192,7 @@ public class CrewEventsTests
     }
 
     [Fact]
-    public void BetsAreThreeADayAndVoidNearTheShipOrLateAndDoubtersProveItWrong()
+    public void BetsAreThreeADayAndVoidNearTheShipAndDoubtersProveItWrong()
     {
         Back();
         var round = Lobby.Round;
@@ -198,10 +212,10 @@ public class CrewEventsTests
             round.allPlayerScripts = crew.Concat(extra).ToArray();
             Cy.KillPlayer(Vector3.zero);
             Bo.isInsideFactory = extra[0].isInsideFactory = extra[1].isInsideFactory = true;
-            AskFrom(Cy, new Ask { Kind = "bet", Target = 0, Flag = true });    // Ada: by the ship
-            AskFrom(Cy, new Ask { Kind = "bet", Target = 1, Flag = false });   // Bo doesn't
-            AskFrom(Cy, new Ask { Kind = "bet", Target = 3, Flag = true });
-            AskFrom(Cy, new Ask { Kind = "bet", Target = 4, Flag = true });    // a fourth
+            Game.AskFrom(Cy.actualClientId, new Ask { Kind = "bet", Target = 0, Flag = true });    // Ada: by the ship
+            Game.AskFrom(Cy.actualClientId, new Ask { Kind = "bet", Target = 1, Flag = false });   // Bo doesn't
+            Game.AskFrom(Cy.actualClientId, new Ask { Kind = "bet", Target = 3, Flag = true });
+            Game.AskFrom(Cy.actualClientId, new Ask { Kind = "bet", Target = 4, Flag = true });    // a fourth
             Assert.Contains(LogSince(log), l => l.Contains("refused Cy's bet: 3 BETS A DAY"));
             Frames.Run(8, 1f);
             Ada.KillPlayer(Vector3.zero);
@@ -226,6 +240,31 @@ public class CrewEventsTests
         }
     }
 
+    [Fact]
+    public void BetsLockedInsideTwentySecondsOfLiftOffOrDoubtingAVotedOutCrewAreVoid()
+    {
+        Back();
+        int log = ManualLogSource.Lines.Count;
+        try
+        {
+            Lobby.Land();
+            Cy.KillPlayer(Vector3.zero);
+            Ada.isInsideFactory = Bo.isInsideFactory = true;
+            Game.AskFrom(Cy.actualClientId, new Ask { Kind = "bet", Target = 1, Flag = false });   // Bo doesn't make it
+            Frames.Run(30, 1f);
+            Game.AskFrom(Cy.actualClientId, new Ask { Kind = "bet", Target = 0, Flag = true });    // Ada does, late
+            Frames.Run(8, 1f);
+            TimeOfDay.Instance.SetShipLeaveEarlyClientRpc(0f, 2);              // the crew votes to go
+            Lobby.Round.ShipLeave();
+            Ada.isInElevator = true;
+            LiftOff();
+            var lines = LogSince(log);
+            Assert.Contains(lines, l => l.Contains("Bets: Cy's bet on Ada: void"));
+            Assert.Contains(lines, l => l.Contains("Bets: Cy's bet on Bo: void"));
+        }
+        finally { Back(); }
+    }
+
     // --- 4. Ready check -------------------------------------------------------------------------
 
     static string Shown(string part) => Object.FindObjectsOfType<TMPro.TMP_Text>()
@@ -237,7 +276,8 @@ public class CrewEventsTests
         Back();
         var lever = new GameObject("Lever").AddComponent<StartMatchLever>();
         lever.triggerScript = lever.gameObject.AddComponent<InteractTrigger>();
-        Ada.gameplayCamera ??= new GameObject("Ada camera").AddComponent<Camera>();
+        var camera = Ada.gameplayCamera;
+        Ada.gameplayCamera = new GameObject("Ada camera").AddComponent<Camera>();
         Ada.gameplayCamera.transform.position = new Vector3(0, 0, -5);
         int log = ManualLogSource.Lines.Count;
         try
@@ -255,8 +295,8 @@ public class CrewEventsTests
             Assert.Contains(LogSince(log), l => l.Contains("ReadyCheck: the host started without Bo, Cy"));
             Back();
             Client.Ask("ready", null, null, true);
-            AskFrom(Bo, new Ask { Kind = "ready", Flag = true });
-            AskFrom(Cy, new Ask { Kind = "ready", Flag = true });
+            Game.AskFrom(Bo.actualClientId, new Ask { Kind = "ready", Flag = true });
+            Game.AskFrom(Cy.actualClientId, new Ask { Kind = "ready", Flag = true });
             Frames.Run(3);
             Assert.False(lever.triggerScript.holdInteraction);
             Assert.Contains("3 / 3", Shown("READY CHECK"));
@@ -264,6 +304,8 @@ public class CrewEventsTests
         finally
         {
             Object.Destroy(lever.gameObject);
+            Object.Destroy(Ada.gameplayCamera.gameObject);
+            Ada.gameplayCamera = camera;
             Back();
         }
     }
@@ -275,7 +317,7 @@ public class CrewEventsTests
         try
         {
             Lobby.Land();
-            AskFrom(Bo, new Ask { Kind = "ready", Flag = true });
+            Game.AskFrom(Bo.actualClientId, new Ask { Kind = "ready", Flag = true });
             Assert.False(Record(Bo).Ready);
             Back();
             Settings.AlwaysReady.Value = true;
@@ -397,6 +439,75 @@ public class CrewEventsTests
             Record(Ada).Department = department;
             Record(Bo).Department = operatorWas;
             Host.TestGrant("danger_sense", 0);
+            Back();
+        }
+    }
+
+    [Fact]
+    public void ATrapHackedOnAnotherMachineShowsRedOnThisRadarUntilItsTimeRunsOut()
+    {
+        Back();
+        Record(Bo).Nodes.Add(new NodeLevel { Node = "field_hacker", Levels = 1 });
+        var trap = new GameObject("Turret");
+        trap.AddComponent<NetworkObject>().Spawn();
+        trap.AddComponent<Turret>().turretActive = false;                  // Bo's hack switched it off
+        var code = trap.AddComponent<TerminalAccessibleObject>();
+        var text = trap.AddComponent<TMPro.TextMeshProUGUI>();
+        var box = trap.AddComponent<UnityEngine.UI.Image>();
+        // The game's own start hands each code its radar text and box.
+        typeof(TerminalAccessibleObject).GetField("mapRadarText", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(code, text);
+        typeof(TerminalAccessibleObject).GetField("mapRadarBox", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(code, box);
+        long id = (long)code.NetworkObjectId;
+        int log = ManualLogSource.Lines.Count;
+        try
+        {
+            Lobby.Land();
+            Game.AskFrom(Bo.actualClientId, new Ask { Kind = "hack", Id = id, X = 7f, Ids = { id } });
+            Frames.Run(3, 0.5f);
+            Assert.Equal(Color.red, text.color);
+            Assert.Equal(Color.red, box.color);
+            Assert.Contains(LogSince(log), l => l.Contains("JointOps: 1 trap(s) Bo switched off fed to every radar"));
+            Assert.Equal(1, JointOps.Today[1]);
+            Frames.Run(8, 1f);
+            Assert.NotEqual(Color.red, text.color);
+        }
+        finally
+        {
+            Record(Bo).Nodes.RemoveAll(level => level.Node == "field_hacker");
+            Object.Destroy(trap);
+            Back();
+        }
+    }
+
+    [Fact]
+    public void SecurityCloseToAHaulerIsPaidWhenTheHaulersScrapComesHome()
+    {
+        Back();
+        string security = Record(Ada).Department, hauler = Record(Bo).Department;
+        Record(Ada).Department = "Security";
+        Record(Bo).Department = "Hauler";
+        var round = Lobby.Round;
+        round.shipDoorNode = new GameObject("Ship door").transform;
+        var bell = DayTests.Spawn<GrabbableObject>("Brass bell", 100);
+        int log = ManualLogSource.Lines.Count;
+        try
+        {
+            Lobby.Land();
+            Ada.transform.position = Bo.transform.position = new Vector3(50f, 0f, 0f);   // out together
+            Frames.Run(25, 1f);
+            Bo.GrabObjectClientRpc(true, bell.GetComponent<NetworkObject>());
+            Bo.SetItemInElevator(true, true, bell);
+            Assert.Contains(LogSince(log), l => l.Contains("JointOps: Ada escorted Bo's Brass bell in: "));
+            Assert.True(JointOps.Today[3] > 0);
+        }
+        finally
+        {
+            Bo.DiscardHeldObject();
+            Object.Destroy(bell.gameObject);
+            Object.Destroy(round.shipDoorNode.gameObject);
+            round.shipDoorNode = null;
+            Record(Ada).Department = security;
+            Record(Bo).Department = hauler;
             Back();
         }
     }

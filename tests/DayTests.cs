@@ -19,7 +19,7 @@ public class DayTests
     private static int XpOf(DayReport report, int i, string label)
         => report.Lines.Where(line => line.Id == File(i).Id && line.Label == label).Sum(line => line.Xp);
 
-    private static T Spawn<T>(string name, int value = 0) where T : GrabbableObject
+    internal static T Spawn<T>(string name, int value = 0) where T : GrabbableObject
     {
         var body = new GameObject(name);
         body.AddComponent<NetworkObject>().Spawn();

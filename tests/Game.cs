@@ -55,6 +55,10 @@ internal static class Game
     /// <summary>The returned action closes the career screen and the quick menu.</summary>
     internal static Action QuickMenu() => CloseScreens;
 
+    /// <summary>An ask from another client's machine, written as the mod writes one.</summary>
+    internal static void AskFrom(ulong client, Ask ask) => Unity.Netcode.NetworkManager.Singleton.CustomMessagingManager
+        .ReceiveFrom(client, Net.AskMessage, Net.TestPack(JsonUtility.ToJson(ask)));
+
     /// <summary>Presses a key for one frame.</summary>
     internal static void Press(UnityEngine.InputSystem.Key key)
     {

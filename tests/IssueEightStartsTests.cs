@@ -24,16 +24,6 @@ public class IssueEightStartsTests
     }
 
     [Fact]
-    public void LandingIsLogged()
-    {
-        Game.InOrbit();
-        int before = Host.Run.Log.Count(entry => entry.Text.Contains("landed on"));
-        Lobby.Land();
-        Assert.Equal(before + 1, Host.Run.Log.Count(entry => entry.Kind == "day" && entry.Text.Contains("landed on")));
-        Game.InOrbit();
-    }
-
-    [Fact]
     public void HostSendsTheWatchingMapToTheDead()
     {
         Game.InOrbit();
@@ -82,38 +72,5 @@ public class IssueEightStartsTests
         var hud = GameObject.Find("BrariDex HUD Events");
         Assert.NotNull(hud);
         Assert.Contains(hud.GetComponentsInChildren<TextMeshProUGUI>(true), text => text.text.StartsWith("PING") && text.text.Contains("NOTHING WITHIN"));
-    }
-
-    [Fact]
-    public void ClipReelStartsInOrbitOnceACrewClipIsIn()
-    {
-        Game.InOrbit();
-        var stats = Lobby.Round.gameStats;
-        var time = TimeOfDay.Instance;
-        int days = stats.daysSpent;
-        float deadline = time.timeUntilDeadline;
-        stats.daysSpent = Math.Max(1, days);
-        time.timeUntilDeadline = 1000f;
-        try
-        {
-            int before = ManualLogSource.Lines.Count;
-            var shared = new SharedPhoto { Data = Convert.ToBase64String(new byte[] { 255, 216, 1, 2, 3, 4 }), Why = "KILL", Daily = true, Day = stats.daysSpent, ClipId = 7 };
-            byte[] body = System.Text.Encoding.UTF8.GetBytes(JsonUtility.ToJson(shared));
-            using var writer = new FastBufferWriter(body.Length + 4, Allocator.Temp);
-            int length = body.Length;
-            writer.WriteValueSafe(in length);
-            writer.WriteBytesSafe(body);
-            NetworkManager.Singleton.CustomMessagingManager.ReceiveFrom(1, "BrariDex.Share", writer);
-            Frames.Run(900);
-            Assert.Contains(ManualLogSource.Lines.Skip(before), line => line.Contains("ClipReel: host started Day"));
-        }
-        finally
-        {
-            Lobby.Round.inShipPhase = false; // leaving orbit ends the reel
-            Frames.Run(3);
-            stats.daysSpent = days;
-            time.timeUntilDeadline = deadline;
-            Game.InOrbit();
-        }
     }
 }

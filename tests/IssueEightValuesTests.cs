@@ -111,38 +111,4 @@ public class IssueEightValuesTests
             Assert.All(me.Offer, card => Assert.Equal("perk", card.Kind));
         });
     }
-
-    [Fact]
-    public void TheHostsSkipAskEndsTheCrewReel()
-    {
-        Game.InOrbit();
-        var stats = Lobby.Round.gameStats;
-        int days = stats.daysSpent;
-        float deadline = TimeOfDay.Instance.timeUntilDeadline;
-        stats.daysSpent = Math.Max(1, days);
-        TimeOfDay.Instance.timeUntilDeadline = 1000f;
-        try
-        {
-            int before = ManualLogSource.Lines.Count;
-            var shared = new SharedPhoto { Data = Convert.ToBase64String(new byte[] { 255, 216, 1, 2, 3, 4 }), Why = "KILL", Daily = true, Day = stats.daysSpent, ClipId = 8 };
-            byte[] body = System.Text.Encoding.UTF8.GetBytes(JsonUtility.ToJson(shared));
-            using var writer = new FastBufferWriter(body.Length + 4, Allocator.Temp);
-            int length = body.Length;
-            writer.WriteValueSafe(in length);
-            writer.WriteBytesSafe(body);
-            NetworkManager.Singleton.CustomMessagingManager.ReceiveFrom(1, "BrariDex.Share", writer);
-            for (int i = 0; i < 900 && !ManualLogSource.Lines.Skip(before).Any(line => line.Contains("ClipReel: host started")); i++)
-                Frames.Step();
-            Client.Ask("reel_skip", target: 0);
-            Assert.Contains(ManualLogSource.Lines.Skip(before), line => line.Contains("ClipReel: host ended reel"));
-        }
-        finally
-        {
-            Lobby.Round.inShipPhase = false;
-            Frames.Run(3);
-            stats.daysSpent = days;
-            TimeOfDay.Instance.timeUntilDeadline = deadline;
-            Game.InOrbit();
-        }
-    }
 }

@@ -17,12 +17,22 @@ public class KitTests
         Game.InOrbit();
         Settings.Animations.Value = mode;
         Settings.OpenAfterDay.Value = false;
+        // An earlier day's promotions still held would join this day's batch and set where the roll
+        // starts from: they come out now, and their banner runs out.
+        Frames.Step(40f);
+        Frames.Run(200, 0.02f);
+        Game.InOrbit();
         var ada = Host.Find(Host.IdOf(Game.Players[0]));
         int level = ada.Level, xp = ada.Xp;
+        string department = ada.Department;
+        ada.Department = "Scout";   // else the upgrades prompt may open the screen, which drops the banner
         ada.Level = 4;
         ada.Xp = Levels.Need(4) - 1;
+        Host.Broadcast();
+        Frames.Step();
         string title = Levels.Title(5).ToUpperInvariant();
         bool partial = false, whole = false;
+        int from = BepInEx.Logging.ManualLogSource.Lines.Count;
         try
         {
             Lobby.Land();
@@ -30,7 +40,10 @@ public class KitTests
             for (int i = 0; i < 600 && !whole; i++)
             {
                 Frames.Step(0.02f);
-                var label = Object.FindObjectsOfType<TextMeshProUGUI>().FirstOrDefault(text => text.text == title);
+                // An earlier banner leaves its title behind whole: read only this promotion's banner.
+                if (!BepInEx.Logging.ManualLogSource.Lines.Skip(from).Any(line => line.Contains("Ceremony: banner for level 5"))) continue;
+                var label = Object.FindObjectsOfType<TextMeshProUGUI>()
+                    .FirstOrDefault(text => text.text == title && text.transform.parent.name == "Banner");
                 if (label == null) continue;
                 if (label.maxVisibleCharacters > 0 && label.maxVisibleCharacters < title.Length) partial = true;
                 whole = label.maxVisibleCharacters >= title.Length;
@@ -42,6 +55,8 @@ public class KitTests
             Settings.OpenAfterDay.Value = true;
             ada.Level = level;
             ada.Xp = xp;
+            ada.Department = department;
+            Host.Broadcast();
             Game.InOrbit();
         }
         return (partial, whole);

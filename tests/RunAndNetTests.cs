@@ -108,7 +108,7 @@ public class RunAndNetTests
         Game.InOrbit();
         var bo = Host.Find("lan1");
         bo.Ready = false;
-        Messages.DeliverFrom(Net.AskMessage, 1, Net.TestPack(JsonUtility.ToJson(new Ask { Kind = "ready", Flag = true })));
+        Messages.ReceiveFrom(1, Net.AskMessage, Net.TestPack(JsonUtility.ToJson(new Ask { Kind = "ready", Flag = true })));
         Assert.True(bo.Ready);
         Assert.True(Client.Latest.Players.Single(record => record.Id == "lan1").Ready);
         bo.Ready = false;
@@ -118,7 +118,7 @@ public class RunAndNetTests
         Net.PingPlayers();
         var ping = SentSince(sent, Net.PingMessage).Single(message => message.Targets[0] == 1);
         Frames.Run(3);
-        Messages.DeliverFrom(Net.PingMessage, 1, ping.Bytes); // Bo's client echoes the stamp
+        Messages.ReceiveFrom(1, Net.PingMessage, ping.Bytes); // Bo's client echoes the stamp
         Assert.InRange(bo.Ping, 1, 100);
 
     }
@@ -131,7 +131,7 @@ public class RunAndNetTests
         Net.TestForged(); // resets the warning's limiter
         Frames.Run(400);
         var latest = Client.Latest;
-        Messages.DeliverFrom(Net.StateMessage, 2, Net.TestPack(JsonUtility.ToJson(forged)));
+        Messages.ReceiveFrom(2, Net.StateMessage, Net.TestPack(JsonUtility.ToJson(forged)));
         Assert.Same(latest, Client.Latest);
         Assert.Contains(ManualLogSource.Lines, line => line.Contains("ignored a BrariDex.State message from client 2"));
     }
@@ -156,7 +156,7 @@ public class RunAndNetTests
 
         // The same chunks as they would come in from client 1, last first.
         sent = CustomMessagingManager.Sent.Count;
-        foreach (var chunk in Enumerable.Reverse(chunks)) Messages.DeliverFrom(Net.PhotoBinMessage, 1, chunk.Bytes);
+        foreach (var chunk in Enumerable.Reverse(chunks)) Messages.ReceiveFrom(1, Net.PhotoBinMessage, chunk.Bytes);
         Assert.Contains(ManualLogSource.Lines, line => line.Contains("PhotoShare: Bo shared binary clip (80 KB total, 8f@12fps)"));
         Frames.Run(60);
         Assert.Equal(3, SentSince(sent, Net.PhotoBinMessage).Count(message => message.Targets.SequenceEqual(new ulong[] { 2 })));

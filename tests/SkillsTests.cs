@@ -362,6 +362,8 @@ public class SkillsTests
         Look(Ada, monster.transform.position);
         var wider = true;
         RpgApi.AddScanFactor(() => wider ? 2f : 1f);
+        Frames.Step(30f);   // an earlier ping's wait runs out
+        InOrbit();          // shuts the upgrades screen Ada, with no department, is prompted with meanwhile
         var from = CustomMessagingManager.Sent.Count;
         try
         {

@@ -1,6 +1,7 @@
 // Stand-in for the engine's textures and sprites: Texture2D keeps its pixels (rows bottom-up),
 // a RenderTexture holds what is blitted into it (cameras draw nothing), ImageConversion writes and
-// reads real PNG files (8-bit RGBA out; 8-bit RGB/RGBA in, the five standard filters).
+// reads real PNG files (8-bit RGBA out; 8-bit RGB/RGBA in, the five standard filters); its "JPG"
+// is a PNG behind a JPEG's FF D8 marker.
 using System;
 using System.IO;
 using System.IO.Compression;
@@ -214,10 +215,12 @@ namespace UnityEngine
 
     public static class ImageConversion
     {
-        // The stand-in has no JPEG coder: EncodeToJPG writes PNG, which LoadImage reads back.
+        // The stand-in has no JPEG coder: EncodeToJPG writes a JPEG's start-of-image marker
+        // (FF D8, which callers check) and then PNG, which LoadImage reads back past the marker.
         public static byte[] EncodeToPNG(this Texture2D tex) { return Png.Encode(tex._pixels, tex._width, tex._height); }
-        public static byte[] EncodeToJPG(this Texture2D tex) { return EncodeToPNG(tex); }
-        public static byte[] EncodeToJPG(this Texture2D tex, int quality) { return EncodeToPNG(tex); }
+        public static byte[] EncodeToJPG(this Texture2D tex) { return Jpg(EncodeToPNG(tex)); }
+        public static byte[] EncodeToJPG(this Texture2D tex, int quality) { return Jpg(EncodeToPNG(tex)); }
+        static byte[] Jpg(byte[] png) { var jpg = new byte[png.Length + 2]; jpg[0] = 0xFF; jpg[1] = 0xD8; png.CopyTo(jpg, 2); return jpg; }
 
         public static byte[] EncodeArrayToJPG(Array array, UnityEngine.Experimental.Rendering.GraphicsFormat format, uint width, uint height, uint rowBytes = 0, int quality = 75)
         {
@@ -226,12 +229,13 @@ namespace UnityEngine
             else if (array is byte[] b)
                 for (int i = 0; i < px.Length; i++) px[i] = new Color32(b[i * 4], b[i * 4 + 1], b[i * 4 + 2], b[i * 4 + 3]);
             else throw new ArgumentException("EncodeArrayToJPG: an array of bytes or Color32 is expected");
-            return Png.Encode(px, (int)width, (int)height);
+            return Jpg(Png.Encode(px, (int)width, (int)height));
         }
 
         public static bool LoadImage(this Texture2D tex, byte[] data) { return LoadImage(tex, data, false); }
         public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable)
         {
+            if (data != null && data.Length > 2 && data[0] == 0xFF && data[1] == 0xD8) data = data[2..];
             if (!Png.Decode(data, out Color32[] px, out int w, out int h)) return false;
             tex.Reinitialize(w, h);
             Array.Copy(px, tex._pixels, px.Length);

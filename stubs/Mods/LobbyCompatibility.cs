@@ -23,22 +23,6 @@ namespace LobbyCompatibility.Enums
     }
 }
 
-namespace LobbyCompatibility.Attributes
-{
-    [AttributeUsage(AttributeTargets.Class)]
-    public class LobbyCompatibilityAttribute : Attribute
-    {
-        public CompatibilityLevel CompatibilityLevel { get; }
-        public VersionStrictness VersionStrictness { get; }
-
-        public LobbyCompatibilityAttribute(CompatibilityLevel compatibilityLevel, VersionStrictness versionStrictness)
-        {
-            CompatibilityLevel = compatibilityLevel;
-            VersionStrictness = versionStrictness;
-        }
-    }
-}
-
 namespace LobbyCompatibility.Features
 {
     public static class PluginHelper

@@ -44,15 +44,6 @@ namespace Unity.Netcode
             _handlers.Remove(name);
         }
 
-        // Stand-in for tests: a named message arriving from another client's machine (those are
-        // not here), handed to this process's handler as sent by that client.
-        public void ReceiveFrom(ulong senderClientId, string messageName, FastBufferWriter messageStream)
-        {
-            if (!_handlers.TryGetValue(messageName, out HandleNamedMessageDelegate handler)) return;
-            using var reader = new FastBufferReader(messageStream.ToArray(), Allocator.Temp);
-            handler(senderClientId, reader);
-        }
-
         public void SendNamedMessageToAll(string messageName, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
         {
             SendNamedMessage(messageName, _owner.ConnectedClientsIds, messageStream, networkDelivery);
@@ -71,9 +62,10 @@ namespace Unity.Netcode
             Send(messageName, targets, messageStream, networkDelivery);
         }
 
-        // Stand-in for tests (the real library has no such call): hands bytes to the handler
-        // registered here under the name, as if the client senderClientId had sent them.
-        public void DeliverFrom(string name, ulong senderClientId, byte[] bytes)
+        // Stand-in for tests (the real library has no such call): a named message arriving from
+        // another client's machine (those are not here), handed to this process's handler as sent
+        // by that client.
+        public void ReceiveFrom(ulong senderClientId, string name, byte[] bytes)
         {
             if (!_handlers.TryGetValue(name, out HandleNamedMessageDelegate handler)) return;
             using var reader = new FastBufferReader(bytes, Allocator.Temp);
