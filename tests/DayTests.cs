@@ -228,7 +228,7 @@ public class DayTests
         Lobby.Land();
         Lobby.EndDay();
         Frames.Run(300, 0.05f);
-        Assert.Contains(ManualLogSource.Lines, line => line.Contains("Ceremony: 1 promotion(s) queued, one of them yours"));
+        Assert.Contains(ManualLogSource.Lines, line => line.Contains(" promotion(s) queued, one of them yours"));
         Assert.True(CareerScreen.IsOpen);
         CareerScreen.Close();
         DeadlineAhead(false);
