@@ -41,7 +41,6 @@ namespace UnityEngine
         }
 
         public bool LoadAudioData() { return true; }
-        public bool UnloadAudioData() { return true; }
     }
 
     public sealed class AudioSource : Behaviour
@@ -57,24 +56,17 @@ namespace UnityEngine
         public float minDistance { get; set; } = 1f;
         public float maxDistance { get; set; } = 500f;
         public float priority { get; set; } = 128f;
-        public bool bypassEffects { get; set; }
         public AudioRolloffMode rolloffMode { get; set; }
         public Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
         public float time { get; set; }
-        public int timeSamples { get { return clip != null ? (int)(time * clip.frequency) : 0; } set { time = clip != null && clip.frequency > 0 ? (float)value / clip.frequency : 0f; } }
         public bool isPlaying { get; private set; }
 
         public void Play() { isPlaying = clip != null; }
-        public void Play(ulong delay) { Play(); }
-        public void PlayDelayed(float delay) { Play(); }
         public void PlayOneShot(AudioClip clip) { }
         public void PlayOneShot(AudioClip clip, float volumeScale) { }
         public void Stop() { isPlaying = false; time = 0f; }
         public void Pause() { isPlaying = false; }
         public void UnPause() { isPlaying = clip != null; }
-
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position) { }
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume) { }
     }
 
     public static class AudioSettings
@@ -123,12 +115,10 @@ namespace UnityEngine.Audio
 {
     public class AudioMixerGroup : Object
     {
-        public AudioMixer audioMixer { get; set; }
     }
 
     public class AudioMixer : Object
     {
         public bool SetFloat(string name, float value) { return false; }
-        public bool GetFloat(string name, out float value) { value = 0f; return false; }
     }
 }

@@ -71,34 +71,16 @@ namespace UnityEngine
         {
             Timers.Add(new Timer { At = at, Run = run, Owner = owner, Name = name });
         }
-
-        internal static void Cancel(Object owner, string name)
-        {
-            Timers.RemoveAll(t => ReferenceEquals(t.Owner, owner) && (name == null || t.Name == name));
-        }
-
-        internal static bool Pending(Object owner, string name)
-        {
-            return Timers.Exists(t => ReferenceEquals(t.Owner, owner) && (name == null || t.Name == name));
-        }
     }
 
     public static class Time
     {
         public static float time { get; internal set; }
-        public static double timeAsDouble { get { return time; } }
         public static float unscaledTime { get; internal set; }
-        public static double unscaledTimeAsDouble { get { return unscaledTime; } }
         public static float deltaTime { get; internal set; } = 1f / 60f;
         public static float unscaledDeltaTime { get; internal set; } = 1f / 60f;
-        public static float smoothDeltaTime { get { return deltaTime; } }
-        public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedTime { get { return time; } }
-        public static float timeSinceLevelLoad { get { return time; } }
         public static float realtimeSinceStartup { get; internal set; }
-        public static double realtimeSinceStartupAsDouble { get { return realtimeSinceStartup; } }
         public static int frameCount { get; internal set; }
         public static float timeScale { get; set; } = 1f;
-        public static float maximumDeltaTime { get; set; } = 1f / 3f;
     }
 }

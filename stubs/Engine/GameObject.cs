@@ -47,7 +47,6 @@ namespace UnityEngine
                 return p == null || p._go.activeInHierarchy;
             }
         }
-        public bool isStatic { get; set; }
 
         public void SetActive(bool value)
         {
@@ -115,19 +114,10 @@ namespace UnityEngine
             foreach (Component c in _components) if (!c._dead && type.IsInstanceOfType(c)) return c;
             return null;
         }
-        public Component GetComponent(string type)
-        {
-            foreach (Component c in _components) if (!c._dead && c.GetType().Name == type) return c;
-            return null;
-        }
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null && (!(component is Object o) || o); }
         public T[] GetComponents<T>() { var l = new List<T>(); Collect(typeof(T), l, false, true); return l.ToArray(); }
-        public Component[] GetComponents(Type type) { var l = new List<Component>(); Collect(type, l, false, true); return l.ToArray(); }
-        public void GetComponents<T>(List<T> results) { results.Clear(); Collect(typeof(T), results, false, true); }
 
         public T GetComponentInChildren<T>() { return GetComponentInChildren<T>(false); }
         public T GetComponentInChildren<T>(bool includeInactive) { return (T)(object)GetComponentInChildren(typeof(T), includeInactive); }
-        public Component GetComponentInChildren(Type type) { return GetComponentInChildren(type, false); }
         public Component GetComponentInChildren(Type type, bool includeInactive)
         {
             var l = new List<Component>();
@@ -136,12 +126,9 @@ namespace UnityEngine
         }
         public T[] GetComponentsInChildren<T>() { return GetComponentsInChildren<T>(false); }
         public T[] GetComponentsInChildren<T>(bool includeInactive) { var l = new List<T>(); Collect(typeof(T), l, true, includeInactive); return l.ToArray(); }
-        public void GetComponentsInChildren<T>(List<T> results) { results.Clear(); Collect(typeof(T), results, true, false); }
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); Collect(typeof(T), results, true, includeInactive); }
 
         public T GetComponentInParent<T>() { return GetComponentInParent<T>(false); }
         public T GetComponentInParent<T>(bool includeInactive) { return (T)(object)GetComponentInParent(typeof(T), includeInactive); }
-        public Component GetComponentInParent(Type type) { return GetComponentInParent(type, false); }
         public Component GetComponentInParent(Type type, bool includeInactive)
         {
             for (Transform t = _transform; t != null; t = t._parent)
@@ -151,14 +138,6 @@ namespace UnityEngine
                     if (c != null) return c;
                 }
             return null;
-        }
-        public T[] GetComponentsInParent<T>() { return GetComponentsInParent<T>(false); }
-        public T[] GetComponentsInParent<T>(bool includeInactive)
-        {
-            var l = new List<T>();
-            for (Transform t = _transform; t != null; t = t._parent)
-                if (includeInactive || t._go.activeInHierarchy) t._go.Collect(typeof(T), l, false, true);
-            return l.ToArray();
         }
 
         // Components of a type on this object (and below it, depth first), skipping inactive objects unless asked.
@@ -192,18 +171,6 @@ namespace UnityEngine
             foreach (GameObject go in Live.ToArray())
                 if (!go._dead && go._name == name && go.activeInHierarchy) return go;
             return null;
-        }
-        public static GameObject FindWithTag(string tag) { return FindGameObjectWithTag(tag); }
-        public static GameObject FindGameObjectWithTag(string tag)
-        {
-            foreach (GameObject go in Live.ToArray()) if (!go._dead && go.tag == tag && go.activeInHierarchy) return go;
-            return null;
-        }
-        public static GameObject[] FindGameObjectsWithTag(string tag)
-        {
-            var l = new List<GameObject>();
-            foreach (GameObject go in Live.ToArray()) if (!go._dead && go.tag == tag && go.activeInHierarchy) l.Add(go);
-            return l.ToArray();
         }
 
         public static GameObject CreatePrimitive(PrimitiveType type)
@@ -317,20 +284,12 @@ namespace UnityEngine
         public bool CompareTag(string tag) { return _go.CompareTag(tag); }
         public T GetComponent<T>() { return _go.GetComponent<T>(); }
         public Component GetComponent(Type type) { return _go.GetComponent(type); }
-        public bool TryGetComponent<T>(out T component) { return _go.TryGetComponent(out component); }
         public T[] GetComponents<T>() { return _go.GetComponents<T>(); }
-        public Component[] GetComponents(Type type) { return _go.GetComponents(type); }
         public T GetComponentInChildren<T>() { return _go.GetComponentInChildren<T>(); }
         public T GetComponentInChildren<T>(bool includeInactive) { return _go.GetComponentInChildren<T>(includeInactive); }
-        public Component GetComponentInChildren(Type type) { return _go.GetComponentInChildren(type); }
         public T[] GetComponentsInChildren<T>() { return _go.GetComponentsInChildren<T>(); }
         public T[] GetComponentsInChildren<T>(bool includeInactive) { return _go.GetComponentsInChildren<T>(includeInactive); }
-        public void GetComponentsInChildren<T>(List<T> results) { _go.GetComponentsInChildren(results); }
         public T GetComponentInParent<T>() { return _go.GetComponentInParent<T>(); }
-        public T GetComponentInParent<T>(bool includeInactive) { return _go.GetComponentInParent<T>(includeInactive); }
-        public Component GetComponentInParent(Type type) { return _go.GetComponentInParent(type); }
-        public T[] GetComponentsInParent<T>() { return _go.GetComponentsInParent<T>(); }
-        public T[] GetComponentsInParent<T>(bool includeInactive) { return _go.GetComponentsInParent<T>(includeInactive); }
 
         // Destroying a component takes it off its GameObject.
         internal override void DestroyNow()

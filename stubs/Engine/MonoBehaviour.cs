@@ -49,8 +49,6 @@ namespace UnityEngine
             Call("Awake");
         }
 
-        public bool useGUILayout { get; set; } = true;
-
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             if (routine == null) throw new NullReferenceException("routine is null");
@@ -65,24 +63,6 @@ namespace UnityEngine
             return co;
         }
 
-        public Coroutine StartCoroutine(string methodName)
-        {
-            MethodInfo m = GetType().GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
-            return StartCoroutine((IEnumerator)m.Invoke(this, null));
-        }
-
-        public void StopCoroutine(Coroutine routine)
-        {
-            if (routine == null) return;
-            routine.Stop();
-            _coroutines.Remove(routine);
-        }
-
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (Coroutine co in _coroutines.ToArray()) if (co.Root == routine) StopCoroutine(co);
-        }
-
         public void StopAllCoroutines()
         {
             foreach (Coroutine co in _coroutines.ToArray()) co.Stop();
@@ -93,22 +73,6 @@ namespace UnityEngine
         {
             Frames.Later(Time.time + time, () => { if (this && isActiveAndEnabled) CallNamed(methodName); }, this, methodName);
         }
-
-        public void InvokeRepeating(string methodName, float time, float repeatRate)
-        {
-            Action[] tick = new Action[1];
-            tick[0] = () =>
-            {
-                if (!this) return;
-                if (isActiveAndEnabled) CallNamed(methodName);
-                Frames.Later(Time.time + repeatRate, tick[0], this, methodName);
-            };
-            Frames.Later(Time.time + time, tick[0], this, methodName);
-        }
-
-        public void CancelInvoke() { Frames.Cancel(this, null); }
-        public void CancelInvoke(string methodName) { Frames.Cancel(this, methodName); }
-        public bool IsInvoking(string methodName) { return Frames.Pending(this, methodName); }
 
         void CallNamed(string methodName)
         {
@@ -127,7 +91,6 @@ namespace UnityEngine
     public sealed class Coroutine : YieldInstruction
     {
         internal readonly MonoBehaviour Owner;
-        internal readonly IEnumerator Root;
         readonly Stack<IEnumerator> _stack = new Stack<IEnumerator>();
         object _waiting;
         float _until;
@@ -137,7 +100,6 @@ namespace UnityEngine
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
             Owner = owner;
-            Root = routine;
             _stack.Push(routine);
         }
 
@@ -227,25 +189,10 @@ namespace UnityEngine
         }
     }
 
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> _predicate;
-        public WaitUntil(Func<bool> predicate) { _predicate = predicate; }
-        public override bool keepWaiting { get { return !_predicate(); } }
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> _predicate;
-        public WaitWhile(Func<bool> predicate) { _predicate = predicate; }
-        public override bool keepWaiting { get { return _predicate(); } }
-    }
-
     public class AsyncOperation : YieldInstruction
     {
         public bool isDone { get; internal set; } = true;
         public float progress { get { return isDone ? 1f : 0f; } }
-        public bool allowSceneActivation { get; set; } = true;
         public event Action<AsyncOperation> completed { add { if (isDone) value(this); else _completed += value; } remove { _completed -= value; } }
         Action<AsyncOperation> _completed;
         internal void Complete() { isDone = true; _completed?.Invoke(this); }

@@ -53,7 +53,6 @@ namespace UnityEngine
         public int renderQueue { get; set; } = -1;
         public string[] shaderKeywords { get { return new List<string>(_keywords).ToArray(); } set { _keywords.Clear(); if (value != null) _keywords.UnionWith(value); } }
         public Color color { get { return GetColor("_Color"); } set { SetColor("_Color", value); } }
-        public Texture mainTexture { get { return GetTexture("_MainTex"); } set { SetTexture("_MainTex", value); } }
 
         static int Id(string name) { return Shader.PropertyToID(name); }
 
@@ -65,18 +64,11 @@ namespace UnityEngine
         public Color GetColor(string name) { return _props.TryGetValue(Id(name), out object v) && v is Color c ? c : Color.clear; }
         public void SetFloat(string name, float value) { _props[Id(name)] = value; }
         public void SetFloat(int nameID, float value) { _props[nameID] = value; }
-        public float GetFloat(string name) { return GetFloat(Id(name)); }
-        public float GetFloat(int nameID) { return _props.TryGetValue(nameID, out object v) && v is float f ? f : 0f; }
         public void SetInt(string name, int value) { _props[Id(name)] = (float)value; }
-        public int GetInt(string name) { return (int)GetFloat(name); }
         public void SetTexture(string name, Texture value) { _props[Id(name)] = value; }
-        public Texture GetTexture(string name) { return _props.TryGetValue(Id(name), out object v) ? v as Texture : null; }
-        public void SetVector(string name, Vector4 value) { _props[Id(name)] = value; }
         public void SetTextureScale(string name, Vector2 value) { _props[Id(name + "_ST.scale")] = value; }
         public void SetTextureOffset(string name, Vector2 value) { _props[Id(name + "_ST.offset")] = value; }
-        public void EnableKeyword(string keyword) { _keywords.Add(keyword); }
         public void DisableKeyword(string keyword) { _keywords.Remove(keyword); }
-        public bool IsKeywordEnabled(string keyword) { return _keywords.Contains(keyword); }
     }
 
     public class Mesh : Object
@@ -96,21 +88,16 @@ namespace UnityEngine
         Material[] _materials = new Material[0];
 
         public bool enabled { get; set; } = true;
-        public bool isVisible { get { return false; } }
         public Bounds bounds { get { return new Bounds(transform.position, Vector3.zero); } }
         public Material sharedMaterial { get { return _materials.Length > 0 ? _materials[0] : null; } set { _materials = new[] { value }; } }
         public Material material { get { return sharedMaterial; } set { sharedMaterial = value; } }
         public Material[] sharedMaterials { get { return (Material[])_materials.Clone(); } set { _materials = value ?? new Material[0]; } }
-        public Material[] materials { get { return sharedMaterials; } set { sharedMaterials = value; } }
         public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
         public int sortingOrder { get; set; }
         public int sortingLayerID { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
-        public uint renderingLayerMask { get; set; } = 1;
         public Rendering.LightProbeUsage lightProbeUsage { get; set; } = Rendering.LightProbeUsage.BlendProbes;
         public Rendering.ReflectionProbeUsage reflectionProbeUsage { get; set; } = Rendering.ReflectionProbeUsage.BlendProbes;
-        public bool forceRenderingOff { get; set; }
     }
 
     public class MeshRenderer : Renderer { }
@@ -133,16 +120,10 @@ namespace UnityEngine
         public bool loop { get; set; }
         public float startWidth { get; set; } = 1f;
         public float endWidth { get; set; } = 1f;
-        public float widthMultiplier { get; set; } = 1f;
         public Color startColor { get; set; } = Color.white;
         public Color endColor { get; set; } = Color.white;
-        public int numCapVertices { get; set; }
-        public int numCornerVertices { get; set; }
 
         public void SetPosition(int index, Vector3 position) { _positions[index] = position; }
-        public Vector3 GetPosition(int index) { return _positions[index]; }
-        public void SetPositions(Vector3[] positions) { _positions = (Vector3[])positions.Clone(); }
-        public int GetPositions(Vector3[] positions) { Array.Copy(_positions, positions, Math.Min(positions.Length, _positions.Length)); return _positions.Length; }
     }
 
     public enum LightType { Spot, Directional, Point, Area, Rectangle = 3, Disc }
@@ -154,11 +135,7 @@ namespace UnityEngine
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
-        public float spotAngle { get; set; } = 30f;
-        public float innerSpotAngle { get; set; } = 21.8f;
         public LightShadows shadows { get; set; }
-        public float shadowStrength { get; set; } = 1f;
-        public int cullingMask { get; set; } = -1;
     }
 
     public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
@@ -175,16 +152,6 @@ namespace UnityEngine
             }
         }
         public static Camera current { get { return null; } }
-        public static Camera[] allCameras
-        {
-            get
-            {
-                var l = new List<Camera>();
-                foreach (Object o in Search(typeof(Camera), false)) if (o is Camera c && c.enabled) l.Add(c);
-                return l.ToArray();
-            }
-        }
-        public static int allCamerasCount { get { return allCameras.Length; } }
 
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
@@ -198,9 +165,6 @@ namespace UnityEngine
         public RenderTexture targetTexture { get; set; }
         public Rect rect { get; set; } = new Rect(0f, 0f, 1f, 1f);
         public int targetDisplay { get; set; }
-        public bool allowHDR { get; set; } = true;
-        public bool allowMSAA { get; set; } = true;
-        public bool useOcclusionCulling { get; set; } = true;
         public int pixelWidth { get { return targetTexture != null ? targetTexture.width : Screen.width; } }
         public int pixelHeight { get { return targetTexture != null ? targetTexture.height : Screen.height; } }
         public float aspect { get { return _aspect ?? (float)pixelWidth / pixelHeight; } set { _aspect = value; } }
@@ -255,8 +219,6 @@ namespace UnityEngine
         {
             return ViewportToWorldPoint(new Vector3(position.x / pixelWidth, position.y / pixelHeight, position.z));
         }
-        public Vector3 ScreenToViewportPoint(Vector3 position) { return new Vector3(position.x / pixelWidth, position.y / pixelHeight, position.z); }
-        public Vector3 ViewportToScreenPoint(Vector3 position) { return new Vector3(position.x * pixelWidth, position.y * pixelHeight, position.z); }
     }
 
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
@@ -265,15 +227,9 @@ namespace UnityEngine
     {
         public RenderMode renderMode { get; set; }
         public Camera worldCamera { get; set; }
-        public float planeDistance { get; set; } = 100f;
         public int sortingOrder { get; set; }
         public int sortingLayerID { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
-        public bool overrideSorting { get; set; }
-        public bool pixelPerfect { get; set; }
         public float scaleFactor { get; set; } = 1f;
-        public int targetDisplay { get; set; }
-        public bool isRootCanvas { get { return transform.parent == null || transform.parent.GetComponentInParent<Canvas>() == null; } }
         public Canvas rootCanvas
         {
             get
@@ -302,11 +258,8 @@ namespace UnityEngine
     public sealed class CanvasRenderer : Component
     {
         Color _color = Color.white;
-        public bool cull { get; set; }
         public void SetColor(Color color) { _color = color; }
         public Color GetColor() { return _color; }
-        public void SetAlpha(float alpha) { _color.a = alpha; }
-        public float GetAlpha() { return _color.a; }
     }
 
     public class Font : Object
@@ -325,7 +278,6 @@ namespace UnityEngine
     {
         // Copies pixels between textures the stand-in knows (a Texture2D or RenderTexture source); no shaders run.
         public static void Blit(Texture source, RenderTexture dest) { dest?.CopyFrom(source); }
-        public static void Blit(Texture source, RenderTexture dest, Material mat) { Blit(source, dest); }
     }
 
     public class Animator : Behaviour
@@ -335,27 +287,16 @@ namespace UnityEngine
         readonly Dictionary<int, bool> _bools = new Dictionary<int, bool>();
 
         public float speed { get; set; } = 1f;
-        public RuntimeAnimatorController runtimeAnimatorController { get; set; }
 
         public static int StringToHash(string name) { return name.GetHashCode(); }
 
         public void SetFloat(string name, float value) { _floats[StringToHash(name)] = value; }
         public void SetFloat(int id, float value) { _floats[id] = value; }
-        public float GetFloat(string name) { return _floats.TryGetValue(StringToHash(name), out float v) ? v : 0f; }
         public void SetInteger(string name, int value) { _ints[StringToHash(name)] = value; }
-        public void SetInteger(int id, int value) { _ints[id] = value; }
-        public int GetInteger(string name) { return _ints.TryGetValue(StringToHash(name), out int v) ? v : 0; }
         public void SetBool(string name, bool value) { _bools[StringToHash(name)] = value; }
-        public void SetBool(int id, bool value) { _bools[id] = value; }
         public bool GetBool(string name) { return _bools.TryGetValue(StringToHash(name), out bool v) && v; }
         public void SetTrigger(string name) { _bools[StringToHash(name)] = true; }
-        public void SetTrigger(int id) { _bools[id] = true; }
-        public void ResetTrigger(string name) { _bools.Remove(StringToHash(name)); }
-        public void Play(string stateName) { }
-        public void Play(string stateName, int layer) { }
         public void Play(int stateNameHash, int layer) { }
-        public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration) { }
-        public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer) { }
         public void CrossFadeInFixedTime(int stateHashName, float fixedTransitionDuration, int layer) { }
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) { return default(AnimatorStateInfo); }
         public AnimatorStateInfo GetNextAnimatorStateInfo(int layerIndex) { return default(AnimatorStateInfo); }
@@ -370,11 +311,7 @@ namespace UnityEngine
     public struct AnimatorStateInfo
     {
         public int fullPathHash { get { return 0; } }
-        public int shortNameHash { get { return 0; } }
-        public float normalizedTime { get { return 0f; } }
         public float length { get { return 0f; } }
-        public bool IsName(string name) { return false; }
-        public bool IsTag(string tag) { return false; }
     }
 
     public class ParticleSystem : Component
@@ -383,7 +320,6 @@ namespace UnityEngine
         public void Play() { isPlaying = true; }
         public void Play(bool withChildren) { isPlaying = true; }
         public void Stop() { isPlaying = false; }
-        public void Stop(bool withChildren) { isPlaying = false; }
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior) { isPlaying = false; }
     }
 

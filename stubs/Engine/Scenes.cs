@@ -1,47 +1,16 @@
-// Stand-in for the engine's scenes, Resources and navigation mesh: SceneManager.LoadScene destroys
-// every live GameObject not kept with DontDestroyOnLoad and raises the scene events; there is no
-// navigation mesh, so navigation queries find nothing.
+// Stand-in for the engine's scenes, Resources and navigation mesh: the Scene type (nothing loads
+// scenes); there is no navigation mesh, so navigation queries find nothing.
 using System;
 using System.Collections.Generic;
 
 namespace UnityEngine.SceneManagement
 {
-    public enum LoadSceneMode { Single, Additive }
-
     public struct Scene
     {
         internal Scene(string name, int handle) { this.name = name; this.handle = handle; }
         public string name { get; private set; }
         public int handle { get; private set; }
-        public bool isLoaded { get { return handle != 0; } }
         public bool IsValid() { return handle != 0; }
-    }
-
-    public static class SceneManager
-    {
-        static Scene _active = new Scene("SampleScene", 1);
-        static int _handles = 1;
-
-        public static event Action<Scene, LoadSceneMode> sceneLoaded;
-        public static event Action<Scene> sceneUnloaded;
-        public static event Action<Scene, Scene> activeSceneChanged;
-
-        public static Scene GetActiveScene() { return _active; }
-
-        public static void LoadScene(string sceneName) { LoadScene(sceneName, LoadSceneMode.Single); }
-        public static void LoadScene(string sceneName, LoadSceneMode mode)
-        {
-            Scene old = _active, next = new Scene(sceneName, ++_handles);
-            if (mode == LoadSceneMode.Single)
-            {
-                foreach (GameObject go in GameObject.Live.ToArray())
-                    if (go && go.transform.parent == null && !go._dontDestroy) Object.Destroy(go);
-                sceneUnloaded?.Invoke(old);
-                _active = next;
-            }
-            sceneLoaded?.Invoke(next, mode);
-            if (mode == LoadSceneMode.Single) activeSceneChanged?.Invoke(old, next);
-        }
     }
 }
 

@@ -24,7 +24,6 @@ namespace UnityEngine
         public virtual int height { get { return _height; } set { _height = value; } }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
-        public int anisoLevel { get; set; } = 1;
     }
 
     public class Texture2D : Texture
@@ -53,7 +52,6 @@ namespace UnityEngine
         }
 
         public TextureFormat format { get; private set; }
-        public bool isReadable { get { return true; } }
 
         // New pixels start as opaque-less black (all zero), as the engine's fresh textures are undefined.
         public bool Reinitialize(int width, int height)
@@ -67,19 +65,6 @@ namespace UnityEngine
         public bool Resize(int width, int height) { return Reinitialize(width, height); }
 
         public Color32[] GetPixels32() { return (Color32[])_pixels.Clone(); }
-        public Color[] GetPixels()
-        {
-            var c = new Color[_pixels.Length];
-            for (int i = 0; i < c.Length; i++) c[i] = _pixels[i];
-            return c;
-        }
-        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
-        {
-            var c = new Color[blockWidth * blockHeight];
-            for (int j = 0; j < blockHeight; j++)
-                for (int i = 0; i < blockWidth; i++) c[j * blockWidth + i] = _pixels[(y + j) * _width + x + i];
-            return c;
-        }
         public void SetPixels32(Color32[] colors)
         {
             if (colors.Length != _pixels.Length) throw new ArgumentException("Array size must be at least width*height");
@@ -89,25 +74,6 @@ namespace UnityEngine
         {
             if (colors.Length != _pixels.Length) throw new ArgumentException("Array size must be at least width*height");
             for (int i = 0; i < colors.Length; i++) _pixels[i] = colors[i];
-        }
-        public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors)
-        {
-            for (int j = 0; j < blockHeight; j++)
-                for (int i = 0; i < blockWidth; i++) _pixels[(y + j) * _width + x + i] = colors[j * blockWidth + i];
-        }
-        public Color GetPixel(int x, int y)
-        {
-            x = Math.Max(0, Math.Min(_width - 1, x));
-            y = Math.Max(0, Math.Min(_height - 1, y));
-            return _pixels[y * _width + x];
-        }
-        public void SetPixel(int x, int y, Color color)
-        {
-            if (x >= 0 && y >= 0 && x < _width && y < _height) _pixels[y * _width + x] = color;
-        }
-        public Color GetPixelBilinear(float u, float v)
-        {
-            return GetPixel((int)(u * _width), (int)(v * _height));
         }
 
         public void Apply() { }
@@ -121,12 +87,6 @@ namespace UnityEngine
             for (int i = 0; i < _pixels.Length; i++) _pixels[i] = new Color32(data[i * 4], data[i * 4 + 1], data[i * 4 + 2], data[i * 4 + 3]);
         }
         public void LoadRawTextureData(Unity.Collections.NativeArray<byte> data) { LoadRawTextureData(data.ToArray()); }
-        public byte[] GetRawTextureData()
-        {
-            var data = new byte[_pixels.Length * 4];
-            for (int i = 0; i < _pixels.Length; i++) { Color32 c = _pixels[i]; data[i * 4] = c.r; data[i * 4 + 1] = c.g; data[i * 4 + 2] = c.b; data[i * 4 + 3] = c.a; }
-            return data;
-        }
 
         // Reads from RenderTexture.active: what was blitted into it, or black where nothing was drawn.
         public void ReadPixels(Rect source, int destX, int destY) { ReadPixels(source, destX, destY, true); }
@@ -172,13 +132,8 @@ namespace UnityEngine
 
         public RenderTextureDescriptor descriptor { get; private set; }
         public int depth { get { return descriptor.depthBufferBits; } }
-        public int antiAliasing { get; set; } = 1;
-        public bool IsCreated() { return _pixels != null; }
         public bool Create() { if (_pixels == null) _pixels = new Color32[_width * _height]; return true; }
         public void Release() { _pixels = null; }
-
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0) { return new RenderTexture(width, height, depthBuffer); }
-        public static void ReleaseTemporary(RenderTexture temp) { temp?.Release(); }
 
         // Graphics.Blit: nearest-pixel copy of a source that holds pixels.
         internal void CopyFrom(Texture source)
@@ -195,7 +150,6 @@ namespace UnityEngine
     {
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        public Rect textureRect { get { return rect; } }
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; }
         public Vector4 border { get; private set; }
@@ -427,7 +381,6 @@ namespace Unity.Collections
         readonly T[] _items;
         public NativeArray(T[] array) { _items = (T[])array.Clone(); }
         public int Length { get { return _items?.Length ?? 0; } }
-        public bool IsCreated { get { return _items != null; } }
         public T this[int index] { get { return _items[index]; } set { _items[index] = value; } }
         public void CopyTo(T[] array) { Array.Copy(_items, array, Length); }
         public T[] ToArray() { return (T[])_items.Clone(); }

@@ -145,7 +145,6 @@ namespace TMPro
         }
 
         public float preferredWidth { get { return Measure(_text, 0f).x; } }
-        public float preferredHeight { get { return Measure(_text, 0f).y; } }
 
         public Vector2 GetPreferredValues(string text) { return Measure(text, 0f); }
         // With wrapping on, a width above zero wraps the lines at it; the height is not a limit.

@@ -1,7 +1,6 @@
 // Stand-in for the engine's UnityEvent (used by the UI's onClick, onEndEdit and event triggers, and
 // by game events): listeners that Invoke calls in the order they were added. Persistent
-// listeners, which a scene would hold, are added with the stand-in AddPersistentListener and
-// report their target object.
+// listeners, which a scene would hold, report their target object (the stand-in has none).
 using System.Collections.Generic;
 
 namespace UnityEngine.Events
@@ -22,15 +21,7 @@ namespace UnityEngine.Events
         readonly List<UnityAction> _listeners = new List<UnityAction>();
 
         public void AddListener(UnityAction call) { _listeners.Add(call); }
-        public void RemoveAllListeners() { _listeners.Clear(); }
         public void Invoke() { foreach (UnityAction call in _listeners.ToArray()) call(); }
-
-        // Stand-in: a listener as a scene would save it, on the object the method belongs to.
-        public void AddPersistentListener(UnityAction call)
-        {
-            _listeners.Add(call);
-            _persistentTargets.Add(call.Target as Object);
-        }
     }
 
     public class UnityEvent<T0> : UnityEventBase
@@ -38,14 +29,6 @@ namespace UnityEngine.Events
         readonly List<UnityAction<T0>> _listeners = new List<UnityAction<T0>>();
 
         public void AddListener(UnityAction<T0> call) { _listeners.Add(call); }
-        public void RemoveAllListeners() { _listeners.Clear(); }
         public void Invoke(T0 arg0) { foreach (UnityAction<T0> call in _listeners.ToArray()) call(arg0); }
-
-        // Stand-in: a listener as a scene would save it, on the object the method belongs to.
-        public void AddPersistentListener(UnityAction<T0> call)
-        {
-            _listeners.Add(call);
-            _persistentTargets.Add(call.Target as Object);
-        }
     }
 }

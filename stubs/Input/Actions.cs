@@ -33,7 +33,6 @@ namespace UnityEngine.InputSystem
         public bool enabled { get; private set; }
         public InputActionPhase phase { get { return !enabled ? InputActionPhase.Disabled : IsPressed() ? InputActionPhase.Performed : InputActionPhase.Waiting; } }
         public IReadOnlyList<InputBinding> bindings { get { return _bindings; } }
-        public InputActionMap actionMap { get; internal set; }
 
         public event Action<CallbackContext> started;
         public event Action<CallbackContext> performed;
@@ -76,16 +75,6 @@ namespace UnityEngine.InputSystem
             foreach (ButtonControl c in Controls()) if (c.wasPressedThisFrame) return true;
             return false;
         }
-
-        public bool WasReleasedThisFrame()
-        {
-            if (!enabled) return false;
-            if (_selfReleasedNow) return true;
-            foreach (ButtonControl c in Controls()) if (c.wasReleasedThisFrame) return true;
-            return false;
-        }
-
-        public bool triggered { get { return WasPressedThisFrame(); } }
 
         public TValue ReadValue<TValue>() where TValue : struct
         {
@@ -161,7 +150,6 @@ namespace UnityEngine.InputSystem
             public bool performed { get { return _phase == InputActionPhase.Performed; } }
             public bool canceled { get { return _phase == InputActionPhase.Canceled; } }
             public TValue ReadValue<TValue>() where TValue : struct { return _action.ReadValue<TValue>(); }
-            public bool ReadValueAsButton() { return _action.IsPressed(); }
         }
     }
 
@@ -173,13 +161,6 @@ namespace UnityEngine.InputSystem
         public IReadOnlyList<InputAction> actions { get { return _actions; } }
 
         public InputActionMap(string name = null) { this.name = name; }
-
-        public InputAction AddAction(string name, InputActionType type = InputActionType.Value, string binding = null)
-        {
-            var action = new InputAction(name, type, binding) { actionMap = this };
-            _actions.Add(action);
-            return action;
-        }
 
         public InputAction FindAction(string nameOrId, bool throwIfNotFound = false)
         {
@@ -196,15 +177,6 @@ namespace UnityEngine.InputSystem
     public class InputActionAsset : ScriptableObject
     {
         readonly List<InputActionMap> _maps = new List<InputActionMap>();
-
-        public IReadOnlyList<InputActionMap> actionMaps { get { return _maps; } }
-
-        public InputActionMap AddActionMap(string name)
-        {
-            var map = new InputActionMap(name);
-            _maps.Add(map);
-            return map;
-        }
 
         // "Map/Action" or a bare action name, as the input system accepts.
         public InputAction FindAction(string actionNameOrId, bool throwIfNotFound = false)

@@ -43,7 +43,6 @@ namespace UnityEngine.InputSystem
 
         public bool isPressed { get { return _down; } }
         public bool wasPressedThisFrame { get { return _pressedNow; } }
-        public bool wasReleasedThisFrame { get { return _releasedNow; } }
         public override float ReadValue() { return _down ? 1f : 0f; }
 
         // Stand-in: the control goes down this frame and stays held until Release.
@@ -71,7 +70,6 @@ namespace UnityEngine.InputSystem
 
     public class KeyControl : ButtonControl
     {
-        public Key keyCode { get; internal set; }
     }
 
     public class Vector2Control : InputControl<Vector2>
@@ -105,7 +103,7 @@ namespace UnityEngine.InputSystem
                 n = n.StartsWith("Digit") ? n.Substring(5) : char.ToLowerInvariant(n[0]) + n.Substring(1);
                 string shown = key.ToString();
                 if (shown.StartsWith("Digit")) shown = shown.Substring(5);
-                var control = new KeyControl { name = n, displayName = shown, keyCode = key, device = this };
+                var control = new KeyControl { name = n, displayName = shown, device = this };
                 _keys[key] = control;
                 _byName[n] = control;
             }

@@ -56,11 +56,6 @@ namespace UnityEngine.InputSystem
             action.ApplyBindingOverride(bindingIndex, null);
         }
 
-        public static void RemoveAllBindingOverrides(this InputAction action)
-        {
-            for (int i = 0; i < action.bindings.Count; i++) action.ApplyBindingOverride(i, null);
-        }
-
         // Every binding's control shown by name, joined by " | " as the input system does.
         public static string GetBindingDisplayString(this InputAction action)
         {
@@ -101,7 +96,6 @@ namespace UnityEngine.InputSystem
             public bool completed { get; private set; }
             public bool canceled { get; private set; }
             public InputAction action { get { return _action; } }
-            public InputControl selectedControl { get; private set; }
 
             internal RebindingOperation(InputAction action, int index)
             {
@@ -146,7 +140,6 @@ namespace UnityEngine.InputSystem
                     if (Matches(cancel, path)) { Cancel(); return; }
                 foreach (string excluded in _excluded)
                     if (Matches(excluded, path)) return;
-                selectedControl = control;
                 _action.ApplyBindingOverride(_index, path);
                 completed = true;
                 Running.Remove(this);
