@@ -1,5 +1,6 @@
 // Stand-in for the engine's scenes, Resources and navigation mesh: the Scene type (nothing loads
-// scenes); there is no navigation mesh, so navigation queries find nothing.
+// scenes); there is no navigation mesh, so navigation queries find nothing unless a test turns
+// on StandInFloor (every point is floor, a path is a straight line).
 using System;
 using System.Collections.Generic;
 
