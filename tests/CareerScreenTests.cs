@@ -56,7 +56,6 @@ public class CareerScreenTests
     {
         Game.InOrbit();
         if (CareerScreen.IsOpen) CareerScreen.CloseImmediate();
-        var menu = Game.QuickMenu();
         var files = Host.Players.Select(record => (record, json: JsonUtility.ToJson(record))).ToList();
         int was = Host.Run.Mode;
         foreach (var record in Host.Players) { record.Offer.Clear(); record.Waiting = record.PerkPicks = 0; }
@@ -66,7 +65,7 @@ public class CareerScreenTests
         return () =>
         {
             CareerScreen.CloseImmediate();
-            menu();
+            Game.CloseScreens();
             Host.Run.Mode = was;
             foreach (var (record, json) in files) JsonUtility.FromJsonOverwrite(json, record);
             Host.Broadcast();

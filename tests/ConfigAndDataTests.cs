@@ -72,7 +72,6 @@ public class ConfigAndDataTests
     public void SevenKeysAndASecondKeyThatWorks()
     {
         Game.InOrbit();
-        var undo = Game.QuickMenu();
         var keys = Plugin.Keys;
         Assert.Equal(new[] { "K", "P", "Q", "X", "R", "M", "F7" },
             new[] { keys.CareerScreen, keys.CrewList, keys.Skill, keys.Mayday, keys.Ready, keys.Menu, keys.QuickClip }
@@ -96,7 +95,7 @@ public class ConfigAndDataTests
         }
         finally
         {
-            undo();
+            Game.CloseScreens();
             KeyRebind.Start(keys.CareerScreen, 1, null);
             Game.Press(Key.Delete);
         }

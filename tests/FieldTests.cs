@@ -131,7 +131,6 @@ public class FieldTests
     {
         using var own = new Own().Perk(0, "guardian_ghost");
         var (ada, bo) = (Game.Players[0], Game.Players[1]);
-        var close = Game.QuickMenu();
         Lobby.Land();
         try
         {
@@ -147,7 +146,7 @@ public class FieldTests
         finally
         {
             ada.spectatedPlayerScript = null;
-            close();
+            Game.CloseScreens();
         }
     }
 

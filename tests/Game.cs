@@ -52,9 +52,6 @@ internal static class Game
         CloseScreens();
     }
 
-    /// <summary>The returned action closes the career screen and the quick menu.</summary>
-    internal static Action QuickMenu() => CloseScreens;
-
     /// <summary>An ask from another client's machine, written as the mod writes one.</summary>
     internal static void AskFrom(ulong client, Ask ask) => Unity.Netcode.NetworkManager.Singleton.CustomMessagingManager
         .ReceiveFrom(client, Net.AskMessage, Net.TestPack(JsonUtility.ToJson(ask)));

@@ -106,7 +106,6 @@ public class CrewListTests
         var local = Game.Players[0];
         var me = Host.Find(Client.Me.Id);
         if (me.Department == "") { me.Department = "Medic"; Host.Broadcast(); }
-        if (local.quickMenuManager == null) local.quickMenuManager = new GameObject("QuickMenu").AddComponent<QuickMenuManager>();
         if (CareerScreen.IsOpen) CareerScreen.CloseImmediate();
         if (ClipReel.IsOpen) ClipReel.HideLocal();
         local.quickMenuManager.isMenuOpen = false;

@@ -169,7 +169,6 @@ public class RunAndNetTests
     public void OtherModsActThroughRpgApi()
     {
         Game.InOrbit();
-        var undo = Game.QuickMenu();
         RpgApi.AddBusyGate(() => _busy);
         _busy = true;
         try
@@ -184,7 +183,7 @@ public class RunAndNetTests
         finally
         {
             _busy = false;
-            undo();
+            Game.CloseScreens();
         }
 
         RpgApi.AddXpFactor(() => _xpFactor);
