@@ -450,6 +450,8 @@ internal static partial class CareerScreen
     {
         if (Records.Notice == null) return;
         _showNotice = true;
+        // A fired player gets no debrief (Client.Tick skips it), so a report still pending gives way.
+        _debriefPending = false;
         _tab = Tab.Today;
         _reportsView = View.Log;
         if (!_open)

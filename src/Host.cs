@@ -249,7 +249,7 @@ namespace BrariDex
             if (!InOrbit) return "BUY IN ORBIT";
 
             // Department nodes need that department, shared nodes anyone may buy.
-            if (node.Branch != "Shared" && node.Branch != record.Department
+            if (node.Branch != "Shared" && !Tree.Offers(node, record.Department)
                 && !Tree.CanBorrow(record, node))
             {
                 if (record.Department == "") return "PICK A DEPARTMENT";
@@ -327,7 +327,7 @@ namespace BrariDex
                 var node = Tree.Get(level.Node);
                 // Takes the old department's nodes, plus borrowed ones when leaving Unemployed.
                 // Shared nodes are kept.
-                if (node == null || (node.Branch != old && !(old == "Unemployed" && Tree.Borrowed(node)))) return false;
+                if (node == null || (!Tree.Offers(node, old) && !(old == "Unemployed" && Tree.Borrowed(node)))) return false;
                 record.Points += level.Spent;
                 if (node.IsLgu && level.Levels > 0)
                     grants.Add(new Grant { Upgrade = node.Upgrade, Levels = -level.Levels });
@@ -447,7 +447,7 @@ namespace BrariDex
                 {
                     bool locked = node.Requires != null && record.LevelOf(node.Requires) <= 0;
                     // Someone else's department passive is offered while the file can borrow it.
-                    if (node.Branch != "Shared" && node.Branch != record.Department)
+                    if (node.Branch != "Shared" && !Tree.Offers(node, record.Department))
                     {
                         // Other departments offer only unlocked, borrowable passives, at weight 4.
                         // Their upgrades never come in.

@@ -581,7 +581,7 @@ namespace BrariDex
             Plugin.Log.LogInfo(string.Format("PhotoShare: {0} shared binary clip ({1} KB total{2}{3})", shared.Name, packet.Length / 1024, clip != null ? string.Format(", {0}f@{1}fps", shared.Frames, shared.Fps) : "", audio != null ? string.Format(", audio {0} KB", audio.Length / 1024) : ""));
             Net.PassPhotoBin(packet, sender);
             // The host is also a player - it receives its own share here.
-            if (sender != 0ul)
+            if (sender != 0ul && Settings.CrewPhotos.Value)
             { ReceiveParsed(shared, jpg, clip, audio); }
         }
 

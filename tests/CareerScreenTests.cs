@@ -288,6 +288,30 @@ public class CareerScreenTests
         finally { undo(); }
     }
 
+    // On the firing day the debrief is skipped, and the notice, not the stale report, opens.
+    [Fact]
+    public void AFiredPlayerSeesTheNoticeNotADebrief()
+    {
+        var undo = Setup();
+        bool after = Settings.OpenAfterDay.Value;
+        try
+        {
+            int from = ManualLogSource.Lines.Count;
+            Settings.OpenAfterDay.Value = true;
+            TimeOfDay.Instance.timeUntilDeadline = 0f;              // the deadline, quota not met
+            Lobby.Land();
+            Lobby.EndDay();
+            Frames.Run(300, 0.05f);
+            Assert.False(CareerScreen.IsOpen);
+            Lobby.Round.ResetShip();
+            Frames.Run(200);
+            Assert.True(CareerScreen.OnNotice);
+            Sees("TERMINATION NOTICE");
+            Assert.False(Logged(from, "Career screen: debrief from level"));
+        }
+        finally { Settings.OpenAfterDay.Value = after; TimeOfDay.Instance.timeUntilDeadline = 3000f; undo(); }
+    }
+
     [Fact]
     public void CareerFileBadgesAndNewAchievementsSeen()
     {

@@ -162,6 +162,30 @@ public class RunAndNetTests
         Assert.Equal(3, SentSince(sent, Net.PhotoBinMessage).Count(message => message.Targets.SequenceEqual(new ulong[] { 2 })));
     }
 
+    // With "Receive crew clips" off the host still relays a crewmate's share, but keeps none.
+    [Fact]
+    public void WithCrewPhotosOffTheHostRelaysAShareAndKeepsNone()
+    {
+        Game.InOrbit();
+        PhotoShare.Clear();
+        var serialize = typeof(PhotoShare).GetMethod("SerializeBin", BindingFlags.Static | BindingFlags.NonPublic);
+        var payload = (byte[])serialize.Invoke(null, new object[] { new SharedPhoto { Moon = "Vow", Clock = "9:00", Why = "", Name = "" }, new byte[] { 255, 216, 1, 2 }, null, null });
+        int sent = CustomMessagingManager.Sent.Count;
+        Net.PassPhotoBin(payload, 2);
+        Frames.Run(60);
+        var chunks = SentSince(sent, Net.PhotoBinMessage);
+        Settings.CrewPhotos.Value = false;
+        try
+        {
+            int logged = ManualLogSource.Lines.Count;
+            foreach (var chunk in chunks) Messages.ReceiveFrom(2, Net.PhotoBinMessage, chunk.Bytes);
+            Frames.Run(60);
+            Assert.Contains(ManualLogSource.Lines.Skip(logged), line => line.Contains("PhotoShare: Cy shared binary clip"));
+            Assert.Empty(PhotoShare.Crew);
+        }
+        finally { Settings.CrewPhotos.Value = true; PhotoShare.Clear(); }
+    }
+
     private static float _xpFactor = 1f, _waitFactor = 1f;
     private static bool _busy;
 

@@ -115,6 +115,32 @@ public class TreeTests
         Restore();
     }
 
+    // A passive shared through Also is its other departments' own: bought, dealt and given back.
+    [Fact]
+    public void SharedPassivesBelongToEveryDepartmentOfferedThem()
+    {
+        Mode(0);
+        var ada = File(0);
+        ada.Department = "Hauler";
+        Assert.Null(Ask("buy", "stun_hits"));
+        int points = ada.Points;
+        Assert.Null(Ask("dept", department: "Medic"));
+        Assert.Equal(0, ada.LevelOf("stun_hits"));
+        Assert.True(ada.Points > points);
+
+        // A Scout with everything else owned is dealt the two passives shared with Scout.
+        Mode(2);
+        ada.Department = "Scout";
+        ada.Nodes.AddRange(Tree.Nodes.Where(node => node.Id != "loot_sense" && node.Id != "lockpick")
+            .Select(node => new NodeLevel { Node = node.Id, Levels = 99 }));
+        ada.Perks.AddRange(Perks.All.Select(perk => perk.Id));
+        ada.Waiting = 1;
+        Host.SyncPlayers();
+        Assert.Equal(new[] { "lockpick", "loot_sense" }, ada.Offer.Select(card => card.Id).OrderBy(id => id));
+        ada.Perks.Clear();
+        Restore();
+    }
+
     [Fact]
     public void DraftHandsArePickedAndRerolled()
     {
