@@ -42,6 +42,8 @@ namespace BrariDex.Example
             ship.AddComponent<NetworkObject>().Spawn();
             Round = ship.AddComponent<StartOfRound>();
             Round.elevatorTransform = ship.transform;
+            ship.AddComponent<ElevatorAnimationEvents>();
+            Ship(ship.transform);
             Players = new PlayerControllerB[names.Length];
             Round.gameStats.allPlayerStats = new PlayerStats[names.Length];
             for (int i = 0; i < names.Length; i++)
@@ -60,8 +62,50 @@ namespace BrariDex.Example
             }
             Round.allPlayerScripts = Players;
             Round.localPlayerController = game.localPlayerController = Players[0];
+            Round.activeCamera = Players[0].gameplayCamera;
+            Players[0].gameplayCamera.gameObject.AddComponent<AudioListener>();   // the local player hears
             // The ship's Start runs on the next frame, as the engine does.
             Frames.Run(5);
+        }
+
+        // The ship's scene around the round: the ship and its inner room (triggers on the
+        // Ignore Raycast layer, the floor at 0), the lever, the teleporter with its button, the
+        // terminal with its screen, the spectate camera, and the moon it is routed to.
+        static void Ship(Transform ship)
+        {
+            Round.shipBounds = Room("ShipBounds", ship, new Vector3(14f, 8f, 26f));
+            Round.shipInnerRoomBounds = Room("ShipInnerRoom", ship, new Vector3(10f, 5f, 16f));
+            var lever = Part("StartGameLever", ship).AddComponent<StartMatchLever>();
+            lever.triggerScript = lever.gameObject.AddComponent<InteractTrigger>();
+            var teleporter = Part("Teleporter", ship).AddComponent<ShipTeleporter>();
+            teleporter.teleporterPosition = teleporter.transform;
+            teleporter.buttonTrigger = Part("TeleportButton", teleporter.transform).AddComponent<InteractTrigger>();
+            var terminal = Part("Terminal", ship).AddComponent<Terminal>();
+            terminal.terminalAudio = terminal.gameObject.AddComponent<AudioSource>();
+            terminal.screenText = Part("Screen", terminal.transform).AddComponent<TMPro.TMP_InputField>();
+            terminal.screenText.textComponent = Part("Text", terminal.screenText.transform).AddComponent<TMPro.TextMeshProUGUI>();
+            terminal.screenText.textComponent.color = new Color(0.05f, 0.95f, 0.15f);   // the screen's green
+            Round.spectateCamera = Part("SpectateCamera", ship).AddComponent<Camera>();
+            Round.currentLevel = ScriptableObject.CreateInstance<SelectableLevel>();
+            Round.currentLevel.PlanetName = "41 Experimentation";
+        }
+
+        static GameObject Part(string name, Transform parent)
+        {
+            var part = new GameObject(name);
+            part.transform.SetParent(parent, false);
+            return part;
+        }
+
+        static BoxCollider Room(string name, Transform ship, Vector3 size)
+        {
+            var room = Part(name, ship);
+            room.layer = 2;
+            var box = room.AddComponent<BoxCollider>();
+            box.isTrigger = true;
+            box.size = size;
+            box.center = new Vector3(0f, size.y / 2f, 0f);
+            return box;
         }
 
         // The ship lands: the game's StartGame, then the crew steps out.
@@ -70,17 +114,18 @@ namespace BrariDex.Example
             Round.StartGame();
             Round.inShipPhase = false;
             Round.shipHasLanded = true;
-            foreach (var player in Players) player.isInHangarShipRoom = false;
+            foreach (var player in Players) player.isInHangarShipRoom = player.isInElevator = false;
             Frames.Run(30);
         }
 
-        // The crew back aboard, the ship leaves, the day ends (notes written) and the ship is in
-        // orbit again for the given frames.
+        // The crew back aboard, the ship leaves and lifts off, the day ends (notes written) and the
+        // ship is in orbit again for the given frames.
         public static void EndDay(int frames = 120)
         {
-            foreach (var player in Players) player.isInHangarShipRoom = true;
+            foreach (var player in Players) player.isInHangarShipRoom = player.isInElevator = true;
             foreach (var stats in Round.gameStats.allPlayerStats) stats.isActivePlayer = true;
             Round.ShipLeave();
+            Round.GetComponent<ElevatorAnimationEvents>().ElevatorFullyRunning();
             Round.WritePlayerNotes();
             Round.inShipPhase = true;
             Round.shipHasLanded = false;

@@ -17,21 +17,14 @@ public class ClipTests
     static string ClipFolder => Path.Combine(Application.persistentDataPath, "BrariDex", "clips");
     static string CareerJson => File.ReadAllText(Path.Combine(Application.persistentDataPath, "BrariDex", "career.json"));
 
-    /// <summary>What the game gives a session: the helmet camera rendering into a texture (a
-    /// gradient here), the audio listener beside it and a sound playing (a 440 Hz tone).</summary>
+    /// <summary>What the helmet camera sees (a gradient here) and a sound playing near the
+    /// listener (a 440 Hz tone).</summary>
     internal static void Scene()
     {
-        if (Ada.gameplayCamera != null && Ada.gameplayCamera.targetTexture != null) return;
-        var eye = GameObject.Find("Main Camera");               // an earlier Scene()'s, when another test put its own camera (no picture) on Ada
-        if (eye != null) { Ada.gameplayCamera = eye.GetComponent<Camera>(); return; }
-        eye = new GameObject("Main Camera");
-        var camera = eye.AddComponent<Camera>();
-        camera.targetTexture = new RenderTexture(860, 520, 24);
+        if (GameObject.Find("Ship hum") != null) return;
         var picture = new Texture2D(86, 52);
         picture.SetPixels32(Enumerable.Range(0, 86 * 52).Select(i => new Color32((byte)(i % 86 * 3), (byte)(i / 86 * 4), 90, 255)).ToArray());
-        Graphics.Blit(picture, camera.targetTexture);
-        Ada.gameplayCamera = camera;
-        eye.AddComponent<AudioListener>();
+        Graphics.Blit(picture, Ada.gameplayCamera.targetTexture);
         var tone = AudioClip.Create("tone", 48000, 1, 48000, false);
         tone.SetData(Enumerable.Range(0, 48000).Select(i => 0.5f * Mathf.Sin(i * 2f * Mathf.PI * 440f / 48000f)).ToArray(), 0);
         var source = new GameObject("Ship hum").AddComponent<AudioSource>();
@@ -258,7 +251,6 @@ public class ClipTests
     {
         Game.Start();
         var round = Lobby.Round;
-        round.spectateCamera ??= new GameObject("Spectate Camera").AddComponent<Camera>();
         var spectate = round.spectateCamera.transform;
         var seen = new System.Collections.Generic.Dictionary<DeathCamMode, Vector3>();
         foreach (var mode in new[] { DeathCamMode.FirstPerson, DeathCamMode.ThirdPerson, DeathCamMode.Vanilla })
@@ -273,7 +265,7 @@ public class ClipTests
             Settle(Career.Data.Photos.Last());
         }
         Settings.DeathCamera.Value = DeathCamMode.FirstPerson;
-        Ada.gameplayCamera.transform.position = Vector3.zero;   // back where Scene() put it
+        Ada.gameplayCamera.transform.localPosition = Vector3.zero;   // back at the eye
         Game.InOrbit();
         Assert.Equal(new Vector3(10, 2, 0), seen[DeathCamMode.FirstPerson]);
         Assert.Equal(1.6f, seen[DeathCamMode.ThirdPerson].y - Ada.deadBody.transform.position.y, 3);
@@ -349,7 +341,6 @@ public class ClipTests
             foreach (var chunk in Unity.Netcode.CustomMessagingManager.Sent.Skip(sent).Where(m => m.Name == Net.PhotoBinMessage).ToList())
                 Unity.Netcode.NetworkManager.Singleton.CustomMessagingManager.ReceiveFrom(1, Net.PhotoBinMessage, chunk.Bytes);  // Bo's daily clip comes in the same way
             sent = Unity.Netcode.CustomMessagingManager.Sent.Count;
-            Lobby.Round.gameStats.daysSpent++;                  // the game counts the day as the ship leaves
             TimeOfDay.Instance.timeUntilDeadline = 1000f;       // not the firing day
             Lobby.EndDay();
             for (int i = 0; i < 1200 && !ClipReel.IsOpen; i++) Frames.Step();
@@ -380,7 +371,6 @@ public class ClipTests
         }
         finally
         {
-            Lobby.Round.gameStats.daysSpent--;
             TimeOfDay.Instance.timeUntilDeadline = deadline;
             PhotoShare.Clear();
             Game.InOrbit();

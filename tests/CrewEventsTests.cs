@@ -52,7 +52,7 @@ public class CrewEventsTests
         Frames.Run(6, 1f);   // the host's orbit state goes out every five seconds
     }
 
-    static void LiftOff() => new GameObject("Elevator").AddComponent<ElevatorAnimationEvents>().ElevatorFullyRunning();
+    static void LiftOff() => Lobby.Round.GetComponent<ElevatorAnimationEvents>().ElevatorFullyRunning();
 
     /// <summary>The plaque looks for its wall once per ship; this makes it look again.</summary>
     static void PlaqueSearchesAgain() =>
@@ -67,8 +67,6 @@ public class CrewEventsTests
         int log = ManualLogSource.Lines.Count;
         var round = Lobby.Round;
         // A wall (layer 8) just behind the item charger, off the room's middle.
-        round.shipInnerRoomBounds = new GameObject("Ship room").AddComponent<BoxCollider>();
-        round.collidersAndRoomMask = 1 << 8;
         var charger = new GameObject("Charger").AddComponent<ItemCharger>();
         charger.transform.position = new Vector3(3f, 0f, 0f);
         var wall = new GameObject("Wall") { layer = 8 }.AddComponent<BoxCollider>();
@@ -107,10 +105,8 @@ public class CrewEventsTests
         finally
         {
             Lobby.Round.gameStats.allPlayerStats[0].profitable = 0;
-            foreach (var thing in new Component[] { round.shipInnerRoomBounds, charger, wall, round.elevatorTransform.Find("BrariDex Plaque") })
+            foreach (var thing in new Component[] { charger, wall, round.elevatorTransform.Find("BrariDex Plaque") })
                 if (thing != null) Object.Destroy(thing.gameObject);
-            round.shipInnerRoomBounds = null;
-            round.collidersAndRoomMask = 0;
             PlaqueSearchesAgain();
             Back();
         }
@@ -274,10 +270,7 @@ public class CrewEventsTests
     public void ReadyKeyBadgesRosterAndTheLeverHeldUntilAllAreReady()
     {
         Back();
-        var lever = new GameObject("Lever").AddComponent<StartMatchLever>();
-        lever.triggerScript = lever.gameObject.AddComponent<InteractTrigger>();
-        var camera = Ada.gameplayCamera;
-        Ada.gameplayCamera = new GameObject("Ada camera").AddComponent<Camera>();
+        var lever = Object.FindObjectOfType<StartMatchLever>();
         Ada.gameplayCamera.transform.position = new Vector3(0, 0, -5);
         int log = ManualLogSource.Lines.Count;
         try
@@ -303,9 +296,7 @@ public class CrewEventsTests
         }
         finally
         {
-            Object.Destroy(lever.gameObject);
-            Object.Destroy(Ada.gameplayCamera.gameObject);
-            Ada.gameplayCamera = camera;
+            Ada.gameplayCamera.transform.localPosition = Vector3.zero;
             Back();
         }
     }

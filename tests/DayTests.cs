@@ -170,8 +170,6 @@ public class DayTests
     public void BodiesCarriedHomePayOnce()
     {
         Game.InOrbit();
-        var round = Lobby.Round;
-        round.shipInnerRoomBounds = new GameObject("Ship room").AddComponent<BoxCollider>();
         Lobby.Land();
         Game.Players[2].DamagePlayer(200, causeOfDeath: CauseOfDeath.Mauling);
         var body = Game.Players[2].deadBody;
@@ -187,7 +185,6 @@ public class DayTests
         Assert.Contains(Host.Run.Log, entry => entry.Text == "BO brought CY's body home");
         Lobby.EndDay();
         Assert.True(XpOf(Today, 1, "Bodies brought back") > 0);
-        round.shipInnerRoomBounds = null;
         Game.InOrbit();
     }
 
@@ -305,8 +302,6 @@ public class DayTests
     public void RecordsKeepTheDayFactsAndBeatRecordsFromDayFour()
     {
         Game.InOrbit();
-        Lobby.Round.currentLevel = ScriptableObject.CreateInstance<SelectableLevel>();
-        Lobby.Round.currentLevel.PlanetName = "41 Experimentation";
         Career.Add(data => { data.DaysWorked = 3; data.BestItemValue = 50; data.BestItem = "Cup"; });
         int days = Career.Data.Moons.Find(moon => moon.Name == "EXPERIMENTATION")?.Days ?? 0;
         Lobby.Land();
@@ -324,7 +319,6 @@ public class DayTests
         Assert.Contains(Career.Data.Deaths, tally => tally.Key == "Blast");
         Assert.True(Records.Beats.Exists(beat => beat.Label == "BEST ITEM GOLD BAR" && beat.Old == 50 && beat.New == 210),
             string.Join(", ", Records.Beats.Select(beat => beat.Label + " " + beat.Old + " " + beat.New)));
-        Lobby.Round.currentLevel = null;
         Game.InOrbit();
     }
 
@@ -382,7 +376,7 @@ public class DayTests
         Assert.Equal("line <noparse><</noparse>b>0<noparse><</noparse>/b>" + new string('x', 107), Host.Run.Log[0].Text);
         Host.AddLog("death", null, "BO died (MAULING)");
         Assert.Single(Host.Run.Log);    // the busy day folds into one line
-        Assert.Matches(@"^Day \d+: 401 lines filed \(1 death, 0 awards\)$", Host.Run.Log[0].Text);
+        Assert.Matches(@"^Day \d+ on EXPERIMENTATION: 401 lines filed \(1 death, 0 awards\)$", Host.Run.Log[0].Text);
 
         var log = Enumerable.Range(1, 401).Select(id => new LogEntry { Id = id, Day = id }).ToList();
         ShipLog.Fold(log, 400);

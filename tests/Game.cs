@@ -29,6 +29,7 @@ internal static class Game
     /// <summary>The player closes whatever screen the mod opened over the quick menu.</summary>
     internal static void CloseScreens()
     {
+        if (ClipReel.IsOpen) Press(UnityEngine.InputSystem.Key.Escape);
         if (CareerScreen.IsOpen) CareerScreen.Close();
         Frames.Run(30);
         Players[0].quickMenuManager.isMenuOpen = false;

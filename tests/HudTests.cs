@@ -78,10 +78,7 @@ public class HudRuleTests
     {
         Game.InOrbit();
         Color was = Ui.Main;
-        var terminal = new GameObject("Terminal").AddComponent<Terminal>();
-        terminal.screenText = new GameObject("Screen").AddComponent<TMPro.TMP_InputField>();
-        terminal.screenText.textComponent = new GameObject("Text").AddComponent<TextMeshProUGUI>();
-        terminal.screenText.textComponent.color = was;
+        var terminal = Object.FindObjectOfType<Terminal>();
         try
         {
             Frames.Run(70);
@@ -93,7 +90,7 @@ public class HudRuleTests
             Frames.Run(70);
             Assert.Equal(was, Ui.Main);
         }
-        finally { Object.Destroy(terminal.gameObject); Frames.Run(2); }
+        finally { terminal.screenText.textComponent.color = was; }
     }
 }
 
@@ -269,30 +266,11 @@ public class GuideTests
 
 public class ExtraSlotsTests
 {
-    // The game's hotbar: four frames, each with its icon.
-    private static void Hotbar()
-    {
-        var hud = HUDManager.Instance;
-        if (hud.itemSlotIconFrames.Length > 0) return;
-        var bar = new GameObject("Inventory");
-        hud.itemSlotIconFrames = new Image[4];
-        hud.itemSlotIcons = new Image[4];
-        for (int i = 0; i < 4; i++)
-        {
-            hud.itemSlotIconFrames[i] = new GameObject("Slot" + i).AddComponent<Image>();
-            hud.itemSlotIconFrames[i].transform.SetParent(bar.transform);
-            hud.itemSlotIconFrames[i].rectTransform.anchoredPosition = new Vector2(50 * i, 0);
-            hud.itemSlotIcons[i] = new GameObject("Icon").AddComponent<Image>();
-            hud.itemSlotIcons[i].transform.SetParent(hud.itemSlotIconFrames[i].transform);
-        }
-    }
-
     [Fact]
     public void CargoShortsAndHolsterAddSlotsFramesAndKeys()
     {
         Game.InOrbit();
         CrewListTests.QuickMenu();
-        Hotbar();
         var ada = Game.Players[0];
         try
         {

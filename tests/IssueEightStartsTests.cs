@@ -59,16 +59,12 @@ public class IssueEightStartsTests
         Game.InOrbit();
         Frames.Run(200); // past any earlier ping's wait and the new employee's prompt
         CareerScreen.CloseImmediate();
-        var ada = Game.Players[0];
-        ada.gameplayCamera = new GameObject("Ada's camera").AddComponent<Camera>();
         HudLane.Status("BEFORE");
         UnityEngine.Object.Destroy(GameObject.Find("BrariDex HUD Events")); // the scene went away
         Plugin.Keys.Skill.Press();
         Frames.Step();
         Plugin.Keys.Skill.Release();
         Frames.Step();
-        UnityEngine.Object.Destroy(ada.gameplayCamera.gameObject);
-        ada.gameplayCamera = null;
         var hud = GameObject.Find("BrariDex HUD Events");
         Assert.NotNull(hud);
         Assert.Contains(hud.GetComponentsInChildren<TextMeshProUGUI>(true), text => text.text.StartsWith("PING") && text.text.Contains("NOTHING WITHIN"));

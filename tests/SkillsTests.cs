@@ -22,11 +22,6 @@ public class SkillsTests
     static void Look(PlayerControllerB player, Vector3 at, Vector3 from = default)
     {
         player.transform.position = from;
-        if (player.gameplayCamera == null)
-        {
-            player.gameplayCamera = new GameObject(player.playerUsername + " camera").AddComponent<Camera>();
-            player.gameplayCamera.transform.SetParent(player.transform, false);
-        }
         player.gameplayCamera.transform.position = from + Vector3.up * 1.6f;
         player.gameplayCamera.transform.LookAt(at);
     }
@@ -148,7 +143,6 @@ public class SkillsTests
     {
         InOrbit();
         Look(Ada, new Vector3(0, 1.6f, 10));
-        Example.Lobby.Round.activeCamera = Ada.gameplayCamera;
         Bo.transform.position = new Vector3(0, 0, 3);
         try
         {
@@ -229,7 +223,6 @@ public class SkillsTests
         door.isBigDoor = true;
         door.objectCode = "b3";
         Look(Ada, door.transform.position);
-        Example.Lobby.Round.activeCamera = Ada.gameplayCamera;
         try
         {
             Plugin.Keys.Skill.Press();

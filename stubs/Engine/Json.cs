@@ -84,7 +84,7 @@ namespace UnityEngine
                 {
                     if (f.IsInitOnly || f.IsDefined(typeof(NonSerializedAttribute), false)) continue;
                     if (!f.IsPublic && f.GetCustomAttribute<SerializeField>() == null) continue;
-                    if (!Serializable(f.FieldType) && !(withObjects && typeof(Object).IsAssignableFrom(f.FieldType))) continue;
+                    if (!Serializable(f.FieldType) && !(withObjects && typeof(Object).IsAssignableFrom(f.FieldType.IsArray ? f.FieldType.GetElementType() : f.FieldType))) continue;
                     list.Add(f);
                 }
             return list;

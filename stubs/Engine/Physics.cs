@@ -1,7 +1,7 @@
-// Stand-in for the engine's physics: colliders and bodies hold what is set; queries find nothing
-// (no overlaps), as in an empty world, except RaycastNonAlloc, which hits each enabled collider as
-// a ball of its radius (0.5 m for a box or mesh) around its position, and Raycast, which takes the
-// nearest of those hits.
+// Stand-in for the engine's physics: colliders and bodies hold what is set (a box's bounds are its
+// size around its position). Queries treat each enabled collider as a ball of its radius (0.5 m for
+// a box or mesh) around its position: RaycastNonAlloc hits those balls, Raycast and Linecast take
+// the nearest hit, OverlapSphere finds the balls that reach into the sphere; CheckBox finds nothing.
 using System;
 using System.Collections.Generic;
 
@@ -14,7 +14,9 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
         public Rigidbody attachedRigidbody { get { return GetComponentInParent<Rigidbody>(); } }
-        public Bounds bounds { get { return new Bounds(transform.position, Vector3.zero); } }
+        public Bounds bounds { get { return this is BoxCollider box ? new Bounds(transform.position + box.center, box.size) : new Bounds(transform.position, Vector3.zero); } }
+
+        internal float Radius { get { return this is SphereCollider sphere ? sphere.radius : this is CapsuleCollider capsule ? capsule.radius : this is CharacterController controller ? controller.radius : 0.5f; } }
     }
 
     public class BoxCollider : Collider
@@ -112,7 +114,7 @@ namespace UnityEngine
             {
                 if (count == results.Length) break;
                 if (!c.enabled || (layerMask & (1 << c.gameObject.layer)) == 0 || (c.isTrigger && q == QueryTriggerInteraction.Ignore)) continue;
-                float radius = c is SphereCollider sphere ? sphere.radius : c is CapsuleCollider capsule ? capsule.radius : c is CharacterController controller ? controller.radius : 0.5f;
+                float radius = c.Radius;
                 Vector3 center = c.transform.position;
                 float along = Vector3.Dot(center - origin, look);
                 Vector3 nearest = origin + look * along;
@@ -124,10 +126,16 @@ namespace UnityEngine
             }
             return count;
         }
-        public static bool Linecast(Vector3 start, Vector3 end, int layerMask) { return false; }
-        public static bool Linecast(Vector3 start, Vector3 end, int layerMask, QueryTriggerInteraction q) { return false; }
-        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask, QueryTriggerInteraction q) { hitInfo = default(RaycastHit); return false; }
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask) { return new Collider[0]; }
+        public static bool Linecast(Vector3 start, Vector3 end, int layerMask) { return Linecast(start, end, out _, layerMask, QueryTriggerInteraction.UseGlobal); }
+        public static bool Linecast(Vector3 start, Vector3 end, int layerMask, QueryTriggerInteraction q) { return Linecast(start, end, out _, layerMask, q); }
+        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask, QueryTriggerInteraction q) { return Raycast(start, end - start, out hitInfo, (end - start).magnitude, layerMask, q); }
+        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask)
+        {
+            var found = new List<Collider>();
+            foreach (Collider c in Object.FindObjectsOfType<Collider>())
+                if (c.enabled && (layerMask & (1 << c.gameObject.layer)) != 0 && Vector3.Distance(c.transform.position, position) <= radius + c.Radius) found.Add(c);
+            return found.ToArray();
+        }
         public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask, QueryTriggerInteraction q) { return false; }
     }
 }

@@ -85,12 +85,22 @@ namespace UnityEngine
 
     public class Renderer : Component
     {
-        Material[] _materials = new Material[0];
+        [SerializeField] Material[] _materials = new Material[0];
+        bool _ownMaterial;
 
         public bool enabled { get; set; } = true;
         public Bounds bounds { get { return new Bounds(transform.position, Vector3.zero); } }
-        public Material sharedMaterial { get { return _materials.Length > 0 ? _materials[0] : null; } set { _materials = new[] { value }; } }
-        public Material material { get { return sharedMaterial; } set { sharedMaterial = value; } }
+        public Material sharedMaterial { get { return _materials.Length > 0 ? _materials[0] : null; } set { _materials = new[] { value }; _ownMaterial = false; } }
+        // The renderer's own copy of its first material, made on first use.
+        public Material material
+        {
+            get
+            {
+                if (!_ownMaterial && sharedMaterial != null) { _materials[0] = new Material(sharedMaterial); _ownMaterial = true; }
+                return sharedMaterial;
+            }
+            set { sharedMaterial = value; _ownMaterial = true; }
+        }
         public Material[] sharedMaterials { get { return (Material[])_materials.Clone(); } set { _materials = value ?? new Material[0]; } }
         public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;

@@ -53,8 +53,20 @@ public class EnemyAI : NetworkBehaviour
         HitEnemyClientRpc(force, playerWhoHit, playHitSFX, hitID);
     }
 
+    // The enemy prefab's collision part: a trigger on the enemies' layer (19), tagged Enemy,
+    // pointing back at the AI.
+    private void Awake()
+    {
+        GameObject part = new GameObject(name + " collision") { layer = 19, tag = "Enemy" };
+        part.transform.SetParent(transform, false);
+        part.AddComponent<CapsuleCollider>().isTrigger = true;
+        part.AddComponent<EnemyAICollisionDetect>().mainScript = this;
+    }
+
+    // The time since the last stun's invincibility counts on below zero.
     public virtual void Update()
     {
+        postStunInvincibilityTimer -= Time.deltaTime;
     }
 
     public virtual void DoAIInterval()
@@ -171,9 +183,15 @@ public class JesterAI : EnemyAI
     public Animator creatureAnimator;
     public AudioSource farAudio;
 
+    // Winding (state 1) runs the pop-up timer down; at 0 it pops out (state 2).
     public override void Update()
     {
         base.Update();
+        if (currentBehaviourStateIndex != 1 || stunNormalizedTimer > 0f)
+            return;
+        popUpTimer -= Time.deltaTime;
+        if (popUpTimer <= 0f)
+            currentBehaviourStateIndex = 2;
     }
 }
 

@@ -50,9 +50,49 @@ public class HUDManager : NetworkBehaviour
     public TextMeshProUGUI statusEffectText;
     public bool displayingNewQuota;
 
+    // The HUD of the game's scene: in its container the faded groups (player info with the
+    // push-to-talk icon, tips with three control lines, clock, inventory with four hotbar frames
+    // and their icons, instability counter, compass), the status and spectating texts and the
+    // spectate boxes.
     private void Awake()
     {
         Instance = this;
+        HUDContainer = Part<RectTransform>("HUDContainer", null).gameObject;
+        PlayerInfo = Element("PlayerInfo");
+        Tooltips = Element("Tooltips");
+        Clock = Element("Clock");
+        Inventory = Element("Inventory");
+        InstabilityCounter = Element("InstabilityCounter");
+        Compass = Element("Compass");
+        PTTIcon = Part<Image>("PTTIcon", PlayerInfo.canvasGroup.transform);
+        controlTipLines = new[] { Part<TextMeshProUGUI>("ControlTip1", Tooltips.canvasGroup.transform),
+            Part<TextMeshProUGUI>("ControlTip2", Tooltips.canvasGroup.transform), Part<TextMeshProUGUI>("ControlTip3", Tooltips.canvasGroup.transform) };
+        itemSlotIconFrames = new Image[4];
+        itemSlotIcons = new Image[4];
+        for (int i = 0; i < 4; i++)
+        {
+            itemSlotIconFrames[i] = Part<Image>("Slot" + i, Inventory.canvasGroup.transform);
+            itemSlotIconFrames[i].rectTransform.anchoredPosition = new Vector2(50f * i, 0f);
+            itemSlotIcons[i] = Part<Image>("Icon", itemSlotIconFrames[i].transform);
+        }
+        itemOnlySlotIcon = Part<Image>("ItemOnlySlotIcon", Inventory.canvasGroup.transform);
+        holdingTwoHandedItem = Part<Image>("HoldingTwoHandedItem", Inventory.canvasGroup.transform);
+        statusEffectText = Part<TextMeshProUGUI>("StatusEffects", HUDContainer.transform);
+        spectatingPlayerText = Part<TextMeshProUGUI>("SpectatingPlayer", HUDContainer.transform);
+        holdButtonToEndGameEarlyText = Part<TextMeshProUGUI>("HoldButtonToEndGameEarly", HUDContainer.transform);
+        SpectateBoxesContainer = Part<RectTransform>("SpectateBoxes", HUDContainer.transform).gameObject;
+    }
+
+    private HUDElement Element(string name)
+    {
+        return new HUDElement { canvasGroup = Part<CanvasGroup>(name, HUDContainer.transform) };
+    }
+
+    private static T Part<T>(string name, Transform parent) where T : Component
+    {
+        GameObject part = new GameObject(name, typeof(RectTransform));
+        part.transform.SetParent(parent, false);
+        return part.GetComponent<T>() ?? part.AddComponent<T>();
     }
 
     public void Update()

@@ -166,8 +166,23 @@ public class DeadBodyInfo : MonoBehaviour
         gameObject.SetActive(setActive);
     }
 
+    private bool seenByLocalPlayer;
+
+    // Each frame the local player looks at the body (within 10 m), the game checks it.
+    private void Update()
+    {
+        PlayerControllerB local = GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController : null;
+        if (local != null && !local.isPlayerDead && local.HasLineOfSightToPosition(transform.position, 30f, 10))
+            DetectIfSeenByLocalPlayer();
+    }
+
+    // The first sight of the body frightens the local player.
     private void DetectIfSeenByLocalPlayer()
     {
+        if (seenByLocalPlayer)
+            return;
+        seenByLocalPlayer = true;
+        GameNetworkManager.Instance.localPlayerController.JumpToFearLevel(0.9f);
     }
 }
 
@@ -195,8 +210,15 @@ public enum CauseOfDeath
 
 public class StunGrenadeItem : GrabbableObject
 {
+    // Stuns every enemy whose collision part is within 12 m.
     public static void StunExplosion(Vector3 explosionPosition, bool affectAudio, float flashSeverityMultiplier, float enemyStunTime, float flashSeverityDistanceRolloff = 1f, bool isHeldItem = false, PlayerControllerB playerHeldBy = null, PlayerControllerB playerThrownBy = null, float addToFlashSeverity = 0f)
     {
+        foreach (Collider hit in Physics.OverlapSphere(explosionPosition, 12f, 1 << 19))
+        {
+            EnemyAICollisionDetect detect = hit.GetComponent<EnemyAICollisionDetect>();
+            if (detect != null && detect.mainScript != null && !detect.mainScript.isEnemyDead)
+                detect.mainScript.SetEnemyStunned(true, enemyStunTime, playerThrownBy);
+        }
     }
 }
 

@@ -113,13 +113,25 @@ namespace GameNetcodeStuff
             return Vector3.Distance(transform.position, pos) < range;
         }
 
-        // The body parts the player prefab carries: where held items sit and the eye.
+        // The body parts the player prefab carries: where held items sit, the eye with the
+        // gameplay camera (rendering into its texture, blank here), the body, the name tag and the
+        // dot on the ship's radar.
         private void Awake()
         {
             localItemHolder = new GameObject("LocalItemHolder").transform;
             localItemHolder.SetParent(transform, false);
             playerEye = new GameObject("PlayerEye").transform;
             playerEye.SetParent(transform, false);
+            gameplayCamera = new GameObject("MainCamera").AddComponent<Camera>();
+            gameplayCamera.transform.SetParent(playerEye, false);
+            gameplayCamera.targetTexture = new RenderTexture(860, 520, 24);
+            thisPlayerBody = transform;
+            usernameBillboardText = new GameObject("PlayerNameTag").AddComponent<TextMeshProUGUI>();
+            usernameBillboard = usernameBillboardText.transform;
+            usernameBillboard.SetParent(transform, false);
+            mapRadarDotAnimator = new GameObject("PlayerMapDot").AddComponent<Animator>();
+            mapRadarDotAnimator.transform.SetParent(transform, false);
+            mapRadarDotAnimator.gameObject.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("HDRP/Unlit"));
         }
 
         public float sprintMeter = 1f;
@@ -207,14 +219,19 @@ namespace GameNetcodeStuff
             info.playerScript = deadPlayerController;
             info.playerObjectId = playerId;
             info.causeOfDeath = (CauseOfDeath)causeOfDeath;
+            body.transform.position = deadPlayerController.transform.position + positionOffset;
             deadPlayerController.deadBody = info;
         }
 
+        // The local player's fear is the round's.
         public void JumpToFearLevel(float targetFearLevel, bool onlyGoUp = true)
         {
+            StartOfRound round = StartOfRound.Instance;
             if (onlyGoUp && targetFearLevel < fearLevel)
                 return;
             fearLevel = targetFearLevel;
+            if (round != null && round.localPlayerController == this)
+                round.fearLevel = targetFearLevel;
         }
 
         // Being alone raises insanity by one a second.

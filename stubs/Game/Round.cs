@@ -32,9 +32,10 @@ public class StartOfRound : NetworkBehaviour
     public Transform[] playerSpawnPositions = new Transform[0];
     public Collider shipBounds;
     public Collider shipInnerRoomBounds;
-    public int collidersAndRoomMask;
-    public int collidersAndRoomMaskAndDefault;
-    public int collidersRoomDefaultAndFoliage;
+    // The game's layers: Default 0, Room 8, Foliage 10, Colliders 11.
+    public int collidersAndRoomMask = 1 << 8 | 1 << 11;
+    public int collidersAndRoomMaskAndDefault = 1 | 1 << 8 | 1 << 11;
+    public int collidersRoomDefaultAndFoliage = 1 | 1 << 8 | 1 << 10 | 1 << 11;
     public FootstepSurface[] footstepSurfaces = new FootstepSurface[0];
     public AllItemsList allItemsList;
     public UnlockablesList unlockablesList;
@@ -80,11 +81,12 @@ public class StartOfRound : NetworkBehaviour
     {
     }
 
-    // Back in orbit after the day.
+    // Back in orbit after the day, one more day spent.
     public void PassTimeToNextDay(int connectedPlayersOnServer = 0)
     {
         inShipPhase = true;
         shipIsLeaving = false;
+        gameStats.daysSpent++;
         if (TimeOfDay.Instance != null)
             TimeOfDay.Instance.daysUntilDeadline--;
     }

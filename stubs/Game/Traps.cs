@@ -35,15 +35,44 @@ public class TerminalAccessibleObject : NetworkBehaviour
         isPoweredOn = switchedOn;
     }
 
-    // Typed on the terminal: a door opens or closes, a hazard is switched, and the code cools down.
+    // Typed on the terminal: a door opens or closes, or the code event switches the hazard off
+    // (a turret on this object); the code cools down for codeAccessCooldownTimer seconds.
     public void CallFunctionFromTerminal()
     {
         if (inCooldown || !isPoweredOn)
             return;
         if (isBigDoor)
             isDoorOpen = !isDoorOpen;
+        else
+            terminalCodeEvent.Invoke(GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController : null);
         inCooldown = true;
-        currentCooldownTimer = 10f;
+        currentCooldownTimer = codeAccessCooldownTimer;
+    }
+
+    // The turret on this object is wired to the code event, as the game's prefab has it.
+    private void Awake()
+    {
+        terminalCodeEvent.AddListener(player => SwitchTurret(false));
+    }
+
+    // The cooldown runs out and the hazard comes back on.
+    private void Update()
+    {
+        if (!inCooldown)
+            return;
+        currentCooldownTimer -= Time.deltaTime;
+        if (currentCooldownTimer > 0f)
+            return;
+        inCooldown = false;
+        if (!isBigDoor)
+            SwitchTurret(true);
+    }
+
+    private void SwitchTurret(bool on)
+    {
+        Turret turret = GetComponent<Turret>();
+        if (turret != null)
+            turret.turretActive = on;
     }
 }
 
@@ -173,8 +202,19 @@ public class DoorLock : NetworkBehaviour
         isDoorOpened = false;
     }
 
+    private float enemyDoorMeter;
+
+    // A monster at the closed door pushes it open in a second, scaled by its door speed.
     public void OnTriggerStay(Collider other)
     {
+        EnemyAICollisionDetect detect = other != null && other.CompareTag("Enemy") ? other.GetComponent<EnemyAICollisionDetect>() : null;
+        if (isLocked || isDoorOpened || detect == null || detect.mainScript == null)
+            return;
+        enemyDoorMeter += Time.deltaTime * detect.mainScript.openDoorSpeedMultiplier;
+        if (enemyDoorMeter < 1f)
+            return;
+        enemyDoorMeter = 0f;
+        isDoorOpened = true;
     }
 }
 

@@ -1,7 +1,8 @@
 // Stand-in for the input system's actions: InputAction with its bindings and overrides, action
 // maps and assets, and the static InputSystem. An action is pressed when pressed itself (Press(),
 // for tests) or when a binding's effective path ("<Keyboard>/k", "<Mouse>/leftButton") names a
-// pressed control; started/performed/canceled fire as that happens to an enabled action.
+// pressed control; started/performed/canceled fire as that happens to an enabled action, and only
+// a press an enabled action saw was pressed this frame.
 using System;
 using System.Collections.Generic;
 
@@ -26,7 +27,7 @@ namespace UnityEngine.InputSystem
     public class InputAction
     {
         readonly List<InputBinding> _bindings = new List<InputBinding>();
-        bool _selfDown, _selfPressedNow, _selfReleasedNow;
+        bool _selfDown, _selfPressedNow, _selfReleasedNow, _controlPressedNow;
 
         public string name { get; }
         public InputActionType type { get; }
@@ -68,12 +69,10 @@ namespace UnityEngine.InputSystem
             return false;
         }
 
+        // Only a press the action saw while enabled counts.
         public bool WasPressedThisFrame()
         {
-            if (!enabled) return false;
-            if (_selfPressedNow) return true;
-            foreach (ButtonControl c in Controls()) if (c.wasPressedThisFrame) return true;
-            return false;
+            return enabled && (_selfPressedNow || _controlPressedNow);
         }
 
         public TValue ReadValue<TValue>() where TValue : struct
@@ -104,12 +103,14 @@ namespace UnityEngine.InputSystem
             if (enabled) Fire(false);
         }
 
-        internal void EndFrame() { _selfPressedNow = _selfReleasedNow = false; }
+        internal void EndFrame() { _selfPressedNow = _selfReleasedNow = _controlPressedNow = false; }
 
         internal void Fire(bool down)
         {
             if (down)
             {
+                _controlPressedNow = true;
+                InputSystem.ActionsChanged.Add(this);
                 started?.Invoke(new CallbackContext(this, InputActionPhase.Started));
                 performed?.Invoke(new CallbackContext(this, InputActionPhase.Performed));
             }
