@@ -303,6 +303,7 @@ public class CareerScreenTests
             Lobby.EndDay();
             Frames.Run(300, 0.05f);
             Assert.False(CareerScreen.IsOpen);
+            Game.CloseScreens();                                    // the day's clip reel, if it came
             Lobby.Round.ResetShip();
             Frames.Run(200);
             Assert.True(CareerScreen.OnNotice);
@@ -369,6 +370,36 @@ public class CareerScreenTests
     }
 
     static void Press(HoverTile tile) { tile.OnPointerClick(new UnityEngine.EventSystems.PointerEventData()); Frames.Run(40); }
+
+    /// <summary>The career screen key's second slot, the tile after its first (K).</summary>
+    static HoverTile SecondKey()
+    {
+        var tiles = Root.GetComponentsInChildren<HoverTile>().ToList();
+        return tiles[tiles.IndexOf(Tile("K")) + 1];
+    }
+
+    // The press that binds a second key is the rebind's alone: it doesn't also close the screen.
+    [Fact]
+    public void BindingASecondKeyDoesNotActOnItsOwnPress()
+    {
+        var undo = Setup();
+        try
+        {
+            Open("SETTINGS");
+            Click("KEYBINDS");
+            Press(SecondKey());
+            Game.Press(UnityEngine.InputSystem.Key.J);
+            Assert.Equal("J", KeyRebind.KeyName(Plugin.Keys.CareerScreen, 1));
+            Assert.True(CareerScreen.IsOpen);
+            Game.Press(UnityEngine.InputSystem.Key.J);              // the next press is the key's
+            Assert.False(CareerScreen.IsOpen);
+            Key(Plugin.Keys.CareerScreen);                          // back where it was left: DEL clears the slot
+            Press(SecondKey());
+            Game.Press(UnityEngine.InputSystem.Key.Delete);
+            Assert.Equal("", KeyRebind.KeyName(Plugin.Keys.CareerScreen, 1));
+        }
+        finally { undo(); }
+    }
 
     [Fact]
     public void SettingsRowsWriteTheirEntriesAndHostRulesGoToTheCrew()

@@ -136,6 +136,36 @@ public class ClipTests
     }
 
     static bool Kept(string why) => Career.Data.Photos.Any(photo => photo.Why == why);
+    static int KeptCount(string why) => Career.Data.Photos.Count(photo => photo.Why.StartsWith(why));
+
+    // Highlights from the game's fear: a big jump on the moon is a jumpscare; the first sight of a
+    // crewmate's body (the game checks each body the local player looks at) is a find.
+    [Fact]
+    public void FearJumpsAndFoundBodiesAreHighlights()
+    {
+        var bo = Game.Players[1];
+        Ada.transform.position = new Vector3(-500f, 0f, 0f);           // away from other tests' monsters and bodies
+        bo.transform.position = new Vector3(-540f, 0f, 0f);            // too far off to witness
+        Landed();
+        int scares = KeptCount("JUMPSCARE"), finds = KeptCount("FOUND BO");
+        try
+        {
+            Ada.JumpToFearLevel(0.9f);
+            Frames.Run(3);
+            Assert.Equal(scares + 1, KeptCount("JUMPSCARE"));
+            bo.KillPlayer(Vector3.zero, true, CauseOfDeath.Mauling);
+            Frames.Run(300);                                            // past the highlights' gap
+            Assert.Equal(finds, KeptCount("FOUND BO"));
+            Ada.transform.position = new Vector3(-534f, 0f, 0f);
+            Frames.Run(3);
+            Assert.Equal(finds + 1, KeptCount("FOUND BO"));
+        }
+        finally
+        {
+            bo.transform.position = Ada.transform.position = Vector3.zero;
+            Game.InOrbit();
+        }
+    }
 
     // Job 3: F7 takes a highlight on the moon.
     [Fact]

@@ -335,9 +335,9 @@ public class CrewEventsTests
         var monster = new GameObject("Thumper").AddComponent<EnemyAI>();
         monster.enemyType = ScriptableObject.CreateInstance<EnemyType>();
         monster.enemyType.canBeStunned = true;
-        monster.postStunInvincibilityTimer = -1f;
         monster.targetPlayer = chasing;
         monster.transform.position = chasing.transform.position + new Vector3(5, 0, 0);
+        Frames.Step();                                        // a frame on, past any stun's invincibility
         return monster;
     }
 

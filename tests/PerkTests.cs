@@ -100,6 +100,84 @@ internal sealed class Own : IDisposable
 
 public class PerkTests
 {
+    // Martyr: falling on the moon stuns the monsters within reach of the body, on every machine.
+    [Fact]
+    public void MartyrStunsTheMonstersNearWhereTheyFall()
+    {
+        using var own = new Own().Perk(1, "martyr");
+        var bo = Game.Players[1];
+        bo.transform.position = new Vector3(500f, 0f, 0f);         // away from other tests' monsters
+        var near = own.Monster("Thumper", new Vector3(505f, 0f, 0f));
+        var far = own.Monster("Bracken", new Vector3(530f, 0f, 0f));
+        int log = BepInEx.Logging.ManualLogSource.Lines.Count;
+        Lobby.Land();
+        bo.KillPlayer(Vector3.zero, true, CauseOfDeath.Mauling);
+        Frames.Run(3);
+        Assert.Contains(BepInEx.Logging.ManualLogSource.Lines.Skip(log), line => line.Contains("FatePerks: Bo's Martyr stuns 1 monster(s)"));
+        Assert.True(near.stunNormalizedTimer > 0f);
+        Assert.Equal(0f, far.stunNormalizedTimer);
+        bo.transform.position = Vector3.zero;
+    }
+
+    // Barricade: a door its owner shut holds a monster back twice as long, and the owner is told
+    // when it is forced.
+    [Fact]
+    public void ABarricadedDoorHoldsTwiceAsLongAndTellsWhoShutIt()
+    {
+        using var own = new Own().Perk(0, "barricade");
+        var monster = own.Monster("Thumper", new Vector3(3f, 0f, 0f));
+        var door = new GameObject("Door");
+        door.transform.position = new Vector3(3f, 0f, 0f);
+        var doorLock = door.AddComponent<DoorLock>();
+        var touch = monster.GetComponentInChildren<Collider>();
+        int log = BepInEx.Logging.ManualLogSource.Lines.Count;
+        bool Forced() => BepInEx.Logging.ManualLogSource.Lines.Skip(log).Any(line => line.Contains("WorldPerks: Thumper forced a barricaded door (Ada closed it)"));
+        try
+        {
+            Lobby.Land();
+            door.AddComponent<AnimatedObjectTrigger>().UpdateAnimServerRpc(false, false, 0);   // Ada shuts it
+            for (int i = 0; i < 90; i++) { doorLock.OnTriggerStay(touch); Frames.Step(); }   // 1.5 s: through an unbarricaded door
+            Assert.False(Forced());
+            for (int i = 0; i < 40; i++) { doorLock.OnTriggerStay(touch); Frames.Step(); }
+            Assert.True(Forced());
+            Assert.Contains("DOOR FORCED", HudTests.Texts("BrariDex HUD Events"));
+        }
+        finally { UnityEngine.Object.Destroy(door); }
+    }
+
+    // Music Box: a jester winding near the owner winds slower, easing down to three quarters.
+    [Fact]
+    public void MusicBoxSlowsAJesterWindingNearItsOwner()
+    {
+        using var own = new Own().Perk(0, "music_box");
+        var jester = new GameObject("Jester").AddComponent<JesterAI>();
+        jester.transform.position = Game.Players[0].transform.position + new Vector3(5f, 0f, 0f);
+        jester.currentBehaviourStateIndex = 1;                      // cranking
+        jester.popUpTimer = 10f;
+        try
+        {
+            Frames.Run(60);
+            Assert.InRange(jester.popUpTimer, 9.05f, 9.5f);         // less than the second's full wind
+        }
+        finally { UnityEngine.Object.Destroy(jester.gameObject); }
+    }
+
+    // Radar Ping: with it on the crew, each loose monster gets a red copy of the radar dot while
+    // the players' own dots keep their colour.
+    [Fact]
+    public void RadarPingPutsARedDotOnEachMonster()
+    {
+        using var own = new Own().Node(1, "radar_ping");
+        var monster = own.Monster("Thumper", new Vector3(8f, 0f, 0f));
+        var mine = Game.Players[0].mapRadarDotAnimator.GetComponent<Renderer>().sharedMaterial.color;
+        Lobby.Land();
+        Frames.Run(70);
+        var dot = monster.transform.Find("BrariDex Radar Dot");
+        Assert.NotNull(dot);
+        Assert.Equal(new Color(1f, 0.15f, 0.1f, 1f), dot.GetComponent<Renderer>().sharedMaterial.color);
+        Assert.Equal(mine, Game.Players[0].mapRadarDotAnimator.GetComponent<Renderer>().sharedMaterial.color);
+    }
+
     [Fact]
     public void DaredevilTakesMoreOfAHit()
     {

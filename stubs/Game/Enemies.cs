@@ -1,6 +1,6 @@
 // Stand-in for the game's enemies: EnemyAI (health, stun, targets, hits), EnemyType, EnemyVent
-// and the AIs the mod names. A hit lowers enemyHP and kills at 0; a stun sets the stun fields;
-// no AI beyond that.
+// and the AIs the mod names. A hit lowers enemyHP and kills at 0; a stun sets the stun fields and
+// the post-stun timer counts down; a cranking jester winds; no AI beyond that.
 using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;

@@ -1,6 +1,7 @@
 // Stand-in for the game's HUD and menus: HUDManager (+HUDElement), MenuManager, QuickMenuManager,
 // SteamLobbyManager, GameNetworkManager and ManualCameraRenderer (the ship's radar map). Each
-// singleton is set in Awake; methods the mod patches exist with the game's parameters.
+// singleton is set in Awake (the HUD builds its parts there); methods the mod patches exist with
+// the game's parameters.
 using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;

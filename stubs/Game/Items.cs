@@ -1,6 +1,7 @@
 // Stand-in for the game's items: GrabbableObject and its Item data, the item kinds the mod names,
 // the dead body (DeadBodyInfo) and the causes of death. Fields hold where the item is and who
-// holds it; no item behaviour beyond that.
+// holds it; a body frightens the local player who first sees it, a stun grenade stuns the enemies
+// near; no item behaviour beyond that.
 using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
@@ -168,11 +169,13 @@ public class DeadBodyInfo : MonoBehaviour
 
     private bool seenByLocalPlayer;
 
-    // Each frame the local player looks at the body (within 10 m), the game checks it.
+    // Each frame the local player looks at the body (within 10 m) of a player still dead, the game
+    // checks it.
     private void Update()
     {
         PlayerControllerB local = GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController : null;
-        if (local != null && !local.isPlayerDead && local.HasLineOfSightToPosition(transform.position, 30f, 10))
+        if (playerScript != null && playerScript.isPlayerDead && local != null && !local.isPlayerDead
+            && local.HasLineOfSightToPosition(transform.position, 30f, 10))
             DetectIfSeenByLocalPlayer();
     }
 

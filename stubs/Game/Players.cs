@@ -1,6 +1,7 @@
 // Stand-in for the game's player classes (namespace GameNetcodeStuff): PlayerControllerB with the
 // fields the mod reads and writes, and the methods it patches or calls. Damage lowers health and
-// kills at 0, a kill marks the player dead, grabs and drops move the item; nothing more.
+// kills at 0, a kill marks the player dead and leaves the body where they fell, grabs and drops
+// move the item, a fear jump raises the round's fear; nothing more.
 using Dissonance;
 using TMPro;
 using Unity.Netcode;
@@ -30,7 +31,6 @@ namespace GameNetcodeStuff
         public float carryWeight = 1f;
         public float insanityLevel;
         public float maxInsanityLevel = 50f;
-        public float fearLevel;
         public bool isCrouching;
         public bool isTypingChat;
         public bool inTerminalMenu;
@@ -131,7 +131,7 @@ namespace GameNetcodeStuff
             usernameBillboard.SetParent(transform, false);
             mapRadarDotAnimator = new GameObject("PlayerMapDot").AddComponent<Animator>();
             mapRadarDotAnimator.transform.SetParent(transform, false);
-            mapRadarDotAnimator.gameObject.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("HDRP/Unlit"));
+            mapRadarDotAnimator.gameObject.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("HDRP/Unlit")) { color = Color.green };
         }
 
         public float sprintMeter = 1f;
@@ -227,11 +227,9 @@ namespace GameNetcodeStuff
         public void JumpToFearLevel(float targetFearLevel, bool onlyGoUp = true)
         {
             StartOfRound round = StartOfRound.Instance;
-            if (onlyGoUp && targetFearLevel < fearLevel)
+            if (round == null || round.localPlayerController != this || (onlyGoUp && targetFearLevel < round.fearLevel))
                 return;
-            fearLevel = targetFearLevel;
-            if (round != null && round.localPlayerController == this)
-                round.fearLevel = targetFearLevel;
+            round.fearLevel = targetFearLevel;
         }
 
         // Being alone raises insanity by one a second.

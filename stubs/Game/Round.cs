@@ -1,6 +1,7 @@
 // Stand-in for the game's round classes: StartOfRound (the ship and the crew), RoundManager (the
 // moon being played), TimeOfDay (the day and the quota), SelectableLevel and the weather enum.
-// Singletons are set in Awake; the patched methods set the phase flags they stand for.
+// Singletons are set in Awake; the patched methods set the phase flags they stand for (a passed
+// day is counted), and fear fades.
 using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
@@ -55,6 +56,12 @@ public class StartOfRound : NetworkBehaviour
 
     private void Start()
     {
+    }
+
+    // Fear fades, a tenth a second.
+    private void Update()
+    {
+        fearLevel = Mathf.Max(0f, fearLevel - Time.deltaTime * 0.1f);
     }
 
     // Lands the ship: the round begins.

@@ -1,7 +1,8 @@
 // Stand-in for the game's facility hazards and fittings: TerminalAccessibleObject (doors and
 // hazards with a terminal code), Turret, Landmine, SpikeRoofTrap, the spider's web, DoorLock,
 // AnimatedObjectTrigger, InteractTrigger, EntranceTeleport and BreakerBox. Fields hold state;
-// a toggle or a code sets it, a player on a mine is noted; no hazard logic beyond that.
+// a toggle or a code sets it (a turret stays off while its code cools down), a player on a mine is
+// noted, a monster pushes a closed door open; no hazard logic beyond that.
 using GameNetcodeStuff;
 using TMPro;
 using Unity.Netcode;
