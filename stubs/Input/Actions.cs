@@ -27,7 +27,7 @@ namespace UnityEngine.InputSystem
     public class InputAction
     {
         readonly List<InputBinding> _bindings = new List<InputBinding>();
-        bool _selfDown, _selfPressedNow, _selfReleasedNow, _controlPressedNow;
+        bool _selfDown, _selfPressedNow, _selfReleasedNow, _seenPressNow;
 
         public string name { get; }
         public InputActionType type { get; }
@@ -72,7 +72,7 @@ namespace UnityEngine.InputSystem
         // Only a press the action saw while enabled counts.
         public bool WasPressedThisFrame()
         {
-            return enabled && (_selfPressedNow || _controlPressedNow);
+            return enabled && (_selfPressedNow || _seenPressNow);
         }
 
         public TValue ReadValue<TValue>() where TValue : struct
@@ -103,13 +103,13 @@ namespace UnityEngine.InputSystem
             if (enabled) Fire(false);
         }
 
-        internal void EndFrame() { _selfPressedNow = _selfReleasedNow = _controlPressedNow = false; }
+        internal void EndFrame() { _selfPressedNow = _selfReleasedNow = _seenPressNow = false; }
 
         internal void Fire(bool down)
         {
             if (down)
             {
-                _controlPressedNow = true;
+                _seenPressNow = true;
                 InputSystem.ActionsChanged.Add(this);
                 started?.Invoke(new CallbackContext(this, InputActionPhase.Started));
                 performed?.Invoke(new CallbackContext(this, InputActionPhase.Performed));
