@@ -249,8 +249,9 @@ public class CareerScreenTests
             Click("CREW");
             Sees("Bo"); Sees("Cy");
             Sees("DAY 1 CY");                                       // the hall
+            int boRow = Client.Latest.Players.Where(record => record.Online).OrderByDescending(record => record.Level).ToList().FindIndex(record => record.Name == "Bo");
             Root.GetComponentsInChildren<UnityEngine.UI.Button>().Where(button => button.name == "Profile click")
-                .ElementAt(1).onClick.Invoke();                    // Bo's row
+                .ElementAt(boRow).onClick.Invoke();                 // Bo's row (highest level first)
             Frames.Run(40);
             Sees("PROFILE  ·  BO");
             Click("BO");
@@ -303,10 +304,9 @@ public class CareerScreenTests
             Lobby.EndDay();
             Frames.Run(300, 0.05f);
             Assert.False(CareerScreen.IsOpen);
-            Game.CloseScreens();                                    // the day's clip reel, if it came
             Lobby.Round.ResetShip();
             Frames.Run(200);
-            Assert.True(CareerScreen.OnNotice);
+            Assert.True(CareerScreen.OnNotice, CareerScreen.IsOpen + " notice " + (Records.Notice != null) + " menu " + Ada.quickMenuManager.isMenuOpen + "\n" + string.Join("\n", ManualLogSource.Lines.Skip(from).TakeLast(50)));
             Sees("TERMINATION NOTICE");
             Assert.False(Logged(from, "Career screen: debrief from level"));
         }

@@ -78,6 +78,8 @@ public class ClipTests
         Game.Start();
         Settings.SaveGif.Value = true;
         Settings.ClipAudioQuality.Value = ClipAudioQuality.High;
+        int volume = Settings.SoundVolume.Value;
+        Settings.SoundVolume.Value = 0;                         // the screens' own hum (a banner's, a debrief's) stays out
         Landed();
         Ada.DamagePlayer(200, causeOfDeath: CauseOfDeath.Mauling);
         Frames.Run(3);
@@ -85,6 +87,7 @@ public class ClipTests
         Settle(photo);
         Settings.SaveGif.Value = false;
         Settings.ClipAudioQuality.Value = ClipAudioQuality.Medium;
+        Settings.SoundVolume.Value = volume;
         Game.InOrbit();
 
         // 4 s of ring at 12 fps and a 1 s tail of 13 frames.
@@ -372,6 +375,7 @@ public class ClipTests
                 Unity.Netcode.NetworkManager.Singleton.CustomMessagingManager.ReceiveFrom(1, Net.PhotoBinMessage, chunk.Bytes);  // Bo's daily clip comes in the same way
             sent = Unity.Netcode.CustomMessagingManager.Sent.Count;
             TimeOfDay.Instance.timeUntilDeadline = 1000f;       // not the firing day
+            Settings.ClipReel.Value = true;
             Lobby.EndDay();
             for (int i = 0; i < 1200 && !ClipReel.IsOpen; i++) Frames.Step();
             Frames.Run(100);                                    // the cassette intro
@@ -401,6 +405,7 @@ public class ClipTests
         }
         finally
         {
+            Settings.ClipReel.Value = false;
             TimeOfDay.Instance.timeUntilDeadline = deadline;
             PhotoShare.Clear();
             Game.InOrbit();

@@ -20,6 +20,9 @@ internal static class Game
         _started = true;
         StandIn.DataRoot = Path.Combine(Path.GetTempPath(), "braridex-tests-" + Guid.NewGuid().ToString("N"));
         Lobby.LoadMod();
+        // The day's clip reel holds the after-day steps while it plays: only the reel's own test
+        // turns it on.
+        Settings.ClipReel.Value = false;
         Lobby.Host("Ada", "Bo", "Cy");
         // The first shift's prompt opens the career screen once; the player closes it.
         Frames.Run(240);
@@ -29,7 +32,6 @@ internal static class Game
     /// <summary>The player closes whatever screen the mod opened over the quick menu.</summary>
     internal static void CloseScreens()
     {
-        if (ClipReel.IsOpen) Press(UnityEngine.InputSystem.Key.Escape);
         if (CareerScreen.IsOpen) CareerScreen.Close();
         Frames.Run(30);
         Players[0].quickMenuManager.isMenuOpen = false;
@@ -50,6 +52,9 @@ internal static class Game
         }
         Lobby.Round.inShipPhase = true;
         Lobby.Round.shipHasLanded = false;
+        // A file left with no department would prompt the upgrades screen open by itself.
+        var me = Host.Find(Host.IdOf(Players[0]));
+        if (me != null && me.Department == "") { me.Department = "Scout"; Host.Broadcast(); }
         CloseScreens();
     }
 
