@@ -450,8 +450,9 @@ internal static partial class CareerScreen
     {
         if (Records.Notice == null) return;
         _showNotice = true;
-        // A fired player gets no debrief (Client.Tick skips it), so a report still pending gives way.
-        _debriefPending = false;
+        // A fired player gets no debrief (Client.Tick skips it), so a report or a review still
+        // pending gives way.
+        _debriefPending = _reviewPending = false;
         _tab = Tab.Today;
         _reportsView = View.Log;
         if (!_open)

@@ -289,7 +289,7 @@ public class CareerScreenTests
         finally { undo(); }
     }
 
-    // On the firing day the debrief is skipped, and the notice, not the stale report, opens.
+    // On the firing day the debrief is skipped, and the notice, not a stale report or review, opens.
     [Fact]
     public void AFiredPlayerSeesTheNoticeNotADebrief()
     {
@@ -298,6 +298,9 @@ public class CareerScreenTests
         try
         {
             int from = ManualLogSource.Lines.Count;
+            TimeOfDay.Instance.quotaFulfilled = TimeOfDay.Instance.profitQuota;
+            TimeOfDay.Instance.SetNewProfitQuota();                 // its review waits for the screen
+            Frames.Run(5);
             Settings.OpenAfterDay.Value = true;
             TimeOfDay.Instance.timeUntilDeadline = 0f;              // the deadline, quota not met
             Lobby.Land();
@@ -306,9 +309,10 @@ public class CareerScreenTests
             Assert.False(CareerScreen.IsOpen);
             Lobby.Round.ResetShip();
             Frames.Run(200);
-            Assert.True(CareerScreen.OnNotice, CareerScreen.IsOpen + " notice " + (Records.Notice != null) + " menu " + Ada.quickMenuManager.isMenuOpen + "\n" + string.Join("\n", ManualLogSource.Lines.Skip(from).TakeLast(50)));
+            Assert.True(CareerScreen.OnNotice);
             Sees("TERMINATION NOTICE");
             Assert.False(Logged(from, "Career screen: debrief from level"));
+            Assert.False(Logged(from, "Career screen: review card"));
         }
         finally { Settings.OpenAfterDay.Value = after; TimeOfDay.Instance.timeUntilDeadline = 3000f; undo(); }
     }
