@@ -354,7 +354,7 @@ internal static partial class CareerScreen {
                           || (_clipsOnly && (round.inShipPhase || !local.isPlayerDead))
                           || local.quickMenuManager == null || !local.quickMenuManager.isMenuOpen) {
                 Plugin.Log.LogInfo($"CareerScreen: shut (orbit {round?.inShipPhase}, dead {local?.isPlayerDead}, menu {local?.quickMenuManager?.isMenuOpen}, settings only {_settingsOnly})");
-                Hide();
+                Release(); Hide();
             }
             else {
                 // The CareerScreen key always closes the screen. The menu key closes it only from

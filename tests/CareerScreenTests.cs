@@ -317,6 +317,30 @@ public class CareerScreenTests
         finally { Settings.OpenAfterDay.Value = after; TimeOfDay.Instance.timeUntilDeadline = 3000f; undo(); }
     }
 
+    // The game state shuts the screen as a close does: the controls come back and it opens again.
+    [Fact]
+    public void AScreenShutByTheLandingGivesTheControlsBack()
+    {
+        var undo = Setup();
+        bool after = Settings.OpenAfterDay.Value;
+        try
+        {
+            Settings.OpenAfterDay.Value = false;
+            TimeOfDay.Instance.timeUntilDeadline = 1000f;
+            Key(Plugin.Keys.CareerScreen);
+            Assert.True(CareerScreen.IsOpen);
+            Lobby.Land();
+            Assert.False(CareerScreen.IsOpen);
+            Assert.False(Ada.quickMenuManager.isMenuOpen);
+            Assert.Equal(CursorLockMode.Locked, Cursor.lockState);
+            Lobby.EndDay();
+            Frames.Run(300, 0.05f);
+            Key(Plugin.Keys.CareerScreen);
+            Assert.True(CareerScreen.IsOpen);
+        }
+        finally { Settings.OpenAfterDay.Value = after; TimeOfDay.Instance.timeUntilDeadline = 3000f; undo(); }
+    }
+
     [Fact]
     public void CareerFileBadgesAndNewAchievementsSeen()
     {
