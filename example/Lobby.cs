@@ -118,8 +118,8 @@ namespace BrariDex.Example
             Frames.Run(30);
         }
 
-        // The crew back aboard, the ship leaves and lifts off, the day ends (notes written) and the
-        // ship is in orbit again for the given frames.
+        // The crew back aboard, the ship leaves and lifts off, the day ends (notes written, then the
+        // dead revived) and the ship is in orbit again for the given frames.
         public static void EndDay(int frames = 120)
         {
             foreach (var player in Players) player.isInHangarShipRoom = player.isInElevator = true;
@@ -127,6 +127,7 @@ namespace BrariDex.Example
             Round.ShipLeave();
             Round.GetComponent<ElevatorAnimationEvents>().ElevatorFullyRunning();
             Round.WritePlayerNotes();
+            Round.ReviveDeadPlayers();
             Round.inShipPhase = true;
             Round.shipHasLanded = false;
             Round.PassTimeToNextDay();

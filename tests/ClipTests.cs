@@ -299,11 +299,11 @@ public class ClipTests
         }
         Settings.DeathCamera.Value = DeathCamMode.FirstPerson;
         Ada.gameplayCamera.transform.localPosition = Vector3.zero;   // back at the eye
-        Game.InOrbit();
         Assert.Equal(new Vector3(10, 2, 0), seen[DeathCamMode.FirstPerson]);
         Assert.Equal(1.6f, seen[DeathCamMode.ThirdPerson].y - Ada.deadBody.transform.position.y, 3);
         Assert.Equal(new Vector3(-50, -50, -50), seen[DeathCamMode.Vanilla]);
         Assert.DoesNotContain(ManualLogSource.Lines, line => line.Contains("Warning") && line.Contains("DeathCam"));
+        Game.InOrbit();
     }
 
     // Job 5: a photo shared from the career screen goes to the crew in chunks; the same photo

@@ -42,10 +42,10 @@ public class CrewEventsTests
             player.isInElevator = false;
             player.isInsideFactory = false;
             player.causeOfDeath = CauseOfDeath.Unknown;
-            player.spectatedPlayerScript = null;
             player.transform.position = Vector3.zero;
         }
         Lobby.Round.shipIsLeaving = false;
+        foreach (var monster in RoundManager.Instance.SpawnedEnemies.ToArray()) Object.Destroy(monster.gameObject);
         // The day's end opens the debrief and the reel; the player has closed them.
         if (Ada.quickMenuManager != null) Ada.quickMenuManager.isMenuOpen = false;
         Game.InOrbit();
@@ -170,8 +170,7 @@ public class CrewEventsTests
         {
             Lobby.Land();
             Ada.KillPlayer(Vector3.zero);
-            Cy.KillPlayer(Vector3.zero);                  // another watcher, on another machine
-            Ada.spectatedPlayerScript = Bo;
+            Cy.KillPlayer(Vector3.zero);                  // another watcher, on another machine; Ada watches Bo
             Bo.isInsideFactory = true;
             TapSkill();                                   // Bo makes it back
             Frames.Run(8, 1f);                            // quiet seconds: locked
@@ -443,11 +442,8 @@ public class CrewEventsTests
         trap.AddComponent<NetworkObject>().Spawn();
         trap.AddComponent<Turret>().turretActive = false;                  // Bo's hack switched it off
         var code = trap.AddComponent<TerminalAccessibleObject>();
-        var text = trap.AddComponent<TMPro.TextMeshProUGUI>();
-        var box = trap.AddComponent<UnityEngine.UI.Image>();
-        // The game's own start hands each code its radar text and box.
-        typeof(TerminalAccessibleObject).GetField("mapRadarText", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(code, text);
-        typeof(TerminalAccessibleObject).GetField("mapRadarBox", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(code, box);
+        var text = code.GetComponentInChildren<TMPro.TextMeshProUGUI>();
+        var box = code.GetComponentInChildren<UnityEngine.UI.Image>();
         long id = (long)code.NetworkObjectId;
         int log = ManualLogSource.Lines.Count;
         try

@@ -175,8 +175,8 @@ public class DayTests
         var body = Game.Players[2].deadBody;
         body.transform.position = new Vector3(40f, 0f, 0f);
         Frames.Run(30);
-        var bag = Spawn<RagdollGrabbableObject>("Body");
-        bag.ragdoll = body;
+        var bag = body.grabBodyObject;
+        Game.Players[1].GrabObjectClientRpc(true, bag.NetworkObject);
         Game.Players[1].SetItemInElevator(true, true, bag);
         bag.isInShipRoom = false;
         Game.Players[0].SetItemInElevator(true, true, bag);
@@ -185,6 +185,8 @@ public class DayTests
         Assert.Contains(Host.Run.Log, entry => entry.Text == "BO brought CY's body home");
         Lobby.EndDay();
         Assert.True(XpOf(Today, 1, "Bodies brought back") > 0);
+        Assert.Contains(Today.Lines, line => line.Id == File(2).Id && line.Label == "Died, body brought back");
+        Assert.False(Game.Players[2].isPlayerDead);                 // back the next day
         Game.InOrbit();
     }
 

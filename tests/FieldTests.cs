@@ -18,11 +18,10 @@ public class FieldTests
         var ada = Game.Players[0];
         Lobby.Round.inShipPhase = false;
         Lobby.Round.shipHasLanded = true;
-        var collider = ada.gameObject.GetComponent<Collider>() ?? ada.gameObject.AddComponent<BoxCollider>();
         var body = new GameObject("Landmine");
         body.AddComponent<Unity.Netcode.NetworkObject>().Spawn();
         var mine = body.AddComponent<Landmine>();
-        mine.OnTriggerEnter(collider);
+        mine.OnTriggerEnter(ada.thisController);
         Assert.Contains(BepInEx.Logging.ManualLogSource.Lines, line => line.Contains("Lucky Step made a mine a dud"));
         Assert.Contains(Host.Run.Log, entry => entry.Text.Contains("a mine turned out to be a dud"));
         mine.ToggleMine(true);
@@ -134,8 +133,7 @@ public class FieldTests
         Lobby.Land();
         try
         {
-            ada.isPlayerDead = true;
-            ada.spectatedPlayerScript = bo;
+            ada.KillPlayer(Vector3.zero);                           // watching the next one on: Bo
             Frames.Run(60);
             Assert.Contains("GHOST  ·  3 WARNINGS LEFT", HudTests.Texts("BrariDex Spectator"));
             var monster = own.Monster("Crawler", bo.transform.position + new Vector3(6f, 0f, 0f));
@@ -143,11 +141,7 @@ public class FieldTests
             Frames.Run(60);
             Assert.Contains("GHOST  ·  BO WARNED ABOUT THE CRAWLER", HudTests.Texts("BrariDex Spectator"));
         }
-        finally
-        {
-            ada.spectatedPlayerScript = null;
-            Game.CloseScreens();
-        }
+        finally { Game.CloseScreens(); }
     }
 
     [Fact]

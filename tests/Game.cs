@@ -43,9 +43,9 @@ internal static class Game
     internal static void InOrbit()
     {
         Start();
+        Lobby.Round.ReviveDeadPlayers();
         foreach (var player in Players)
         {
-            player.isPlayerDead = false;
             player.isPlayerControlled = true;
             player.health = 100;
             player.isInHangarShipRoom = true;

@@ -29,7 +29,6 @@ public class HudTests
         monster.enemyType.enemyName = "Crawler";
         monster.transform.position = at;
         monster.SetMovingTowardsTargetPlayer(after);
-        RoundManager.Instance.SpawnedEnemies.Add(monster);
         return monster;
     }
 
@@ -50,7 +49,7 @@ public class HudTests
         }
         finally
         {
-            RoundManager.Instance.SpawnedEnemies.Remove(monster);
+            Object.Destroy(monster.gameObject);
             Host.TestGrant("danger_sense", 0);
             Game.InOrbit();
         }
@@ -189,10 +188,9 @@ public class SpectatorHudTests
         Lobby.Land();
         try
         {
-            ada.isPlayerDead = bo.isPlayerDead = true;
-            ada.spectatedPlayerScript = bo;
+            ada.KillPlayer(Vector3.zero);                           // watching Bo
             Frames.Run(5);
-            ada.spectatedPlayerScript = cy;
+            bo.KillPlayer(Vector3.zero);                            // then the next one on, Cy
             Host.HandleAsk(1, new Ask { Kind = "watch", Target = 0 });
             Frames.Run(60);
             string shown = HudTests.Texts("BrariDex Spectator");
@@ -203,11 +201,7 @@ public class SpectatorHudTests
             Assert.Contains("YOU", shown);
             Assert.Contains("CY", shown);
         }
-        finally
-        {
-            ada.spectatedPlayerScript = null;
-            Game.InOrbit();
-        }
+        finally { Game.InOrbit(); }
     }
 
     [Fact]
@@ -219,8 +213,7 @@ public class SpectatorHudTests
         Settings.SpectatorHud.Value = false;
         try
         {
-            Game.Players[0].isPlayerDead = true;
-            Game.Players[0].spectatedPlayerScript = Game.Players[1];
+            Game.Players[0].KillPlayer(Vector3.zero);
             Frames.Run(30);
             var canvas = Runner.Root.Find("BrariDex Spectator");
             Assert.True(canvas == null || !canvas.GetComponentsInChildren<RectTransform>().Any(rect => rect.name == "Card"));
@@ -228,7 +221,6 @@ public class SpectatorHudTests
         finally
         {
             Settings.SpectatorHud.Value = true;
-            Game.Players[0].spectatedPlayerScript = null;
             Game.InOrbit();
         }
     }

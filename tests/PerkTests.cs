@@ -74,24 +74,17 @@ internal sealed class Own : IDisposable
     /// <summary>A spawned monster, loose in the level until the test ends.</summary>
     internal EnemyAI Monster(string name, Vector3 at)
     {
-        var body = new GameObject(name);
-        body.AddComponent<Unity.Netcode.NetworkObject>().Spawn();
-        var monster = body.AddComponent<EnemyAI>();
+        var monster = new GameObject(name).AddComponent<EnemyAI>();
         monster.enemyType = ScriptableObject.CreateInstance<EnemyType>();
         monster.enemyType.enemyName = name;
-        body.transform.position = at;
-        RoundManager.Instance.SpawnedEnemies.Add(monster);
+        monster.transform.position = at;
         _monsters.Add(monster);
         return monster;
     }
 
     public void Dispose()
     {
-        foreach (var monster in _monsters)
-        {
-            RoundManager.Instance.SpawnedEnemies.Remove(monster);
-            UnityEngine.Object.Destroy(monster.gameObject);
-        }
+        foreach (var monster in _monsters) UnityEngine.Object.Destroy(monster.gameObject);
         foreach (var pair in _kept) JsonUtility.FromJsonOverwrite(pair.Value, pair.Key);
         Host.Broadcast();
         Game.InOrbit();
@@ -158,6 +151,7 @@ public class PerkTests
         {
             Frames.Run(60);
             Assert.InRange(jester.popUpTimer, 9.05f, 9.5f);         // less than the second's full wind
+            Assert.True(jester.farAudio.pitch < 1f);                // the tune slows with it
         }
         finally { UnityEngine.Object.Destroy(jester.gameObject); }
     }

@@ -22,7 +22,6 @@ public class SkillsTests
     static void Look(PlayerControllerB player, Vector3 at, Vector3 from = default)
     {
         player.transform.position = from;
-        player.gameplayCamera.transform.position = from + Vector3.up * 1.6f;
         player.gameplayCamera.transform.LookAt(at);
     }
 
@@ -103,8 +102,6 @@ public class SkillsTests
     {
         InOrbit();
         Bo.transform.position = new Vector3(0, 0, 5);
-        Bo.gameObject.layer = 3;  // the game's Player layer
-        var body = Bo.gameObject.AddComponent<CapsuleCollider>();
         Look(Ada, Bo.transform.position + Vector3.up * 0.4f);
         var from = CustomMessagingManager.Sent.Count;
         try
@@ -116,7 +113,7 @@ public class SkillsTests
             Frames.Run(5);
             Assert.Contains(Sent(Net.SkillMessage, from), text => text.Contains("\"Kind\":\"callout\""));
         }
-        finally { UnityEngine.Object.Destroy(body); Bo.transform.position = Vector3.zero; }
+        finally { Bo.transform.position = Vector3.zero; }
     }
 
     [Fact]
@@ -181,7 +178,6 @@ public class SkillsTests
         Look(Ada, new Vector3(0, 1.6f, 10));
         var monster = new GameObject("Sonar monster").AddComponent<EnemyAI>();
         monster.transform.position = new Vector3(5, 0, 5);
-        RoundManager.Instance.SpawnedEnemies.Add(monster);
         try
         {
             Example.Lobby.Land();
@@ -199,7 +195,7 @@ public class SkillsTests
             Assert.Contains(ManualLogSource.Lines, line => line.Contains("used sonar"));
             Assert.True(Abilities.Get("sonar").ReadyAt > Time.time + 60f);
         }
-        finally { RoundManager.Instance.SpawnedEnemies.Remove(monster); UnityEngine.Object.Destroy(monster.gameObject); Game.InOrbit(); Grant("sonar_sweep", 0); }
+        finally { UnityEngine.Object.Destroy(monster.gameObject); Game.InOrbit(); Grant("sonar_sweep", 0); }
         Assert.StartsWith("sonar pending 0, marked: ", ScanSkills.TestState());
     }
 
@@ -239,6 +235,32 @@ public class SkillsTests
         finally { UnityEngine.Object.Destroy(door.gameObject); Grant("backdoor", 0); Grant("trap_codes", 0); }
     }
 
+    [Fact]
+    public void AReprogrammedTurretAimsAtTheMonsterInItsArc()
+    {
+        InOrbit();
+        Grant("reprogram");
+        Grant("turret_command");
+        var trap = Spawned("Turret", new Vector3(0, 0, 3), typeof(Turret), typeof(TerminalAccessibleObject), typeof(BoxCollider));
+        trap.GetComponent<Turret>().turretActive = false;
+        var monster = Monster("Crawler", new Vector3(0, 0, 12));
+        Look(Ada, trap.transform.position);
+        var from = CustomMessagingManager.Sent.Count;
+        try
+        {
+            Example.Lobby.Land();
+            Plugin.Keys.Skill.Press();
+            Frames.Run(30);
+            Mouse.current.Press(Mouse.current.leftButton);
+            Frames.Run(120);
+            Mouse.current.Release(Mouse.current.leftButton);
+            Plugin.Keys.Skill.Release();
+            Frames.Run(30);
+            Assert.Contains(Sent(Net.SkillMessage, from), text => text.Contains("\"Kind\":\"sentryaim\"") && text.Contains($"\"Text\":\"{monster.NetworkObjectId}\""));
+        }
+        finally { Gone(trap.transform); Gone(monster); Game.InOrbit(); Grant("reprogram", 0); Grant("turret_command", 0); }
+    }
+
     /// <summary>The text on one of the mod's canvases, joined.</summary>
     static string Texts(string canvas) =>
         string.Join(" | ", GameObject.Find(canvas).GetComponentsInChildren<TMPro.TextMeshProUGUI>().Select(text => text.text));
@@ -250,15 +272,10 @@ public class SkillsTests
         monster.enemyType = ScriptableObject.CreateInstance<EnemyType>();
         monster.enemyType.enemyName = name;
         monster.enemyHP = 20;
-        RoundManager.Instance.SpawnedEnemies.Add(monster);
         return monster;
     }
 
-    static void Gone(Component thing)
-    {
-        if (thing is EnemyAI monster) RoundManager.Instance.SpawnedEnemies.Remove(monster);
-        UnityEngine.Object.Destroy(thing.gameObject);
-    }
+    static void Gone(Component thing) => UnityEngine.Object.Destroy(thing.gameObject);
 
     static bool Logged(int from, string part) => ManualLogSource.Lines.Skip(from).Any(line => line.Contains(part));
 
@@ -320,8 +337,6 @@ public class SkillsTests
     {
         InOrbit();
         Bo.transform.position = new Vector3(0, 0, 40);
-        Bo.gameObject.layer = 3;
-        var body = Bo.gameObject.AddComponent<CapsuleCollider>();
         Look(Ada, Bo.transform.position + Vector3.up * 0.4f);
         var radios = new[] { Ada, Bo }.Select(player => player.ItemSlots[3] = new GameObject("Walkie").AddComponent<WalkieTalkie>()).ToList();
         var from = CustomMessagingManager.Sent.Count;
@@ -338,7 +353,7 @@ public class SkillsTests
         }
         finally
         {
-            UnityEngine.Object.Destroy(body); Bo.transform.position = Vector3.zero; Grant("tablet_refit", 0);
+            Bo.transform.position = Vector3.zero; Grant("tablet_refit", 0);
             Ada.ItemSlots[3] = Bo.ItemSlots[3] = null;
         }
     }
@@ -349,9 +364,7 @@ public class SkillsTests
         InOrbit();
         Grant("tablet_refit", 1);
         var monster = Monster("Thumper", new Vector3(0, 0, 35));
-        monster.gameObject.AddComponent<ScanNodeProperties>().maxRange = 20;
-        monster.gameObject.AddComponent<SphereCollider>();
-        monster.gameObject.layer = 19;  // the game's Enemies layer
+        monster.GetComponentInChildren<ScanNodeProperties>().maxRange = 20;
         Look(Ada, monster.transform.position);
         var wider = true;
         RpgApi.AddScanFactor(() => wider ? 2f : 1f);

@@ -1,6 +1,8 @@
 // Stand-in for the game's enemies: EnemyAI (health, stun, targets, hits), EnemyType, EnemyVent
-// and the AIs the mod names. A hit lowers enemyHP and kills at 0; a stun sets the stun fields and
-// the post-stun timer counts down; a cranking jester winds; no AI beyond that.
+// and the AIs the mod names. A monster that appears is spawned as the game spawns one (on the
+// network, with its scan node, on the round's list); a hit lowers enemyHP and kills at 0; a stun
+// sets the stun fields and the post-stun timer counts down; a cranking jester winds; no AI beyond
+// that.
 using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
@@ -54,13 +56,37 @@ public class EnemyAI : NetworkBehaviour
     }
 
     // The enemy prefab's collision part: a trigger on the enemies' layer (19), tagged Enemy,
-    // pointing back at the AI.
-    private void Awake()
+    // pointing back at the AI; and its scan node. The monster is spawned on the network and
+    // listed in the round's spawned enemies.
+    protected virtual void Awake()
     {
         GameObject part = new GameObject(name + " collision") { layer = 19, tag = "Enemy" };
         part.transform.SetParent(transform, false);
         part.AddComponent<CapsuleCollider>().isTrigger = true;
         part.AddComponent<EnemyAICollisionDetect>().mainScript = this;
+        GameObject scanNode = new GameObject("ScanNode") { layer = 22 };
+        scanNode.transform.SetParent(transform, false);
+        scanNode.AddComponent<ScanNodeProperties>();
+        if (NetworkObject == null)
+            gameObject.AddComponent<NetworkObject>();
+        if (!NetworkObject.IsSpawned)
+            NetworkObject.Spawn();
+        if (RoundManager.Instance != null)
+            RoundManager.Instance.SpawnedEnemies.Add(this);
+    }
+
+    // The scan node reads the enemy type's name.
+    public virtual void Start()
+    {
+        if (enemyType != null)
+            GetComponentInChildren<ScanNodeProperties>().headerText = enemyType.enemyName;
+    }
+
+    // A monster gone is off the round's list.
+    private void OnDestroy()
+    {
+        if (RoundManager.Instance != null)
+            RoundManager.Instance.SpawnedEnemies.Remove(this);
     }
 
     // The time since the last stun's invincibility counts on below zero.
@@ -182,6 +208,13 @@ public class JesterAI : EnemyAI
     public float popUpTimer;
     public Animator creatureAnimator;
     public AudioSource farAudio;
+
+    // The box's tune, heard far off.
+    protected override void Awake()
+    {
+        base.Awake();
+        farAudio = gameObject.AddComponent<AudioSource>();
+    }
 
     // Winding (state 1) runs the pop-up timer down; at 0 it pops out (state 2).
     public override void Update()

@@ -1,7 +1,8 @@
 // Stand-in for the game's player classes (namespace GameNetcodeStuff): PlayerControllerB with the
 // fields the mod reads and writes, and the methods it patches or calls. Damage lowers health and
-// kills at 0, a kill marks the player dead and leaves the body where they fell, grabs and drops
-// move the item, a fear jump raises the round's fear; nothing more.
+// kills at 0, a kill marks the player dead and leaves the body (a grabbable one) where they fell,
+// a dead local player spectates the next living crewmate, grabs and drops move the item (a body
+// dropped in the ship is in the ship), a fear jump raises the round's fear; nothing more.
 using Dissonance;
 using TMPro;
 using Unity.Netcode;
@@ -113,15 +114,18 @@ namespace GameNetcodeStuff
             return Vector3.Distance(transform.position, pos) < range;
         }
 
-        // The body parts the player prefab carries: where held items sit, the eye with the
-        // gameplay camera (rendering into its texture, blank here), the body, the name tag and the
-        // dot on the ship's radar.
+        // The body parts the player prefab carries: the controller on the Player layer, where
+        // held items sit, the eye at head height with the gameplay camera (rendering into its
+        // texture, blank here), the body, the name tag and the dot on the ship's radar.
         private void Awake()
         {
+            gameObject.layer = 3;
+            thisController = gameObject.AddComponent<CharacterController>();
             localItemHolder = new GameObject("LocalItemHolder").transform;
             localItemHolder.SetParent(transform, false);
             playerEye = new GameObject("PlayerEye").transform;
             playerEye.SetParent(transform, false);
+            playerEye.localPosition = new Vector3(0f, 1.6f, 0f);
             gameplayCamera = new GameObject("MainCamera").AddComponent<Camera>();
             gameplayCamera.transform.SetParent(playerEye, false);
             gameplayCamera.targetTexture = new RenderTexture(860, 520, 24);
@@ -210,6 +214,25 @@ namespace GameNetcodeStuff
             player.causeOfDeath = (CauseOfDeath)causeOfDeath;
             if (spawnBody)
                 player.SpawnDeadBody(playerId, bodyVelocity, causeOfDeath, player, deathAnimation, null, positionOffset);
+            PlayerControllerB local = StartOfRound.Instance != null ? StartOfRound.Instance.localPlayerController : null;
+            if (local != null && local.isPlayerDead && (local == player || local.spectatedPlayerScript == player))
+                local.SpectateNextPlayer();
+        }
+
+        // The dead local player watches the next living crewmate through the spectate camera.
+        private void SpectateNextPlayer()
+        {
+            StartOfRound round = StartOfRound.Instance;
+            int at = System.Array.IndexOf(round.allPlayerScripts, spectatedPlayerScript != null ? spectatedPlayerScript : this);
+            spectatedPlayerScript = null;
+            for (int i = 1; i <= round.allPlayerScripts.Length && spectatedPlayerScript == null; i++)
+            {
+                PlayerControllerB next = round.allPlayerScripts[(at + i) % round.allPlayerScripts.Length];
+                if (next != null && next.isPlayerControlled && !next.isPlayerDead)
+                    spectatedPlayerScript = next;
+            }
+            if (round.spectateCamera != null)
+                round.activeCamera = round.spectateCamera;
         }
 
         public void SpawnDeadBody(int playerId, Vector3 bodyVelocity, int causeOfDeath, PlayerControllerB deadPlayerController, int deathAnimation = 0, Transform overridePosition = null, Vector3 positionOffset = default)
@@ -221,6 +244,12 @@ namespace GameNetcodeStuff
             info.causeOfDeath = (CauseOfDeath)causeOfDeath;
             body.transform.position = deadPlayerController.transform.position + positionOffset;
             deadPlayerController.deadBody = info;
+            body.AddComponent<NetworkObject>().Spawn();
+            RagdollGrabbableObject bag = body.AddComponent<RagdollGrabbableObject>();
+            bag.itemProperties = ScriptableObject.CreateInstance<Item>();
+            bag.itemProperties.itemName = "Body";
+            bag.ragdoll = info;
+            info.grabBodyObject = bag;
         }
 
         // The local player's fear is the round's.
@@ -288,6 +317,8 @@ namespace GameNetcodeStuff
                 return;
             gObject.isInElevator = droppedInElevator;
             gObject.isInShipRoom = droppedInShipRoom;
+            if (gObject is RagdollGrabbableObject bag && bag.ragdoll != null)
+                bag.ragdoll.isInShip = droppedInShipRoom;
         }
 
         // Takes the item out of the player's slots and leaves it at the given place.

@@ -1,7 +1,8 @@
 // Stand-in for the game's round classes: StartOfRound (the ship and the crew), RoundManager (the
 // moon being played), TimeOfDay (the day and the quota), SelectableLevel and the weather enum.
 // Singletons are set in Awake; the patched methods set the phase flags they stand for (a passed
-// day is counted), and fear fades.
+// day is counted), the dead are revived after the day's results, fear fades and a monster that
+// appears is listed as spawned.
 using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
@@ -96,6 +97,27 @@ public class StartOfRound : NetworkBehaviour
         gameStats.daysSpent++;
         if (TimeOfDay.Instance != null)
             TimeOfDay.Instance.daysUntilDeadline--;
+    }
+
+    // After the day's results the dead are back: alive, whole, their bodies gone, the local
+    // player's camera their own again.
+    public void ReviveDeadPlayers()
+    {
+        foreach (PlayerControllerB player in allPlayerScripts)
+        {
+            if (player == null || !player.isPlayerDead)
+                continue;
+            player.isPlayerDead = false;
+            player.isPlayerControlled = true;
+            player.health = 100;
+            player.criticallyInjured = player.bleedingHeavily = false;
+            player.spectatedPlayerScript = null;
+            if (player.deadBody != null)
+                player.deadBody.DeactivateBody(false);
+            player.deadBody = null;
+            if (player == localPlayerController)
+                activeCamera = player.gameplayCamera;
+        }
     }
 
     // Fired: the crew starts over.

@@ -2,7 +2,8 @@
 // hazards with a terminal code), Turret, Landmine, SpikeRoofTrap, the spider's web, DoorLock,
 // AnimatedObjectTrigger, InteractTrigger, EntranceTeleport and BreakerBox. Fields hold state;
 // a toggle or a code sets it (a turret stays off while its code cools down), a player on a mine is
-// noted, a monster pushes a closed door open; no hazard logic beyond that.
+// noted, a monster pushes a closed door open; a code carries its radar label and box, a turret its
+// aiming parts; no hazard logic beyond that.
 using GameNetcodeStuff;
 using TMPro;
 using Unity.Netcode;
@@ -50,10 +51,20 @@ public class TerminalAccessibleObject : NetworkBehaviour
         currentCooldownTimer = codeAccessCooldownTimer;
     }
 
-    // The turret on this object is wired to the code event, as the game's prefab has it.
+    // The turret on this object is wired to the code event, as the game's prefab has it; the
+    // code's label on the ship's radar has a box behind it.
     private void Awake()
     {
         terminalCodeEvent.AddListener(player => SwitchTurret(false));
+        mapRadarText = new GameObject("MapRadarText").AddComponent<TextMeshProUGUI>();
+        mapRadarText.transform.SetParent(transform, false);
+        mapRadarBox = new GameObject("MapRadarBox").AddComponent<Image>();
+        mapRadarBox.transform.SetParent(mapRadarText.transform, false);
+    }
+
+    private void Start()
+    {
+        mapRadarText.text = objectCode;
     }
 
     // The cooldown runs out and the hazard comes back on.
@@ -101,6 +112,25 @@ public class Turret : NetworkBehaviour
     public AudioSource farAudio;
     public AudioClip firingSFX;
     public AudioClip firingFarSFX;
+
+    // The prefab's parts: the rod that turns (with the barrel's aim point), the compass it turns
+    // toward, its centre and its forward facing.
+    private void Awake()
+    {
+        centerPoint = Part("CenterPoint", transform, 1f);
+        forwardFacingPos = Part("ForwardFacingPos", transform, 1f);
+        turretRod = Part("TurretRod", transform, 1f);
+        aimPoint = Part("AimPoint", turretRod, 0f);
+        turnTowardsObjectCompass = Part("TurnTowardsObjectCompass", transform, 1f);
+    }
+
+    private static Transform Part(string name, Transform parent, float height)
+    {
+        Transform part = new GameObject(name).transform;
+        part.SetParent(parent, false);
+        part.localPosition = new Vector3(0f, height, 0f);
+        return part;
+    }
 
     public void Update()
     {
