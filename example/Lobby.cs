@@ -21,6 +21,7 @@ namespace BrariDex.Example
             Chainloader.List("com.rune580.LethalCompanyInputUtils", "LethalCompanyInputUtils", "0.7.0");
             var loader = new GameObject("BepInEx_Manager");
             UnityEngine.Object.DontDestroyOnLoad(loader);
+            loader.AddComponent<MoreShipUpgrades.Plugin>();   // Lategame Upgrades, loaded before the mod that needs it
             loader.AddComponent<Plugin>();
         }
 
@@ -38,6 +39,7 @@ namespace BrariDex.Example
             var quickMenu = new GameObject("QuickMenu").AddComponent<QuickMenuManager>();
             quickMenu.menuContainer = new GameObject("MenuContainer");
             quickMenu.menuContainer.SetActive(false);
+            new GameObject("Interns").AddComponent<MoreShipUpgrades.UpgradeComponents.Commands.Interns>();   // Lategame Upgrades' command, in the lobby
             var ship = new GameObject("StartOfRound");
             ship.AddComponent<NetworkObject>().Spawn();
             Round = ship.AddComponent<StartOfRound>();

@@ -8,7 +8,6 @@ using LobbyCompatibility.Enums;
 using LobbyCompatibility.Features;
 using MoreShipUpgrades.API;
 using MoreShipUpgrades.Misc.Upgrades;
-using MoreShipUpgrades.UI.TerminalNodes;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -22,11 +21,9 @@ public class LinksTests
     public void ADraftedUpgradeLevelsTheShipUpgradeQuietlyAndRetiredOnesGoBack()
     {
         Game.InOrbit();
-        var shoes = new CustomTerminalNode { Name = "Running Shoes", OriginalName = "Running Shoes", MaxUpgrade = 1, UnlockPrice = 300,
-            Description = "Running Shoes - $300\nLVL 1 - You can run 1 units faster.\nLVL 2 - You can run 2 units faster." };
-        var locksmith = new CustomTerminalNode { Name = "Locksmith", OriginalName = "Locksmith", Unlocked = true };
-        UpgradeApi.Nodes.Add(shoes);
-        UpgradeApi.Nodes.Add(locksmith);
+        var shoes = Lgu.Find("Running Shoes");
+        var locksmith = Lgu.Find("Locksmith");
+        UpgradeApi.TriggerUpgradeRankup(locksmith);   // bought back when the tree still gave it
         var me = Host.Find(Client.Me.Id);
         string id = Tree.Nodes.First(node => node.Upgrade == "Running Shoes").Id;
         var (offer, waiting) = (me.Offer, me.Waiting);
@@ -48,8 +45,7 @@ public class LinksTests
         }
         finally
         {
-            UpgradeApi.Nodes.Remove(shoes);
-            UpgradeApi.Nodes.Remove(locksmith);
+            shoes.Unlocked = locksmith.Unlocked = false;
             me.Nodes.RemoveAll(level => level.Node == id);
             (me.Offer, me.Waiting) = (offer, waiting);
             Host.Broadcast();

@@ -400,6 +400,17 @@ public class PerkTests
     }
 
     [Fact]
+    public void ReviveBringsADeadTeammateBack()
+    {
+        using var own = new Own().Node(1, "revive");
+        var ada = Game.Players[0];
+        ada.KillPlayer(Vector3.zero, causeOfDeath: CauseOfDeath.Mauling);
+        Host.HandleAsk(1, new Ask { Kind = "revive", Target = 0 });
+        Assert.False(ada.isPlayerDead);
+        Assert.Contains(BepInEx.Logging.ManualLogSource.Lines, line => line.Contains("Passives: Bo revived Ada"));
+    }
+
+    [Fact]
     public void TauntSteersNearbyMonstersAndWaits()
     {
         using var own = new Own().Node(0, "taunt");

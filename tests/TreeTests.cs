@@ -49,9 +49,6 @@ public class TreeTests
     {
         Mode(0);
         var ada = File(0);
-        if (!MoreShipUpgrades.API.UpgradeApi.Nodes.Exists(node => node.Name == "Deeper Pockets"))
-            MoreShipUpgrades.API.UpgradeApi.Nodes.Add(new MoreShipUpgrades.UI.TerminalNodes.CustomTerminalNode
-                { Name = "Deeper Pockets", OriginalName = "Deeper Pockets", UnlockPrice = 500, Prices = new[] { 300 }, MaxUpgrade = 1 });
         Assert.Null(Ask("dept", department: "Hauler"));
         Assert.Null(Ask("buy", "haul_bonus"));
         Assert.Null(Ask("buy", "Deeper Pockets"));

@@ -1,7 +1,8 @@
 // Stand-in for the game's player classes (namespace GameNetcodeStuff): PlayerControllerB with the
 // fields the mod reads and writes, and the methods it patches or calls. Damage lowers health and
-// kills at 0, a kill marks the player dead and leaves the body where they fell, grabs and drops
-// move the item, a fear jump raises the round's fear; nothing more.
+// kills at 0, a kill marks the player dead and leaves the body where they fell (in the ship if
+// they died in it), grabs and drops move the item, a fear jump raises the round's fear; nothing
+// more.
 using Dissonance;
 using TMPro;
 using Unity.Netcode;
@@ -220,6 +221,7 @@ namespace GameNetcodeStuff
             info.playerObjectId = playerId;
             info.causeOfDeath = (CauseOfDeath)causeOfDeath;
             body.transform.position = deadPlayerController.transform.position + positionOffset;
+            info.isInShip = deadPlayerController.isInHangarShipRoom;   // a body falls where its player died
             deadPlayerController.deadBody = info;
         }
 
