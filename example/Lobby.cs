@@ -25,6 +25,40 @@ namespace BrariDex.Example
             loader.AddComponent<Plugin>();
         }
 
+        // The game's main menu as its scene loads: under its canvas the menu's container with the
+        // header image and the loading screen's image, the notification box (text and button,
+        // hidden), the host-tag field and the lobby list (closed) with its tag field, and beside
+        // them the MenuManager, which wakes once the scene is laid out and starts the next frame.
+        public static MenuManager Menu()
+        {
+            var canvas = new GameObject("Canvas", typeof(RectTransform));
+            var container = UiPart("MenuContainer", canvas.transform);
+            UiPart("HeaderImage", UiPart("MainButtons", container.transform).transform).AddComponent<UnityEngine.UI.Image>();
+            UiPart("Image", UiPart("LoadingScreen", container.transform).transform).AddComponent<UnityEngine.UI.Image>();
+            var holder = UiPart("MenuManager", canvas.transform);
+            holder.SetActive(false);
+            var menu = holder.AddComponent<MenuManager>();
+            menu.menuNotification = UiPart("MenuNotification", container.transform);
+            menu.menuNotificationText = UiPart("Text", menu.menuNotification.transform).AddComponent<TMPro.TextMeshProUGUI>();
+            var button = UiPart("Button", menu.menuNotification.transform).AddComponent<UnityEngine.UI.Button>();
+            menu.menuNotificationButtonText = UiPart("Text", button.transform).AddComponent<TMPro.TextMeshProUGUI>();
+            menu.menuNotification.SetActive(false);
+            menu.lobbyTagInputField = UiPart("LobbyTag", container.transform).AddComponent<TMPro.TMP_InputField>();
+            var list = UiPart("LobbyList", container.transform);
+            list.SetActive(false);
+            list.AddComponent<SteamLobbyManager>().serverTagInputField = UiPart("ServerTag", list.transform).AddComponent<TMPro.TMP_InputField>();
+            holder.SetActive(true);
+            Frames.Run(2);
+            return menu;
+        }
+
+        static GameObject UiPart(string name, Transform parent)
+        {
+            var part = new GameObject(name, typeof(RectTransform));
+            part.transform.SetParent(parent, false);
+            return part;
+        }
+
         // A lobby hosted by this process: the local player and two more, the ship loaded.
         public static void Host(params string[] names)
         {

@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using BaconGameRules;
+using BrariDex.Example;
 using BepInEx.Bootstrap;
 using BepInEx.Logging;
 using HarmonyLib;
@@ -8,7 +9,6 @@ using LobbyCompatibility.Enums;
 using LobbyCompatibility.Features;
 using MoreShipUpgrades.API;
 using MoreShipUpgrades.Misc.Upgrades;
-using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -53,13 +53,10 @@ public class LinksTests
     }
 
     [Fact]
-    public void LobbyTagAndTheLobbyModsAreLinked()
+    public void TheLobbyCompatibilityModIsLinked()
     {
         Game.InOrbit();
         Chainloader.List(LobbyLinks.CompatibilityGuid, "LobbyCompatibility", "1.0.0");
-        // The loader's plugin folder, where the mod itself is installed.
-        Directory.CreateDirectory(BepInEx.Paths.PluginPath);
-        new GameObject("LobbyImprovements").AddComponent<LobbyImprovements.PluginLoader>();
         try
         {
             LobbyLinks.Register();
@@ -67,31 +64,10 @@ public class LinksTests
             Assert.Equal(new System.Version(Plugin.Version), mine.Version);
             Assert.Equal(VersionStrictness.Minor, mine.VersionStrictness);
             Assert.DoesNotContain(ManualLogSource.Lines, line => line.Contains("LobbyCompatibility link failed"));
-
-            var menu = new GameObject("MenuManager").AddComponent<MenuManager>();
-            menu.lobbyTagInputField = new GameObject("Tag").AddComponent<TMP_InputField>();
-            menu.ClickHostButton();
-            Assert.Equal("careers1", menu.lobbyTagInputField.text);
-            Assert.True(LobbyImprovements.PluginLoader.steamSecureLobby);
-            Assert.Equal(true, LobbyImprovements.SaveLoadHandler.Saved["steamSecureLobby"]);
-            // Once: the player's own choice afterwards is left alone.
-            LobbyImprovements.PluginLoader.steamSecureLobby = false;
-            menu.lobbyTagInputField.text = "friends";
-            menu.ClickHostButton();
-            Assert.False(LobbyImprovements.PluginLoader.steamSecureLobby);
-            Assert.Equal("friends", menu.lobbyTagInputField.text);
-
-            var search = new GameObject("Lobbies");
-            search.SetActive(false);
-            search.AddComponent<SteamLobbyManager>().serverTagInputField = new GameObject("Search").AddComponent<TMP_InputField>();
-            search.SetActive(true);
-            Assert.Equal("careers1", search.GetComponent<SteamLobbyManager>().serverTagInputField.text);
         }
         finally
         {
             Chainloader.PluginInfos.Remove(LobbyLinks.CompatibilityGuid);
-            Chainloader.PluginInfos.Remove(LobbyLinks.ImprovementsGuid);
-            Career.Data.SecureLobbySet = false;
         }
     }
 
@@ -120,8 +96,9 @@ public class LinksTests
         }
     }
 
+    // The dropped-mod notice shows at the process's first menu only, so one test loads the menu.
     [Fact]
-    public void TheMainMenuShowsTheLogoAndNamesADroppedMod()
+    public void TheMainMenuShowsTheLogoNamesADroppedModAndFillsTheLobbyTags()
     {
         Game.InOrbit();
         bool was = Settings.MenuLogo.Value;
@@ -130,33 +107,37 @@ public class LinksTests
         string mod = Path.Combine(BepInEx.Paths.PluginPath, "OldAuthor-OldMod");
         Directory.CreateDirectory(mod);
         File.WriteAllText(Path.Combine(mod, "OldMod.dll"), "");
+        new GameObject("LobbyImprovements").AddComponent<LobbyImprovements.PluginLoader>();
         try
         {
-            var scene = new GameObject("Canvas");
-            var header = new GameObject("HeaderImage").AddComponent<Image>();
-            var buttons = new GameObject("MainButtons");
-            var container = new GameObject("MenuContainer");
-            container.transform.SetParent(scene.transform);
-            buttons.transform.SetParent(container.transform);
-            header.transform.SetParent(buttons.transform);
-            var holder = new GameObject("MenuManager");
-            holder.SetActive(false);
-            holder.transform.SetParent(scene.transform);
-            var menu = holder.AddComponent<MenuManager>();
-            menu.menuNotification = new GameObject("Notification");
-            menu.menuNotification.SetActive(false);
-            menu.menuNotificationText = new GameObject("Text").AddComponent<TextMeshProUGUI>();
-            holder.SetActive(true);
-            Frames.Run(2);
-            Assert.Equal("BrariDex MenuLogo", header.sprite?.name);
+            var menu = Lobby.Menu();
+            Assert.Equal("BrariDex MenuLogo", menu.transform.parent.Find("MenuContainer/MainButtons/HeaderImage").GetComponent<Image>().sprite?.name);
+            Assert.Equal("BrariDex MenuLogo", menu.transform.parent.Find("MenuContainer/LoadingScreen/Image").GetComponent<Image>().sprite?.name);
             Assert.True(menu.menuNotification.activeSelf);
             Assert.StartsWith("SyroRa dropped OldMod. Remove it", menu.menuNotificationText.text);
+
+            menu.ClickHostButton();
+            Assert.Equal("careers1", menu.lobbyTagInputField.text);
+            Assert.True(LobbyImprovements.PluginLoader.steamSecureLobby);
+            Assert.Equal(true, LobbyImprovements.SaveLoadHandler.Saved["steamSecureLobby"]);
+            // Once: the player's own choice afterwards is left alone.
+            LobbyImprovements.PluginLoader.steamSecureLobby = false;
+            menu.lobbyTagInputField.text = "friends";
+            menu.ClickHostButton();
+            Assert.False(LobbyImprovements.PluginLoader.steamSecureLobby);
+            Assert.Equal("friends", menu.lobbyTagInputField.text);
+
+            var lobbies = menu.transform.parent.GetComponentInChildren<SteamLobbyManager>(true);
+            lobbies.gameObject.SetActive(true);   // the player opens the lobby list
+            Assert.Equal("careers1", lobbies.serverTagInputField.text);
         }
         finally
         {
             Settings.MenuLogo.Value = was;
             File.Delete(Path.Combine(BepInEx.Paths.ConfigPath, "SyroRa.removed.txt"));
             Directory.Delete(mod, true);
+            Chainloader.PluginInfos.Remove(LobbyLinks.ImprovementsGuid);
+            Career.Data.SecureLobbySet = false;
         }
     }
 }
