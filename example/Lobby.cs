@@ -21,7 +21,42 @@ namespace BrariDex.Example
             Chainloader.List("com.rune580.LethalCompanyInputUtils", "LethalCompanyInputUtils", "0.7.0");
             var loader = new GameObject("BepInEx_Manager");
             UnityEngine.Object.DontDestroyOnLoad(loader);
+            loader.AddComponent<MoreShipUpgrades.Plugin>();   // Lategame Upgrades, loaded before the mod that needs it
             loader.AddComponent<Plugin>();
+        }
+
+        // The game's main menu as its scene loads: under its canvas the menu's container with the
+        // header image and the loading screen's image, the notification box (text and button,
+        // hidden), the host-tag field and the lobby list (closed) with its tag field, and beside
+        // them the MenuManager, which wakes once the scene is laid out and starts the next frame.
+        public static MenuManager Menu()
+        {
+            var canvas = new GameObject("Canvas", typeof(RectTransform));
+            var container = UiPart("MenuContainer", canvas.transform);
+            UiPart("HeaderImage", UiPart("MainButtons", container.transform).transform).AddComponent<UnityEngine.UI.Image>();
+            UiPart("Image", UiPart("LoadingScreen", container.transform).transform).AddComponent<UnityEngine.UI.Image>();
+            var holder = UiPart("MenuManager", canvas.transform);
+            holder.SetActive(false);
+            var menu = holder.AddComponent<MenuManager>();
+            menu.menuNotification = UiPart("MenuNotification", container.transform);
+            menu.menuNotificationText = UiPart("Text", menu.menuNotification.transform).AddComponent<TMPro.TextMeshProUGUI>();
+            var button = UiPart("Button", menu.menuNotification.transform).AddComponent<UnityEngine.UI.Button>();
+            menu.menuNotificationButtonText = UiPart("Text", button.transform).AddComponent<TMPro.TextMeshProUGUI>();
+            menu.menuNotification.SetActive(false);
+            menu.lobbyTagInputField = UiPart("LobbyTag", container.transform).AddComponent<TMPro.TMP_InputField>();
+            var list = UiPart("LobbyList", container.transform);
+            list.SetActive(false);
+            list.AddComponent<SteamLobbyManager>().serverTagInputField = UiPart("ServerTag", list.transform).AddComponent<TMPro.TMP_InputField>();
+            holder.SetActive(true);
+            Frames.Run(2);
+            return menu;
+        }
+
+        static GameObject UiPart(string name, Transform parent)
+        {
+            var part = new GameObject(name, typeof(RectTransform));
+            part.transform.SetParent(parent, false);
+            return part;
         }
 
         // A lobby hosted by this process: the local player and two more, the ship loaded.
@@ -38,6 +73,7 @@ namespace BrariDex.Example
             var quickMenu = new GameObject("QuickMenu").AddComponent<QuickMenuManager>();
             quickMenu.menuContainer = new GameObject("MenuContainer");
             quickMenu.menuContainer.SetActive(false);
+            new GameObject("Interns").AddComponent<MoreShipUpgrades.UpgradeComponents.Commands.Interns>();   // Lategame Upgrades' command, in the lobby
             var ship = new GameObject("StartOfRound");
             ship.AddComponent<NetworkObject>().Spawn();
             Round = ship.AddComponent<StartOfRound>();
