@@ -46,20 +46,7 @@ namespace BrariDex.Example
             Ship(ship.transform);
             Players = new PlayerControllerB[names.Length];
             Round.gameStats.allPlayerStats = new PlayerStats[names.Length];
-            for (int i = 0; i < names.Length; i++)
-            {
-                if (i > 0) network.AddClient((ulong)i);
-                var body = new GameObject(names[i]);
-                body.AddComponent<NetworkObject>().SpawnWithOwnership((ulong)i);
-                var player = body.AddComponent<PlayerControllerB>();
-                player.playerUsername = names[i];
-                player.playerClientId = player.actualClientId = (ulong)i;
-                player.isPlayerControlled = true;
-                player.isInHangarShipRoom = true;
-                player.quickMenuManager = quickMenu;
-                Players[i] = player;
-                Round.gameStats.allPlayerStats[i] = new PlayerStats();
-            }
+            for (int i = 0; i < names.Length; i++) Seat(i, names[i], quickMenu);
             Round.allPlayerScripts = Players;
             Round.localPlayerController = game.localPlayerController = Players[0];
             Round.activeCamera = Players[0].gameplayCamera;
@@ -68,9 +55,31 @@ namespace BrariDex.Example
             Frames.Run(5);
         }
 
+        // A player's seat in the lobby: their client connected, their body spawned as theirs,
+        // their stats, and their dot on the ship's radar.
+        static PlayerControllerB Seat(int i, string name, QuickMenuManager quickMenu)
+        {
+            if (i > 0) NetworkManager.Singleton.AddClient((ulong)i);
+            var body = new GameObject(name);
+            body.AddComponent<NetworkObject>().SpawnWithOwnership((ulong)i);
+            var player = body.AddComponent<PlayerControllerB>();
+            player.playerUsername = name;
+            player.playerClientId = player.actualClientId = (ulong)i;
+            player.isPlayerControlled = true;
+            player.isInHangarShipRoom = true;
+            player.quickMenuManager = quickMenu;
+            Players[i] = player;
+            Round.gameStats.allPlayerStats[i] = new PlayerStats();
+            Round.mapScreen.radarTargets.Add(new TransformAndName { transform = body.transform, name = name });
+            return player;
+        }
+
         // The ship's scene around the round: the ship and its inner room (triggers on the
         // Ignore Raycast layer, the floor at 0), the lever, the teleporter with its button, the
         // terminal with its screen, the spectate camera, and the moon it is routed to.
+        // Also the inverse teleporter with its button, the terminal's sounds, the door node, the
+        // item charger with the wall behind it (Room layer 8), and the radar monitor with its map
+        // camera (rendering into a blank texture).
         static void Ship(Transform ship)
         {
             Round.shipBounds = Room("ShipBounds", ship, new Vector3(14f, 8f, 26f));
@@ -80,11 +89,33 @@ namespace BrariDex.Example
             var teleporter = Part("Teleporter", ship).AddComponent<ShipTeleporter>();
             teleporter.teleporterPosition = teleporter.transform;
             teleporter.buttonTrigger = Part("TeleportButton", teleporter.transform).AddComponent<InteractTrigger>();
+            var inverse = Part("InverseTeleporter", ship).AddComponent<ShipTeleporter>();
+            inverse.isInverseTeleporter = true;
+            inverse.transform.localPosition = new Vector3(2f, 0f, 2f);
+            inverse.teleporterPosition = inverse.transform;
+            inverse.buttonTrigger = Part("InverseTeleportButton", inverse.transform).AddComponent<InteractTrigger>();
             var terminal = Part("Terminal", ship).AddComponent<Terminal>();
             terminal.terminalAudio = terminal.gameObject.AddComponent<AudioSource>();
             terminal.screenText = Part("Screen", terminal.transform).AddComponent<TMPro.TMP_InputField>();
             terminal.screenText.textComponent = Part("Text", terminal.screenText.transform).AddComponent<TMPro.TextMeshProUGUI>();
             terminal.screenText.textComponent.color = new Color(0.05f, 0.95f, 0.15f);   // the screen's green
+            terminal.enterTerminalSFX = AudioClip.Create("EnterTerminal", 4800, 1, 48000, false);   // blank clips
+            terminal.codeBroadcastSFX = AudioClip.Create("CodeBroadcast", 4800, 1, 48000, false);
+            Round.shipDoorNode = Part("ShipDoorNode", ship).transform;
+            Round.shipDoorNode.localPosition = new Vector3(-7f, 0f, 0f);
+            var charger = Part("ChargeStation", ship).AddComponent<ItemCharger>();
+            charger.transform.localPosition = new Vector3(4.5f, 0.8f, -4f);
+            var wall = Part("Wall", ship);
+            wall.layer = 8;
+            wall.transform.localPosition = new Vector3(5f, 1.5f, -4f);
+            wall.AddComponent<BoxCollider>().size = new Vector3(0.2f, 2f, 1.2f);
+            Round.mapScreen = Part("MapScreen", ship).AddComponent<ManualCameraRenderer>();
+            Round.mapScreen.transform.localPosition = new Vector3(-3f, 1.6f, 0f);
+            Round.mapScreen.mesh = Round.mapScreen.gameObject.AddComponent<MeshRenderer>();
+            Round.mapScreen.cam = Round.mapScreen.mapCamera = Part("MapCamera", ship).AddComponent<Camera>();
+            Round.mapScreen.mapCamera.orthographic = true;
+            Round.mapScreen.mapCamera.transform.localRotation = Quaternion.Euler(90f, 0f, 0f);   // looking down
+            Round.mapScreen.mapCamera.targetTexture = new RenderTexture(512, 512, 24);
             Round.spectateCamera = Part("SpectateCamera", ship).AddComponent<Camera>();
             Round.currentLevel = ScriptableObject.CreateInstance<SelectableLevel>();
             Round.currentLevel.PlanetName = "41 Experimentation";

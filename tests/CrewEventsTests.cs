@@ -54,10 +54,6 @@ public class CrewEventsTests
 
     static void LiftOff() => Lobby.Round.GetComponent<ElevatorAnimationEvents>().ElevatorFullyRunning();
 
-    /// <summary>The plaque looks for its wall once per ship; this makes it look again.</summary>
-    static void PlaqueSearchesAgain() =>
-        typeof(Plaque).GetField("_searched", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
-
     // --- 1. Day awards --------------------------------------------------------------------------
 
     [Fact]
@@ -66,12 +62,6 @@ public class CrewEventsTests
         Back();
         int log = ManualLogSource.Lines.Count;
         var round = Lobby.Round;
-        // A wall (layer 8) just behind the item charger, off the room's middle.
-        var charger = new GameObject("Charger").AddComponent<ItemCharger>();
-        charger.transform.position = new Vector3(3f, 0f, 0f);
-        var wall = new GameObject("Wall") { layer = 8 }.AddComponent<BoxCollider>();
-        wall.transform.position = new Vector3(4f, 0.7f, 0f);
-        PlaqueSearchesAgain();
         try
         {
             Lobby.Land();
@@ -97,7 +87,7 @@ public class CrewEventsTests
             Assert.Equal("Ada", Host.Run.Hall[0].Name);
             Assert.Contains(Client.Reports[0].Events, e => e.Kind == "eotd" && e.Text == "$120 OF SCRAP");
             Assert.NotEqual("", Awards.Star(Record(Ada)));
-            Assert.Contains(lines, l => l.Contains("Plaque: on the wall above the item charger"));
+            Assert.Contains(ManualLogSource.Lines, l => l.Contains("Plaque: on the wall above the item charger"));
             var plaque = round.elevatorTransform.Find("BrariDex Plaque");
             Assert.True(plaque.gameObject.activeSelf);
             Assert.Contains(plaque.GetComponentsInChildren<TMPro.TextMeshProUGUI>(), t => t.text.StartsWith("ADA"));
@@ -105,9 +95,6 @@ public class CrewEventsTests
         finally
         {
             Lobby.Round.gameStats.allPlayerStats[0].profitable = 0;
-            foreach (var thing in new Component[] { charger, wall, round.elevatorTransform.Find("BrariDex Plaque") })
-                if (thing != null) Object.Destroy(thing.gameObject);
-            PlaqueSearchesAgain();
             Back();
         }
     }
@@ -234,6 +221,23 @@ public class CrewEventsTests
             foreach (var player in extra) Object.Destroy(player.gameObject);
             Back();
         }
+    }
+
+    [Fact]
+    public void ABetOnACrewmateFarFromTheShipStands()
+    {
+        Back();
+        int log = ManualLogSource.Lines.Count;
+        try
+        {
+            Lobby.Land();
+            Cy.KillPlayer(Vector3.zero);
+            Bo.transform.position = new Vector3(60f, 0f, 0f);                                    // far out on the moon
+            Game.AskFrom(Cy.actualClientId, new Ask { Kind = "bet", Target = 1, Flag = true });
+            Frames.Run(8, 1f);
+            Assert.Contains(LogSince(log), l => l.EndsWith("Bets: Cy bet Bo makes it back, locked"));
+        }
+        finally { Back(); }
     }
 
     [Fact]
@@ -477,8 +481,6 @@ public class CrewEventsTests
         string security = Record(Ada).Department, hauler = Record(Bo).Department;
         Record(Ada).Department = "Security";
         Record(Bo).Department = "Hauler";
-        var round = Lobby.Round;
-        round.shipDoorNode = new GameObject("Ship door").transform;
         var bell = DayTests.Spawn<GrabbableObject>("Brass bell", 100);
         int log = ManualLogSource.Lines.Count;
         try
@@ -495,8 +497,6 @@ public class CrewEventsTests
         {
             Bo.DiscardHeldObject();
             Object.Destroy(bell.gameObject);
-            Object.Destroy(round.shipDoorNode.gameObject);
-            round.shipDoorNode = null;
             Record(Ada).Department = security;
             Record(Bo).Department = hauler;
             Back();

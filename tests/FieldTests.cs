@@ -216,37 +216,42 @@ public class FieldTests
     public void OverwatchWatchesThreeTimesADayFromTheShip()
     {
         using var own = new Own().Node(0, "overwatch");
+        var ada = Game.Players[0];
+        Lobby.Land();
+        Lobby.Round.mapScreen.SwitchRadarTargetAndSync(1);            // the radar on Bo
+        ada.isInHangarShipRoom = true;
+        for (int i = 0; i < 3; i++)
+        {
+            Frames.Step(2f);
+            Host.HandleAsk(0, new Ask { Kind = "overwatch", Target = 1 });
+        }
+        Assert.Contains(BepInEx.Logging.ManualLogSource.Lines, line => line.Contains("CrewSkills: Ada watches over Bo for 45 s"));
+        Assert.Equal(3, Own.File(0).UsedToday.Count(kind => kind == "overwatch"));
+        Frames.Step(2f);
+        Host.HandleAsk(0, new Ask { Kind = "overwatch", Target = 1 });
+        Assert.Equal("NONE LEFT TODAY", Refusal());
+        Game.InOrbit();
+        Lobby.Land();                                              // a new day gives them back
+        ada.isInHangarShipRoom = true;
+        Assert.Empty(Own.File(0).UsedToday);
+        Frames.Step(2f);
+        Host.HandleAsk(0, new Ask { Kind = "overwatch", Target = 2 });
+        Assert.Equal("NOT ON THE RADAR", Refusal());
+    }
+
+    [Fact]
+    public void InsertionLocksTheInverseTeleporterOntoTheCrewmateOnTheRadar()
+    {
+        using var own = new Own().Node(0, "insertion");
         var (ada, bo) = (Game.Players[0], Game.Players[1]);
-        var screen = new GameObject("Radar").AddComponent<ManualCameraRenderer>();
-        screen.targetedPlayer = bo;
-        var before = Lobby.Round.mapScreen;
-        Lobby.Round.mapScreen = screen;
         try
         {
             Lobby.Land();
-            ada.isInHangarShipRoom = true;
-            for (int i = 0; i < 3; i++)
-            {
-                Frames.Step(2f);
-                Host.HandleAsk(0, new Ask { Kind = "overwatch", Target = 1 });
-            }
-            Assert.Contains(BepInEx.Logging.ManualLogSource.Lines, line => line.Contains("CrewSkills: Ada watches over Bo for 45 s"));
-            Assert.Equal(3, Own.File(0).UsedToday.Count(kind => kind == "overwatch"));
-            Frames.Step(2f);
-            Host.HandleAsk(0, new Ask { Kind = "overwatch", Target = 1 });
-            Assert.Equal("NONE LEFT TODAY", Refusal());
-            Game.InOrbit();
-            Lobby.Land();                                              // a new day gives them back
-            ada.isInHangarShipRoom = true;
-            Assert.Empty(Own.File(0).UsedToday);
-            Frames.Step(2f);
-            Host.HandleAsk(0, new Ask { Kind = "overwatch", Target = 2 });
-            Assert.Equal("NOT ON THE RADAR", Refusal());
+            Lobby.Round.mapScreen.SwitchRadarTargetAndSync(1);        // the radar on Bo, inside
+            ada.isInHangarShipRoom = bo.isInsideFactory = true;
+            Host.HandleAsk(0, new Ask { Kind = "insertion", Target = 1 });
+            Assert.Contains(BepInEx.Logging.ManualLogSource.Lines, line => line.Contains("CrewSkills: Ada locks the inverse teleporter onto Bo for 20 s"));
         }
-        finally
-        {
-            Lobby.Round.mapScreen = before;
-            Object.Destroy(screen.gameObject);
-        }
+        finally { bo.isInsideFactory = false; }
     }
 }

@@ -128,12 +128,14 @@ public class SkillsTests
         try
         {
             Example.Lobby.Land();
+            Example.Lobby.Round.mapScreen.SwitchRadarTargetAndSync(1);   // the radar on Bo
             Plugin.Keys.Mayday.Press();
             Frames.Run(150);
             Plugin.Keys.Mayday.Release();
             Frames.Run(5);
             Assert.Contains(Sent(Net.SkillMessage, from), text => text.Contains("\"Kind\":\"mayday\""));
             Assert.True(Comms.MaydayLive(Ada));
+            Assert.Equal(Ada, Example.Lobby.Round.mapScreen.targetedPlayer);   // turned to the caller
         }
         finally { InOrbit(); }
     }
@@ -154,23 +156,29 @@ public class SkillsTests
     }
 
     [Fact]
+    public void ACrewmatesOverwatchPlaysTheTerminalsSound()
+    {
+        InOrbit();
+        int log = ManualLogSource.Lines.Count;
+        Net.SkillToAll(new Skill { Kind = "overwatch", By = 1, Target = 2, X = 1 });
+        Frames.Run(3);
+        Assert.DoesNotContain(ManualLogSource.Lines.Skip(log), line => line.Contains("no clip for 'terminalenter'"));
+        Assert.NotNull(GameObject.Find("BrariDex Skill Presence").transform.Find("Terminal"));   // the voice it played on
+    }
+
+    [Fact]
     public void AnOperatorOpensTheOpsConsoleFromTheMapMonitor()
     {
         InOrbit();
         Grant("remote_override");
-        var screen = new GameObject("MapScreen").AddComponent<ManualCameraRenderer>();
-        screen.mesh = screen.gameObject.AddComponent<MeshRenderer>();
-        screen.mesh.transform.position = new Vector3(0, 1.6f, 2);
-        Example.Lobby.Round.mapScreen = screen;
-        InOrbit();
-        Look(Ada, screen.transform.position);
+        Look(Ada, Example.Lobby.Round.mapScreen.transform.position);
         try
         {
             HoldSkill(120, 30, 60);
             Assert.True(OpsConsole.IsOpen);
             Assert.Contains(ManualLogSource.Lines, line => line.Contains("OpsConsole: open"));
         }
-        finally { OpsConsole.Close(); Example.Lobby.Round.mapScreen = null; Grant("remote_override", 0); }
+        finally { OpsConsole.Close(); Grant("remote_override", 0); }
     }
 
     [Fact]
@@ -390,9 +398,7 @@ public class SkillsTests
     {
         InOrbit();
         Grant("remote_override");
-        var screen = new GameObject("Radar").AddComponent<ManualCameraRenderer>();
-        screen.targetedPlayer = Bo;
-        Example.Lobby.Round.mapScreen = screen;
+        Example.Lobby.Round.mapScreen.SwitchRadarTargetAndSync(1);   // the radar on Bo
         var trap = Spawned("Turret", new Vector3(2, 0, 0), typeof(Turret), typeof(TerminalAccessibleObject));
         var log = ManualLogSource.Lines.Count;
         try
@@ -404,7 +410,7 @@ public class SkillsTests
             Net.ToHost(ask);  // a client past its own wait check, as a changed one could be
             Assert.True(Logged(log, "refused Ada's override: NOT READY"));
         }
-        finally { Gone(trap.transform); Example.Lobby.Round.mapScreen = null; Grant("remote_override", 0); }
+        finally { Gone(trap.transform); Grant("remote_override", 0); }
     }
 
     [Fact]

@@ -1,7 +1,8 @@
 // Stand-in for the game's ship fittings: ShipTeleporter, ShipAlarmCord, HangarShipDoor,
 // ItemCharger, ShipBuildModeManager, ManualCameraRenderer (the radar map), the Terminal and the
 // company cruiser (VehicleController). Patched methods exist with the game's parameters; a
-// teleport moves the player, car damage lowers its health.
+// teleport moves the player, car damage lowers its health, the radar map starts on its first
+// target.
 using GameNetcodeStuff;
 using TMPro;
 using Unity.Netcode;
@@ -107,6 +108,12 @@ public class ManualCameraRenderer : NetworkBehaviour
     public PlayerControllerB targetedPlayer;
     public System.Collections.Generic.List<TransformAndName> radarTargets = new System.Collections.Generic.List<TransformAndName>();
     public int targetTransformIndex;
+
+    // The map starts on its first target.
+    private void Start()
+    {
+        SwitchRadarTargetAndSync(targetTransformIndex);
+    }
 
     // Points the map at the radar target with this index.
     public void SwitchRadarTargetAndSync(int switchToIndex)
