@@ -74,6 +74,39 @@ namespace BrariDex.Example
             return player;
         }
 
+        // A player joining the lobby under way, as the game adds one: a seat after the others,
+        // then the new player values (everyone's platform ids) the game sends to all.
+        public static PlayerControllerB Join(string name)
+        {
+            int slot = Players.Length;
+            var players = Players;
+            var stats = Round.gameStats.allPlayerStats;
+            Array.Resize(ref players, slot + 1);
+            Array.Resize(ref stats, slot + 1);
+            Players = players;
+            Round.gameStats.allPlayerStats = stats;
+            var player = Seat(slot, name, Players[0].quickMenuManager);
+            Round.allPlayerScripts = Players;
+            player.SendNewPlayerValuesClientRpc(Array.ConvertAll(Players, other => other.playerSteamId));
+            return player;
+        }
+
+        // A player leaving the lobby: their client goes, the game lets go of them
+        // (OnClientDisconnect), and their seat goes with their body.
+        public static void Leave(PlayerControllerB player)
+        {
+            NetworkManager.Singleton.RemoveClient(player.actualClientId);
+            Round.OnClientDisconnect(player.actualClientId);
+            int slot = Array.IndexOf(Players, player);
+            Players = Array.FindAll(Players, other => other != player);
+            Round.allPlayerScripts = Players;
+            var stats = new System.Collections.Generic.List<PlayerStats>(Round.gameStats.allPlayerStats);
+            stats.RemoveAt(slot);
+            Round.gameStats.allPlayerStats = stats.ToArray();
+            Round.mapScreen.radarTargets.RemoveAll(target => target.transform == player.transform);
+            UnityEngine.Object.Destroy(player.gameObject);
+        }
+
         // The ship's scene around the round: the ship and its inner room (triggers on the
         // Ignore Raycast layer, the floor at 0), the lever, the teleporter with its button, the
         // terminal with its screen, the spectate camera, and the moon it is routed to.

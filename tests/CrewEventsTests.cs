@@ -179,20 +179,11 @@ public class CrewEventsTests
     {
         Back();
         var round = Lobby.Round;
-        var crew = round.allPlayerScripts;
-        var extra = new[] { "Dee", "Eve" }.Select((name, i) =>
-        {
-            var player = new GameObject(name).AddComponent<PlayerControllerB>();
-            player.playerUsername = name;
-            player.playerClientId = player.actualClientId = (ulong)(3 + i);
-            player.isPlayerControlled = true;
-            return player;
-        }).ToArray();
+        var extra = new[] { Lobby.Join("Dee"), Lobby.Join("Eve") };
         int log = ManualLogSource.Lines.Count;
         try
         {
             Lobby.Land();
-            round.allPlayerScripts = crew.Concat(extra).ToArray();
             Cy.KillPlayer(Vector3.zero);
             Bo.isInsideFactory = extra[0].isInsideFactory = extra[1].isInsideFactory = true;
             Game.AskFrom(Cy.actualClientId, new Ask { Kind = "bet", Target = 0, Flag = true });    // Ada: by the ship
@@ -217,8 +208,7 @@ public class CrewEventsTests
         }
         finally
         {
-            round.allPlayerScripts = crew;
-            foreach (var player in extra) Object.Destroy(player.gameObject);
+            foreach (var player in extra) Lobby.Leave(player);
             Back();
         }
     }

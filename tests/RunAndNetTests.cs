@@ -63,18 +63,24 @@ public class RunAndNetTests
         var run = new RunState { Mode = 0 };
         run.Players.Add(new PlayerRecord { Id = "lan0", Name = "Ada", Level = 8, TotalXp = 2000 });
         run.Players.Add(new PlayerRecord { Id = "lan1", Name = "Bo", Level = 3, TotalXp = 300 });
+        run.Players.Add(new PlayerRecord { Id = "lan2", Name = "Cy", Level = 4, TotalXp = 400 });
+        GameNetcodeStuff.PlayerControllerB dee = null;
         try
         {
             foreach (var (rule, level) in new[] { (0, 1), (1, 3), (2, 5) })
             {
                 Settings.JoinerLevel[0].Value = rule;
                 ShipLoads(JsonUtility.ToJson(run));
-                Assert.Equal(level, Host.Find("lan2").Level);
-                Assert.Equal(3 + level - 1, Host.Find("lan2").Points);
+                dee = Lobby.Join("Dee");                              // joins the lobby under way
+                Assert.Equal(level, Host.Find(Host.IdOf(dee)).Level);
+                Assert.Equal(3 + level - 1, Host.Find(Host.IdOf(dee)).Points);
+                Lobby.Leave(dee);
+                dee = null;
             }
         }
         finally
         {
+            if (dee != null) Lobby.Leave(dee);
             Settings.JoinerLevel[0].Value = 0;
             ShipLoads(kept);
         }
