@@ -257,13 +257,8 @@ public class SkillsTests
         try
         {
             Example.Lobby.Land();
-            Plugin.Keys.Skill.Press();
-            Frames.Run(30);
-            Mouse.current.Press(Mouse.current.leftButton);
-            Frames.Run(120);
-            Mouse.current.Release(Mouse.current.leftButton);
-            Plugin.Keys.Skill.Release();
-            Frames.Run(30);
+            HoldSkill(150, 30, 120);
+            Frames.Run(10);
             Assert.Contains(Sent(Net.SkillMessage, from), text => text.Contains("\"Kind\":\"sentryaim\"") && text.Contains($"\"Text\":\"{monster.NetworkObjectId}\""));
         }
         finally { Gone(trap.transform); Gone(monster); Game.InOrbit(); Grant("reprogram", 0); Grant("turret_command", 0); }
