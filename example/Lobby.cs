@@ -12,6 +12,7 @@ namespace BrariDex.Example
     {
         public static StartOfRound Round { get; private set; }
         public static PlayerControllerB[] Players { get; private set; }
+        static GameObject moon;
 
         // Loads the mod as the mod loader does: its hard dependencies listed, then Plugin added
         // to a GameObject, so the engine calls its Awake.
@@ -44,6 +45,7 @@ namespace BrariDex.Example
             Round.elevatorTransform = ship.transform;
             ship.AddComponent<ElevatorAnimationEvents>();
             Ship(ship.transform);
+            moon = Moon();
             Players = new PlayerControllerB[names.Length];
             Round.gameStats.allPlayerStats = new PlayerStats[names.Length];
             for (int i = 0; i < names.Length; i++)
@@ -69,8 +71,9 @@ namespace BrariDex.Example
         }
 
         // The ship's scene around the round: the ship and its inner room (triggers on the
-        // Ignore Raycast layer, the floor at 0), the lever, the teleporter with its button, the
-        // terminal with its screen, the spectate camera, and the moon it is routed to.
+        // Ignore Raycast layer, the floor at 0), the lever, the teleporter and the inverse one each
+        // with its button, the terminal with its screen, the spectate camera, and the moon it is
+        // routed to.
         static void Ship(Transform ship)
         {
             Round.shipBounds = Room("ShipBounds", ship, new Vector3(14f, 8f, 26f));
@@ -80,6 +83,11 @@ namespace BrariDex.Example
             var teleporter = Part("Teleporter", ship).AddComponent<ShipTeleporter>();
             teleporter.teleporterPosition = teleporter.transform;
             teleporter.buttonTrigger = Part("TeleportButton", teleporter.transform).AddComponent<InteractTrigger>();
+            var inverse = Part("InverseTeleporter", ship).AddComponent<ShipTeleporter>();
+            inverse.isInverseTeleporter = true;
+            inverse.transform.localPosition = new Vector3(3f, 0f, -4f);
+            inverse.teleporterPosition = inverse.transform;
+            inverse.buttonTrigger = Part("InverseTeleportButton", inverse.transform).AddComponent<InteractTrigger>();
             var terminal = Part("Terminal", ship).AddComponent<Terminal>();
             terminal.terminalAudio = terminal.gameObject.AddComponent<AudioSource>();
             terminal.screenText = Part("Screen", terminal.transform).AddComponent<TMPro.TMP_InputField>();
@@ -88,6 +96,44 @@ namespace BrariDex.Example
             Round.spectateCamera = Part("SpectateCamera", ship).AddComponent<Camera>();
             Round.currentLevel = ScriptableObject.CreateInstance<SelectableLevel>();
             Round.currentLevel.PlanetName = "41 Experimentation";
+        }
+
+        // The moon's scene, loaded on landing and unloaded when the day ends: the ground under the
+        // ship (Room layer, its top at 0) that carries the navigation mesh, and the facility 40 m
+        // out with its main entrance, a fire exit and a vent (the facility's inside is no place of
+        // its own here, so each door's inside stands by its outside). The day's clock runs at the
+        // routed moon's level.
+        static GameObject Moon()
+        {
+            TimeOfDay.Instance.currentLevel = Round.currentLevel;
+            var level = new GameObject("Level");
+            var ground = Part("Ground", level.transform);
+            ground.layer = 8;
+            var floor = ground.AddComponent<BoxCollider>();
+            floor.size = new Vector3(400f, 2f, 400f);
+            floor.center = new Vector3(0f, -1f, 0f);
+            UnityEngine.AI.NavMesh.StandInFloor = floor;
+            Door(level.transform, 0, new Vector3(0f, 0f, 40f));
+            Door(level.transform, 1, new Vector3(30f, 0f, 60f));
+            var vent = Part("Vent", level.transform).AddComponent<EnemyVent>();
+            vent.transform.position = new Vector3(-10f, 0f, 50f);
+            RoundManager.Instance.allEnemyVents = new[] { vent };
+            level.SetActive(false);
+            return level;
+        }
+
+        // A facility door: its outside and its inside, each with the point a player comes out at.
+        static void Door(Transform level, int id, Vector3 at)
+        {
+            foreach (bool outside in new[] { true, false })
+            {
+                var side = Part(outside ? "EntranceTeleport" : "EntranceTeleport (inside)", level).AddComponent<EntranceTeleport>();
+                side.transform.position = at;
+                side.entranceId = id;
+                side.isEntranceToBuilding = outside;
+                side.entrancePoint = Part("EntrancePoint", side.transform).transform;
+                side.entrancePoint.localPosition = new Vector3(0f, 0f, outside ? -1f : 1f);
+            }
         }
 
         static GameObject Part(string name, Transform parent)
@@ -112,6 +158,7 @@ namespace BrariDex.Example
         public static void Land()
         {
             Round.StartGame();
+            moon.SetActive(true);
             Round.inShipPhase = false;
             Round.shipHasLanded = true;
             foreach (var player in Players) player.isInHangarShipRoom = player.isInElevator = false;
@@ -130,6 +177,7 @@ namespace BrariDex.Example
             Round.inShipPhase = true;
             Round.shipHasLanded = false;
             Round.PassTimeToNextDay();
+            moon.SetActive(false);
             Frames.Run(frames);
         }
     }

@@ -109,6 +109,27 @@ public class FieldTests
         Object.Destroy(bug.gameObject);
     }
 
+    [Fact]
+    public void EarToTheVentsShowsTheMonsterAboutToComeOut()
+    {
+        using var own = new Own().Perk(0, "ear_to_the_vents");
+        var ada = Game.Players[0];
+        Lobby.Land();
+        var vent = RoundManager.Instance.allEnemyVents[0];
+        ada.isInsideFactory = true;
+        ada.transform.position = vent.transform.position + new Vector3(0f, 0f, -10f);
+        vent.occupied = true;                                          // the game puts a monster in it, due in 30 s
+        vent.enemyType = ScriptableObject.CreateInstance<EnemyType>();
+        vent.enemyType.enemyName = "Crawler";
+        vent.spawnTime = TimeOfDay.Instance.currentDayTime + 30f;
+        try
+        {
+            Frames.Run(30);
+            Assert.StartsWith("VENT  ·  CRAWLER  ·  10 m", HudTests.Line("VENT "));
+        }
+        finally { vent.occupied = false; ada.isInsideFactory = false; ada.transform.position = Vector3.zero; }
+    }
+
     // ---- fate perks ----
 
     [Fact]
@@ -179,12 +200,9 @@ public class FieldTests
     {
         using var own = new Own().Node(0, "lure");
         var ada = Game.Players[0];
-        Lobby.Round.inShipPhase = false;
-        ada.isInHangarShipRoom = false;
+        Lobby.Land();
         Frames.Step(100f);                                             // past any earlier lure's wait
-        UnityEngine.AI.NavMesh.StandInFloor = true;
         Host.HandleAsk(0, new Ask { Kind = "lure", Point = ada.transform.position + new Vector3(0f, 0f, 15f) });
-        UnityEngine.AI.NavMesh.StandInFloor = false;
         Assert.Contains(BepInEx.Logging.ManualLogSource.Lines, line => line.Contains("FieldSkills: Ada's Lure 15 m away"));
     }
 
@@ -193,8 +211,7 @@ public class FieldTests
     {
         using var own = new Own().Node(0, "lure");
         var ada = Game.Players[0];
-        Lobby.Round.inShipPhase = false;
-        ada.isInHangarShipRoom = false;
+        Lobby.Land();
         Frames.Step(100f);
         Vector3 at(float metres) => ada.transform.position + new Vector3(0f, 1.6f, metres);
         Host.HandleAsk(0, new Ask { Kind = "lure", Point = at(4f) });
@@ -206,8 +223,8 @@ public class FieldTests
         own.Node(0, "lure", 1);
         Lobby.Round.inShipPhase = false;
         Assert.Equal(55f, Abilities.Wait(Own.File(0), "lure"));
-        Host.HandleAsk(0, new Ask { Kind = "lure", Point = at(30f) });  // level 2 reaches 32 m; no floor there
-        Assert.Equal("NO PATH", Refusal());
+        Host.HandleAsk(0, new Ask { Kind = "lure", Point = at(30f) });  // level 2 reaches 32 m
+        Assert.Contains(BepInEx.Logging.ManualLogSource.Lines, line => line.Contains("FieldSkills: Ada's Lure 30 m away"));
     }
 
     // ---- crew skills ----
@@ -248,5 +265,58 @@ public class FieldTests
             Lobby.Round.mapScreen = before;
             Object.Destroy(screen.gameObject);
         }
+    }
+
+    [Fact]
+    public void HeaveThrowsTheHeldItemOntoTheGround()
+    {
+        using var own = new Own().Node(0, "heave");
+        var ada = Game.Players[0];
+        var body = new GameObject("Brass bell");
+        body.AddComponent<Unity.Netcode.NetworkObject>().Spawn();
+        var bell = body.AddComponent<GrabbableObject>();
+        bell.itemProperties = ScriptableObject.CreateInstance<Item>();
+        bell.itemProperties.itemName = "Brass bell";
+        Lobby.Land();
+        ada.transform.position = new Vector3(0f, 0f, 20f);             // out of the ship
+        ada.gameplayCamera.transform.rotation = Quaternion.identity;   // looking on along the ground
+        ada.GrabObjectClientRpc(true, body.GetComponent<Unity.Netcode.NetworkObject>());
+        try
+        {
+            Frames.Step(10f);                                          // past any earlier heave's wait
+            Plugin.Keys.Skill.Press();
+            Frames.Run(40);
+            UnityEngine.InputSystem.Mouse.current.Press(UnityEngine.InputSystem.Mouse.current.leftButton);
+            Frames.Run(60);
+            UnityEngine.InputSystem.Mouse.current.Release(UnityEngine.InputSystem.Mouse.current.leftButton);
+            Plugin.Keys.Skill.Release();
+            Frames.Run(120);
+            Assert.Contains(BepInEx.Logging.ManualLogSource.Lines, line => line.Contains("CrewSkills: Ada heaves BRASS BELL 9.9 m"));
+            Assert.Null(ada.currentlyHeldObjectServer);
+            Assert.InRange(bell.transform.position.z, 29f, 30f);          // about 10 m on
+        }
+        finally { ada.transform.position = Vector3.zero; Object.Destroy(body); }
+    }
+
+    [Fact]
+    public void InsertionLandsThePresserBesideTheTeammateInside()
+    {
+        using var own = new Own().Node(0, "insertion");
+        var (ada, bo) = (Game.Players[0], Game.Players[1]);
+        var inverse = Object.FindObjectsOfType<ShipTeleporter>().First(teleporter => teleporter.isInverseTeleporter);
+        Lobby.Land();
+        bo.isInsideFactory = true;
+        bo.transform.position = new Vector3(-40f, 0f, 60f);
+        ada.transform.position = inverse.transform.position;           // on the pad
+        ada.isInHangarShipRoom = true;
+        try
+        {
+            Net.SkillToAll(new Skill { Kind = "insertion", By = 0, Target = 1, X = 20f });   // the host's approval
+            inverse.PressTeleportButtonOnLocalClient();
+            Frames.Run(6, 1f);                                         // the beam out, 5 s on
+            Assert.InRange(Vector3.Distance(ada.transform.position, bo.transform.position), 1.5f, 6.5f);
+            Assert.Contains(BepInEx.Logging.ManualLogSource.Lines, line => line.Contains("CrewSkills: Insertion lands you"));
+        }
+        finally { ada.isInsideFactory = bo.isInsideFactory = false; ada.transform.position = bo.transform.position = Vector3.zero; }
     }
 }

@@ -19,7 +19,7 @@ public class HudTests
     }
 
     // Any text anywhere that starts so (the HUD lines ride the tablet's readouts).
-    private static string Line(string start) =>
+    internal static string Line(string start) =>
         Object.FindObjectsOfType<TextMeshProUGUI>(true).Select(text => text.text).FirstOrDefault(text => text.StartsWith(start));
 
     private static EnemyAI Monster(Vector3 at, GameNetcodeStuff.PlayerControllerB after)

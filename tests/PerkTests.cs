@@ -357,6 +357,22 @@ public class PerkTests
         Assert.Equal("NO TARGET", LastRefusal());
     }
 
+    [Fact]
+    public void PathfinderShowsTheWayToTheNearestExit()
+    {
+        using var own = new Own().Node(0, "pathfinder");
+        var ada = Game.Players[0];
+        Lobby.Land();
+        ada.isInsideFactory = true;
+        ada.transform.position = new Vector3(0f, 0f, 21f);             // 20 m from the main entrance's way out
+        try
+        {
+            Frames.Run(60);
+            Assert.StartsWith("EXIT 20 m", HudTests.Line("EXIT "));
+        }
+        finally { ada.isInsideFactory = false; ada.transform.position = Vector3.zero; }
+    }
+
     private static string LastRefusal()
     {
         string line = BepInEx.Logging.ManualLogSource.Lines.Last(text => text.Contains("Run: refused"));

@@ -1,7 +1,8 @@
 // Stand-in for the engine's physics: colliders and bodies hold what is set (a box's bounds are its
 // size around its position). Queries treat each enabled collider as a ball of its radius (0.5 m for
-// a box or mesh) around its position: RaycastNonAlloc hits those balls, Raycast and Linecast take
-// the nearest hit, OverlapSphere finds the balls that reach into the sphere; CheckBox finds nothing.
+// a box or mesh) around its position: RaycastNonAlloc hits those balls (a box where the ray enters
+// its bounds, with that face's normal), Raycast and Linecast take the nearest hit, OverlapSphere
+// finds the balls that reach into the sphere; CheckBox finds nothing.
 using System;
 using System.Collections.Generic;
 
@@ -114,6 +115,12 @@ namespace UnityEngine
             {
                 if (count == results.Length) break;
                 if (!c.enabled || (layerMask & (1 << c.gameObject.layer)) == 0 || (c.isTrigger && q == QueryTriggerInteraction.Ignore)) continue;
+                if (c is BoxCollider)
+                {
+                    if (EntersBox(c.bounds, origin, look, maxDistance, out float at, out Vector3 face))
+                        results[count++] = new RaycastHit { collider = c, distance = at, point = origin + look * at, normal = face };
+                    continue;
+                }
                 float radius = c.Radius;
                 Vector3 center = c.transform.position;
                 float along = Vector3.Dot(center - origin, look);
@@ -125,6 +132,34 @@ namespace UnityEngine
                 results[count++] = new RaycastHit { collider = c, distance = distance, point = origin + look * distance, normal = -look };
             }
             return count;
+        }
+        // Where a ray enters a box within maxDistance, and the face it enters by; a ray that starts
+        // inside or on the box enters no face.
+        static bool EntersBox(Bounds box, Vector3 origin, Vector3 look, float maxDistance, out float distance, out Vector3 normal)
+        {
+            float[] from = { origin.x, origin.y, origin.z }, way = { look.x, look.y, look.z };
+            float[] min = { box.min.x, box.min.y, box.min.z }, max = { box.max.x, box.max.y, box.max.z };
+            distance = 0f;
+            normal = Vector3.zero;
+            float leave = maxDistance;
+            for (int axis = 0; axis < 3; axis++)
+            {
+                if (way[axis] == 0f)
+                {
+                    if (from[axis] < min[axis] || from[axis] > max[axis]) return false;
+                    continue;
+                }
+                float near = ((way[axis] > 0f ? min[axis] : max[axis]) - from[axis]) / way[axis];
+                float far = ((way[axis] > 0f ? max[axis] : min[axis]) - from[axis]) / way[axis];
+                if (near > distance)
+                {
+                    distance = near;
+                    float side = way[axis] > 0f ? -1f : 1f;
+                    normal = new Vector3(axis == 0 ? side : 0f, axis == 1 ? side : 0f, axis == 2 ? side : 0f);
+                }
+                leave = Mathf.Min(leave, far);
+            }
+            return normal != Vector3.zero && distance <= leave;
         }
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask) { return Linecast(start, end, out _, layerMask, QueryTriggerInteraction.UseGlobal); }
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask, QueryTriggerInteraction q) { return Linecast(start, end, out _, layerMask, q); }

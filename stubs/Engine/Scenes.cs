@@ -1,6 +1,7 @@
 // Stand-in for the engine's scenes, Resources and navigation mesh: the Scene type (nothing loads
-// scenes); there is no navigation mesh, so navigation queries find nothing unless a test turns
-// on StandInFloor (every point is floor, a path is a straight line).
+// scenes); the navigation mesh is the flat top of one floor's box (StandInFloor, which the host's
+// scene sets), there while that floor is active: a point is snapped onto it, a path between two
+// points on it is the straight line.
 using System;
 using System.Collections.Generic;
 
@@ -53,22 +54,26 @@ namespace UnityEngine.AI
     {
         public const int AllAreas = -1;
 
-        // Stand-in for tests: while set, the level is one flat walkable floor (a point is on it,
-        // a path is the straight line); otherwise there is no navmesh.
-        public static bool StandInFloor;
+        // The floor the navigation mesh lies on (the top of its bounds), set by the scene that
+        // carries it; there is none while it is unset or inactive.
+        public static Collider StandInFloor;
 
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
         {
             hit = default(NavMeshHit);
-            if (StandInFloor) hit = new NavMeshHit { position = sourcePosition, hit = true };
-            return StandInFloor;
+            if (StandInFloor == null || !StandInFloor.gameObject.activeInHierarchy) return false;
+            Bounds floor = StandInFloor.bounds;
+            Vector3 on = new Vector3(Mathf.Clamp(sourcePosition.x, floor.min.x, floor.max.x), floor.max.y, Mathf.Clamp(sourcePosition.z, floor.min.z, floor.max.z));
+            if (Vector3.Distance(sourcePosition, on) > maxDistance) return false;
+            hit = new NavMeshHit { position = on, distance = Vector3.Distance(sourcePosition, on), hit = true };
+            return true;
         }
 
         public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, int areaMask, NavMeshPath path)
         {
             path.ClearCorners();
-            if (!StandInFloor) return false;
-            path.corners = new[] { sourcePosition, targetPosition };
+            if (!SamplePosition(sourcePosition, out NavMeshHit from, 0.5f, areaMask) || !SamplePosition(targetPosition, out NavMeshHit to, 0.5f, areaMask)) return false;
+            path.corners = new[] { from.position, to.position };
             path.status = NavMeshPathStatus.PathComplete;
             return true;
         }

@@ -1,7 +1,8 @@
 // Stand-in for the game's ship fittings: ShipTeleporter, ShipAlarmCord, HangarShipDoor,
 // ItemCharger, ShipBuildModeManager, ManualCameraRenderer (the radar map), the Terminal and the
 // company cruiser (VehicleController). Patched methods exist with the game's parameters; a
-// teleport moves the player, car damage lowers its health.
+// teleport moves the player (the inverse teleporter beams out the local player on its pad a few
+// seconds after a press), car damage lowers its health.
 using GameNetcodeStuff;
 using TMPro;
 using Unity.Netcode;
@@ -29,6 +30,17 @@ public class ShipTeleporter : NetworkBehaviour
     public void PressButtonEffects()
     {
         cooldownTime = cooldownAmount;
+        if (isInverseTeleporter)
+            StartCoroutine(BeamOut());
+    }
+
+    private System.Collections.IEnumerator BeamOut()
+    {
+        yield return new WaitForSeconds(5f);
+        StartOfRound round = StartOfRound.Instance;
+        PlayerControllerB local = round != null ? round.localPlayerController : null;
+        if (local != null && Vector3.Distance(local.transform.position, teleporterPosition.position) <= 1.5f)
+            TeleportPlayerOutServerRpc(System.Array.IndexOf(round.allPlayerScripts, local), GetInverseTelePosition());
     }
 
     // Somewhere inside the facility; the stand-in has no map, so the teleporter's own spot.
