@@ -58,8 +58,9 @@ namespace UnityEngine
         public float priority { get; set; } = 128f;
         public AudioRolloffMode rolloffMode { get; set; }
         public Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
-        public float time { get; set; }
+        public float time { get { return (float)position; } set { position = value; } }
         public bool isPlaying { get; private set; }
+        internal double position;   // kept exact, so one frame's block joins the next
 
         public void Play() { isPlaying = clip != null; }
         public void PlayOneShot(AudioClip clip) { }
@@ -80,7 +81,8 @@ namespace UnityEngine
         public static bool pause { get; set; }
 
         // Each frame: a mono block of the playing sources' clip samples, mixed at their play
-        // position, handed to OnAudioFilterRead on the listener's object; sources move on.
+        // position, handed to OnAudioFilterRead on the listener's object; sources move on by the
+        // block's length.
         internal static void Mix(float deltaTime)
         {
             AudioListener listener = Object.FindObjectOfType<AudioListener>();
@@ -94,12 +96,12 @@ namespace UnityEngine
                 float gain = source.mute ? 0f : source.volume;
                 for (int i = 0; i < block.Length; i++)
                 {
-                    int at = (int)((source.time + (float)i / AudioSettings.outputSampleRate * source.pitch) * clip.frequency);
+                    int at = (int)Math.Round((source.position + (double)i / AudioSettings.outputSampleRate * source.pitch) * clip.frequency);
                     if (source.loop) at %= clip.samples;
                     if (at < clip.samples) block[i] += data[at * clip.channels] * gain;
                 }
-                source.time += deltaTime * source.pitch;
-                if (source.time >= clip.length) { if (source.loop) source.time %= clip.length; else source.Stop(); }
+                source.position += (double)block.Length / AudioSettings.outputSampleRate * source.pitch;
+                if (source.position >= clip.length) { if (source.loop) source.position %= clip.length; else source.Stop(); }
             }
             if (listener == null || !listener.isActiveAndEnabled) return;
             foreach (MonoBehaviour mb in listener.GetComponents<MonoBehaviour>())
