@@ -67,6 +67,7 @@ public class CareerScreenTests
             CareerScreen.CloseImmediate();
             Game.CloseScreens();
             Host.Run.Mode = was;
+            Game.GiveBackUpgrades();
             foreach (var (record, json) in files) JsonUtility.FromJsonOverwrite(json, record);
             Host.Broadcast();
             Game.InOrbit();

@@ -58,6 +58,22 @@ internal static class Game
         CloseScreens();
     }
 
+    /// <summary>
+    /// Gives Lategame Upgrades back every level the files' nodes ranked, in the grants a reset
+    /// sends, so a clean-up that clears or restores the files leaves no drafted upgrade behind.
+    /// </summary>
+    internal static void GiveBackUpgrades()
+    {
+        foreach (var record in Host.Players)
+        {
+            var list = new GrantList();
+            foreach (var level in record.Nodes)
+                if (Tree.Get(level.Node) is { IsLgu: true } node && level.Levels > 0)
+                    list.Grants.Add(new Grant { Upgrade = node.Upgrade, Levels = -level.Levels });
+            if (list.Grants.Count > 0) Net.Grants(record.ClientId, list);
+        }
+    }
+
     /// <summary>An ask from another client's machine, written as the mod writes one.</summary>
     internal static void AskFrom(ulong client, Ask ask) => Unity.Netcode.NetworkManager.Singleton.CustomMessagingManager
         .ReceiveFrom(client, Net.AskMessage, Net.TestPack(JsonUtility.ToJson(ask)));

@@ -21,6 +21,7 @@ public class IssueEightValuesTests
         var kept = Host.Players.Select(record => (record, JsonUtility.ToJson(record))).ToList();
         int was = Host.Run.Mode;
         Host.Run.Mode = mode;
+        Game.GiveBackUpgrades();
         foreach (var record in Host.Players)
         {
             record.Department = "";
@@ -32,6 +33,7 @@ public class IssueEightValuesTests
         finally
         {
             Host.Run.Mode = was;
+            Game.GiveBackUpgrades();
             foreach (var (record, json) in kept) JsonUtility.FromJsonOverwrite(json, record);
             Host.Broadcast();
             Game.InOrbit();

@@ -85,6 +85,7 @@ internal sealed class Own : IDisposable
     public void Dispose()
     {
         foreach (var monster in _monsters) UnityEngine.Object.Destroy(monster.gameObject);
+        Game.GiveBackUpgrades();
         foreach (var pair in _kept) JsonUtility.FromJsonOverwrite(pair.Value, pair.Key);
         Host.Broadcast();
         Game.InOrbit();

@@ -26,6 +26,7 @@ public class TreeTests
     {
         Game.InOrbit();
         Host.Run.Mode = mode;
+        Game.GiveBackUpgrades();
         foreach (var record in Host.Players)
         {
             record.Department = "";
@@ -41,6 +42,8 @@ public class TreeTests
         Settings.Departments[Save].Value = 0;
         Host.Run.Mode = Settings.ChosenMode;
         Settings.DepartmentSlots[Save].Value = 1;
+        Game.GiveBackUpgrades();
+        foreach (var record in Host.Players) record.Nodes.Clear();
         Game.InOrbit();
     }
 
