@@ -163,6 +163,7 @@ namespace BrariDex.Example
             inverse.isInverseTeleporter = true;
             inverse.transform.localPosition = new Vector3(3f, 0f, -4f);
             inverse.teleporterPosition = inverse.transform;
+            inverse.teleportOutPosition = Part("TeleportOutPosition", inverse.transform).transform;   // on its pad
             inverse.buttonTrigger = Part("InverseTeleportButton", inverse.transform).AddComponent<InteractTrigger>();
             var terminal = Part("Terminal", ship).AddComponent<Terminal>();
             terminal.terminalAudio = terminal.gameObject.AddComponent<AudioSource>();

@@ -57,9 +57,7 @@ namespace BrariDex.Example
 
         static GrabbableObject Item(string name, int value)
         {
-            var body = new GameObject(name);
-            body.AddComponent<NetworkObject>().Spawn();
-            var item = body.AddComponent<GrabbableObject>();
+            var item = new GameObject(name).AddComponent<GrabbableObject>();   // spawned, with its scan node
             item.itemProperties = ScriptableObject.CreateInstance<Item>();
             item.itemProperties.itemName = name;
             item.itemProperties.isScrap = true;

@@ -142,7 +142,7 @@ public class FieldTests
         monster.enemyHP = 1;
         monster.HitEnemyClientRpc(1, 0, false, -1);
         Frames.Run(40);
-        Assert.Equal(Health.Max(ada), ada.health);                    // full, with any Stimpack a draft left
+        Assert.Equal(100, ada.health);
         Assert.Contains(BepInEx.Logging.ManualLogSource.Lines, line => line.Contains("Tracker: Ada killed Crawler"));
     }
 
@@ -255,15 +255,13 @@ public class FieldTests
     {
         using var own = new Own().Node(0, "heave");
         var ada = Game.Players[0];
-        var body = new GameObject("Brass bell");
-        body.AddComponent<Unity.Netcode.NetworkObject>().Spawn();
-        var bell = body.AddComponent<GrabbableObject>();
+        var bell = new GameObject("Brass bell").AddComponent<GrabbableObject>();
         bell.itemProperties = ScriptableObject.CreateInstance<Item>();
         bell.itemProperties.itemName = "Brass bell";
         Lobby.Land();
         ada.transform.position = new Vector3(0f, 0f, 20f);             // out of the ship
         ada.gameplayCamera.transform.rotation = Quaternion.identity;   // looking on along the ground
-        ada.GrabObjectClientRpc(true, body.GetComponent<Unity.Netcode.NetworkObject>());
+        ada.GrabObjectClientRpc(true, bell.NetworkObject);
         try
         {
             Frames.Step(10f);                                          // past any earlier heave's wait
@@ -278,7 +276,7 @@ public class FieldTests
             Assert.Null(ada.currentlyHeldObjectServer);
             Assert.InRange(bell.transform.position.z, 29f, 30f);          // about 10 m on
         }
-        finally { ada.transform.position = Vector3.zero; Object.Destroy(body); }
+        finally { ada.transform.position = Vector3.zero; Object.Destroy(bell.gameObject); }
     }
 
     [Fact]
@@ -297,6 +295,7 @@ public class FieldTests
         {
             Host.HandleAsk(0, new Ask { Kind = "insertion", Target = 1 });
             Assert.Contains(BepInEx.Logging.ManualLogSource.Lines, line => line.Contains("CrewSkills: Ada locks the inverse teleporter onto Bo for 20 s"));
+            Assert.Contains("insertion:pad", Markers.TestLive());       // the marker on the pad
             inverse.PressTeleportButtonOnLocalClient();
             Frames.Run(6, 1f);                                         // the beam out, 5 s on
             Assert.InRange(Vector3.Distance(ada.transform.position, bo.transform.position), 1.5f, 6.5f);

@@ -168,14 +168,29 @@ public class SkillsTests
     {
         InOrbit();
         Grant("remote_override");
-        Look(Ada, Example.Lobby.Round.mapScreen.transform.position);
+        var screen = Example.Lobby.Round.mapScreen;
+        screen.SwitchRadarTargetAndSync(0);   // the radar on Ada
+        Bo.transform.position = new Vector3(2, 0, 1);
+        Look(Ada, screen.transform.position);
         try
         {
             HoldSkill(120, 30, 60);
             Assert.True(OpsConsole.IsOpen);
             Assert.Contains(ManualLogSource.Lines, line => line.Contains("OpsConsole: open"));
+            Assert.Contains("(2 Teammate", OpsConsole.TestState());   // Bo and Cy, beside the radar's target
+            // A click on Bo's marker puts the radar on him.
+            var picture = (RectTransform)GameObject.Find("BrariDex Ops Console").transform.Find("Picture");
+            var metres = screen.mapCamera.transform.InverseTransformPoint(Bo.transform.position);
+            float perMetre = picture.rect.height / (2f * screen.mapCamera.orthographicSize);
+            Mouse.current.SetPosition(picture.TransformPoint(new Vector2(metres.x, metres.y) * perMetre));
+            Frames.Step();
+            Mouse.current.Press(Mouse.current.leftButton);
+            Frames.Step();
+            Mouse.current.Release(Mouse.current.leftButton);
+            Frames.Step();
+            Assert.Equal(Bo, screen.targetedPlayer);
         }
-        finally { OpsConsole.Close(); Grant("remote_override", 0); }
+        finally { OpsConsole.Close(); Grant("remote_override", 0); Bo.transform.position = Vector3.zero; }
     }
 
     [Fact]
@@ -359,6 +374,26 @@ public class SkillsTests
             Bo.transform.position = Vector3.zero; Grant("tablet_refit", 0);
             Ada.ItemSlots[3] = Bo.ItemSlots[3] = null;
         }
+    }
+
+    [Fact]
+    public void APingAtScrapInReachNamesIt()
+    {
+        InOrbit();
+        Grant("tablet_refit", 1);
+        var bell = new GameObject("Brass bell").AddComponent<GrabbableObject>();
+        bell.itemProperties = ScriptableObject.CreateInstance<Item>();
+        bell.itemProperties.itemName = "Brass bell";
+        bell.itemProperties.isScrap = true;
+        bell.transform.position = new Vector3(0, 0, 4);
+        Look(Ada, bell.transform.position);
+        var from = CustomMessagingManager.Sent.Count;
+        try
+        {
+            Tap();
+            Assert.Contains(Sent(Net.SkillMessage, from), text => text.Contains("\"Text\":\"BRASS BELL\""));
+        }
+        finally { Gone(bell); Grant("tablet_refit", 0); }
     }
 
     [Fact]

@@ -1,7 +1,8 @@
 // Stand-in for the game's items: GrabbableObject and its Item data, the item kinds the mod names,
 // the dead body (DeadBodyInfo) and the causes of death. Fields hold where the item is and who
-// holds it; a body frightens the local player who first sees it, a stun grenade stuns the enemies
-// near; no item behaviour beyond that.
+// holds it; an item lies on the Props layer with a collider and a scan node named after it; a
+// body frightens the local player who first sees it, a stun grenade stuns the enemies near; no
+// item behaviour beyond that.
 using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
@@ -46,8 +47,27 @@ public class GrabbableObject : NetworkBehaviour
         return startPosition == default ? transform.position : startPosition;
     }
 
+    // The item prefab's parts: the item on the Props layer (6) with its collider, and its scan node.
+    // The item is spawned on the network.
+    protected virtual void Awake()
+    {
+        gameObject.layer = 6;
+        if (GetComponent<Collider>() == null)
+            gameObject.AddComponent<BoxCollider>();
+        GameObject scanNode = new GameObject("ScanNode") { layer = 22 };
+        scanNode.transform.SetParent(transform, false);
+        scanNode.AddComponent<ScanNodeProperties>();
+        if (NetworkObject == null)
+            gameObject.AddComponent<NetworkObject>();
+        if (!NetworkObject.IsSpawned)
+            NetworkObject.Spawn();
+    }
+
+    // The scan node reads the item's name.
     public virtual void Start()
     {
+        if (itemProperties != null)
+            GetComponentInChildren<ScanNodeProperties>().headerText = itemProperties.itemName;
     }
 
     public virtual void Update()

@@ -2,7 +2,8 @@
 // ItemCharger, ShipBuildModeManager, ManualCameraRenderer (the radar map), the Terminal and the
 // company cruiser (VehicleController). Patched methods exist with the game's parameters; a
 // teleport moves the player (the inverse teleporter beams out the local player on its pad a few
-// seconds after a press), car damage lowers its health, the radar map starts on its first target.
+// seconds after a press), car damage lowers its health, the radar map starts on its first target
+// and its camera stays above the target.
 using GameNetcodeStuff;
 using TMPro;
 using Unity.Netcode;
@@ -134,6 +135,14 @@ public class ManualCameraRenderer : NetworkBehaviour
         targetTransformIndex = switchToIndex;
         Transform target = radarTargets[switchToIndex].transform;
         targetedPlayer = target != null ? target.GetComponent<PlayerControllerB>() : null;
+    }
+
+    // The map camera stays above its target, looking down.
+    private void LateUpdate()
+    {
+        Transform target = targetTransformIndex < radarTargets.Count ? radarTargets[targetTransformIndex].transform : null;
+        if (mapCamera != null && target != null)
+            mapCamera.transform.position = target.position + Vector3.up * 3.5f;
     }
 }
 
