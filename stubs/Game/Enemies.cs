@@ -64,13 +64,7 @@ public class EnemyAI : NetworkBehaviour
         part.transform.SetParent(transform, false);
         part.AddComponent<CapsuleCollider>().isTrigger = true;
         part.AddComponent<EnemyAICollisionDetect>().mainScript = this;
-        GameObject scanNode = new GameObject("ScanNode") { layer = 22 };
-        scanNode.transform.SetParent(transform, false);
-        scanNode.AddComponent<ScanNodeProperties>();
-        if (NetworkObject == null)
-            gameObject.AddComponent<NetworkObject>();
-        if (!NetworkObject.IsSpawned)
-            NetworkObject.Spawn();
+        Prefab.ScanNodeAndSpawn(this);
         if (RoundManager.Instance != null)
             RoundManager.Instance.SpawnedEnemies.Add(this);
     }

@@ -54,13 +54,7 @@ public class GrabbableObject : NetworkBehaviour
         gameObject.layer = 6;
         if (GetComponent<Collider>() == null)
             gameObject.AddComponent<BoxCollider>();
-        GameObject scanNode = new GameObject("ScanNode") { layer = 22 };
-        scanNode.transform.SetParent(transform, false);
-        scanNode.AddComponent<ScanNodeProperties>();
-        if (NetworkObject == null)
-            gameObject.AddComponent<NetworkObject>();
-        if (!NetworkObject.IsSpawned)
-            NetworkObject.Spawn();
+        Prefab.ScanNodeAndSpawn(this);
     }
 
     // The scan node reads the item's name.
@@ -287,4 +281,20 @@ public class SoccerBallProp : GrabbableObject
 
 public class CaveDwellerPhysicsProp : GrabbableObject
 {
+}
+
+// The stand-in's own helper for the parts a spawned prefab brings: a scan node child on the
+// ScanNode layer (22), and the object spawned on the network.
+internal static class Prefab
+{
+    internal static void ScanNodeAndSpawn(NetworkBehaviour thing)
+    {
+        GameObject scanNode = new GameObject("ScanNode") { layer = 22 };
+        scanNode.transform.SetParent(thing.transform, false);
+        scanNode.AddComponent<ScanNodeProperties>();
+        if (thing.NetworkObject == null)
+            thing.gameObject.AddComponent<NetworkObject>();
+        if (!thing.NetworkObject.IsSpawned)
+            thing.NetworkObject.Spawn();
+    }
 }
