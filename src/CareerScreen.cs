@@ -332,7 +332,7 @@ internal static partial class CareerScreen
         Ui.Frame(box.transform, Ui.Main, 1);
         var p = box.transform;
         // An empty department string is shown as NO DEPARTMENT.
-        var head = $"PROFILE  ·  {record.Name.ToUpperInvariant()}  ·  {(record.Department == "" ? "NO DEPARTMENT" : record.Department.ToUpperInvariant())}  ·  LEVEL {record.Level}  ·  {Levels.Title(record.Level)}";
+        var head = $"PROFILE  ·  {(record.Name ?? "").ToUpperInvariant()}  ·  {(record.Department == "" ? "NO DEPARTMENT" : record.Department.ToUpperInvariant())}  ·  LEVEL {record.Level}  ·  {Levels.Title(record.Level)}";
         Ui.Place(Ui.Label(p, head, 17, Ui.Main, TextAlignmentOptions.TopLeft), 16, 12, width - 32, 24).characterSpacing = 2;
         // The first part starts at the KeyRow offset of 46, just under the header.
         var line = KeyRow;
