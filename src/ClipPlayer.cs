@@ -191,10 +191,10 @@ internal sealed class ClipPlayer : MonoBehaviour
                 if (HasAudio) _audioToken = ClipAudio.PlayBytes(_audioBytes, _speed);
             }
 
-            var total = _frames + Mathf.RoundToInt(_fps * 1.2f); // hold before the wrap
-            // With 24 frames at 12 fps, the total is 24 + 14 = 38. Elapsed 2.5 s gives 30 % 38 =
-            // 30, which is clamped to 23, so the last frame holds until the wrap.
-            frame = Mathf.Min((int)(Mathf.Max(0f, _elapsed) * _fps) % total, _frames - 1);
+            var inCycle = duration > 0.01f ? Mathf.Repeat(Mathf.Max(0f, _elapsed), duration) : 0f; // hold before the wrap
+            // With 24 frames at 12 fps, the period is 3.2 s. Elapsed 2.5 s gives frame 30, which
+            // is clamped to 23, so the last frame holds until the wrap.
+            frame = Mathf.Min((int)(inCycle * _fps), _frames - 1);
         }
         else
         {
