@@ -120,6 +120,21 @@ namespace BrariDex
         /// </summary>
         private static readonly ConcurrentQueue<Action> Done = new ConcurrentQueue<Action>();
 
+        private static string _lastName;
+        private static int _nameRepeat;
+
+        /// <summary>
+        /// Local time down to the millisecond; a name already given in the same millisecond gets
+        /// "-1", "-2" and so on, so saves made together keep their own files.
+        /// </summary>
+        internal static string NewName()
+        {
+            string name = DateTime.Now.ToString("yyyyMMdd-HHmmss-fff");
+            if (name == _lastName) name += "-" + (++_nameRepeat);
+            else { _lastName = name; _nameRepeat = 0; }
+            return name;
+        }
+
         internal static string Folder
         {
             get { return Path.Combine(Application.persistentDataPath, "BrariDex", "clips"); }
@@ -597,7 +612,7 @@ namespace BrariDex
             int enabledW, enabledH, enabledFps;
             ActivePreset(out enabledW, out enabledH, out enabledFps, out jpgQual, out maxBytes);
             // Timestamp down to milliseconds; the .jpg, .gif and .bca files share this name.
-            string name = DateTime.Now.ToString("yyyyMMdd-HHmmss-fff");
+            string name = NewName();
             string folder = Folder;
             bool wantGif = Settings.SaveGif.Value;
             bool bigGif = Settings.BigGif.Value;
@@ -684,7 +699,7 @@ namespace BrariDex
                 ActivePreset(out ignoredW, out ignoredH, out ignoredFps, out jpgQual, out maxBytes);
 
                 byte[] jpg = ImageConversion.EncodeToJPG(sheet, jpgQual);
-                string name = DateTime.Now.ToString("yyyyMMdd-HHmmss-fff");
+                string name = NewName();
                 string folder = Folder;
                 Directory.CreateDirectory(folder);
                 File.WriteAllBytes(Path.Combine(folder, name + ".jpg"), jpg);
@@ -880,7 +895,12 @@ namespace BrariDex
                 tex = new Texture2D(2, 2, TextureFormat.RGBA32, false) { name = photo.Clip, hideFlags = HideFlags.HideAndDontSave };
                 if (!ImageConversion.LoadImage(tex, File.ReadAllBytes(path))) { UnityEngine.Object.Destroy(tex); return null; }
                 Forget(photo.Clip);
-                while (Loaded.Count >= LoadedLimit) Forget(Loaded.Keys.First());
+                while (Loaded.Count >= LoadedLimit)
+                {
+                    string old = Loaded.Keys.FirstOrDefault(k => !Shown(Loaded[k]));
+                    if (old == null) break;
+                    Forget(old);
+                }
                 Loaded[photo.Clip] = tex;
                 return tex;
             }
@@ -889,6 +909,14 @@ namespace BrariDex
                 Plugin.Log.LogInfo("Clips: couldn't load " + photo.Clip + ": " + e.Message);
                 return null;
             }
+        }
+
+        private static bool Shown(Texture2D tex)
+        {
+            if (tex == null) return false;
+            foreach (RawImage p in UnityEngine.Object.FindObjectsOfType<RawImage>(true))
+                if (p != null && p.texture == tex) return true;
+            return false;
         }
 
         private static void Forget(string name)
