@@ -411,6 +411,7 @@ internal static class Markers
                 marker.Label.SetText(marker.Format, meters);    // The format already carries any label and its braces.
             }
         }
+        else if (marker.Meters == int.MinValue) { marker.Meters = 0; marker.Label.text = marker.Format; }
     }
 
     /// <summary>
