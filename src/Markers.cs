@@ -203,7 +203,7 @@ namespace BrariDex
         /// Stores the raw text and precomputes the format that Place passes to SetText with the
         /// rounded metres. Braces become parentheses so a label cannot add placeholders of its own.
         /// With distance on, "Crate" becomes "Crate  ·  {0} m" and an empty label just "{0} m".
-        /// Without distance the text is written at once, because Place never rewrites it.
+        /// Without distance the text is written at once; Place rewrites it only after noise.
         /// </summary>
         private static void SetLabel(Marker marker, string label)
         {
@@ -462,6 +462,12 @@ namespace BrariDex
                     marker.Meters = metres;
                     marker.Label.SetText(marker.Format, metres);
                 }
+            }
+            else if (marker.Meters == int.MinValue)
+            {
+                // Without distance the clear text is restored once after noise was shown.
+                marker.Meters = 0;
+                marker.Label.text = marker.Format;
             }
         }
 
