@@ -124,7 +124,7 @@ namespace BrariDex
                     {
                         length += Vector3.Distance(corners[k - 1], corners[k]);
                     }
-                    if (length < best)
+                    if (!walkable || length < best)
                     {
                         best = length;
                         // corners[0] is the player's own position, so the arrow points at the next

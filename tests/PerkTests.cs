@@ -360,12 +360,17 @@ public class PerkTests
         Lobby.Land();
         ada.isInsideFactory = true;
         ada.transform.position = new Vector3(0f, 0f, 21f);             // 20 m from the main entrance's way out
+        var main = UnityEngine.Object.FindObjectsOfType<EntranceTeleport>().First(door => door.entranceId == 0 && !door.isEntranceToBuilding).entrancePoint;
         try
         {
             Frames.Run(60);
             Assert.StartsWith("EXIT 20 m", HudTests.Line("EXIT "));
+            main.position += Vector3.up * 10f;                         // its way out off the walkable floor
+            ada.transform.position = new Vector3(0f, 0f, 25f);         // nearer to it than to the fire exit, 47 m away
+            Frames.Run(60);
+            Assert.StartsWith("EXIT 47 m", HudTests.Line("EXIT "));
         }
-        finally { ada.isInsideFactory = false; ada.transform.position = Vector3.zero; }
+        finally { ada.isInsideFactory = false; ada.transform.position = Vector3.zero; main.localPosition = new Vector3(0f, 0f, 1f); }
     }
 
     private static string LastRefusal()
