@@ -274,6 +274,8 @@ namespace BrariDex
             // Capped at the player's maximum, so 15 health with a maximum of 40 heals to 40, not
             // 45.
             __instance.health = Mathf.Min(Health.Max(__instance), __instance.health + 30);
+            if (__instance.health >= 20 && __instance.criticallyInjured)
+                __instance.MakeCriticallyInjured(false);
             HUDManager.Instance.UpdateHealthUI(__instance.health, false);
             HudLane.Status("SECOND WIND  ·  +30", Ui.Main, 2.5f, true, Cue.Tip);
         }
