@@ -462,9 +462,11 @@ namespace BrariDex
             if (n == 0)
             { return ""; }
             // A length over maxBytes, or one running past the end of the data, gives an empty
-            // string.
-            if (n > maxBytes || br.BaseStream.Position + (long)(ulong)n > br.BaseStream.Length)
+            // string; over maxBytes, its bytes are skipped so later fields stay aligned.
+            if (br.BaseStream.Position + (long)(ulong)n > br.BaseStream.Length)
             { return ""; }
+            if (n > maxBytes)
+            { br.BaseStream.Position += n; return ""; }
             return Encoding.UTF8.GetString(br.ReadBytes(n));
         }
         private static void WriteBlob(BinaryWriter bw, byte[] b)

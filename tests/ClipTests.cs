@@ -318,7 +318,11 @@ public class ClipTests
         QuickClip();
         var first = Career.Data.Photos.Last();
         Frames.Run(6 * 60);
+        var level = Lobby.Round.currentLevel;
+        var planet = level.PlanetName;
+        level.PlanetName = "85 " + new string('Ж', 25);              // 50 bytes, over the share's cap for a moon
         QuickClip();
+        level.PlanetName = planet;
         var second = Career.Data.Photos.Last();
         Settle(second);
         int sent = Unity.Netcode.CustomMessagingManager.Sent.Count;
@@ -331,8 +335,10 @@ public class ClipTests
         Assert.Equal("ALREADY SHARED", PhotoShare.Share(first));
         Assert.StartsWith("WAIT ", PhotoShare.Share(second));
         Frames.Run(31 * 60);
+        int log = ManualLogSource.Lines.Count;
         Assert.Null(PhotoShare.Share(second));
         Frames.Run(10);
+        Assert.Contains(ManualLogSource.Lines.Skip(log), line => line.Contains("PhotoShare: Ada shared binary clip"));
         Settings.ShareDayClip.Value = true;
         Game.InOrbit();
     }
