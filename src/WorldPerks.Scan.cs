@@ -115,7 +115,7 @@ internal static partial class WorldPerks
             var monster = Spawned(skill.Ids[i])?.GetComponentInChildren<EnemyAI>();
             // isInsideFactory equal to isOutside means the two are on opposite sides of the walls,
             // so that monster is skipped.
-            if (monster == null || monster.isEnemyDead || player.isInsideFactory != monster.isOutside) continue;
+            if (monster == null || monster.isEnemyDead || player.isInsideFactory == monster.isOutside) continue;
 
             string name = monster.enemyType != null ? monster.enemyType.enemyName.ToUpperInvariant() : "CONTACT";
             var offset = Middle(monster) - monster.transform.position;

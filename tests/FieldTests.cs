@@ -109,6 +109,21 @@ public class FieldTests
     }
 
     [Fact]
+    public void SpotterMarksTheMonstersAPingSeesOnItsSideOfTheWalls()
+    {
+        using var own = new Own().Perk(0, "spotter");
+        Lobby.Land();
+        var near = own.Monster("Thumper", new Vector3(0f, 0f, 10f));
+        near.isOutside = true;                                         // out here with Ada
+        var mouse = UnityEngine.InputSystem.Mouse.current;
+        mouse.Press(mouse.rightButton);                                // the game's ping
+        Frames.Step();
+        mouse.Release(mouse.rightButton);
+        Frames.Run(5);
+        Assert.Contains("spot:0:0 'ADA  ·  THUMPER'", Markers.TestLive());
+    }
+
+    [Fact]
     public void EarToTheVentsShowsTheMonsterAboutToComeOut()
     {
         using var own = new Own().Perk(0, "ear_to_the_vents");

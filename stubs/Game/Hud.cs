@@ -1,6 +1,6 @@
 // Stand-in for the game's HUD and menus: HUDManager (+HUDElement), MenuManager, QuickMenuManager,
 // SteamLobbyManager, GameNetworkManager and ManualCameraRenderer (the ship's radar map). Each
-// singleton is set in Awake (the HUD builds its parts there); methods the mod patches exist with
+// singleton is set in Awake (the HUD builds its parts and its ping action there); methods the mod patches exist with
 // the game's parameters.
 using GameNetcodeStuff;
 using Unity.Netcode;
@@ -82,6 +82,12 @@ public class HUDManager : NetworkBehaviour
         spectatingPlayerText = Part<TextMeshProUGUI>("SpectatingPlayer", HUDContainer.transform);
         holdButtonToEndGameEarlyText = Part<TextMeshProUGUI>("HoldButtonToEndGameEarly", HUDContainer.transform);
         SpectateBoxesContainer = Part<RectTransform>("SpectateBoxes", HUDContainer.transform).gameObject;
+        // The ping, on the right mouse button, among the project-wide actions.
+        if (InputSystem.actions == null)
+            InputSystem.actions = ScriptableObject.CreateInstance<InputActionAsset>();
+        InputAction ping = InputSystem.actions.AddActionMap("Movement").AddAction("PingScan", InputActionType.Button, "<Mouse>/rightButton");
+        ping.performed += PingScan_performed;
+        ping.Enable();
     }
 
     private HUDElement Element(string name)

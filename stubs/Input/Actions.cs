@@ -173,11 +173,27 @@ namespace UnityEngine.InputSystem
 
         public void Enable() { foreach (InputAction a in _actions) a.Enable(); }
         public void Disable() { foreach (InputAction a in _actions) a.Disable(); }
+
+        // As the setup extension does: a new action at the end of this map.
+        public InputAction AddAction(string name, InputActionType type = InputActionType.Value, string binding = null)
+        {
+            InputAction action = new InputAction(name, type, binding);
+            _actions.Add(action);
+            return action;
+        }
     }
 
     public class InputActionAsset : ScriptableObject
     {
         readonly List<InputActionMap> _maps = new List<InputActionMap>();
+
+        // As the setup extension does: a new, empty map at the end of this asset.
+        public InputActionMap AddActionMap(string name)
+        {
+            InputActionMap map = new InputActionMap(name);
+            _maps.Add(map);
+            return map;
+        }
 
         // "Map/Action" or a bare action name, as the input system accepts.
         public InputAction FindAction(string actionNameOrId, bool throwIfNotFound = false)
