@@ -146,9 +146,10 @@ internal static partial class WorldPerks
 
         foreach (var item in nest)
         {
-            // Only items returned to this bug's own nest. Marking them Owned makes the bug treat
-            // them as still its own.
-            if (item == null || item.status != HoarderBugItemStatus.Returned || item.itemNestPosition != __instance.nestPosition) continue;
+            // Only items from this bug's own nest, whether returned there or taken from it. Marking
+            // them Owned makes the bug treat them as still its own.
+            if (item == null || (item.status != HoarderBugItemStatus.Returned && item.status != HoarderBugItemStatus.Stolen)
+                || item.itemNestPosition != __instance.nestPosition) continue;
             var scrap = item.itemGrabbableObject;
             if (scrap != null && scrap.isHeld && Trusts(__instance, scrap.playerHeldBy))
                 item.status = HoarderBugItemStatus.Owned;

@@ -103,6 +103,15 @@ public class FieldTests
         bug.enemyHP = 9;
         Assert.DoesNotContain(ada, bug.GetAllPlayersInLineOfSight());
         Assert.Contains(Game.Players[1], bug.GetAllPlayersInLineOfSight());
+        var loot = Scrap(30);                                          // Ada takes loot from its nest
+        loot.isHeld = true;
+        loot.playerHeldBy = ada;
+        var taken = new HoarderBugItem { itemGrabbableObject = loot, itemNestPosition = bug.nestPosition };
+        HoarderBugAI.HoarderBugItems.Add(taken);
+        Frames.Run(20);
+        Assert.Equal(HoarderBugItemStatus.Owned, taken.status);
+        HoarderBugAI.HoarderBugItems.Remove(taken);
+        Object.Destroy(loot.gameObject);
         bug.HitEnemy(1, ada);
         Assert.Contains(ada, bug.GetAllPlayersInLineOfSight());
         Object.Destroy(bug.gameObject);

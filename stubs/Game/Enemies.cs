@@ -83,10 +83,19 @@ public class EnemyAI : NetworkBehaviour
             RoundManager.Instance.SpawnedEnemies.Remove(this);
     }
 
-    // The time since the last stun's invincibility counts on below zero.
+    public float AIIntervalTime = 0.2f;
+    private float aiIntervalLeft;
+
+    // The time since the last stun's invincibility counts on below zero; the AI thinks every
+    // AIIntervalTime seconds.
     public virtual void Update()
     {
         postStunInvincibilityTimer -= Time.deltaTime;
+        aiIntervalLeft -= Time.deltaTime;
+        if (aiIntervalLeft > 0f)
+            return;
+        aiIntervalLeft = AIIntervalTime;
+        DoAIInterval();
     }
 
     public virtual void DoAIInterval()
@@ -241,9 +250,13 @@ public class HoarderBugAI : EnemyAI
     public static System.Collections.Generic.List<HoarderBugItem> HoarderBugItems = new System.Collections.Generic.List<HoarderBugItem>();
     public Vector3 nestPosition;
 
+    // Loot from this bug's nest that a player carries is stolen.
     public override void DoAIInterval()
     {
         base.DoAIInterval();
+        foreach (HoarderBugItem item in HoarderBugItems)
+            if (item.itemNestPosition == nestPosition && item.itemGrabbableObject != null && item.itemGrabbableObject.isHeld)
+                item.status = HoarderBugItemStatus.Stolen;
     }
 
     public override void OnCollideWithPlayer(Collider other)
