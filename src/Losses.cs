@@ -206,7 +206,7 @@ internal static class Photo
         Directory.CreateDirectory(Folder);
         // The name comes from local time down to the millisecond, so files sort in the order they
         // were taken.
-        info.File = $"{DateTime.Now:yyyyMMdd-HHmmss-fff}.jpg";
+        info.File = Clips.NewName() + ".jpg";
         File.WriteAllBytes(Path.Combine(Folder, info.File), data);
         picture.name = info.File;
         // Once cached, the texture is owned by Loaded and destroyed when evicted or forgotten.
@@ -236,7 +236,7 @@ internal static class Photo
         {
             var data = crew.Picture.EncodeToJPG(Quality);
             Directory.CreateDirectory(Folder);
-            var name = $"{DateTime.Now:yyyyMMdd-HHmmss-fff}.jpg";
+            var name = Clips.NewName() + ".jpg";
             File.WriteAllBytes(Path.Combine(Folder, name), data);
             // The cache gets its own texture decoded from the JPG bytes rather than crew.Picture.
             // Cache eviction destroys textures, and crew.Picture is destroyed separately by

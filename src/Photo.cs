@@ -151,7 +151,7 @@ namespace BrariDex
             byte[] data = picture.EncodeToJPG(Quality);
             Directory.CreateDirectory(Folder);
             // Named after local time to the millisecond, so names sort oldest first.
-            info.File = string.Format("{0:yyyyMMdd-HHmmss-fff}.jpg", DateTime.Now);
+            info.File = Clips.NewName() + ".jpg";
             File.WriteAllBytes(Path.Combine(Folder, info.File), data);
 
             picture.name = info.File;
