@@ -369,6 +369,8 @@ internal static class Perks
         _secondWindUsed = true;
         // Capped at Health.Max: at 15 health the player goes to 45 unless the maximum is lower.
         __instance.health = Mathf.Min(Health.Max(__instance), __instance.health + 30);
+        if (__instance.health >= 20 && __instance.criticallyInjured)
+            __instance.MakeCriticallyInjured(false);
         HUDManager.Instance.UpdateHealthUI(__instance.health, false);
         HudLane.Status("SECOND WIND  ·  +30", Ui.Main, 2.5f, true, Cue.Tip);
     }

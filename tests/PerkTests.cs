@@ -226,6 +226,7 @@ public class PerkTests
         ada.health = 30;
         ada.DamagePlayer(15, causeOfDeath: CauseOfDeath.Mauling);
         Assert.Equal(45, ada.health);
+        Assert.False(ada.criticallyInjured);                           // healed past the edge
         ada.DamagePlayer(30, causeOfDeath: CauseOfDeath.Mauling);
         Assert.Equal(15, ada.health);
     }
