@@ -105,11 +105,11 @@ internal static partial class CareerScreen
         var frame = Ui.Place(Ui.Panel(_body, "Profile", Ui.Surface), 0f, y, width, height);
         Ui.Frame(frame.transform, Ui.Main, 1f);
         var root = frame.transform;
-        // Name and Department must not be null, because ToUpperInvariant is called on both. An
-        // empty department shows as NO DEPARTMENT.
+        // Department must not be null, because ToUpperInvariant is called on it. An empty
+        // department shows as NO DEPARTMENT.
         var name = Ui.Place(Ui.Label(root, string.Format(
             "PROFILE  ·  {0}  ·  {1}  ·  LEVEL {2}  ·  {3}",
-            record.Name.ToUpperInvariant(),
+            (record.Name ?? "").ToUpperInvariant(),
             record.Department == "" ? "NO DEPARTMENT" : record.Department.ToUpperInvariant(),
             record.Level,
             Levels.Title(record.Level)), 17f, Ui.Main), 16f, 12f, width - 32f, 24f);
