@@ -103,9 +103,33 @@ public class FieldTests
         bug.enemyHP = 9;
         Assert.DoesNotContain(ada, bug.GetAllPlayersInLineOfSight());
         Assert.Contains(Game.Players[1], bug.GetAllPlayersInLineOfSight());
+        var loot = Scrap(30);                                          // Ada takes loot from its nest
+        loot.isHeld = true;
+        loot.playerHeldBy = ada;
+        var taken = new HoarderBugItem { itemGrabbableObject = loot, itemNestPosition = bug.nestPosition };
+        HoarderBugAI.HoarderBugItems.Add(taken);
+        Frames.Run(20);
+        Assert.Equal(HoarderBugItemStatus.Owned, taken.status);
+        HoarderBugAI.HoarderBugItems.Remove(taken);
+        Object.Destroy(loot.gameObject);
         bug.HitEnemy(1, ada);
         Assert.Contains(ada, bug.GetAllPlayersInLineOfSight());
         Object.Destroy(bug.gameObject);
+    }
+
+    [Fact]
+    public void SpotterMarksTheMonstersAPingSeesOnItsSideOfTheWalls()
+    {
+        using var own = new Own().Perk(0, "spotter");
+        Lobby.Land();
+        var near = own.Monster("Thumper", new Vector3(0f, 0f, 10f));
+        near.isOutside = true;                                         // out here with Ada
+        var mouse = UnityEngine.InputSystem.Mouse.current;
+        mouse.Press(mouse.rightButton);                                // the game's ping
+        Frames.Step();
+        mouse.Release(mouse.rightButton);
+        Frames.Run(5);
+        Assert.Contains("spot:0:0 'ADA  ·  THUMPER'", Markers.TestLive());
     }
 
     [Fact]
