@@ -9,7 +9,7 @@ using Xunit;
 
 namespace BrariDex.Tests;
 
-/// <summary>Issue 17: photos, clips, highlights, day clips and the reel, sharing, death camera.</summary>
+/// <summary>Photos, clips, highlights, day clips and the reel, sharing, death camera.</summary>
 public class ClipTests
 {
     static PlayerControllerB Ada => Game.Players[0];

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace BrariDex.Tests;
 
-/// <summary>Issue 12: day awards, commendations, bets, ready check, save pay, joint ops.</summary>
+/// <summary>Day awards, commendations, bets, ready check, save pay, joint ops.</summary>
 public class CrewEventsTests
 {
     static PlayerControllerB Ada => Game.Players[0];

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace BrariDex.Tests;
 
-/// <summary>Issue 13: the skill key and tablet, pings and mayday, skill presence, the ops console,
+/// <summary>The skill key and tablet, pings and mayday, skill presence, the ops console,
 /// the hacker and scan skills.</summary>
 public class SkillsTests
 {

@@ -9,8 +9,8 @@ using Xunit;
 
 namespace BrariDex.Tests;
 
-/// <summary>Issue 8: values set under one name and read under another, and the asks with no host handler.</summary>
-public class IssueEightValuesTests
+/// <summary>Values set under one name and read under another, and the asks with no host handler.</summary>
+public class RulesAndDraftTests
 {
     private static PlayerRecord Ada => Host.Find(Host.IdOf(Game.Players[0]));
 

@@ -10,8 +10,8 @@ using Xunit;
 
 namespace BrariDex.Tests;
 
-/// <summary>Issue 8: parts nothing started or handed on, and plain slips.</summary>
-public class IssueEightStartsTests
+/// <summary>Parts nothing started or handed on, and plain slips.</summary>
+public class StartedAndHandedOnTests
 {
     private static CustomMessagingManager.SentMessage[] SentSince(int from) =>
         CustomMessagingManager.Sent.Skip(from).ToArray();
