@@ -3,7 +3,6 @@
 // the voice chat (tests, the example); and the microphone capture, whose ConsumeSamples is called
 // with each block of mono microphone samples (tests and the example call it to stand for speech).
 using System;
-using NAudio.Wave;
 using UnityEngine;
 
 namespace Dissonance
@@ -20,26 +19,9 @@ namespace Dissonance.Audio.Capture
 {
     public class BasicMicrophoneCapture : MonoBehaviour
     {
-        public WaveFormat Format { get; private set; } = new WaveFormat(48000, 1);
-
         // Hands a block of captured samples on to the voice chat's subscribers; there are none here.
         public void ConsumeSamples(ArraySegment<float> samples)
         {
-        }
-    }
-}
-
-namespace NAudio.Wave
-{
-    public class WaveFormat
-    {
-        public int SampleRate { get; }
-        public int Channels { get; }
-
-        public WaveFormat(int sampleRate, int channels)
-        {
-            SampleRate = sampleRate;
-            Channels = channels;
         }
     }
 }
