@@ -262,26 +262,26 @@ static class ClipReel
             && todNow.quotaFulfilled < todNow.profitQuota)
             return;
 
-        // Example with crew present and ReelDelay 3: gatherSolo = max(3, 2.5) = 3, gatherGap =
-        // 2.2, maxReel = max(8, 7) = 8, hard cap 20. Alone with ReelDelay 3: gatherSolo = max(0.8,
+        // Example with crew present and ReelDelay 3: minWait = max(3, 2.5) = 3, gatherGap =
+        // 2.2, maxReel = max(8, 7) = 8, hard cap 20. Alone with ReelDelay 3: minWait = max(0.8,
         // 1.65) = 1.65, gatherGap = 0.8, maxReel = max(4.5, 5.5) = 5.5, and the hard cap equals
         // maxReel.
         float minReel = Mathf.Clamp((float)Settings.ReelDelay.Value, 1, 8);
-        float gatherSolo = PhotoShare.CrewHere ? Mathf.Max(minReel, 2.5f) : Mathf.Max(GatherAfterLast, minReel * 0.55f);
+        float minWait = PhotoShare.CrewHere ? Mathf.Max(minReel, 2.5f) : Mathf.Max(GatherAfterLast, minReel * 0.55f);
         float gatherGap = PhotoShare.CrewHere ? GatherAfterOrbit : GatherAfterLast;
         float maxReel = PhotoShare.CrewHere ? Mathf.Max(8f, minReel + 4f) : Mathf.Max(GatherMax, minReel + 2.5f);
         float maxReelHard = PhotoShare.CrewHere ? 20f : maxReel;
         bool waitingForCrewPhotos = PhotoShare.CrewHere && Net.HasPendingTransfers;
         // The normal start: no crew transfers pending, the minimum wait since orbit has passed,
         // and no clip has arrived within the last gatherGap seconds.
-        bool soloTimer = !waitingForCrewPhotos && now - _hostOrbitAt >= gatherSolo
+        bool quietStart = !waitingForCrewPhotos && now - _hostOrbitAt >= minWait
             && (_hostLastClipAt < 0f || now - _hostLastClipAt >= gatherGap);
         // && binds tighter than ||, so this reads (no transfers pending and wait ≥ maxReel) or
         // wait ≥ maxReelHard. Pending crew transfers can therefore hold the reel back only until
         // the hard cap, which is 20 s with crew.
         bool hardTimer = !waitingForCrewPhotos && now - _hostOrbitAt >= maxReel
             || now - _hostOrbitAt >= maxReelHard;
-        if (!soloTimer && !hardTimer)
+        if (!quietStart && !hardTimer)
             return;
         HostStart(0);
     }
@@ -781,10 +781,10 @@ static class ClipReel
         }
         if (!IsOpen)
             return;
-        var focusLocal = Client.Local;
+        var local = Client.Local;
         // The terminal was opened over the reel: either leave it when that setting is on, or hide
         // the reel and wait for the player to leave.
-        if (focusLocal != null && focusLocal.inTerminalMenu)
+        if (local != null && local.inTerminalMenu)
         {
             if (Settings.ReelKickTerminal.Value)
             {
@@ -1599,8 +1599,7 @@ static class ClipReel
         {
             // With neither file nor crew data, only list fields are shown, and only when a moon is
             // known.
-            string time = !string.IsNullOrEmpty(entry.Moon) ? entry.Clock + " " + glyph + " " + entry.Moon : "";
-            _meta.text = time;
+            _meta.text = !string.IsNullOrEmpty(entry.Moon) ? entry.Clock + " " + glyph + " " + entry.Moon : "";
         }
         bool ok = false;
         if (own != null)

@@ -180,10 +180,10 @@ namespace BrariDex
         // Host: pays a player bonus XP and tells them.
         private static void HostNote(PlayerControllerB player, string label, int xp)
         {
-            PlayerRecord payouts = player != null ? Host.Find(Host.IdOf(player)) : null;
-            if (payouts == null) { return; }
+            PlayerRecord record = player != null ? Host.Find(Host.IdOf(player)) : null;
+            if (record == null) { return; }
             // Host.Bonus may pay less or nothing, and no note is sent for zero.
-            int paid = Host.Bonus(payouts, label, xp, true);
+            int paid = Host.Bonus(record, label, xp, true);
             if (paid > 0) { Net.SendNote(player.actualClientId, new Note { Label = label.ToUpperInvariant(), Xp = paid }); }
         }
 
@@ -257,23 +257,23 @@ namespace BrariDex
             }
 
             Vector3 from = player.transform.position + Vector3.up * 1.4f;
-            Vector3 to2 = from + forward * distance;
+            Vector3 end = from + forward * distance;
             int ground = round.collidersAndRoomMaskAndDefault;
             // A wall in the way cuts the throw 0.4 m short of the hit point, so the downward ray
             // starts on the thrower's side of it.
-            if (Physics.Linecast(from, to2 + Vector3.up * 0.4f, out RaycastHit wall, ground, QueryTriggerInteraction.Ignore))
+            if (Physics.Linecast(from, end + Vector3.up * 0.4f, out RaycastHit wall, ground, QueryTriggerInteraction.Ignore))
             {
-                to2 = wall.point - forward * 0.4f;
+                end = wall.point - forward * 0.4f;
             }
             // The landing is found by a ray dropped up to 300 m. With no hit the method returns
             // false, and the caller reports no floor.
-            if (Physics.Raycast(to2, Vector3.down, out RaycastHit hit, DropSearch, ground, QueryTriggerInteraction.Ignore))
+            if (Physics.Raycast(end, Vector3.down, out RaycastHit hit, DropSearch, ground, QueryTriggerInteraction.Ignore))
             {
                 landing = hit.point;
                 on = hit.collider;
                 return true;
             }
-            landing = to2;
+            landing = end;
             on = null;
             return false;
         }
@@ -319,10 +319,10 @@ namespace BrariDex
 
         private static bool Floor(Vector3 point, Vector3 from, out Vector3 floor, out Collider on)
         {
-            Vector3 out_ = from - point;
-            out_.y = 0f;
+            Vector3 toFrom = from - point;
+            toFrom.y = 0f;
             // Moves the probe 0.3 m toward from, then searches 6 m down from 0.5 m above it.
-            if (out_.sqrMagnitude > 0.0001f) { point += out_.normalized * 0.3f; }
+            if (toFrom.sqrMagnitude > 0.0001f) { point += toFrom.normalized * 0.3f; }
             if (Physics.Raycast(point + Vector3.up * 0.5f, Vector3.down, out RaycastHit hit, FloorSearch,
                 StartOfRound.Instance.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore))
             {
@@ -578,7 +578,7 @@ namespace BrariDex
                 // An arc only takes over a drop that has just begun (fallTime at most 0.05) and
                 // whose target lies within 1.5 m of the approved landing. Any other fall is
                 // removed from Arcs and left to the game's own curve.
-                if (__instance.fallTime > 0.05f || Vector3.Distance(to, arc.Land) > ClosingSpeed)
+                if (__instance.fallTime > 0.05f || Vector3.Distance(to, arc.Land) > 1.5f)
                 {
                     // The original curve has run, or it is not this arc.
                     Arcs.Remove(__instance);
@@ -748,10 +748,10 @@ namespace BrariDex
             // The held item must be the one the client named, matched by network id.
             if (item == null || NetId(item) != ask.Id) { return "NOT IN YOUR HANDS"; }
             if (!Shippable(item, by)) { return item is LungProp ? "NOT THE APPARATUS" : "CAN'T SHIP THAT"; }
-            PlayerRecord uses = UsesOf(record, "express_delivery", true);
+            PlayerRecord payer = UsesOf(record, "express_delivery", true);
             // Uses are counted on the record UsesOf picks, and Spend charges that same record
             // after approval.
-            if (Used(uses, "express") >= ExpressUses(record)) { return "USED TODAY"; }
+            if (Used(payer, "express") >= ExpressUses(record)) { return "USED TODAY"; }
             ShipTeleporter tp = Teleporter(false);
             if (tp == null) { return "NO TELEPORTER"; }
             if (!tp.buttonTrigger.interactable) { return "TELEPORTER NOT READY"; }
@@ -759,7 +759,7 @@ namespace BrariDex
             Skill skill = new Skill { Kind = "express", By = SlotOf(by), Id = ask.Id, X = item.scrapValue, Text = ItemName(item) };
             Plugin.Log.LogInfo($"CrewSkills: {by.playerUsername} ships {skill.Text} (${item.scrapValue}) by Express Delivery");
             Abilities.Approve(record, skill);
-            Spend(uses, "express", skill);
+            Spend(payer, "express", skill);
             return null;
         }
 
@@ -818,13 +818,13 @@ namespace BrariDex
             // The holder is flagged as in the elevator and ship room only for this discard, so the
             // drop is handled as one inside the ship. The finally restores both flags even if the
             // discard throws.
-            bool was = by.isInElevator, wasIn = by.isInHangarShipRoom;
+            bool wasInElevator = by.isInElevator, wasInShipRoom = by.isInHangarShipRoom;
             by.isInElevator = by.isInHangarShipRoom = true;
             try { by.DiscardHeldObject(true, null, at, true); }
             finally
             {
-                by.isInElevator = was;
-                by.isInHangarShipRoom = wasIn;
+                by.isInElevator = wasInElevator;
+                by.isInHangarShipRoom = wasInShipRoom;
             }
             HudLane.Status($"SHIPPED: {skill.Text} (${Mathf.RoundToInt(skill.X)})", Ui.Main, 3f, true, Cue.Tip);
         }
@@ -850,7 +850,7 @@ namespace BrariDex
             Bounds zone = screen.mesh.bounds;
             // Bounds.Expand grows the size, so this adds 0.5 m on every side. If the aim point
             // misses the box, looking within 35° of its center from at most 4 m still counts.
-            zone.Expand(1f);
+            zone.Expand(2f * MonitorSlack);
             if (aim.PointAt >= 0f && zone.Contains(aim.Point)) { return true; }
             Vector3 to = zone.center - aim.View.position;
             return to.magnitude <= MonitorReach && Vector3.Angle(aim.View.forward, to) <= MonitorCone;
@@ -880,8 +880,8 @@ namespace BrariDex
         {
             StartOfRound round = StartOfRound.Instance;
             if (!by.isInHangarShipRoom) { return "FROM THE SHIP"; }
-            PlayerRecord uses = UsesOf(record, "overwatch", true);
-            if (Used(uses, "overwatch") >= WatchesPerDay) { return "NONE LEFT TODAY"; }
+            PlayerRecord payer = UsesOf(record, "overwatch", true);
+            if (Used(payer, "overwatch") >= WatchesPerDay) { return "NONE LEFT TODAY"; }
 
             PlayerControllerB mate = PlayerAt(ask.Target);
             if (round.mapScreen == null || mate == null || round.mapScreen.targetedPlayer != mate)
@@ -905,7 +905,7 @@ namespace BrariDex
             Skill skill = new Skill { Kind = "overwatch", By = SlotOf(by), Target = ask.Target, X = duration };
             Plugin.Log.LogInfo($"CrewSkills: {by.playerUsername} watches over {mate.playerUsername} for {duration} s");
             Abilities.Approve(record, skill);
-            Spend(uses, "overwatch", skill);
+            Spend(payer, "overwatch", skill);
             return null;
         }
 
@@ -918,11 +918,11 @@ namespace BrariDex
             float duration = skill.X > 0f ? skill.X : WatchSeconds;
             // A renewal by the same watcher while the old watch still runs is not announced again
             // to the watched player.
-            bool over = Watches.TryGetValue(skill.Target, out Watch existing) && existing.By == skill.By && Time.time < existing.Until;
+            bool renewal = Watches.TryGetValue(skill.Target, out Watch existing) && existing.By == skill.By && Time.time < existing.Until;
             Watches[skill.Target] = new Watch { By = skill.By, Until = Time.time + duration };
 
             PlayerControllerB local = Client.Local;
-            if (local == mate && !over)
+            if (local == mate && !renewal)
             {
                 HudLane.Lane("OVERWATCH", by.playerUsername + " is watching your back from the ship.", Ui.Main, false, false, 3f);
             }
@@ -944,7 +944,7 @@ namespace BrariDex
             float angle = Hud.FlatAngle(player.gameplayCamera != null ? player.gameplayCamera.transform : player.transform, point);
             // The index order matches LentDanger and LentExit. It is ahead within 35°, behind past
             // 145°, index 1 for a positive angle and index 2 otherwise.
-            if (Mathf.Abs(angle) < MonitorCone) { return 0; }
+            if (Mathf.Abs(angle) < 35f) { return 0; }
             if (Mathf.Abs(angle) > 145f) { return 3; }
             return angle > 0f ? 1 : 2;
         }
@@ -1036,7 +1036,7 @@ namespace BrariDex
                     if (_lentMonster == null) { Sfx.Play(Cue.Alert, 0.4f, 1f); }
                     _lentMonster = closest;
                     // The warning stays for 1.5 s after the last sample that found a threat.
-                    _lentUntil = now + ClosingSpeed;
+                    _lentUntil = now + 1.5f;
                 }
                 if (now >= _lentUntil) { _lentMonster = null; }
             }
@@ -1227,8 +1227,8 @@ namespace BrariDex
             if (inverse == null) { return "NO INVERSE TELEPORTER"; }
             // The host allows 3.5 m, against the client's 3 m aim reach.
             if (!by.isInHangarShipRoom || Vector3.Distance(by.transform.position, inverse.buttonTrigger.transform.position) > ButtonHostReach) { return "AT THE BUTTON"; }
-            PlayerRecord uses = UsesOf(record, "insertion", true);
-            if (Used(uses, "insertion") >= 1) { return "USED TODAY"; }
+            PlayerRecord payer = UsesOf(record, "insertion", true);
+            if (Used(payer, "insertion") >= 1) { return "USED TODAY"; }
             if (!inverse.buttonTrigger.interactable && Cooldown(inverse) >= InsertSeconds) { return "TELEPORTER NOT READY"; }
 
             PlayerControllerB mate = PlayerAt(ask.Target);
@@ -1242,7 +1242,7 @@ namespace BrariDex
             Skill skill = new Skill { Kind = "insertion", By = SlotOf(by), Target = ask.Target, X = InsertSeconds };
             Plugin.Log.LogInfo($"CrewSkills: {by.playerUsername} locks the inverse teleporter onto {mate.playerUsername} for {skill.X} s");
             Abilities.Approve(record, skill);
-            Spend(uses, "insertion", skill);
+            Spend(payer, "insertion", skill);
             return null;
         }
 
@@ -1317,11 +1317,11 @@ namespace BrariDex
                 // spot lies within 2 m of the center's height, 1.5–6.5 m away on the flat, in line
                 // of sight at 1 m up, and at least 4 m from any live monster.
                 Vector3 at = center + new Vector3(Mathf.Sin(angle), 0f, Mathf.Cos(angle)) * UnityEngine.Random.Range(LandMin, LandMax);
-                if (!UnityEngine.AI.NavMesh.SamplePosition(at, out UnityEngine.AI.NavMeshHit beside, ClosingSpeed, UnityEngine.AI.NavMesh.AllAreas)) { continue; }
+                if (!UnityEngine.AI.NavMesh.SamplePosition(at, out UnityEngine.AI.NavMeshHit beside, 1.5f, UnityEngine.AI.NavMesh.AllAreas)) { continue; }
                 Vector3 point = beside.position;
                 Vector3 drift = point - center;
                 drift.y = 0f;
-                if (Mathf.Abs(point.y - center.y) > LandHeight || drift.magnitude < ClosingSpeed || drift.magnitude > 6.5f) { continue; }
+                if (Mathf.Abs(point.y - center.y) > LandHeight || drift.magnitude < 1.5f || drift.magnitude > 6.5f) { continue; }
                 if (Physics.Linecast(center + Vector3.up, point + Vector3.up, ground, QueryTriggerInteraction.Ignore)) { continue; }
                 if (MonsterNear(point)) { continue; }
                 spot = point;
@@ -1471,7 +1471,7 @@ namespace BrariDex
             }));
             HudLane.Lane("TEMP COVER  ·  " + (skill.Text ?? "").ToUpperInvariant(),
                 names.Length > 0 ? "<color=#" + Ui.Hex(Hud.Gold) + ">" + names + "</color>" : null,
-                Ui.Main, false, false, HeaveHostWait);
+                Ui.Main, false, false, 2.5f);
             Sfx.Play(Cue.Suit, 0.8f, 1f);
         }
 
@@ -1518,13 +1518,13 @@ namespace BrariDex
             record.TempFrom = "";
             Host.Broadcast();
 
-            PlayerControllerB covered = PlayerOf(record);
+            PlayerControllerB carrier = PlayerOf(record);
             Plugin.Log.LogInfo($"CrewSkills: {record.Name}'s Fill In for {owner?.Name ?? "someone"} is over");
             // fillend is sent only when the carrier still has a player object. The record is
             // cleared either way.
-            if (covered != null)
+            if (carrier != null)
             {
-                Net.SkillToAll(new Skill { Kind = "fillend", By = SlotOf(covered), Text = owner?.Name ?? "" });
+                Net.SkillToAll(new Skill { Kind = "fillend", By = SlotOf(carrier), Text = owner?.Name ?? "" });
             }
         }
 

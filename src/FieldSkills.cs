@@ -79,15 +79,15 @@ namespace BrariDex
                 Fire = (ability, use) => Abilities.Send(Abilities.Get("pry"), use),
             });
 
-            var remering = new Ability
+            var reprogram = new Ability
             {
                 Id = "reprogram", Node = "reprogram", Letter = "W", Slot = Slot.Trap,
                 Order = 10, Hold = MineHold, Wait = 20,
                 Find = FindReprogram, Host = HostReprogram,
             };
             // _reprogram is kept so FindReprogram can change its hold per target.
-            _reprogram = remering;
-            Abilities.Register(remering);
+            _reprogram = reprogram;
+            Abilities.Register(reprogram);
             Abilities.Register(new Ability
             {
                 Id = "detonate", Node = "detonator", Letter = "X", Slot = Slot.Trap, Order = 15,
@@ -315,22 +315,22 @@ namespace BrariDex
 
             // A door is heard from a spot a little past it, on the side away from the
             // listener; only monsters on that side count.
-            Vector3 from, fireExit = Vector3.zero;
+            Vector3 from, farSide = Vector3.zero;
             if (door != null)
             {
                 // Of the door's flat forward and right axes, the one closer to the
                 // listener-to-door direction is the crossing direction, turned to point away from
                 // the listener. A listener standing on the centre uses forward.
-                Vector3 close = center - by.transform.position;
-                close.y = 0;
+                Vector3 toDoor = center - by.transform.position;
+                toDoor.y = 0;
                 Vector3 across = Vector3.ProjectOnPlane(door.transform.forward, Vector3.up).normalized;
                 Vector3 along = Vector3.ProjectOnPlane(door.transform.right, Vector3.up).normalized;
-                if (close.sqrMagnitude < .01f) close = across;
-                fireExit = Mathf.Abs(Vector3.Dot(across, close.normalized))
-                         >= Mathf.Abs(Vector3.Dot(along, close.normalized)) ? across : along;
-                if (Vector3.Dot(fireExit, close) < 0) fireExit = -fireExit;
+                if (toDoor.sqrMagnitude < .01f) toDoor = across;
+                farSide = Mathf.Abs(Vector3.Dot(across, toDoor.normalized))
+                         >= Mathf.Abs(Vector3.Dot(along, toDoor.normalized)) ? across : along;
+                if (Vector3.Dot(farSide, toDoor) < 0) farSide = -farSide;
                 // The listening point is 1.5 m past the door, on the far side.
-                from = center + fireExit * ListenPast;
+                from = center + farSide * ListenPast;
             }
             else
             {
@@ -353,7 +353,7 @@ namespace BrariDex
                 if (Vector3.Distance(there, from) > ListenRadius) continue;
                 // At a door only monsters past its plane on the far side count. At an exit only
                 // those outside count.
-                if (door != null && Vector3.Dot(there - center, fireExit) <= 0) continue;
+                if (door != null && Vector3.Dot(there - center, farSide) <= 0) continue;
                 if (exit != null && !enemy.isOutside) continue;
 
                 count++;
@@ -531,8 +531,8 @@ namespace BrariDex
             // The first end that samples within 4 m of the navmesh and has a valid path wins.
             foreach (float degrees in new float[] { 0, 40, -40, 80, -80 })
             {
-                var hull = Quaternion.Euler(0, degrees, 0) * around;
-                if (!NavMesh.SamplePosition(snapped.position + hull * meters, out var land, 4, NavMesh.AllAreas)
+                var direction = Quaternion.Euler(0, degrees, 0) * around;
+                if (!NavMesh.SamplePosition(snapped.position + direction * meters, out var land, 4, NavMesh.AllAreas)
                     || !NavMesh.CalculatePath(snapped.position, land.position, NavMesh.AllAreas, query)
                     || query.status == NavMeshPathStatus.PathInvalid || query.corners.Length < 2) continue;
 
@@ -570,9 +570,9 @@ namespace BrariDex
                 By = skill.By, Path = skill.Path, Start = Time.time, Length = length,
                 Key = "lure:" + skill.By, Seconds = skill.X > 0 ? skill.X : LureSeconds,
             };
-            var distsLocal = Client.Local;
-            var ears = distsLocal != null && distsLocal.isPlayerDead
-                ? distsLocal.spectatedPlayerScript : distsLocal;
+            var local = Client.Local;
+            var ears = local != null && local.isPlayerDead
+                ? local.spectatedPlayerScript : local;
             // Only a living local player, or the player a dead one spectates, who is within 30 m
             // of the start sees the marker.
             walk.Tagged = ears != null && Vector3.Distance(ears.transform.position, skill.Path[0]) <= LureTagRange;
@@ -589,8 +589,8 @@ namespace BrariDex
             voice.maxDistance = 35;
             // The lure's steps go through the same mixer group as the local player's movement
             // audio.
-            if (distsLocal != null && distsLocal.movementAudio != null)
-                voice.outputAudioMixerGroup = distsLocal.movementAudio.outputAudioMixerGroup;
+            if (local != null && local.movementAudio != null)
+                voice.outputAudioMixerGroup = local.movementAudio.outputAudioMixerGroup;
             walk.Audio = voice;
 
             // One lure per engineer.
@@ -601,7 +601,7 @@ namespace BrariDex
                 return true;
             });
             Lures.Add(walk);
-            if (PlayerAt(skill.By) == distsLocal)
+            if (PlayerAt(skill.By) == local)
                 Reticle.Countdown("LURE", walk.Seconds);
         }
 
@@ -829,9 +829,9 @@ namespace BrariDex
                     var mine = Client.Local;
                     // The broken message appears only when a cover ends before its time, not when
                     // it simply runs out.
-                    bool natural = Time.time < covered.Value.Until;
-                    if (mine != null && mine == by && natural) Reticle.Countdown("COVER BROKEN", .6f);
-                    if (mine != null && mine == on && natural && Alive(mine))
+                    bool early = Time.time < covered.Value.Until;
+                    if (mine != null && mine == by && early) Reticle.Countdown("COVER BROKEN", .6f);
+                    if (mine != null && mine == on && early && Alive(mine))
                         HudLane.Status("COVER BROKEN", Ui.Warn, 2);
                 }
             }
@@ -920,8 +920,8 @@ namespace BrariDex
             if (!HostDamaged.TryGetValue(target, out float hurt)
                 || Time.time - hurt > HitWindow) return "NO HIT";
 
-            var beside = PlayerAt(state.By);
-            if (!Alive(beside)) return "NO COVER";
+            var coverer = PlayerAt(state.By);
+            if (!Alive(coverer)) return "NO COVER";
 
             // Moved adds up the shared damage for this cover. The XP is paid once, when it reaches
             // 20.
@@ -937,8 +937,8 @@ namespace BrariDex
             if (!state.Paid && state.Moved >= CoverXpAt)
             {
                 state.Paid = true;
-                HostNote(beside, "Covered a teammate", CoverXp);
-                Reviews.Teamwork(Host.Find(Host.IdOf(beside)), "cover");
+                HostNote(coverer, "Covered a teammate", CoverXp);
+                Reviews.Teamwork(Host.Find(Host.IdOf(coverer)), "cover");
             }
             return null;
         }
@@ -1213,8 +1213,8 @@ namespace BrariDex
                 if (enemy == null) continue;
                 // A flea wins at once. Snakes come before an infection.
                 if (enemy is CentipedeAI flea && !flea.isEnemyDead && flea.clingingToPlayer == player) return "flea";
-                if (enemy is FlowerSnakeEnemy flowerman && !flowerman.isEnemyDead
-                    && flowerman.clingingToPlayer == player) snakes = true;
+                if (enemy is FlowerSnakeEnemy snake && !snake.isEnemyDead
+                    && snake.clingingToPlayer == player) snakes = true;
                 if (enemy is CadaverGrowthAI growth)
                 {
                     var seed = Infection(growth, slot);
@@ -1319,12 +1319,10 @@ namespace BrariDex
                 // The growth is healed by .35 only when it hasn't started bursting.
                 if (seed != null && seed.infected && seed.burstMeter <= 0)
                     growth.HealInfection(skill.Target, skill.X > 0 ? skill.X : PryHeal);
-                // The health threshold is CoverXpAt's 20 and the message time is BlindSeconds.
-                // Changing either constant changes this too.
-                if (me.bleedingHeavily && me.health >= CoverXpAt) me.MakeCriticallyInjured(false);
+                if (me.bleedingHeavily && me.health >= 20) me.MakeCriticallyInjured(false);
 
-                if (midBurst) HudLane.Status("TOO LATE  ·  IT'S BURSTING", Ui.Warn, BlindSeconds);
-                else HudLane.Status("PRIED OFF  ·  " + Name(by), Ui.Main, BlindSeconds, true, Cue.Tip);
+                if (midBurst) HudLane.Status("TOO LATE  ·  IT'S BURSTING", Ui.Warn, 2.5f);
+                else HudLane.Status("PRIED OFF  ·  " + Name(by), Ui.Main, 2.5f, true, Cue.Tip);
             }
             else if (by == me) HudLane.Status($"PRIED IT OFF {Name(to)}", Ui.Main, 2);
 
@@ -1778,7 +1776,7 @@ namespace BrariDex
                 Tablet.Status(text, true);
                 return;
             }
-            HudLane.Status(text, Ui.Main, BlindSeconds);
+            HudLane.Status(text, Ui.Main, 2.5f);
         }
 
         // ------------------------------------------------------------------ SENTRY

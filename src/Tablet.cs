@@ -43,8 +43,7 @@ namespace BrariDex
         /// </summary>
         const float TabsEvery = 0.25f;
         /// <summary>
-        /// A Status message holds the line for 3 s. Sync waits 0.15 s between messages to the host,
-        /// and Press uses the same 0.15 s as the hold length below which a release gives no hint.
+        /// A Status message holds the line for 3 s. Sync waits 0.15 s between messages to the host.
         /// </summary>
         const float StatusSeconds = 3f, SyncGap = 0.15f;
         /// <summary>
@@ -160,8 +159,7 @@ namespace BrariDex
         /// </summary>
         static RectTransform _glass, _cross;
         /// <summary>
-        /// The crosshair's length, bar width and ink alpha. Held also passes CrossAlpha as the
-        /// strength of the raise glitch.
+        /// The crosshair's length, bar width and ink alpha.
         /// </summary>
         const float CrossSize = 28f, CrossThickness = 3f, CrossAlpha = 0.7f;
         /// <summary>
@@ -322,7 +320,7 @@ namespace BrariDex
         // The things a search can point at, gathered once a second rather than every frame.
         static readonly List<UnityEngine.Component> Things = new List<UnityEngine.Component>();
         // How close the nearest monster is, 0..1, and when the signal is next read.
-        static float _danger, _nextDanger, _nextSync;
+        static float _danger, _nextSignal, _nextSync;
         // The refit level the tablet is built to.
         internal static int RefitLevel ()
         {
@@ -500,7 +498,7 @@ namespace BrariDex
             {
                 // Power 0.7 is at least 0.5, so a raise at refit 0 or 1 also fires the CRT's
                 // glitch; from refit 2 the power drops below that.
-                Glitch (CrossAlpha, 0.28f);
+                Glitch (0.7f, 0.28f);
                 Sfx.Play (Cue.Tune, 0.35f, 1.25f);
             }
             else
@@ -627,7 +625,7 @@ namespace BrariDex
 
             // The lock's label; its text and position are set in Draw.
             _label = Hud.HudText (_view, 20f, Ui.Main, TextAlignmentOptions.Bottom);
-            _label.rectTransform.sizeDelta = new Vector2 (900f, CrossSize);
+            _label.rectTransform.sizeDelta = new Vector2 (900f, 28f);
             // The pivot is at the bottom centre, so the y Draw gives is the label's bottom edge.
             _label.rectTransform.pivot = new Vector2 (0.5f, 0f);
 
@@ -743,12 +741,12 @@ namespace BrariDex
             // right. The rightmost ends 24 px from the edge.
             for (var i = 0; i < 4; i++)
             {
-                var bar2 = Ui.Panel (bar, "Signal", Ui.Main).rectTransform;
-                bar2.pivot = new Vector2 (1f, 0f);
-                bar2.anchorMin = bar2.anchorMax = new Vector2 (1f, 0f);
-                bar2.anchoredPosition = new Vector2 (-48f + i * 8f, 12f);
-                bar2.sizeDelta = new Vector2 (5f, 6f + i * 5f);
-                Bars.Add (bar2.GetComponent<Image>());
+                var signalBar = Ui.Panel (bar, "Signal", Ui.Main).rectTransform;
+                signalBar.pivot = new Vector2 (1f, 0f);
+                signalBar.anchorMin = signalBar.anchorMax = new Vector2 (1f, 0f);
+                signalBar.anchoredPosition = new Vector2 (-48f + i * 8f, 12f);
+                signalBar.sizeDelta = new Vector2 (5f, 6f + i * 5f);
+                Bars.Add (signalBar.GetComponent<Image>());
             }
 
             // The foot strip with the key legend on the left and the status line on the right.
@@ -1163,9 +1161,9 @@ namespace BrariDex
         {
             // Runs on unscaled time every shown frame, even while lowering.
             var now = Time.unscaledTime;
-            if (now >= _nextDanger)
+            if (now >= _nextSignal)
             {
-                _nextDanger = now + 0.25f;
+                _nextSignal = now + 0.25f;
                 Signal (player);
             }
 
@@ -1355,11 +1353,11 @@ namespace BrariDex
             // The worst cause is shown beside the clock only when interference is above 0.25.
             _clock.text = Interference > 0.25f && _cause != "" ? _cause + "  " + Clock() : Clock();
             _clock.color = Interference > 0.5f ? Ui.Warn : Ui.InkSoft;
-            var lower = Keybinds.Name (Plugin.Keys.Skill).ToUpperInvariant();
+            var skillKey = Keybinds.Name (Plugin.Keys.Skill).ToUpperInvariant();
             // Three legends: lockpick controls, ping only with no skills, or the full set.
-            _legend.text = Lockpick.Open ? "<b>LMB</b> SET THE TUMBLER   <b>RMB</b> STOP   <b>" + lower + "</b> LOWER"
-                         : Tabs.Count == 0 ? "<b>RMB</b> PING   <b>" + lower + "</b> LOWER"
-                         : "<b>LMB</b> USE   <b>MMB</b> SWITCH   <b>RMB</b> PING   <b>WHEEL</b> TAB   <b>" + lower + "</b> LOWER";
+            _legend.text = Lockpick.Open ? "<b>LMB</b> SET THE TUMBLER   <b>RMB</b> STOP   <b>" + skillKey + "</b> LOWER"
+                         : Tabs.Count == 0 ? "<b>RMB</b> PING   <b>" + skillKey + "</b> LOWER"
+                         : "<b>LMB</b> USE   <b>MMB</b> SWITCH   <b>RMB</b> PING   <b>WHEEL</b> TAB   <b>" + skillKey + "</b> LOWER";
         }
 
         // The moon's time of day, or ORBIT between rounds. The day starts at six.
@@ -1445,8 +1443,8 @@ namespace BrariDex
         // The lock, then the list of skills that fit it.
         static void Search (PlayerControllerB player)
         {
-            // Search2 sets _lock first, then Fitting is rebuilt for that lock.
-            Search2 (player);
+            // FindLock sets _lock first, then Fitting is rebuilt for that lock.
+            FindLock (player);
 
             // Which of the player's skills fit what the lock is on, so MMB can switch from
             // one to the next.
@@ -1462,8 +1460,7 @@ namespace BrariDex
             foreach (var ability in selected == null ? Abilities.Strip (player) : selected.Members)
             {
                 if (ability.TabOnly) continue;
-                Ability by;
-                var found = Find (ability, aim, out by);
+                var found = Find (ability, aim, out _);
                 // A skill fits when its answer is usable and lands on the same target or within 3
                 // m of it.
                 if (Usable (found) && Related (found.Thing, thing)) Fitting.Add (ability);
@@ -1475,7 +1472,7 @@ namespace BrariDex
         /// whatever a ready skill reaches. The first usable answer wins; otherwise a blocked answer
         /// is kept to show its reason.
         /// </summary>
-        static void Search2 (PlayerControllerB player)
+        static void FindLock (PlayerControllerB player)
         {
             var tab = Selected;
 
@@ -1488,9 +1485,9 @@ namespace BrariDex
             // The look and in-view stages always run for AUTO and group tabs. A single-skill tab
             // runs them only when its slot is no later than Monster in the enum, or it has Hints
             // set.
-            var pins = tab == null || tab.Ability == null || (int) tab.Ability.Slot <= (int) Slot.Monster || tab.Ability.Hints;
+            var searchView = tab == null || tab.Ability == null || (int) tab.Ability.Slot <= (int) Slot.Monster || tab.Ability.Hints;
             // AUTO passes Slot.Monster as the last slot; a tab passes Slot.Target.
-            var chosen = pins ? Pick (tab, aim, tab == null ? Slot.Monster : Slot.Target, null, out ability) : null;
+            var chosen = searchView ? Pick (tab, aim, tab == null ? Slot.Monster : Slot.Target, null, out ability) : null;
 
             if (Usable (chosen))
             {
@@ -1504,7 +1501,7 @@ namespace BrariDex
             if (chosen != null) { fallback = chosen; fallbackBy = ability; }
 
             // Then anything in view, nearest the middle first.
-            if (pins)
+            if (searchView)
             {
                 Gather (player);
                 // Candidates are already sorted nearest the view's middle first, so the closest
@@ -1613,7 +1610,7 @@ namespace BrariDex
         }
 
         /// <summary>
-        /// Null or blocked answers are not usable, though Search2 still keeps blocked ones for
+        /// Null or blocked answers are not usable, though FindLock still keeps blocked ones for
         /// their reason.
         /// </summary>
         static bool Usable (Use use)  { return use != null && !use.Blocked; }
@@ -1637,7 +1634,7 @@ namespace BrariDex
             // Counts an answer as on a candidate if it names that component or one within 3 m of
             // it.
             var component = thing as UnityEngine.Component;
-            return component != null && component != null &&
+            return component != null &&
                    (component == candidate ||
                     Vector3.Distance (component.transform.position, candidate.transform.position) < 3f);
         }
@@ -1724,7 +1721,7 @@ namespace BrariDex
             }
 
             // Read once per gather: whether the local player carries the hacking tablet.
-            var local = HackerTablet.Carries (Client.Me);
+            var seesThroughWalls = HackerTablet.Carries (Client.Me);
             foreach (var other in StartOfRound.Instance.allPlayerScripts)
                 if (other != null && other != player && other.isPlayerControlled && !other.isPlayerDead)
                     Consider (other, other.transform.position + Vector3.up * 1.2f, false);
@@ -1740,7 +1737,7 @@ namespace BrariDex
                 var hardware = thing is TerminalAccessibleObject || thing is DoorLock;
                 // Terminal hardware and doors are tested through walls for a carrier of the
                 // hacking tablet; entrances and bodies always need a clear line.
-                Consider (thing, thing.transform.position + Vector3.up * (thing is DoorLock ? 1f : 0.3f), hardware && local);
+                Consider (thing, thing.transform.position + Vector3.up * (thing is DoorLock ? 1f : 0.3f), hardware && seesThroughWalls);
             }
             // Ascending: nearest the middle first.
             Candidates.Sort ((a, b) => a.Key.CompareTo (b.Key));
@@ -1757,7 +1754,7 @@ namespace BrariDex
             {
                 // Letting go partway through a hold longer than 0.15 s prompts with the hold
                 // length, so a 1.5 s skill shows "HOLD LEFT CLICK 1.5 s".
-                if (!_fired && _progress > 0f && _progress < 1f && _lock != null && _lock.Ability != null && _lock.Ability.Hold > SyncGap)
+                if (!_fired && _progress > 0f && _progress < 1f && _lock != null && _lock.Ability != null && _lock.Ability.Hold > 0.15f)
                     Status ("HOLD LEFT CLICK " + _lock.Ability.Hold.ToString ("0.#") + " s", false);
                 _fired = false;
                 _pressed = false;
@@ -1903,7 +1900,7 @@ namespace BrariDex
             if (_status.color != colour) _status.color = colour;
             if (_pingFillImage.color != colour) _pingFillImage.color = colour;
             // The fill grows as time runs out: 1.5 s left gives 90 × 0.5 = 45 px.
-            _pingFill.sizeDelta = new Vector2 (PingBarWidth * (1f - left / 3f), 0f);
+            _pingFill.sizeDelta = new Vector2 (PingBarWidth * (1f - left / Comms.CalloutGap), 0f);
         }
         /// <summary>
         /// -1 means no ping countdown is on the line. Draw reads it so it does not clear the
