@@ -411,8 +411,7 @@ namespace BrariDex
 
         private static string HostLockdown(PlayerRecord record, PlayerControllerB by, Ask ask)
         {
-            NetworkObject obj = Spawned(ask.Id);
-            DoorLock door = obj?.GetComponentInChildren<DoorLock>();
+            DoorLock door = Spawned(ask.Id)?.GetComponentInChildren<DoorLock>();
             if (door == null) return "NOTHING THERE";
             if (door.isLocked) return "ALREADY LOCKED";
             // The client already said whether the hacker carried the tablet, and the host doesn't see their body. A little more than the claimed reach: the body moved a little since the look.
@@ -441,7 +440,7 @@ namespace BrariDex
         {
             // Without the tablet and with antenna level 1, the reach is 6 × 1.5 = 9 m. With the
             // tablet and antenna level 3, it's 25 × 2.5 = 62.5 m.
-            return (hackerTablet ? 25f : 6f) * antenna;
+            return (hackerTablet ? 25f : LockReach) * antenna;
         }
 
         /// <summary>
@@ -456,8 +455,7 @@ namespace BrariDex
 
         private static void ShowLockdown(Skill skill)
         {
-            NetworkObject obj = Spawned(skill.Id);
-            DoorLock door = obj?.GetComponentInChildren<DoorLock>();
+            DoorLock door = Spawned(skill.Id)?.GetComponentInChildren<DoorLock>();
             // A door already locked by the time this runs isn't put in Locked, so this skill never
             // releases a lock it didn't set.
             if (door == null || door.isLocked) return;
@@ -486,8 +484,7 @@ namespace BrariDex
 
         private static string HostGhost(PlayerRecord record, PlayerControllerB by, Ask ask)
         {
-            NetworkObject obj = Spawned(ask.Id);
-            EnemyAI monster = obj?.GetComponentInChildren<EnemyAI>();
+            EnemyAI monster = Spawned(ask.Id)?.GetComponentInChildren<EnemyAI>();
             if (monster == null || monster.isEnemyDead) return "NOTHING THERE";
             // This allows 2 m beyond the claimed reach, the same slack as the other skills.
             if (Vector3.Distance(by.transform.position, monster.transform.position)
@@ -504,8 +501,7 @@ namespace BrariDex
 
         private static void ShowGhost(Skill skill)
         {
-            NetworkObject obj = Spawned(skill.Id);
-            EnemyAI monster = obj?.GetComponentInChildren<EnemyAI>();
+            EnemyAI monster = Spawned(skill.Id)?.GetComponentInChildren<EnemyAI>();
             PlayerControllerB by = PlayerAt(skill.By);
             if (monster == null || by == null) return;
 
@@ -587,8 +583,7 @@ namespace BrariDex
 
         private static string HostWeb(PlayerRecord record, PlayerControllerB by, Ask ask)
         {
-            NetworkObject obj = Spawned(ask.Id);
-            EnemyAI monster = obj?.GetComponentInChildren<EnemyAI>();
+            EnemyAI monster = Spawned(ask.Id)?.GetComponentInChildren<EnemyAI>();
             if (monster == null || monster.isEnemyDead) return "NOTHING THERE";
             // The client already said whether the hacker carried the tablet, and the host doesn't see their body. A little more than the claimed reach: it moved a little since the look.
             float reach = LockReachOf(ask.Flag && HackerTablet.Carries(record), Antenna(record));
@@ -641,8 +636,7 @@ namespace BrariDex
             int shut = 0;
             foreach (long id in skill.Ids)
             {
-                NetworkObject obj = Spawned(id);
-                DoorLock door = obj?.GetComponentInChildren<DoorLock>();
+                DoorLock door = Spawned(id)?.GetComponentInChildren<DoorLock>();
                 // A door already locked on this machine is skipped and left out of Locked, so the
                 // web never releases it.
                 if (door == null || door.isLocked) continue;
@@ -720,7 +714,7 @@ namespace BrariDex
             float until = Time.time + seconds;
             Vector3 at = skill.A;
             PlayerControllerB hacker = PlayerAt(skill.By);
-            bool shown = hacker == Client.Local;
+            bool isHacker = hacker == Client.Local;
 
             int lights = 0, doors = 0, traps = 0;
             if (round.allPoweredLightsAnimators != null)
@@ -737,20 +731,20 @@ namespace BrariDex
                     lights++;
                 }
 
-            foreach (TerminalAccessibleObject air in UnityEngine.Object.FindObjectsOfType<TerminalAccessibleObject>())
+            foreach (TerminalAccessibleObject code in UnityEngine.Object.FindObjectsOfType<TerminalAccessibleObject>())
             {
-                if (air == null || Vector3.Distance(air.transform.position, at) > BlackoutRadius)
+                if (code == null || Vector3.Distance(code.transform.position, at) > BlackoutRadius)
                     continue;
-                if (air.isBigDoor)
+                if (code.isBigDoor)
                 {
                     // A powered big door is switched off through its own power switch; one already held keeps the later time.
-                    if (DarkDoors.TryGetValue(air, out float held))
-                        DarkDoors[air] = Mathf.Max(held, until);
-                    else if (Powered(air))
+                    if (DarkDoors.TryGetValue(code, out float held))
+                        DarkDoors[code] = Mathf.Max(held, until);
+                    else if (Powered(code))
                         try
                         {
-                            air.OnPowerSwitch(false);
-                            DarkDoors[air] = until;
+                            code.OnPowerSwitch(false);
+                            DarkDoors[code] = until;
                             doors++;
                         }
                         catch (Exception exception)
@@ -758,20 +752,20 @@ namespace BrariDex
                             Plugin.Log.LogInfo($"HackerSkills: a big door didn't take the blackout: {exception.Message}");
                         }
                 }
-                else if (shown)
+                else if (isHacker)
                 {
                     // A trap in reach is switched off if it's on, and held off for the blackout.
-                    Component trap = Passives.TrapOf(air);
+                    Component trap = Passives.TrapOf(code);
                     if (trap != null)
                     {
                         if (Passives.TrapIsOn(trap))
                         {
-                            Passives.SwitchOff(air);
+                            Passives.SwitchOff(code);
                             traps++;
                         }
                         // A trap is held off for the whole blackout even if it was already off,
                         // but it's counted only when it was on.
-                        Passives.HoldOff(air, seconds);
+                        Passives.HoldOff(code, seconds);
                     }
                 }
             }
@@ -782,13 +776,13 @@ namespace BrariDex
                 && Tablet.Showing)
                 Tablet.Glitch(1f, 0.6f);
 
-            if (shown)
+            if (isHacker)
                 Say($"BLACKOUT  ·  {lights} LIGHTS, {traps} TRAPS, {doors} BIG DOORS  ·  {seconds:0} S");
             // The host's log includes traps only when the host is the hacker, because traps are
             // counted only there.
             if (Host.IsHost)
                 Plugin.Log.LogInfo($"HackerSkills: blackout: {lights} lights, {doors} big doors"
-                                 + (shown ? $", {traps} traps" : ""));
+                                 + (isHacker ? $", {traps} traps" : ""));
         }
 
         /// <summary>
@@ -825,11 +819,11 @@ namespace BrariDex
                 DarkLights.Remove(lamp);
                 if (onAgain && lamp != null) lamp.SetBool("on", true);
             }
-            foreach (TerminalAccessibleObject air in DoorsBack)
+            foreach (TerminalAccessibleObject code in DoorsBack)
             {
-                DarkDoors.Remove(air);
-                if (!onAgain || air == null) continue;
-                try { air.OnPowerSwitch(true); }
+                DarkDoors.Remove(code);
+                if (!onAgain || code == null) continue;
+                try { code.OnPowerSwitch(true); }
                 catch (Exception exception)
                 {
                     Plugin.Log.LogInfo($"HackerSkills: a big door didn't come back from the blackout: {exception.Message}");
@@ -922,10 +916,10 @@ namespace BrariDex
         /// </summary>
         internal static string TestBlackout()
         {
-            int moved = 0;
+            int offNow = 0;
             foreach (Animator lamp in DarkLights.Keys)
-                if (lamp != null && !lamp.GetBool("on")) moved++;
-            return $"{DarkLights.Count} lights held dark ({moved} off now), "
+                if (lamp != null && !lamp.GetBool("on")) offNow++;
+            return $"{DarkLights.Count} lights held dark ({offNow} off now), "
                  + $"{DarkDoors.Count} big doors held open, facility power out {PowerOut()}";
         }
 
@@ -994,7 +988,7 @@ namespace BrariDex
             var seconds = Ui.Label(root, "", 30f, Ui.Main, TextAlignmentOptions.Center, false);
             seconds.rectTransform.anchorMin = seconds.rectTransform.anchorMax = new Vector2(0.5f, 0);
             seconds.rectTransform.pivot = new Vector2(0.5f, 0);
-            seconds.rectTransform.sizeDelta = new Vector2(120, LockWait);
+            seconds.rectTransform.sizeDelta = new Vector2(120, 40f);
 
             return new EyeMark { Canvas = canvas, Root = root, Group = group, Seconds = seconds };
         }
@@ -1018,7 +1012,7 @@ namespace BrariDex
                                                : camera.transform.rotation;
             // The scale grows with distance so the mark keeps a roughly steady size on screen. At
             // 10 m the scale is 0.009, and anything nearer than 2 m stays at 0.0018.
-            mark.Root.localScale = Vector3.one * (0.0009f * Mathf.Clamp(away, 2f, GhostWait));
+            mark.Root.localScale = Vector3.one * (0.0009f * Mathf.Clamp(away, 2f, 45f));
 
             // The seconds are rounded up, so 3.2 s left shows as "4 S", and 0 shows only once the
             // time is up.
@@ -1043,18 +1037,18 @@ namespace BrariDex
                     float dx = x + 0.5f - 48, dy = y + 0.5f - 32;
                     // This is the outline's half-height at this column: 24 px in the middle,
                     // falling to 0 at 44 px either side.
-                    float globe = Mathf.Max(0f, 1f - dx * dx / (44f * 44f)) * 24f;
+                    float halfHeight = Mathf.Max(0f, 1f - dx * dx / (44f * 44f)) * 24f;
                     // The outline is about 2.5 px thick on each side of the curve, fading over one
                     // pixel.
-                    float almond = Mathf.Abs(dx) <= 44f ? Mathf.Clamp01(2.5f - Mathf.Abs(Mathf.Abs(dy) - globe)) : 0f;
+                    float almond = Mathf.Abs(dx) <= 44f ? Mathf.Clamp01(2.5f - Mathf.Abs(Mathf.Abs(dy) - halfHeight)) : 0f;
                     // The pupil is a disc of radius 11 px with a one-pixel soft edge.
                     float pupil = Mathf.Clamp01(11f - Mathf.Sqrt(dx * dx + dy * dy));
-                    float root = Segment(dx, dy, -40, 27, 40, -27);   // the slash
+                    float toSlash = Segment(dx, dy, -40, 27, 40, -27);   // the slash
                     // The outline and pupil are cut away within 4 px of the slash and fade back in
                     // by 6 px, while the slash itself is drawn out to 3.5 px. A pixel 5 px from
                     // the slash keeps half its shape.
-                    float lit = Mathf.Max(Mathf.Max(almond, pupil) * Mathf.Clamp01((root - 4) / 2f),
-                                          Mathf.Clamp01(3.5f - root));
+                    float lit = Mathf.Max(Mathf.Max(almond, pupil) * Mathf.Clamp01((toSlash - 4) / 2f),
+                                          Mathf.Clamp01(3.5f - toSlash));
                     // The colour is always white, with the shape carried only in the alpha. Rows
                     // run from the bottom, as SetPixels32 expects.
                     pixels[y * 96 + x] = new Color32(255, 255, 255, (byte)(lit * 255));

@@ -568,23 +568,23 @@ namespace BrariDex
         private static void Deal(PlayerRecord record, ICollection<string> skip = null)
         {
             if (record.Offer.Count > 0) return;
-            bool atRun = !Settings.Draft;
+            bool pickYourOwn = !Settings.Draft;
             // The conditional binds last. In Pick your own only perk picks count. In a draft
             // nothing is dealt until the file has waiting cards and a department.
-            if (atRun ? record.PerkPicks <= 0 : record.Waiting <= 0 || record.Department == "") return;
-            DealHand(record, atRun, skip);
+            if (pickYourOwn ? record.PerkPicks <= 0 : record.Waiting <= 0 || record.Department == "") return;
+            DealHand(record, pickYourOwn, skip);
             if (record.Offer.Count > 0) return;
             // Nothing can be dealt, so what is owed is dropped. Without this, every later sync
             // would try and fail again.
-            if (atRun) record.PerkPicks = 0;
+            if (pickYourOwn) record.PerkPicks = 0;
             else record.Waiting = 0;
         }
 
         // Takes the card the player picked from their hand.
         private static string Pick(PlayerRecord record, int index, string id)
         {
-            bool atRun = !Settings.Draft;
-            if (atRun && record.PerkPicks <= 0) return "NOT A DRAFT";
+            bool pickYourOwn = !Settings.Draft;
+            if (pickYourOwn && record.PerkPicks <= 0) return "NOT A DRAFT";
             if (!InOrbit) return "PICK IN ORBIT";
             if (index < 0 || index >= record.Offer.Count) return "HAND CHANGED";
             var card = record.Offer[index];
@@ -603,7 +603,7 @@ namespace BrariDex
                 // Node cards are only dealt in a draft.
                 var node = Tree.Get(card.Id);
                 if (node == null) return "UNKNOWN CARD";
-                if (atRun) return "NOT A DRAFT";
+                if (pickYourOwn) return "NOT A DRAFT";
                 var spent = record.Node(node.Id);
                 if (spent == null) record.Nodes.Add(spent = new NodeLevel { Node = node.Id });
                 // Draft cards are free. Levels rises but Spent does not, so these levels give no
@@ -617,9 +617,9 @@ namespace BrariDex
             // cards.
             record.Offer.Clear();
             // Never goes below 0.
-            if (atRun) record.PerkPicks = Math.Max(0, record.PerkPicks - 1);
+            if (pickYourOwn) record.PerkPicks = Math.Max(0, record.PerkPicks - 1);
             else record.Waiting = Math.Max(0, record.Waiting - 1);
-            Plugin.Log.LogInfo($"Run: {record.Name} took the card {what}, {(atRun ? record.PerkPicks : record.Waiting)} left to pick");
+            Plugin.Log.LogInfo($"Run: {record.Name} took the card {what}, {(pickYourOwn ? record.PerkPicks : record.Waiting)} left to pick");
             Deal(record);
             Save();
             Broadcast();
@@ -629,8 +629,8 @@ namespace BrariDex
         // A fresh hand without the cards just shown, for one reroll.
         private static string Reroll(PlayerRecord record)
         {
-            bool atRun = !Settings.Draft;
-            if (atRun && record.PerkPicks <= 0) return "NOT A DRAFT";
+            bool pickYourOwn = !Settings.Draft;
+            if (pickYourOwn && record.PerkPicks <= 0) return "NOT A DRAFT";
             if (!InOrbit) return "REROLL IN ORBIT";
             if (record.Rerolls <= 0) return "NO REROLLS LEFT";
             if (record.Offer.Count == 0) return "NO CARDS TO REROLL";
@@ -710,7 +710,7 @@ namespace BrariDex
 
             // What each person carried in, what their night bonus and last stand added, as scrap XP.
             var scrapXp = new Dictionary<PlayerRecord, int>();
-            var fleetScrapXp = new Dictionary<PlayerRecord, int>();   // the same, without the perks
+            var scrapXpWithoutPerks = new Dictionary<PlayerRecord, int>();   // the same, without the perks
             var carriedBy = new Dictionary<PlayerRecord, float>();
             foreach (var (_, record, playerStat) in members)
             {
@@ -720,9 +720,9 @@ namespace BrariDex
                 float carried = round.allPlayersDead ? 0f : Math.Max(0f,
                     stats[playerStat].profitable - Tracker.HandedValue(id) + Tracker.AssistValue(id)) / scrapValue;
                 float night = round.allPlayersDead ? 0f : WorldPerks.NightBonusOf(record.Id) / scrapValue;
-                float hall = round.allPlayersDead ? 0f : Awards.LastStandValue(record.Id) / scrapValue;
-                scrapXp[record] = ScrapXpFor(record, carried + hall, fairShare, night);
-                fleetScrapXp[record] = ScrapXpFor(record, carried + hall, fairShare, night, false);
+                float lastStand = round.allPlayersDead ? 0f : Awards.LastStandValue(record.Id) / scrapValue;
+                scrapXp[record] = ScrapXpFor(record, carried + lastStand, fairShare, night);
+                scrapXpWithoutPerks[record] = ScrapXpFor(record, carried + lastStand, fairShare, night, false);
                 carriedBy[record] = carried;
             }
 
@@ -730,7 +730,7 @@ namespace BrariDex
             var field = members.Where(member => !Oversees(member.record)).ToList();
             // The average uses perk-scaled scrap XP. It is 0 when every member oversees.
             float pool = field.Count > 0 ? (float)field.Sum(member => scrapXp[member.record]) / field.Count : 0f;
-            float fleet = field.Count > 0 ? field.Sum(member => carriedBy[member.record]) / field.Count : 0f;
+            float fieldCarried = field.Count > 0 ? field.Sum(member => carriedBy[member.record]) / field.Count : 0f;
 
             var report = new DayReport { Title = "TODAY" };
             var dayMembers = new List<DayMember>();
@@ -775,7 +775,7 @@ namespace BrariDex
                 foreach (string note in stats[playerStat].playerNotes)
                 {
                     if (note == "Most profitable")
-                        Line(lines, record, "Most profitable", OvertimeXpCap);
+                        Line(lines, record, "Most profitable", 20);
                     else if (note == "The most paranoid employee.")
                         Line(lines, record, "Most paranoid", 5);
                     else if (note == "Sustained the most injuries.")
@@ -789,13 +789,13 @@ namespace BrariDex
                 record.DiedLastDay = died;
                 // For the review, an overseer paid from the pool counts as having carried 75% of
                 // the field's average, if that is more than their own.
-                float overSeen = overWatched ? Math.Max(carriedBy[record], fleet * 0.75f) : carriedBy[record];
-                Reviews.Day(record, died, overSeen, members.Count, today.profitQuota,
-                    Tracker.KillXp(record.Id), Tracker.ApparatusXp(record.Id) / HaulXp);
+                float reviewCarried = overWatched ? Math.Max(carriedBy[record], fieldCarried * 0.75f) : carriedBy[record];
+                Reviews.Day(record, died, reviewCarried, members.Count, today.profitQuota,
+                    Tracker.KillXp(record.Id), Tracker.ApparatusXp(record.Id) / 30);
                 dayMembers.Add(new DayMember
                 {
                     Player = player, Record = record,
-                    ScrapXp = fleetScrapXp[record], Dollars = stats[playerStat].profitable, Died = died
+                    ScrapXp = scrapXpWithoutPerks[record], Dollars = stats[playerStat].profitable, Died = died
                 });
             }
 
@@ -822,7 +822,7 @@ namespace BrariDex
             // With 200 XP toward the next level, a death costs 50, or 25 with the body on the
             // ship, before perks. The line goes straight into the report and is not scaled by XP
             // speed.
-            int cost = Mathf.RoundToInt(record.Xp * (body ? 0.125f : ComebackShare) * Perks.DeathCost(record));
+            int cost = Mathf.RoundToInt(record.Xp * (body ? 0.125f : 0.25f) * Perks.DeathCost(record));
             record.Xp -= cost;
             // Only files with Comeback build up a debt.
             if (cost > 0 && record.Has("comeback")) record.ComebackOwed += cost;
@@ -847,7 +847,7 @@ namespace BrariDex
             float share = (carried + night) / Math.Max(1f, fairShare);
             float normal = Mathf.Min(share, 2f);
             float extra = Mathf.Max(0f, share - 2f);              // past two shares it counts half
-            int xp = Mathf.RoundToInt(MinDayShare * (normal + extra * 0.5f));
+            int xp = Mathf.RoundToInt(ScrapXpForShare * (normal + extra * 0.5f));
             if (!perks) return xp;
             return Mathf.RoundToInt(xp * Perks.ScrapXp(record));
         }
@@ -859,7 +859,7 @@ namespace BrariDex
         private static void Award(PlayerRecord record, List<XpLine> lines, DayReport report, bool comeback = false)
         {
             // A speed of 100 leaves the lines as they are, and 200 doubles them.
-            float scale = Settings.Speed / MinDayShare * RpgApi.XpFactor() * Perks.Xp(record, _run.Players);
+            float scale = Settings.Speed / 100f * RpgApi.XpFactor() * Perks.Xp(record, _run.Players);
 
             int total = 0, gained = 0;
             foreach (var line in lines)
@@ -913,7 +913,7 @@ namespace BrariDex
         private static void PayBonuses(DayReport report, bool newDay)
         {
             // Bonus lines are scaled by speed only, not by the file's perks.
-            float per = Settings.Speed / MinDayShare * RpgApi.XpFactor();
+            float per = Settings.Speed / 100f * RpgApi.XpFactor();
             foreach (var bonus in PendingBonus)
             {
                 var record = Find(bonus.Key);
@@ -992,7 +992,7 @@ namespace BrariDex
             int profit = Math.Max(0, _fulfilledBefore - _quotaBefore);
             // A quota of 500 met with 750 is 250 over, so 20 × 250 / 500 = 10 XP. Meeting it twice
             // over or more gives the full 20.
-            int overtime = Mathf.Min(OvertimeXpCap, Mathf.RoundToInt(20f * profit / Math.Max(1, _quotaBefore)));
+            int overtime = Mathf.Min(OvertimeXpCap, Mathf.RoundToInt((float)OvertimeXpCap * profit / Math.Max(1, _quotaBefore)));
 
             var report = new DayReport { Title = "QUOTA MET" };
             foreach (var record in _run.Players)
@@ -1200,9 +1200,9 @@ namespace BrariDex
                 var record = new PlayerRecord { Id = "test_all", Name = "XP test", Level = 3, Streak = 5 };
                 record.Perks.AddRange(Perks.XpPerks);
                 record.Nodes.Add(new NodeLevel { Node = "odd_jobs", Levels = 1 });
-                var mentee = new PlayerRecord { Id = "test_mentor", Name = "Mentor test", Level = 9, Online = true };
-                mentee.Perks.Add("mentor");
-                Plugin.Log.LogInfo($"Run: test XP factor {Perks.Xp(record, new[] { record, mentee }):0.000} " +
+                var mentor = new PlayerRecord { Id = "test_mentor", Name = "Mentor test", Level = 9, Online = true };
+                mentor.Perks.Add("mentor");
+                Plugin.Log.LogInfo($"Run: test XP factor {Perks.Xp(record, new[] { record, mentor }):0.000} " +
                                    $"with all {Perks.XpPerks.Length} XP perks, Odd Jobs, Hot Streak {record.Streak} and Mentor (nominal {Perks.NominalXpBonus(record):0.00})");
 
                 var carrier = new PlayerRecord { Id = "test_scrap", Name = "Scrap test" };
@@ -1272,21 +1272,21 @@ namespace BrariDex
                 while (dealt < hands && runs < 100)
                 {
                     runs++;
-                    var copy = new PlayerRecord { Id = "test_deal", Name = "Deal test", Department = department };
+                    var trial = new PlayerRecord { Id = "test_deal", Name = "Deal test", Department = department };
                     int hand = 1;
                     while (dealt < hands)
                     {
                         // The first three hands run at TotalXp 0 as start cards. After that each
                         // hand is one level higher.
-                        copy.TotalXp = hand <= 3 ? 0 : 100 * hand;
-                        copy.Level = 1 + Math.Max(0, hand - 3);
-                        copy.Offer.Clear();
-                        bool capped = Perks.NominalXpBonus(copy) >= 1f;
-                        DealHand(copy, false, null);
-                        if (copy.Offer.Count == 0) break;
+                        trial.TotalXp = hand <= StartPoints ? 0 : 100 * hand;
+                        trial.Level = 1 + Math.Max(0, hand - StartPoints);
+                        trial.Offer.Clear();
+                        bool capped = Perks.NominalXpBonus(trial) >= 1f;
+                        DealHand(trial, false, null);
+                        if (trial.Offer.Count == 0) break;
                         dealt++;
 
-                        var offer = copy.Offer;
+                        var offer = trial.Offer;
                         if (offer.Count(IsLguCard) > HandLgu) overLgu++;
                         if (offer.Count(card => card.Kind == "perk") > HandPerks) overPerks++;
                         if (offer.Count(IsCursedCard) > HandCursed) overCursed++;
@@ -1300,11 +1300,11 @@ namespace BrariDex
                                 if (node != null && node.Branch == department) ownCardsEarly++;
                             }
                             if (card.Id == "overseer" && department == "Operator") overseerToOperator++;
-                            if (card.Id == "burnout" && !CooldownSkills.Any(skill => copy.LevelOf(skill) > 0)) burnoutWithout++;
+                            if (card.Id == "burnout" && !CooldownSkills.Any(skill => trial.LevelOf(skill) > 0)) burnoutWithout++;
                             if (card.Id == "bloodthirsty"
-                                && (copy.LevelOf("Medical Nanobots") > 0 || copy.LevelOf("Effective Bandaids") > 0))
+                                && (trial.LevelOf("Medical Nanobots") > 0 || trial.LevelOf("Effective Bandaids") > 0))
                                 bloodthirstyWith++;
-                            if (card.Id == "shortlist" && hand <= 3) shortlistAtStart++;
+                            if (card.Id == "shortlist" && hand <= StartPoints) shortlistAtStart++;
                             if (capped && Array.IndexOf(Perks.XpPerks, card.Id) >= 0) xpPastCap++;
                             if (node != null && node.IsLgu)
                             {
@@ -1321,11 +1321,11 @@ namespace BrariDex
                         }
 
                         var pick = offer[Dice.Next(offer.Count)];
-                        if (pick.Kind == "perk") copy.Perks.Add(pick.Id);
+                        if (pick.Kind == "perk") trial.Perks.Add(pick.Id);
                         else
                         {
-                            var level = copy.Node(pick.Id);
-                            if (level == null) copy.Nodes.Add(level = new NodeLevel { Node = pick.Id });
+                            var level = trial.Node(pick.Id);
+                            if (level == null) trial.Nodes.Add(level = new NodeLevel { Node = pick.Id });
                             level.Levels += 1;
                         }
                         hand++;

@@ -212,14 +212,14 @@ namespace BrariDex
             // Plain text redraws only when the text changed.
             if (line.On && line.Format == null && line.Value == text) return;
 
-            bool moved = !line.On || line.Value != text;
+            bool changed = !line.On || line.Value != text;
             line.Format = null;
             // MinValue is never a rounded distance, so the next formatted write cannot take the
             // cache hit.
             line.Shown = int.MinValue;
             line.Value = text;
             line.Text.text = text;
-            Turn(line, kind, true, color, moved);
+            Turn(line, kind, true, color, changed);
         }
 
         // One switch-on for every line, so colour, timing and the reset cannot drift
@@ -744,8 +744,8 @@ namespace BrariDex
             // Keeps the phase within one beat however long a frame was.
             if (_beat > 1f) _beat -= Mathf.Floor(_beat);
 
-            // Rise over the first PulseSeconds of the beat, then ease away over the rest.
-            float rise = _beat < PulseSeconds ? _beat / PulseSeconds : 1f - Fx.OutCubic((_beat - PulseSeconds) / 0.85f);
+            // Rise over the first 0.15 of the beat, then ease away over the rest.
+            float rise = _beat < 0.15f ? _beat / 0.15f : 1f - Fx.OutCubic((_beat - 0.15f) / 0.85f);
             // The danger line's alpha beats between 0.75 and 1, and holds at 1 with effects off.
             _beatAlpha = Fx.Mode == FxMode.Off ? 1f : 0.75f + 0.25f * rise;
             // Under full effects, the line and the telegraph also swell by up to 6%.

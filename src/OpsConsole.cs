@@ -140,7 +140,7 @@ namespace BrariDex
             Abilities.Register(new Ability
             {
                 Id = "console", Letter = "C", Slot = Slot.Radar, Order = -10,
-                Hold = ThingsEvery, Local = true, NoChip = true,
+                Hold = 0.4f, Local = true, NoChip = true,
                 Find = FindConsole,
                 Fire = (ability, use) => Open(),
             });
@@ -367,32 +367,32 @@ namespace BrariDex
                 {
                     // The ship's teleporter and its cooldown. No upgrade
                     // behind it.
-                    var button = Teleporter();
+                    var teleporter = Teleporter();
                     // A teleporter whose button is not interactable is cooling down, and the
                     // seconds left come from its private field.
-                    float wait = button != null && !button.buttonTrigger.interactable
-                        ? TeleporterCooldown(button) : 0;
+                    float wait = teleporter != null && !teleporter.buttonTrigger.interactable
+                        ? TeleporterCooldown(teleporter) : 0;
 
-                    string look = button == null ? "<color=#" + quiet + ">NO TELEPORTER ON THE SHIP</color>"
+                    string look = teleporter == null ? "<color=#" + quiet + ">NO TELEPORTER ON THE SHIP</color>"
                         : wait > 0.5f ? string.Format("<color=#{0}>{1} S</color>", warn, Mathf.CeilToInt(wait))
                         : "<color=#" + main + ">READY</color>";
 
                     action.Text.text = "<b><color=#" + main + ">" + action.Key + "</color></b>  "
                         + action.What + "\n" + look;
-                    action.Back.color = button != null ? Ui.Window
+                    action.Back.color = teleporter != null ? Ui.Window
                         : new Color(0, 0, 0, 0.5f);
-                    action.Text.alpha = button != null ? 1 : 0.55f;
+                    action.Text.alpha = teleporter != null ? 1 : 0.55f;
                     continue;
                 }
 
                 bool owned = action.Node == null || me.Has(action.Node);
-                float wait2 = action.Kind == "overwatch" ? OverwatchWait()
+                float waitLeft = action.Kind == "overwatch" ? OverwatchWait()
                     : action.Kind != null && ReadyAt.TryGetValue(action.Kind, out float at) ? at - Time.time : 0;
 
                 string state = !owned ? "<color=#" + quiet + ">NEEDS " + (Tree.Get(action.Node)?.Label ?? action.Node).ToUpperInvariant() + "</color>"
                     : action.Kind == "taser" && !Passives.RadarShowsMonsters
                         ? "<color=#" + warn + ">MONSTERS SHOW WITH RADAR PING</color>"
-                    : wait2 > 0.5f ? string.Format("<color=#{0}>{1} S</color>", warn, Mathf.CeilToInt(wait2))
+                    : waitLeft > 0.5f ? string.Format("<color=#{0}>{1} S</color>", warn, Mathf.CeilToInt(waitLeft))
                     : action.Kind != null ? "<color=#" + main + ">READY</color>"
                     : "<color=#" + quiet + ">ANY TIME</color>";
 
@@ -571,7 +571,7 @@ namespace BrariDex
             var bounds = ((RectTransform)_canvas.transform).rect.size;
             var at = cursor + new Vector2(22, -22);
 
-            if (at.x + _tip.sizeDelta.x > bounds.x / 2 - TaserNear) at.x = cursor.x - 22 - _tip.sizeDelta.x;
+            if (at.x + _tip.sizeDelta.x > bounds.x / 2 - 10f) at.x = cursor.x - 22 - _tip.sizeDelta.x;
             // Flipped above the cursor when it would reach the bottom 120 px, where the panel and
             // status line sit.
             if (at.y - _tip.sizeDelta.y < -bounds.y / 2 + 120) at.y = cursor.y + 22 + _tip.sizeDelta.y;
@@ -730,11 +730,11 @@ namespace BrariDex
                 case Kind.Trap:
                 {
                     var code = (TerminalAccessibleObject)thing.Of;
-                    var thingy = Passives.TrapOf(code);
+                    var trap = Passives.TrapOf(code);
                     string what = Passives.TrapName(code) ?? "TRAP";
-                    string act = !Passives.TrapIsOn(thingy) ? "it's off"
+                    string act = !Passives.TrapIsOn(trap) ? "it's off"
                         : me.Has("remote_override") ? "switch it off" + Wait("override") : "ping it";
-                    string hijack = thingy is Turret && me.Has("turret_hijack")
+                    string hijack = trap is Turret && me.Has("turret_hijack")
                         ? " Right click: turn it on the monsters" + Wait("hijack") + "." : "";
                     return what + " (" + code.objectCode + "). Click: " + act + "." + hijack;
                 }
@@ -742,7 +742,7 @@ namespace BrariDex
                 {
                     var item = (GrabbableObject)thing.Of;
                     string value = shown != null && Vector3.Distance(shown.transform.position,
-                        item.transform.position) <= HijackWait
+                        item.transform.position) <= 60f
                         ? string.Format("SCRAP ${0}", item.scrapValue)
                         : "SCRAP";
                     return value + ". Click: ping it for the crew.";
@@ -836,18 +836,18 @@ namespace BrariDex
         // teleporter once the radar shows them.
         private static void Beam(Thing thing)
         {
-            var button = Teleporter();
+            var teleporter = Teleporter();
 
-            if (button == null)
+            if (teleporter == null)
             {
                 Status("NO TELEPORTER ON THE SHIP", false);
                 return;
             }
 
-            if (!button.buttonTrigger.interactable)
+            if (!teleporter.buttonTrigger.interactable)
             {
                 Status(string.Format("THE TELEPORTER: {0} S",
-                    Mathf.CeilToInt(TeleporterCooldown(button))), false);
+                    Mathf.CeilToInt(TeleporterCooldown(teleporter))), false);
                 return;
             }
 
@@ -888,12 +888,12 @@ namespace BrariDex
             // Wait until the radar has switched to them.
             if (screen.targetedPlayer != _beamFor) return;
 
-            var button = Teleporter();
+            var teleporter = Teleporter();
             // The button is pressed only if it is still interactable. The host is then told the
             // teammate's client id.
-            if (button != null && button.buttonTrigger.interactable)
+            if (teleporter != null && teleporter.buttonTrigger.interactable)
             {
-                button.PressTeleportButtonOnLocalClient();
+                teleporter.PressTeleportButtonOnLocalClient();
                 Net.ToHost(new Ask { Kind = "beamsave", Target = (int)_beamFor.playerClientId });
             }
 

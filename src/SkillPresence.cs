@@ -1031,7 +1031,7 @@ internal static class SkillPresence
             ? body.usernameBillboard.position + Vector3.up * 0.35f
             : pop.Spot + Vector3.up * 2.5f;
         // The word rises 0.2 m over its life, fast at first.
-        head += Vector3.up * (moving ? 0.2f * 1f * DradeBex.Fx.OutCubic(Mathf.Clamp01(t)) : 0f);
+        head += Vector3.up * (moving ? 0.2f * DradeBex.Fx.OutCubic(Mathf.Clamp01(t)) : 0f);
 
         // it always faces the viewer, and grows with distance so it reads the same size.
         Vector3 viewer = camera.transform.position;
@@ -1039,7 +1039,7 @@ internal static class SkillPresence
         // The scale grows 0.0012 per metre of distance, clamped to 2 to 45 m. At 10 m it is 0.012,
         // so a canvas pixel is 1.2 cm. Under 2 m it stays at 0.0024, and past 45 m it stops
         // growing.
-        float scale = 0.0012f * 1f * Mathf.Clamp(distance, 2f, 45f);
+        float scale = 0.0012f * Mathf.Clamp(distance, 2f, 45f);
         if (DradeBex.Fx.Mode == FxMode.Full && age < 0.15f)
         {
             // In Full mode the word starts 25% larger and settles over 0.15 s.
@@ -1077,7 +1077,7 @@ internal static class SkillPresence
         pop.Ring.sizeDelta = new Vector2(size, size);
 
         // When moving, the ring's alpha falls from 0.9 to 0. Still, it holds 0.6.
-        pop.RingGroup.alpha = moving ? 0.45f * 2f * (1f - ringTime) : 0.6f;
+        pop.RingGroup.alpha = moving ? 0.9f * (1f - ringTime) : 0.6f;
 
         // the flash at where it happened: gone by the time the ring is a third of the way.
         pop.InnerFill.enabled = moving && ringTime < 0.35f;

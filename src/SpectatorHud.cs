@@ -36,8 +36,7 @@ namespace BrariDex
         /// </summary>
         const float PanelWidth = 330f, AliveRowHeight = 28f, DeadRowHeight = 44f;
         /// <summary>
-        /// Used twice: as the radius in metres within which Danger counts enemies, and as the
-        /// height passed for each section heading.
+        /// The radius in metres within which Danger counts enemies.
         /// </summary>
         const float Near = 18f;
         /// <summary>
@@ -239,10 +238,9 @@ namespace BrariDex
                 // Keys are copied with ToList so entries can be removed while looping.
                 foreach (var sender in HostWatching.Keys.ToList())
                 {
-                    var index = sender;
-                    if (index < 0 || index >= round.allPlayerScripts.Length
-                        || round.allPlayerScripts[index] == null
-                        || !round.allPlayerScripts[index].isPlayerDead)
+                    if (sender < 0 || sender >= round.allPlayerScripts.Length
+                        || round.allPlayerScripts[sender] == null
+                        || !round.allPlayerScripts[sender].isPlayerDead)
                     {
                         HostWatching.Remove(sender);
                     }
@@ -655,7 +653,7 @@ namespace BrariDex
             // plus each row's height.
             var y = 8f;
             _aliveHead.text = $"OUT THERE {UiKit.Glyph('·')} {alive.Count}";
-            Ui.Place(_aliveHead, 10f, y, 310f, Near);
+            Ui.Place(_aliveHead, 10f, y, 310f, 18f);
             y += 22f;
             // Loops to the larger of the rows needed and the rows pooled: extra pooled rows are
             // hidden and missing ones are created.
@@ -694,7 +692,7 @@ namespace BrariDex
             // In preview, two fake dead rows follow the real ones.
             var fakes = test ? new[] { "BACON", "SPECTRE" } : new string[0];
             _deadHead.text = $"DEAD {UiKit.Glyph('·')} {dead.Count + fakes.Length}";
-            Ui.Place(_deadHead, 10f, y, 310f, Near);
+            Ui.Place(_deadHead, 10f, y, 310f, 18f);
             y += 22f;
             var count = dead.Count + fakes.Length;
             for (var i = 0; i < Mathf.Max(count, DeadRows.Count); i++)
