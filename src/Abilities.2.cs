@@ -55,8 +55,8 @@ namespace BrariDex
             ability.Added = _all.Count;
             // Skills with no tree node, or a node not in the tree, sort after those that have one
             // within the same slot and order.
-            var node     = ability.Node != null ? Tree.Nodes.FindIndex(node => node.Id == ability.Node) : -1;
-            ability.TreeIndex = node < 0 ? int.MaxValue : node;
+            var nodeIndex = ability.Node != null ? Tree.Nodes.FindIndex(node => node.Id == ability.Node) : -1;
+            ability.TreeIndex = nodeIndex < 0 ? int.MaxValue : nodeIndex;
             if (ability.Group == null)
                 ability.Group = ability.Slot == Slot.Teammate || ability.Slot == Slot.Body ? "CREW"
                     : ability.Slot == Slot.Trap ? "TRAPS" : ability.Slot == Slot.Door ? "DOORS" : null;
@@ -117,11 +117,11 @@ namespace BrariDex
                     {
                         // Only a parameterless static method of that name is called. Its
                         // exceptions arrive wrapped, so the inner message is logged.
-                        var property = type.GetMethod("RegisterAbilities",
-                                                     BindingFlags.Public | BindingFlags.NonPublic |
-                                                     BindingFlags.Static,
-                                                     null, Type.EmptyTypes, null);
-                        if (property != null) property.Invoke(null, null);
+                        var method = type.GetMethod("RegisterAbilities",
+                                                   BindingFlags.Public | BindingFlags.NonPublic |
+                                                   BindingFlags.Static,
+                                                   null, Type.EmptyTypes, null);
+                        if (method != null) method.Invoke(null, null);
                     }
                     catch (Exception error)
                     {
@@ -252,20 +252,20 @@ namespace BrariDex
             // This mark makes Choose pick only mayday skills during a mayday press.
             if (aim != null) aim.Mayday = _maydayKey;
             Ability chosen = null;
-            var use2 = aim != null ? Choose(aim, out chosen, Slot.Dead) : null;
-            if (use2 == null) { Let(); return; }
+            var chosenUse = aim != null ? Choose(aim, out chosen, Slot.Dead) : null;
+            if (chosenUse == null) { Let(); return; }
 
             // A skill that burns health is blocked while the player has too little of it.
-            if (!use2.Blocked && FatePerks.TooHurt(chosen, me))
-                use2 = new Use { Thing = use2.Thing, Blocked = true, Label = "BURNOUT: NEEDS 15 HEALTH" };
+            if (!chosenUse.Blocked && FatePerks.TooHurt(chosen, me))
+                chosenUse = new Use { Thing = chosenUse.Thing, Blocked = true, Label = "BURNOUT: NEEDS 15 HEALTH" };
             // A blocked use shows its reason and drops any running hold, so the bar restarts once
             // it clears.
-            if (use2.Blocked) { Let(); Reticle.Legacy(use2.Label); return; }
+            if (chosenUse.Blocked) { Let(); Reticle.Legacy(chosenUse.Label); return; }
 
             Reticle.Arm(chosen.NoChip ? null : chosen.Id);
             // The hold starts over whenever the skill, its target or the watched player changes; a skill
             // still waiting shows the time left instead.
-            var over = use2.Thing ?? (object) chosen;
+            var over = chosenUse.Thing ?? (object) chosen;
             if (chosen != _holding || over != _holdThing || aim.Watched != _watched)
             {
                 _holding   = chosen;
@@ -276,21 +276,21 @@ namespace BrariDex
             var now = Time.time;
             // PendingUntil covers a skill waiting on the host's answer and ReadyAt its wait. The
             // later of the two counts.
-            var setUp = Mathf.Max(chosen.ReadyAt, chosen.PendingUntil);
-            if (now < setUp)
+            var readyAt = Mathf.Max(chosen.ReadyAt, chosen.PendingUntil);
+            if (now < readyAt)
             {
                 // Holding the start at now makes the bar begin from zero once the wait ends. Time
                 // held during the wait doesn't count.
                 _holdStart = now;
-                Reticle.Wait(over, use2.Label, setUp - now);
+                Reticle.Wait(over, chosenUse.Label, readyAt - now);
                 return;
             }
             // Example: a Hold of 1.5 s held for 0.75 s gives 0.5. The 0.05 s floor keeps a zero
             // Hold from dividing by zero, so such a skill fires after 0.05 s.
             var progress = (now - _holdStart) / Mathf.Max(0.05f, chosen.Hold);
-            Reticle.Hold(over, use2.Label, progress);
+            Reticle.Hold(over, chosenUse.Label, progress);
             if (progress < 1f) return;
-            Activate(chosen, use2);
+            Activate(chosen, chosenUse);
             _fired = true;
             Let();
         }
@@ -389,7 +389,7 @@ namespace BrariDex
                                    Func<Use, bool> keep = null, Func<Ability, bool> allow = null)
         {
             chosen = null;
-            var offHealth = aim.Player.isPlayerDead;
+            var dead = aim.Player.isPlayerDead;
             Use blocked   = null;
             Ability blockedBy = null;
             var blockedRank   = Slot.Teammate;
@@ -404,7 +404,7 @@ namespace BrariDex
                 if (ability.TabOnly) continue;
                 // Dead-only skills are skipped for the living and living-only ones for the dead.
                 // Any other Who passes both.
-                if (offHealth ? ability.Who == Who.Alive : ability.Who == Who.Dead) continue;
+                if (dead ? ability.Who == Who.Alive : ability.Who == Who.Dead) continue;
                 // Mayday skills are tried only during a mayday press, and all others only outside
                 // one.
                 if ((ability.Slot == Slot.Mayday) != aim.Mayday) continue;
@@ -714,7 +714,7 @@ namespace BrariDex
         /// A player's maximum health: the local player's own, otherwise the highest seen this round.
         internal static int KnownMax(PlayerControllerB player)
         {
-            if (player == null) return 100;
+            if (player == null) return Health.Base;
             if (player == Client.Local) return Health.Max(player);
             // The cache is cleared whenever a new StartOfRound appears.
             if (_maxRound != StartOfRound.Instance)
@@ -728,7 +728,7 @@ namespace BrariDex
             _maxSeen.TryGetValue(key, out max);
             // This is never below 100. A teammate seen at 130 still counts as 130 after dropping
             // to 80, so heal stays on offer until they are back at 130.
-            max = Mathf.Max(100, max, player.health);
+            max = Mathf.Max(Health.Base, max, player.health);
             _maxSeen[key] = max;
             return max;
         }

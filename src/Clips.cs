@@ -63,10 +63,10 @@ namespace BrariDex
         /// </summary>
         private static int _head, _filled;
         /// <summary>
-        /// _half is twice the capture size and _small is the capture size; readbacks always read
+        /// _doubled is twice the capture size and _small is the capture size; readbacks always read
         /// _small.
         /// </summary>
-        private static RenderTexture _half, _small;
+        private static RenderTexture _doubled, _small;
         /// <summary>
         /// Earliest unscaled time at which the next ring frame may be captured.
         /// </summary>
@@ -181,34 +181,34 @@ namespace BrariDex
 
         private static void EnsureConfig()
         {
-            int enabledW, enabledH, enabledFps, jpgQuality, maxBytes;
-            ActivePreset(out enabledW, out enabledH, out enabledFps, out jpgQuality, out maxBytes);
+            int presetW, presetH, presetFps, jpgQuality, maxBytes;
+            ActivePreset(out presetW, out presetH, out presetFps, out jpgQuality, out maxBytes);
             // Clip length is clamped to 2 to 6 seconds, with 4 seconds when the setting is
             // missing.
             int seconds = Mathf.Clamp(Settings.ClipLengthSeconds != null ? Settings.ClipLengthSeconds.Value : 4, 2, 6);
             // Medium at 4 s gives 12 × 4 = 48 frames, High at 6 s gives 15 × 6 = 90, and Low at 2
             // s gives 20; the result is always between 16 and 90.
-            int neededCap = Mathf.Clamp(enabledFps * seconds, 16, 90);
+            int neededCap = Mathf.Clamp(presetFps * seconds, 16, 90);
 
             // Any change restarts the ring empty and frees both render textures. Shrink rebuilds
             // them, and readback callbacks started under the old size see the mismatch and drop
             // their data.
-            if (enabledW != _ringW || enabledH != _ringH || enabledFps != _ringFps || neededCap != _ringCap)
+            if (presetW != _ringW || presetH != _ringH || presetFps != _ringFps || neededCap != _ringCap)
             {
-                _ringW = enabledW;
-                _ringH = enabledH;
-                _ringFps = enabledFps;
+                _ringW = presetW;
+                _ringH = presetH;
+                _ringFps = presetFps;
                 _ringCap = neededCap;
                 _ringFrames = new byte[neededCap][];
                 _ringTimes = new float[neededCap];
                 _head = 0;
                 _filled = 0;
 
-                if (_half != null)
+                if (_doubled != null)
                 {
-                    _half.Release();
-                    UnityEngine.Object.Destroy(_half);
-                    _half = null;
+                    _doubled.Release();
+                    UnityEngine.Object.Destroy(_doubled);
+                    _doubled = null;
                 }
 
                 if (_small != null)
@@ -457,8 +457,7 @@ namespace BrariDex
                 p.Gate.Height = p.Height;
                 p.Gate.Fps = p.Fps;
                 // Kept PCM for .bca encode later, only when the survival commit runs.
-                float[] pcm = ClipAudio.Snapshot(duration, out var rate);
-                p.Gate.AudioPcm = pcm;
+                p.Gate.AudioPcm = ClipAudio.Snapshot(duration, out var rate);
                 p.Gate.AudioRate = rate;
                 p.Gate.ClipReady = true;
                 return;
@@ -484,22 +483,22 @@ namespace BrariDex
 
         /// <summary>
         /// Rebuilds both textures when they are missing or the capture size changed, then blits the
-        /// source down in two steps, through _half at 2w × 2h into _small at w × h.
+        /// source down in two steps, through _doubled at 2w × 2h into _small at w × h.
         /// </summary>
         private static void Shrink(RenderTexture source, int w, int h)
         {
-            if (_half == null || _small == null || _small.width != w || _small.height != h)
+            if (_doubled == null || _small == null || _small.width != w || _small.height != h)
             {
-                if (_half != null) { _half.Release(); UnityEngine.Object.Destroy(_half); }
+                if (_doubled != null) { _doubled.Release(); UnityEngine.Object.Destroy(_doubled); }
                 if (_small != null) { _small.Release(); UnityEngine.Object.Destroy(_small); }
-                _half = new RenderTexture(w * 2, h * 2, 0, RenderTextureFormat.ARGB32, RenderTextureReadWrite.sRGB) { name = "BrariDex clip half" };
-                _half.Create();
+                _doubled = new RenderTexture(w * 2, h * 2, 0, RenderTextureFormat.ARGB32, RenderTextureReadWrite.sRGB) { name = "BrariDex clip half" };
+                _doubled.Create();
                 _small = new RenderTexture(w, h, 0, RenderTextureFormat.ARGB32, RenderTextureReadWrite.sRGB) { name = "BrariDex clip" };
                 _small.Create();
             }
 
-            Graphics.Blit(source, _half);
-            Graphics.Blit(_half, _small);
+            Graphics.Blit(source, _doubled);
+            Graphics.Blit(_doubled, _small);
         }
 
         /// <summary>
@@ -609,8 +608,8 @@ namespace BrariDex
             }
 
             int jpgQual, maxBytes;
-            int enabledW, enabledH, enabledFps;
-            ActivePreset(out enabledW, out enabledH, out enabledFps, out jpgQual, out maxBytes);
+            int presetW, presetH, presetFps;
+            ActivePreset(out presetW, out presetH, out presetFps, out jpgQual, out maxBytes);
             // Timestamp down to milliseconds; the .jpg, .gif and .bca files share this name.
             string name = NewName();
             string folder = Folder;
@@ -622,11 +621,11 @@ namespace BrariDex
                 try
                 {
                     int count = frames.Count;
-                    // cols holds the number of sheet rows: 30 frames give 4, so at Medium the
+                    // rows holds the number of sheet rows: 30 frames give 4, so at Medium the
                     // sheet is 8 × 384 = 3072 by 4 × 216 = 864 pixels.
-                    int cols = (count + Columns - 1) / Columns;
+                    int rows = (count + Columns - 1) / Columns;
                     int sheetW = Columns * width;
-                    int sheetH = cols * height;
+                    int sheetH = rows * height;
                     int row = width * 4;
                     var sheet = new byte[sheetW * sheetH * 4];
                     for (int i = 0; i < count; i++)
@@ -634,7 +633,7 @@ namespace BrariDex
                         int col = i % Columns;
                         // With 4 rows, frame 0 starts at pixel row 648, the highest band, and
                         // frame 8 starts one band lower. Unused cells in the last row stay zero.
-                        int y0 = (cols - 1 - i / Columns) * height; // first frame at the TOP left, like in the viewer
+                        int y0 = (rows - 1 - i / Columns) * height; // first frame at the TOP left, like in the viewer
                         for (int r = 0; r < height; r++)
                             Buffer.BlockCopy(frames[i], r * row, sheet, ((y0 + r) * sheetW + col * width) * 4, row);
                     }

@@ -110,10 +110,10 @@ namespace BrariDex
         /// </summary>
         private static readonly float[] DangerGarble = { 0.55f, 0.25f, 0f };
         /// <summary>
-        /// Base of the host's danger ping reach, DangerGap + 6·level + 6: 20 m at level 1, 26 at 2
+        /// Base of the host's danger ping reach, DangerReachBase + 6·level + 6: 20 m at level 1, 26 at 2
         /// and 32 at 3.
         /// </summary>
-        internal const float DangerGap = 8f;
+        internal const float DangerReachBase = 8f;
         /// <summary>
         /// Host-side time of the last danger ping per "recordId:objectId", so the 7-second limit
         /// applies per monster and not across different ones.
@@ -475,20 +475,20 @@ namespace BrariDex
                     // Target came from the client, so it is range-checked before being used as an
                     // index.
                     if (ask.Target < 0 || ask.Target >= round.allPlayerScripts.Length) return "NOTHING THERE";
-                    PlayerControllerB body = round.allPlayerScripts[ask.Target];
+                    PlayerControllerB marked = round.allPlayerScripts[ask.Target];
                     // A player can't mark themselves.
-                    if (body == null || body == by) return "NOTHING THERE";
+                    if (marked == null || marked == by) return "NOTHING THERE";
                     bool dead = mark == Mark.Body;
                     // A Body ping needs a dead player; a Player ping needs a controlled, living
                     // one.
-                    if (dead ? !body.isPlayerDead : !body.isPlayerControlled || body.isPlayerDead) return "NOTHING THERE";
+                    if (dead ? !marked.isPlayerDead : !marked.isPlayerControlled || marked.isPlayerDead) return "NOTHING THERE";
                     name = refit < 1
                         ? (dead ? "BODY" : "CREWMATE")
-                        : dead ? "BODY  ·  " + body.playerUsername.ToUpperInvariant() : body.playerUsername.ToUpperInvariant();
+                        : dead ? "BODY  ·  " + marked.playerUsername.ToUpperInvariant() : marked.playerUsername.ToUpperInvariant();
                     target = ask.Target;
                     // A body ping marks the body itself and a crewmate ping the crewmate, not wherever the
                     // caller's crosshair happened to settle
-                    point = dead ? (body.deadBody != null ? body.deadBody.transform.position : point) : body.transform.position;
+                    point = dead ? (marked.deadBody != null ? marked.deadBody.transform.position : point) : marked.transform.position;
                     break;
                 case Mark.Door:
                     // With Id 0 a door ping is accepted at the claimed point; with an object, that
@@ -644,13 +644,13 @@ namespace BrariDex
         private static string HostDangerPing(PlayerRecord record, PlayerControllerB by, Ask ask)
         {
             // Clamped to 1..3, so a missing or zero level gets level 1's short, garbled mark.
-            int heard = Mathf.Clamp(record.LevelOf("danger_sense"), 1, 3);
+            int level = Mathf.Clamp(record.LevelOf("danger_sense"), 1, 3);
             // Id 0 or an id that isn't spawned gives null, and the ping is refused.
             EnemyAI monster = Spawned(ask.Id) is NetworkObject spawned ? spawned.GetComponentInChildren<EnemyAI>() : null;
             if (monster == null || monster.isEnemyDead) return "NOTHING THERE";
             // The distance is measured from the sender's real position to the monster's real
             // position, not from the point the client sent.
-            if (Vector3.Distance(by.transform.position, monster.transform.position) > DangerGap + 6f * heard + 6f) return "TOO FAR";
+            if (Vector3.Distance(by.transform.position, monster.transform.position) > DangerReachBase + 6f * level + 6f) return "TOO FAR";
             string key = record.Id + ":" + ask.Id;
             // One ping per sender per monster every 7 s; pings at different monsters are not
             // limited by each other.
@@ -664,8 +664,8 @@ namespace BrariDex
                 Id = ask.Id,
                 A = monster.transform.position,
                 Text = "DANGER  ·  " + name,
-                Y = DangerSeconds[heard - 1],
-                Z = DangerGarble[heard - 1]
+                Y = DangerSeconds[level - 1],
+                Z = DangerGarble[level - 1]
             });
             return null;
         }
@@ -733,10 +733,10 @@ namespace BrariDex
         // Whose point of view every marker is placed and judged from: you alive, or the crewmate you're spectating
         private static PlayerControllerB Viewer()
         {
-            PlayerControllerB body = Client.Local;
-            if (body == null) return null;
+            PlayerControllerB local = Client.Local;
+            if (local == null) return null;
             // A dead local player sees through the crewmate they are spectating.
-            PlayerControllerB seen = body.isPlayerDead ? body.spectatedPlayerScript : body;
+            PlayerControllerB seen = local.isPlayerDead ? local.spectatedPlayerScript : local;
             // Null when the viewed player is dead or not controlled, which stops all drawing.
             return seen != null && !seen.isPlayerDead && seen.isPlayerControlled ? seen : null;
         }

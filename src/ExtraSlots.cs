@@ -414,14 +414,14 @@ namespace BrariDex
             if (have.Holster && !want.Holster)
                 goes.Add(vanilla + have.Cargo);
 
-            List<GrabbableObject> out_ = goes.Select(i => old[i]).Where(item => item != null).ToList();
+            List<GrabbableObject> toDrop = goes.Select(i => old[i]).Where(item => item != null).ToList();
 
             // The fit waits until those slots are empty. Only the owner sends the drop, and every
             // copy retries each tick until the drop has emptied them.
-            if (out_.Count > 0)
+            if (toDrop.Count > 0)
             {
                 if (player.IsOwner)
-                    DropOut(player, out_);
+                    DropOut(player, toDrop);
                 return;
             }
 
@@ -449,9 +449,9 @@ namespace BrariDex
                 // selected at 5, wanting two Cargo plus a holster gives moved = 4 + 2 = 6.
                 if (slot != 50 && slot >= vanilla)
                 {
-                    int in_ = slot - vanilla;
-                    if (in_ < have.Cargo)
-                        moved = in_ < want.Cargo ? vanilla + in_ : -1;
+                    int ourIndex = slot - vanilla;
+                    if (ourIndex < have.Cargo)
+                        moved = ourIndex < want.Cargo ? vanilla + ourIndex : -1;
                     else
                         moved = want.Holster ? vanilla + want.Cargo : -1;
                 }
@@ -714,8 +714,8 @@ namespace BrariDex
                 // An entry is held back when its holder exists and its slot lies beyond that
                 // copy's array. Slot 50 and out-of-range holders pass through.
                 PlayerControllerB player = holder >= 0 && holder < players.Length ? players[holder] : null;
-                bool padded = player != null && player.ItemSlots != null && slot != 50 && slot >= player.ItemSlots.Length;
-                if (!padded)
+                bool pastEnd = player != null && player.ItemSlots != null && slot != 50 && slot >= player.ItemSlots.Length;
+                if (!pastEnd)
                 {
                     keep.Add(i);
                     continue;

@@ -151,7 +151,7 @@ namespace BrariDex
             {
                 Id = "ghost", Node = "guardian_ghost", Letter = "G", Slot = Slot.Dead, Who = Who.Dead,
                 Hold = 1f,
-                Wait = 5f, Charges = GhostUses,
+                Wait = GhostGap, Charges = GhostUses,
                 ChargesLeft = _ => Mathf.Max(0, GhostUses - _ghostUsed),
                 Find = GhostAim,
                 Host = HostGhost,
@@ -504,7 +504,7 @@ namespace BrariDex
 
         // ---- The host's judgement -------------------------------------------
 
-        static string HostGhost(PlayerRecord who, PlayerControllerB by, Ask ask)
+        static string HostGhost(PlayerRecord record, PlayerControllerB by, Ask ask)
         {
             // The host checks everything again, because the client's checks are only advisory.
             if (StartOfRound.Instance.inShipPhase) return "ONLY ON THE MOON";
@@ -514,13 +514,13 @@ namespace BrariDex
                 return "NOBODY TO WARN";
             int used;
             // A player with no entry counts as 0 used.
-            HostGhostUses.TryGetValue(who.Id, out used);
+            HostGhostUses.TryGetValue(record.Id, out used);
             if (used >= GhostUses) return "NO WARNINGS LEFT TODAY";
 
             float at;
             // A second warning from the same player within GhostSeconds (4 s) of the last is
             // refused.
-            if (HostGhostAt.TryGetValue(who.Id, out at) && Time.time - at < GhostSeconds) return "NOT READY";
+            if (HostGhostAt.TryGetValue(record.Id, out at) && Time.time - at < GhostSeconds) return "NOT READY";
 
             var net = Spawned(ask.Id);
             var monster = net != null ? net.GetComponentInChildren<EnemyAI>() : null;
@@ -531,12 +531,12 @@ namespace BrariDex
                 return "TOO FAR FROM THEM";
 
             // Uses are counted only once every check has passed.
-            HostGhostUses[who.Id] = used + 1;
-            HostGhostAt[who.Id] = Time.time;
+            HostGhostUses[record.Id] = used + 1;
+            HostGhostAt[record.Id] = Time.time;
             Plugin.Log.LogInfo("FatePerks: " + by.playerUsername + "'s ghost warned " + target.playerUsername +
                 " about the " + monster.enemyType?.enemyName + ", " + (GhostUses - used - 1) + " left today");
 
-            Abilities.Approve(who, new Skill { Kind = "ghost", Target = ask.Target, By = (int)by.playerClientId, Id = ask.Id });
+            Abilities.Approve(record, new Skill { Kind = "ghost", Target = ask.Target, By = (int)by.playerClientId, Id = ask.Id });
             // Null follows approval; every string above is a refusal reason.
             return null;
         }

@@ -54,7 +54,7 @@ namespace BrariDex
         private const float SlipFlash = 0.3f;
         private const float Thickness = 15f;
         private const float PanelSize = 470f;
-        private const float Center = 0f - 12f;
+        private const float Center = -12f;
         private const float PanelUp = 24f;
         private static Color SetColor { get { return Color.Lerp(Ui.Main, Ui.Ink, 0.45f); } }
         private static readonly Color Hole = new Color(0f, 0f, 0f, 0.9f);
@@ -270,9 +270,9 @@ namespace BrariDex
 
             // Out-of-range levels use the nearest entry, turned into a 0-based index into the
             // per-level arrays.
-            int colLevel = Mathf.Clamp(level, 1, 3) - 1;
+            int levelIndex = Mathf.Clamp(level, 1, 3) - 1;
             // Cracking always uses three tumblers. No count may exceed the three entries in Radii.
-            int tumblers = mode == Mode.Crack ? 3 : PickTumblers[colLevel];
+            int tumblers = mode == Mode.Crack ? 3 : PickTumblers[levelIndex];
 
             _door = door;
             _doorId = NetId(door);
@@ -280,8 +280,8 @@ namespace BrariDex
             _reach = reach;
             _ability = ability;
             _use = use;
-            _notch = mode == Mode.Crack ? CrackNotch : PickNotch[colLevel];
-            float spin = mode == Mode.Crack ? CrackSpin : PickSpin[colLevel];
+            _notch = mode == Mode.Crack ? CrackNotch : PickNotch[levelIndex];
+            float spin = mode == Mode.Crack ? CrackSpin : PickSpin[levelIndex];
             Build(overlay, mode == Mode.Crack, tumblers);
 
             for (int i = 0; i < tumblers; i++)
@@ -373,16 +373,16 @@ namespace BrariDex
             t.Angle = Mathf.Repeat(t.Angle + (t.Speed * Time.deltaTime), 360f);
 
             // The data lies, the farther you work the cipher the worse the copy gets
-            float clean = Tablet.Interference;
+            float interference = Tablet.Interference;
             if (_mode == Mode.Crack)
             {
                 // Cracking only: interference climbs by up to FarJitter between 4 metres and the
                 // reach, floored at 5. With a reach of 10, working from 7 metres adds 0.175.
-                clean = Mathf.Clamp01(clean + (FarJitter * Mathf.InverseLerp(4f, Mathf.Max(5f, _reach), distance)));
+                interference = Mathf.Clamp01(interference + (FarJitter * Mathf.InverseLerp(4f, Mathf.Max(5f, _reach), distance)));
             }
 
-            _signal = 1f - clean;
-            float jitter = clean;
+            _signal = 1f - interference;
+            float jitter = interference;
             foreach (Tumbler tumbler in Tumblers)
             {
                 if (tumbler.Set)
@@ -396,10 +396,9 @@ namespace BrariDex
                 // A jitter of 0.5 gives up to ±14 degrees, and it is display only.
                 float wobble = ((Mathf.PerlinNoise(now * 2.2f, tumbler.Seed) - 0.5f) * 2f * MaxJitter * jitter);
                 // The odds are about four kicks a second at full jitter, scaled by the frame time.
-                // Center doubles as the kick's lower bound, giving -12 to 12 degrees.
                 if (Fx.Mode == FxMode.Full && Random.value < jitter * 4f * Time.unscaledDeltaTime)
                 {
-                    wobble += Random.Range(Center, 12f) * jitter;
+                    wobble += Random.Range(-12f, 12f) * jitter;
                 }
 
                 tumbler.Shown = tumbler.Angle + wobble;
@@ -503,7 +502,7 @@ namespace BrariDex
             if (_mode == Mode.Crack && _ability != null && _use != null)
             {
                 // Fire the ability it was cracked for, held pending while the host answers
-                _ability.PendingUntil = Time.time + 3f;
+                _ability.PendingUntil = Time.time + Abilities.PendingWait;
                 Abilities.Send(_ability, _use);
             }
             else if (_doorId != 0L)
@@ -628,7 +627,7 @@ namespace BrariDex
             int lead = Mathf.Min(_index, Tumblers.Count - 1);
             float radius = Radii[lead];
             // Minus half the 15-unit ring thickness puts the pin mid-ring.
-            _pinMark.anchoredPosition = new Vector2(0f, Center + radius - 7.5f);
+            _pinMark.anchoredPosition = new Vector2(0f, Center + radius - Thickness / 2f);
             _pinMark.gameObject.SetActive(_doneAt <= 0f);
 
             _count.text = $"{(_mode == Mode.Crack ? "LAYER" : "TUMBLER")} {Mathf.Min(_index + 1, Tumblers.Count)} / {Tumblers.Count}";
@@ -731,8 +730,8 @@ namespace BrariDex
             _title = Caption(new Vector2(0f, 1f), new Vector2(16f, Center), 18f, Ui.Main, TextAlignmentOptions.TopLeft);
             _title.fontStyle = FontStyles.Bold;
             _count = Caption(new Vector2(1f, 1f), new Vector2(-16f, Center), 16f, Ui.InkSoft, TextAlignmentOptions.TopRight);
-            _foot = Caption(new Vector2(0f, 0f), new Vector2(16f, 10f), Thickness, Ui.InkSoft, TextAlignmentOptions.BottomLeft);
-            _signalText = Caption(new Vector2(1f, 0f), new Vector2(-16f, 10f), Thickness, Ui.InkSoft, TextAlignmentOptions.BottomRight);
+            _foot = Caption(new Vector2(0f, 0f), new Vector2(16f, 10f), 15f, Ui.InkSoft, TextAlignmentOptions.BottomLeft);
+            _signalText = Caption(new Vector2(1f, 0f), new Vector2(-16f, 10f), 15f, Ui.InkSoft, TextAlignmentOptions.BottomRight);
 
             _flash = Ui.Panel(_panel, "Flash", Color.clear);
             Ui.Stretch((RectTransform)_flash.transform);
@@ -745,7 +744,7 @@ namespace BrariDex
             RectTransform rect = text.rectTransform;
             rect.anchorMin = rect.anchorMax = rect.pivot = corner;
             rect.anchoredPosition = at;
-            rect.sizeDelta = new Vector2(PanelSize - 40f, PanelUp);
+            rect.sizeDelta = new Vector2(PanelSize - 40f, 24f);
             text.richText = false;
             return text;
         }

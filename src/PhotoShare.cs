@@ -383,9 +383,7 @@ namespace BrariDex
         // Reverses SerializeBin; null on any malformation (the wire is hostile - bounded at every read).
         private static SharedPhoto DeserializeBin(byte[] data, out byte[] jpg, out byte[] clip, out byte[] audio)
         {
-            byte[] m = null;
-            audio = null;
-            jpg = clip = m;
+            jpg = clip = audio = null;
             // Fewer than 32 bytes cannot hold a packet (the smallest is 49), so such data is
             // rejected before any stream is opened.
             if (data == null || data.Length < 32)
@@ -474,7 +472,7 @@ namespace BrariDex
             // Null and empty blobs are both written as length 0, which ReadBlob returns as null,
             // so an empty blob reads back as absent.
             if (b == null || b.Length == 0)
-            { bw.Write((int)0); return; }
+            { bw.Write(0); return; }
             bw.Write(b.Length); bw.Write(b);
         }
 
@@ -909,9 +907,7 @@ namespace BrariDex
         private static SharedPhoto Read(string json, out byte[] jpg, out byte[] clip, out byte[] audio)
         {
             SharedPhoto m = null;
-            byte[] a = null;
-            audio = null;
-            jpg = clip = a;
+            jpg = clip = audio = null;
             // The length check on the raw string runs before JsonUtility, so an oversized packet
             // is refused without parsing.
             if (string.IsNullOrEmpty(json) || json.Length > MaxPacked)
