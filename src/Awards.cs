@@ -393,14 +393,14 @@ namespace BrariDex
                     MadeItBack.Contains(Slot(_stand))) Clutch(_stand, "sole");           // Sole Survivor
 
                 // The lever puller left behind someone alive when the lever went.
-                var liever = PlayerAt(_leverBy);
-                if (liever != null && !round.shipLeftAutomatically)
+                var puller = PlayerAt(_leverBy);
+                if (puller != null && !round.shipLeftAutomatically)
                     foreach (var player in round.allPlayerScripts)
                     {
-                        if (player == liever || !Alive(player) || player.isInElevator) continue;
+                        if (player == puller || !Alive(player) || player.isInElevator) continue;
                         // One write-up for the puller, however many were left behind alive. Anyone
                         // dead or not yet alive when the lever went is not counted.
-                        if (AliveAtLever.Contains(Slot(player))) { WriteUp(liever, "abandon"); break; }
+                        if (AliveAtLever.Contains(Slot(player))) { WriteUp(puller, "abandon"); break; }
                     }
 
                 Bets.LiftOff(MadeItBack);
@@ -437,9 +437,9 @@ namespace BrariDex
             if (record is null || !WriteUps.TryGetValue(kind, out var info)) return;
             if (!Done.Add(record.Id + ":w:" + kind)) return;
             Reviews.WriteUp(record);
-            Events.Add(new DayEvent { Id = record.Id, Kind = "writeup", Text = info.Item1 });
-            Host.AddLog("note", record.Id, $"Write-up for {record.Name}: {info.Item1.ToLowerInvariant()}");
-            Plugin.Log.LogInfo($"Awards: write-up for {record.Name}: {info.Item1}");
+            Events.Add(new DayEvent { Id = record.Id, Kind = "writeup", Text = info.Title });
+            Host.AddLog("note", record.Id, $"Write-up for {record.Name}: {info.Title.ToLowerInvariant()}");
+            Plugin.Log.LogInfo($"Awards: write-up for {record.Name}: {info.Title}");
             // The slip itself is rate-limited per player.
             if (SlipAt.TryGetValue(record.Id, out float at) && Time.time - at < SlipEvery) return;
             SlipAt[record.Id] = Time.time;
@@ -454,14 +454,14 @@ namespace BrariDex
             if (!Host.IsHost || report is null || members is null) return;
             try
             {
-                var liever = PlayerAt(_leverBy);
+                var puller = PlayerAt(_leverBy);
                 // WriteUp's dedupe means the puller gets at most one abandonment a day, even if
                 // lift-off already filed one.
-                if (liever != null && !round.shipLeftAutomatically)
+                if (puller != null && !round.shipLeftAutomatically)
                     foreach (var member in members)
-                        if (member.Died && member.Player != liever &&
+                        if (member.Died && member.Player != puller &&
                             member.Player.causeOfDeath == CauseOfDeath.Abandoned &&
-                            AliveAtLever.Contains(Slot(member.Player))) WriteUp(liever, "abandon");
+                            AliveAtLever.Contains(Slot(member.Player))) WriteUp(puller, "abandon");
 
                 EmployeeOfTheDay(round, members);
 
@@ -883,8 +883,8 @@ namespace BrariDex
                 var local = Client.Local;
                 Ready();
                 if (local != null) OnLastStand(new Skill { Kind = "laststand", Target = Slot(local), X = 1, Text = local.playerUsername });
-                OnClutch(new Skill { Kind = "clutch", Text = "sole", X = 25 });
-                OnClutch(new Skill { Kind = "clutch", Text = "wire", X = 10 });
+                OnClutch(new Skill { Kind = "clutch", Text = "sole", X = SoleSurvivorXp });
+                OnClutch(new Skill { Kind = "clutch", Text = "wire", X = UnderTheWireXp });
                 OnWriteUp(new Skill { Kind = "writeup", Text = "abandon" });
                 OnCommended(new Skill { Kind = "commended", Text = "saved|Jester_Box" });
                 // The stand stamp stays queued; only the frame is turned off.

@@ -250,9 +250,9 @@ internal static class ClipMoments
                 ? CleanName(_inBodyDetect.playerScript.playerUsername) : "";
             // who is blank only when the body has no player script, since CleanName never returns
             // an empty name.
-            string bwhy = string.IsNullOrEmpty(who) ? "FOUND A BODY" : "FOUND " + who;
-            Photo.Take(local, bwhy);
-            Plugin.Log.LogInfo($"ClipMoments: found dead body ({bwhy})");
+            string bodyWhy = string.IsNullOrEmpty(who) ? "FOUND A BODY" : "FOUND " + who;
+            Photo.Take(local, bodyWhy);
+            Plugin.Log.LogInfo($"ClipMoments: found dead body ({bodyWhy})");
             return;
         }
 
@@ -264,12 +264,12 @@ internal static class ClipMoments
         // 0.75 gives a delta of 0.45, which passes the 0.48/0.20 floor and also meets 0.72/0.22,
         // so it clips even with no monster within 24 m. 0.30 to 0.55 (delta 0.25) clips only with
         // a monster nearby.
-        float now = round.fearLevel;
-        float delta = now - __state;
-        if (now < monFear || delta < monDelta) return;
+        float fearAfter = round.fearLevel;
+        float delta = fearAfter - __state;
+        if (fearAfter < monFear || delta < monDelta) return;
 
         var monster = FindScaryEnemy(local, 24f);
-        bool bigDread = now >= strongFear && delta >= strongDelta;
+        bool bigDread = fearAfter >= strongFear && delta >= strongDelta;
         if (monster == null && !bigDread) return;
         if (!CanTrigger("fear", cooldown)) return;
 
@@ -277,9 +277,9 @@ internal static class ClipMoments
         Photo.Take(local, why);
         // Moving the climb baseline to the new level stops Tick's fear-climb check from clipping
         // the same scare again.
-        _fearLow = now;
+        _fearLow = fearAfter;
         _fearLowAt = Time.unscaledTime;
-        Plugin.Log.LogInfo($"ClipMoments: fear jumpscare ({why}, fear {__state:0.00}->{now:0.00}, target={targetFearLevel:0.00})");
+        Plugin.Log.LogInfo($"ClipMoments: fear jumpscare ({why}, fear {__state:0.00}->{fearAfter:0.00}, target={targetFearLevel:0.00})");
     }
 
     /// <summary>
@@ -303,8 +303,7 @@ internal static class ClipMoments
                 strongFear = 0.58f; strongDelta = 0.16f;
                 monFear = 0.36f; monDelta = 0.14f;
                 climbTarget = 0.65f; climbDelta = 0.35f;
-                // High uses WitnessClose, which is 14, as its fear cooldown in seconds.
-                cooldown = WitnessClose;
+                cooldown = 14f;
                 break;
             default:
                 strongFear = 0.72f; strongDelta = 0.22f;
@@ -322,18 +321,18 @@ internal static class ClipMoments
     private static EnemyAI FindScaryEnemy(PlayerControllerB local, float maxRange)
     {
         // Returns null when there is no enemy list, player or camera.
-        var round = RoundManager.Instance;
-        if (round == null || round.SpawnedEnemies == null || local == null
+        var manager = RoundManager.Instance;
+        if (manager == null || manager.SpawnedEnemies == null || local == null
             || local.gameplayCamera == null) return null;
 
         var t = local.gameplayCamera.transform;
-        var round2 = StartOfRound.Instance;
+        var round = StartOfRound.Instance;
         // Without a round the mask stays 0, and the wall test below is skipped.
-        int mask = round2 != null ? round2.collidersAndRoomMaskAndDefault : 0;
+        int mask = round != null ? round.collidersAndRoomMaskAndDefault : 0;
 
         EnemyAI best = null;
         float bestScore = float.MaxValue;
-        foreach (var e in round.SpawnedEnemies)
+        foreach (var e in manager.SpawnedEnemies)
         {
             if (e == null || e.isEnemyDead || !e.gameObject.activeInHierarchy) continue;
             // Aims at the eye transform if there is one, otherwise at a point 1.1 m above the
@@ -487,8 +486,7 @@ internal static class ClipMoments
         // Distance is measured from the local player's position.
         float dist = Vector3.Distance(local.transform.position, explosionPosition);
         if (dist > MineRange) return;
-        // The mine cooldown reuses MineRange, giving 20 seconds.
-        if (!CanTrigger("mine", MineRange)) return;
+        if (!CanTrigger("mine", 20f)) return;
         Photo.Take(local, "MINE BLAST", 0.9f, false, false, 4.5f, "mine");
         Plugin.Log.LogInfo($"ClipMoments: explosion {dist:0.0} m away (verifying 4.5s survival)");
     }

@@ -646,10 +646,10 @@ namespace BrariDex
             if (local != null && !Hosted.Exists(kept => kept.Slot == (int)local.playerClientId))
             {
                 LocalByClipId[0] = file;
-                string sent = PhotoShare.ShareDaily(file, 0);
-                if (sent != null)
+                string failure = PhotoShare.ShareDaily(file, 0);
+                if (failure != null)
                 {
-                    return sent;
+                    return failure;
                 }
             }
 

@@ -320,14 +320,14 @@ namespace BrariDex
             NetworkManager network = NetworkManager.Singleton;
             if (network == null || !network.IsServer || clients == null) return;
             var ids = new List<ulong>();
-            bool any = false;
+            bool toHost = false;
             foreach (ulong id in clients)
             {
-                if (id == NetworkManager.ServerClientId) { any = true; continue; }
+                if (id == NetworkManager.ServerClientId) { toHost = true; continue; }
                 if (!ids.Contains(id) && Connected(network, id)) ids.Add(id);
             }
             // Local delivery happens even when no remote client is left.
-            if (any) Deliver(name, json); // the host is its own delivery
+            if (toHost) Deliver(name, json); // the host is its own delivery
             if (ids.Count == 0) return;
             using FastBufferWriter writer = Writer(json);
             network.CustomMessagingManager.SendNamedMessage(name, ids, writer, NetworkDelivery.ReliableFragmentedSequenced);
@@ -452,10 +452,10 @@ namespace BrariDex
             float now = Time.unscaledTime;
             if (OutChunks.Count > 0 && now >= _nextChunkSend)
             {
-                var sov = StartOfRound.Instance;
+                var round = StartOfRound.Instance;
                 // At most one chunk is sent per interval, every 0.18 s while landed and every
                 // 0.085 s in orbit. An 80-chunk photo therefore takes about 14.4 s or about 6.8 s.
-                _nextChunkSend = now + (sov != null && !sov.inShipPhase ? ChunkIntervalMoon : ChunkIntervalOrbit);
+                _nextChunkSend = now + (round != null && !round.inShipPhase ? ChunkIntervalMoon : ChunkIntervalOrbit);
                 PumpChunks(max: 1);
             }
             if (InTransfers.Count > 0 && now >= _nextChunkPrune)

@@ -49,7 +49,7 @@ namespace BrariDex
         private static float _realWeight = -1f;
         private static float _weightFactor = 1f;
 
-        private static bool Mine(string node)
+        private static bool LocalOwns(string node)
         {
             return Client.Owns(Client.Local, node);
         }
@@ -67,7 +67,7 @@ namespace BrariDex
         private static void Pathfinder()
         {
             GameNetcodeStuff.PlayerControllerB local = Client.Local;
-            bool owned = local != null && Mine("pathfinder");
+            bool owned = local != null && LocalOwns("pathfinder");
             bool overwatched = !owned && CrewSkills.Overwatched(local);
             // Neither owning the skill nor being overwatched clears both the HUD arrow and the
             // shared report, and this runs before the throttle so the arrow clears at once.
@@ -447,10 +447,10 @@ namespace BrariDex
                 return;
             }
             int level = Client.LevelOf(player, "overclock");
-            var pair = new System.Collections.Generic.List<TerminalAccessibleObject>();
+            var switchedOff = new System.Collections.Generic.List<TerminalAccessibleObject>();
             if (TrapIsOn(TrapOf(code)))
             {
-                pair.Add(code);
+                switchedOff.Add(code);
             }
             Hack(code, level);
             // At level 3 every trap terminal near this one goes with it.
@@ -466,7 +466,7 @@ namespace BrariDex
                     {
                         if (TrapIsOn(TrapOf(terminal)))
                         {
-                            pair.Add(terminal);
+                            switchedOff.Add(terminal);
                         }
                         Hack(terminal, level);
                     }
@@ -475,7 +475,7 @@ namespace BrariDex
             // Only the local player's own hack is reported, and only with field_hacker.
             if (player == Client.Local && Client.Owns(player, "field_hacker"))
             {
-                JointOps.Hacked(pair);
+                JointOps.Hacked(switchedOff);
             }
         }
 
@@ -636,11 +636,11 @@ namespace BrariDex
             Net.SkillToAll(new Skill { Kind = "revive", Target = ask.Target, By = (int)user.playerClientId, X = spot.x, Y = spot.y, Z = spot.z });
             CrewSkills.Revived(record, use, target);
             // The corpse goes with it.
-            var held = body.grabBodyObject;
+            var corpse = body.grabBodyObject;
             // Only a spawned network object can be despawned.
-            if (held != null && held.NetworkObject != null && held.NetworkObject.IsSpawned)
+            if (corpse != null && corpse.NetworkObject != null && corpse.NetworkObject.IsSpawned)
             {
-                held.NetworkObject.Despawn(true);
+                corpse.NetworkObject.Despawn(true);
             }
             Host.Save(false);
             Host.Broadcast();
@@ -676,7 +676,7 @@ namespace BrariDex
             else if (skill.Kind == "taunt")
             {
                 // A taunt without a positive duration lasts 5.
-                Specialties.Taunt(target, skill.X, skill.Y > 0 ? skill.Y : 5f);
+                Specialties.Taunt(target, skill.X, skill.Y > 0 ? skill.Y : Specialties.TauntSeconds);
             }
             else if (skill.Kind == "lifeline")
             {

@@ -217,9 +217,9 @@ namespace BrariDex
             // With S listed before A on the scale, Better("S", "A") is true and Better("A", "S")
             // is false. A grade not on the scale never wins, and any grade on the scale beats one
             // that isn't.
-            int now = Array.IndexOf(Reviews.Grades, grade ?? "");
-            int then = Array.IndexOf(Reviews.Grades, than ?? "");
-            return now >= 0 && (then < 0 || now < then);
+            int rank = Array.IndexOf(Reviews.Grades, grade ?? "");
+            int otherRank = Array.IndexOf(Reviews.Grades, than ?? "");
+            return rank >= 0 && (otherRank < 0 || rank < otherRank);
         }
 
         // The crew is fired here: the host builds the termination notices from the run tallies.
@@ -524,8 +524,8 @@ namespace BrariDex
             if (mine == null) return;
             Notice = mine;
             // the pictures taken on this run
-            int forGame = Career.Data.RunsPlayed;
-            NoticePhotos = Career.Data.Photos.Where(photo => photo.Run == forGame).ToList();
+            int run = Career.Data.RunsPlayed;
+            NoticePhotos = Career.Data.Photos.Where(photo => photo.Run == run).ToList();
             // A test notice leaves the career untouched.
             if (!mine.Test)
                 Career.Add(data =>

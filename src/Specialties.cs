@@ -166,7 +166,7 @@ static class Specialties
 				Comms.DangerPing(chasing);
 			}
 
-			_dangerUntil = Time.time + ClosingSpeed;
+			_dangerUntil = Time.time + 1.5f;
 			_dangerMonster = chasing;
 		}
 
@@ -221,7 +221,7 @@ static class Specialties
 
 	// Marks every monster within range as taunted toward this player for a few
 	// seconds; SteerTaunted does the steering.
-	internal static void Taunt(PlayerControllerB by, float range, float seconds = 5f)
+	internal static void Taunt(PlayerControllerB by, float range, float seconds = TauntSeconds)
 	{
 		if (by == null || RoundManager.Instance == null) return;
 
@@ -499,8 +499,8 @@ static class Specialties
 			if (other != light) Object.Destroy(other.gameObject);
 
 		light.transform.SetParent(rescue.Glow.transform, false);
-		// The light sits LightWidth, 1.6 m, above the player.
-		light.transform.localPosition = Vector3.up * LightWidth;
+		// The light sits 1.6 m above the player.
+		light.transform.localPosition = Vector3.up * 1.6f;
 		light.gameObject.SetActive(true);
 		light.type = LightType.Point;
 		light.color = new Color(Divine.r, Divine.g, Divine.b);

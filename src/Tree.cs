@@ -612,14 +612,14 @@ namespace BrariDex
         {
             // These are the names Get is called with, so they must be exact Ids. The specialties
             // use snake_case ids, and the upgrade cards use their display names with spaces.
-            string[] levels = { "danger_sense", "tight_grip", "Clay Glasses", "Jet Fuel",
+            string[] ids = { "danger_sense", "tight_grip", "Clay Glasses", "Jet Fuel",
                 "Jetpack Thrusters", "Aluminium Coils", "Hollow Point", "Long Barrel", "Fedora Suit",
                 "Bigger Lungs" };
-            foreach (string label in levels)
+            foreach (string id in ids)
             {
                 // The lookup is case-sensitive. A name that is misspelt or differs in case gives
                 // null.
-                Node node = Get(label);
+                Node node = Get(id);
                 // A name with no card is skipped without writing anything to the log.
                 if (node == null) continue;
                 // Only upgrade cards need the terminal entry. It is looked up once here and then

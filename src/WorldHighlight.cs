@@ -200,7 +200,7 @@ namespace BrariDex
 
             // The new entry starts unbuilt and inactive, and Tick builds its visuals only when it
             // first qualifies to show.
-            Entry created = new Entry
+            Entries[key] = new Entry
             {
                 Key = key,
                 Root = root,
@@ -211,7 +211,6 @@ namespace BrariDex
                 Until = until,
                 MaxRange = maxRange
             };
-            Entries[key] = created;
         }
 
         internal static void Tick()
