@@ -6,7 +6,7 @@ using UnityEngine.UI;
 using TMPro;
 using DradeBex;
 using GameNetcodeStuff;
-using Reflect = System.Reflection.BindingFlags;
+using System.Reflection;
 
 namespace BrariDex
 {
@@ -165,8 +165,8 @@ namespace BrariDex
             // The wire format is "By,Target,Back,Locked", with entries joined by ';', e.g.
             // "2,0,1,1;3,0,0,0". OnPool parses exactly this. By is the client id, because clients
             // match their own bets by playerClientId.
-            var rumor = string.Join(";", Today.Select(bet => $"{bet.By},{bet.Target},{(bet.Back ? 1 : 0)},{(bet.Locked ? 1 : 0)}"));
-            Net.SkillTo(watchers, new Skill { Kind = "betpool", Text = rumor });
+            var poolText = string.Join(";", Today.Select(bet => $"{bet.By},{bet.Target},{(bet.Back ? 1 : 0)},{(bet.Locked ? 1 : 0)}"));
+            Net.SkillTo(watchers, new Skill { Kind = "betpool", Text = poolText });
         }
 
         /// <summary>Host, lift-off: resolve every bet right now - right, wrong, or void - and
@@ -236,8 +236,8 @@ namespace BrariDex
             foreach (var group in Today.GroupBy(bet => bet.Target))
             {
                 var player = PlayerAt(group.Key);
-                var name = player != null ? Host.IdOf(player) : null;
-                if (name == null) continue;
+                var id = player != null ? Host.IdOf(player) : null;
+                if (id == null) continue;
                 // Void bets are left out, so a target with only void bets gets no line.
                 var bets = group.Where(bet => bet.Result != "void").ToList();
                 if (bets.Count == 0) continue;
@@ -247,7 +247,7 @@ namespace BrariDex
                 var text = Made.Contains(group.Key) ? $"{who} made it back." : $"{who} didn't make it back.";
                 if (against.Count > 0) text += $" {Names(against)} bet they wouldn't.";
                 if (making.Count > 0) text += $" {Names(making)} bet they would.";
-                report.Events.Add(new DayEvent { Id = name, Kind = "betpool", Text = text });
+                report.Events.Add(new DayEvent { Id = id, Kind = "betpool", Text = text });
             }
             // An empty Result means LiftOff never settled this bet. Such bets produce no event.
             foreach (var bet in Today)
@@ -362,7 +362,7 @@ namespace BrariDex
                     if (api == null) continue;
                     try
                     {
-                        var flags = Reflect.Public | Reflect.Static;
+                        var flags = BindingFlags.Public | BindingFlags.Static;
                         var loaded = api.GetProperty("IsLoaded", flags)?.GetGetMethod();
                         var spectating = api.GetProperty("IsSpectatingEnemies", flags)?.GetGetMethod();
                         if (loaded != null && spectating != null)

@@ -390,8 +390,8 @@ namespace BrariDex
                 TextMeshProUGUI label = player.usernameBillboardText;
                 if (label == null) { continue; }
                 // Only occupied slots get a tag: controlled or dead players.
-                bool alive = player.isPlayerControlled || player.isPlayerDead;
-                if (!alive) { continue; }
+                bool occupied = player.isPlayerControlled || player.isPlayerDead;
+                if (!occupied) { continue; }
                 PlayerRecord record = RecordOf(player);
                 // Players without a record show only their name. Otherwise the name gets its star,
                 // then a smaller second line with the level tag, chevrons, the department in

@@ -30,12 +30,12 @@ internal static class HackerTablet
     private const float MapWait = 60f;
 
     private const float ListEvery = 1f;
-    private const float DoorMarks = 15f;
+    private const float DoorReach = 15f;
 
     private const int Pool = 24;
 
     /// <summary>
-    /// Trap-code cooldowns for node levels 1 to 3, picked through Level: level 1 waits 30 s, level
+    /// Trap-code cooldowns for node levels 1 to 3, picked through LevelIndex: level 1 waits 30 s, level
     /// 3 waits 10 s.
     /// </summary>
     private static readonly float[] TrapWait = { 30f, 20f, 10f };
@@ -110,7 +110,7 @@ internal static class HackerTablet
             Slot = Slot.Trap,
             Order = 5,
             Hold = 0.5f,
-            WaitFor = record => TrapWait[Level(record, "trap_codes")],
+            WaitFor = record => TrapWait[LevelIndex(record, "trap_codes")],
             Find = FindTrapCode,
             Host = HostTrapCode,
         });
@@ -294,7 +294,7 @@ internal static class HackerTablet
             if (door == null || !seen.Add(door)) continue;
             if (door.twinDoor != null) seen.Add(door.twinDoor);
             // Door marks use a fixed 15 m and ignore the antenna.
-            if (Vector3.Distance(pos, door.transform.position) <= DoorMarks) Near.Add(door);
+            if (Vector3.Distance(pos, door.transform.position) <= DoorReach) Near.Add(door);
         }
 
         // Teammates are marked only for holders of spoof, within the spoof reach.
@@ -472,19 +472,19 @@ internal static class HackerTablet
         // The id comes from the client; the host looks it up again rather than trusting anything
         // else the client sent.
         var thing = Spawned(ask.Id);
-        var trap = thing != null ? thing.GetComponentInChildren<TerminalAccessibleObject>() : null;
-        var cube = Passives.TrapOf(trap);
+        var code = thing != null ? thing.GetComponentInChildren<TerminalAccessibleObject>() : null;
+        var trap = Passives.TrapOf(code);
 
-        if (cube == null) return "NOTHING THERE";
-        if (!Passives.TrapIsOn(cube)) return "IT'S OFF ALREADY";
+        if (trap == null) return "NOTHING THERE";
+        if (!Passives.TrapIsOn(trap)) return "IT'S OFF ALREADY";
         // A 2 m allowance covers movement between the client's check and the host's.
-        if (Vector3.Distance(by.transform.position, cube.transform.position) > TrapReach(HackerSkills.Antenna(record)) + 2f) return "TOO FAR";
+        if (Vector3.Distance(by.transform.position, trap.transform.position) > TrapReach(HackerSkills.Antenna(record)) + 2f) return "TOO FAR";
         // The cooldown is checked last and marked only on success, so a refused attempt never uses
         // it up.
         if (!HostReady(record, "trapcode")) return "NOT READY";
 
         HostMark(record, "trapcode");
-        Plugin.Log.LogInfo(string.Format("HackerTablet: {0} types the code of a {1}", by.playerUsername, Passives.TrapName(trap)?.ToLowerInvariant() ?? "trap"));
+        Plugin.Log.LogInfo(string.Format("HackerTablet: {0} types the code of a {1}", by.playerUsername, Passives.TrapName(code)?.ToLowerInvariant() ?? "trap"));
 
         Abilities.Approve(record, new Skill { Kind = "trapcode", By = (int)by.playerClientId, Id = ask.Id });
         return null;
@@ -566,7 +566,7 @@ internal static class HackerTablet
     // ------------------------------------------------------------------ helpers
 
     // The node's level as an index into a three-step table.
-    private static int Level(PlayerRecord record, string node) => Mathf.Clamp(record.LevelOf(node), 1, 3) - 1;
+    private static int LevelIndex(PlayerRecord record, string node) => Mathf.Clamp(record.LevelOf(node), 1, 3) - 1;
 
     private static string CodeName(TerminalAccessibleObject code) =>
         string.IsNullOrEmpty(code.objectCode) ? "ITS CODE" : code.objectCode.ToUpperInvariant();

@@ -78,13 +78,13 @@ internal static class HudLane
         if (string.IsNullOrEmpty(title) || !Settings.HudEvents.Value) return;
         Ready();
         Waiting.Add(new Card { Title = title, Body = body ?? "", Color = color ?? Ui.Main, Low = low, Relay = relay, Seconds = seconds });
-        // FeedCount - 1 is 2, so the trim starts once three cards wait; each pass drops the oldest
+        // The trim starts once three cards wait; each pass drops the oldest
         // low card, and it stops when none is left even if the queue stays long.
-        while (Waiting.Count > FeedCount - 1)
+        while (Waiting.Count > 2)
         {
-            int low_ = Waiting.FindIndex(card => card.Low);
-            if (low_ < 0) break;
-            Waiting.RemoveAt(low_);
+            int lowIndex = Waiting.FindIndex(card => card.Low);
+            if (lowIndex < 0) break;
+            Waiting.RemoveAt(lowIndex);
         }
     }
 
@@ -347,9 +347,9 @@ internal static class HudLane
         cardBody.anchoredPosition = new Vector2(0f, -34f);
 
         // The status line, sized after the game's status-effect text.
-        TextMeshProUGUI? slot = HUDManager.Instance != null ? HUDManager.Instance.statusEffectText : null;
+        TextMeshProUGUI? gameStatus = HUDManager.Instance != null ? HUDManager.Instance.statusEffectText : null;
         // Matches the game's status text size within 16 to 28, or 20 when that text is absent.
-        _status = Hud.HudText(root, slot != null ? Mathf.Clamp(slot.fontSize, 16f, 28f) : 20f, Ui.Main, TextAlignmentOptions.Center);
+        _status = Hud.HudText(root, gameStatus != null ? Mathf.Clamp(gameStatus.fontSize, 16f, 28f) : 20f, Ui.Main, TextAlignmentOptions.Center);
         RectTransform statusRect = _status.rectTransform;
         statusRect.anchorMin = statusRect.anchorMax = statusRect.pivot = new Vector2(0.5f, 0.5f);
         statusRect.sizeDelta = new Vector2(800f, 30f);
@@ -408,14 +408,14 @@ internal static class HudLane
             // last about 247.
             pixels[i] = new Color32(255, 255, 255, (byte)(255f * t * t)); // ease-in-quad
         }
-        Texture2D t2 = new(width, height, TextureFormat.RGBA32, false)
+        Texture2D texture = new(width, height, TextureFormat.RGBA32, false)
         {
             wrapMode = TextureWrapMode.Clamp, filterMode = FilterMode.Bilinear, hideFlags = HideFlags.HideAndDontSave
         };
-        t2.SetPixels32(pixels);
+        texture.SetPixels32(pixels);
         // Makes the texture no longer readable, so its pixels stay only on the GPU.
-        t2.Apply(false, true);
-        return t2;
+        texture.Apply(false, true);
+        return texture;
     }
 
     // ---- the theme ----

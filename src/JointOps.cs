@@ -198,7 +198,7 @@ namespace BrariDex
             if (HostRelays.TryGetValue(record.Id, out last) && Time.time - last < RelayEvery - 0.5f)
                 return null;
 
-            List<ulong> ships = new List<ulong>();
+            List<ulong> operators = new List<ulong>();
             foreach (PlayerControllerB player in round.allPlayerScripts)
             {
                 // Only living Operators inside the ship receive the relay, never the Scout itself.
@@ -206,16 +206,16 @@ namespace BrariDex
                 PlayerRecord watcher = Host.Find(Host.IdOf(player));
                 // Messages are addressed by network client id, while the Scout travels as a slot
                 // for PlayerAt on the receiving side.
-                if (watcher != null && watcher.Department == "Operator") ships.Add(player.actualClientId);
+                if (watcher != null && watcher.Department == "Operator") operators.Add(player.actualClientId);
             }
-            if (ships.Count == 0) return null;
+            if (operators.Count == 0) return null;
 
             // The relay limit is stamped only when at least one Operator received it.
             HostRelays[record.Id] = Time.time;
             // The distance is kept to 0–99 m before it is shown.
             float meters = Mathf.Clamp(ask.X, 0f, 99f);
-            Net.SkillTo(ships, new Skill { Kind = "relay", By = SlotOf(by), X = meters });
-            Plugin.Log.LogInfo($"JointOps: {by.playerUsername}'s danger ({meters:0} m) relayed to {ships.Count} Operator(s)");
+            Net.SkillTo(operators, new Skill { Kind = "relay", By = SlotOf(by), X = meters });
+            Plugin.Log.LogInfo($"JointOps: {by.playerUsername}'s danger ({meters:0} m) relayed to {operators.Count} Operator(s)");
             Count(0);
             return null;
         }
@@ -272,7 +272,7 @@ namespace BrariDex
                 At = Time.time + HackCheck,
                 // Capped at the key pad's own wait plus thirty seconds an
                 // overclock level.
-                Seconds = Mathf.Clamp(ask.X, 1f, Mathf.Max(1f, code.codeAccessCooldownTimer + AwayFromShip * level + 1f)),
+                Seconds = Mathf.Clamp(ask.X, 1f, Mathf.Max(1f, code.codeAccessCooldownTimer + 30f * level + 1f)),
             };
             pending.Ids.Add(ask.Id);
             // From overclock level 3, other lines sent with the hack are included. Each must be
@@ -324,8 +324,8 @@ namespace BrariDex
                     // Only a trap that is actually off is drawn.
                     if (trap == null || Passives.TrapIsOn(trap)) continue;
                     Off.Add(id);
-                    float paid;
-                    if (Credited.TryGetValue(id, out paid) && Time.time - paid < HackCreditAgain) continue;
+                    float creditedAt;
+                    if (Credited.TryGetValue(id, out creditedAt) && Time.time - creditedAt < HackCreditAgain) continue;
                     Credited[id] = Time.time;
                     found++;
                 }
@@ -443,16 +443,16 @@ namespace BrariDex
             foreach (PlayerControllerB watcher in round.allPlayerScripts)
             {
                 if (!Alive(watcher)) continue;
-                PlayerRecord squad = Host.Find(Host.IdOf(watcher));
-                if (squad == null || squad.Department != "Security") continue;
+                PlayerRecord guardRecord = Host.Find(Host.IdOf(watcher));
+                if (guardRecord == null || guardRecord.Department != "Security") continue;
                 foreach (PlayerControllerB hauler in round.allPlayerScripts)
                 {
                     if (!Alive(hauler) || hauler == watcher) continue;
-                    PlayerRecord haul = Host.Find(Host.IdOf(hauler));
-                    if (haul == null || haul.Department != "Hauler") continue;
+                    PlayerRecord haulerRecord = Host.Find(Host.IdOf(hauler));
+                    if (haulerRecord == null || haulerRecord.Department != "Hauler") continue;
                     // The key is Security id, then Hauler id. CarriedIn builds the same key to
                     // read it.
-                    string pair = squad.Id + "|" + haul.Id;
+                    string pair = guardRecord.Id + "|" + haulerRecord.Id;
                     uint bits;
                     Escorts.TryGetValue(pair, out bits);
                     // A watcher inside the ship is not escorting anybody.
@@ -473,13 +473,13 @@ namespace BrariDex
             // Seen is filled before the department check. The first scrap grab by anyone, Hauler
             // or not, uses up that item's one chance.
             if (!Host.IsHost || player == null || !IsScrap(item) || !Seen.Add(item.GetInstanceID())) return;
-            PlayerRecord haul = Host.Find(Host.IdOf(player));
+            PlayerRecord haulerRecord = Host.Find(Host.IdOf(player));
             StartOfRound round = StartOfRound.Instance;
-            if (haul == null || haul.Department != "Hauler" || round == null || round.shipDoorNode == null) return;
+            if (haulerRecord == null || haulerRecord.Department != "Hauler" || round == null || round.shipDoorNode == null) return;
             // Scrap picked up next to the ship was never out where an escort
             // could have mattered.
             if (player.isInsideFactory || Vector3.Distance(player.transform.position, round.shipDoorNode.position) >= AwayFromShip)
-                FirstHeld[item.GetInstanceID()] = haul.Id;
+                FirstHeld[item.GetInstanceID()] = haulerRecord.Id;
         }
 
         /// <summary>Scrap carried back in by the Hauler who first grabbed it
@@ -501,21 +501,21 @@ namespace BrariDex
             foreach (PlayerControllerB watcher in StartOfRound.Instance.allPlayerScripts)
             {
                 if (!Alive(watcher)) continue;
-                PlayerRecord squad = Host.Find(Host.IdOf(watcher));
+                PlayerRecord guardRecord = Host.Find(Host.IdOf(watcher));
                 uint bits;
-                if (squad == null || squad.Department != "Security"
-                    || !Escorts.TryGetValue(squad.Id + "|" + grabber, out bits) || Bits(bits) < EscortNeed) continue;
+                if (guardRecord == null || guardRecord.Department != "Security"
+                    || !Escorts.TryGetValue(guardRecord.Id + "|" + grabber, out bits) || Bits(bits) < EscortNeed) continue;
                 int given;
-                EscortToday.TryGetValue(squad.Id, out given);
+                EscortToday.TryGetValue(guardRecord.Id, out given);
                 // Pay is the smaller of this scrap's amount and what is left of the 25 a day. At
                 // 20 already given, a 30 becomes 5.
                 int left = Mathf.Min(each, EscortCap - given);
                 if (left <= 0) continue;
-                int paid = Host.Bonus(squad, "Escort pay", left, capped: true);
+                int paid = Host.Bonus(guardRecord, "Escort pay", left, capped: true);
                 if (paid <= 0) continue;
                 // The amount Bonus returned is recorded, not the amount asked for, so the daily
                 // cap tracks what was actually paid.
-                EscortToday[squad.Id] = given + paid;
+                EscortToday[guardRecord.Id] = given + paid;
                 Net.SendNote(watcher.actualClientId, new Note { Label = "ESCORT PAY", Xp = paid });
                 Plugin.Log.LogInfo($"JointOps: {watcher.playerUsername} escorted {player.playerUsername}'s {item.itemProperties.itemName} in: {paid} XP ({given + paid}/{EscortCap} today)");
                 Count(3, paid);
@@ -547,20 +547,20 @@ namespace BrariDex
                 // A row is met when both departments are online. Rows with no second department
                 // need only the first.
                 bool met = online.Contains(first) && (second == null || online.Contains(second));
-                float yy = y + i * 30f;
-                Ui.Place<Image>(Ui.Panel(parent, "Joint Row", Ui.Surface), 0f, yy, width, 26f);
-                Ui.Place<TextMeshProUGUI>(Ui.Label(parent, Names[i], 15f, met ? Ui.Main : Ui.InkFaint, TextAlignmentOptions.TopLeft, false, false), 10f, yy + 4f, width * 0.30f, 22f);
-                Icons.Place(parent, first, width * 0.30f, yy + 4f, 18f, online.Contains(first) ? Ui.Main : Ui.InkFaint);
-                Ui.Place<TextMeshProUGUI>(Ui.Label(parent, Dept(first, online), 15f, Ui.Ink, TextAlignmentOptions.TopLeft, false, false), width * 0.30f + 24f, yy + 4f, width * 0.20f - 24f, 22f);
+                float rowY = y + i * 30f;
+                Ui.Place<Image>(Ui.Panel(parent, "Joint Row", Ui.Surface), 0f, rowY, width, 26f);
+                Ui.Place<TextMeshProUGUI>(Ui.Label(parent, Names[i], 15f, met ? Ui.Main : Ui.InkFaint, TextAlignmentOptions.TopLeft, false, false), 10f, rowY + 4f, width * 0.30f, 22f);
+                Icons.Place(parent, first, width * 0.30f, rowY + 4f, 18f, online.Contains(first) ? Ui.Main : Ui.InkFaint);
+                Ui.Place<TextMeshProUGUI>(Ui.Label(parent, Dept(first, online), 15f, Ui.Ink, TextAlignmentOptions.TopLeft, false, false), width * 0.30f + 24f, rowY + 4f, width * 0.20f - 24f, 22f);
                 if (second != null)
-                    Icons.Place(parent, second, width * 0.50f, yy + 4f, 18f, online.Contains(second) ? Ui.Main : Ui.InkFaint);
+                    Icons.Place(parent, second, width * 0.50f, rowY + 4f, 18f, online.Contains(second) ? Ui.Main : Ui.InkFaint);
                 // Only rows 1 and 2 have no second department. Row 1 reads THE CREW, and row 2
                 // reads THE PATIENT.
                 Ui.Place<TextMeshProUGUI>(Ui.Label(parent, second != null ? Dept(second, online)
                         : $"<color=#{Ui.Hex(Ui.InkFaint)}>{(i == 1 ? "THE CREW" : "THE PATIENT")}</color>", 15f, Ui.Ink, TextAlignmentOptions.TopLeft, false, false),
-                    width * 0.50f + (second != null ? 24f : 0f), yy + 4f, width * 0.20f - (second != null ? 24f : 0f), 22f);
+                    width * 0.50f + (second != null ? 24f : 0f), rowY + 4f, width * 0.20f - (second != null ? 24f : 0f), 22f);
                 Ui.Place<TextMeshProUGUI>(Ui.Label(parent, Tally(i), 15f, Today[i] > 0 ? Ui.Main : Ui.InkFaint, TextAlignmentOptions.TopRight, false, false),
-                    width * 0.70f, yy + 4f, width * 0.30f - 10f, 22f);
+                    width * 0.70f, rowY + 4f, width * 0.30f - 10f, 22f);
             }
             // A 26 header plus 30 per row: 146 for the four rows.
             return 26f + Names.Length * 30f;

@@ -92,14 +92,14 @@ internal static class Photo
 
         // Day counts from one (daysSpent + 1) and falls back to 0 when there is no round or no
         // stats.
-        var stats = StartOfRound.Instance;
+        var round = StartOfRound.Instance;
         var info = new PhotoFile
         {
             Why = why ?? "",
             Run = Career.Data.RunsPlayed,
             Clock = ShipLog.Clock(),
-            Day = stats != null && stats.gameStats != null ? stats.gameStats.daysSpent + 1 : 0,
-            Moon = ShipLog.MoonName(stats != null ? stats.currentLevel : null),
+            Day = round != null && round.gameStats != null ? round.gameStats.daysSpent + 1 : 0,
+            Moon = ShipLog.MoonName(round != null ? round.currentLevel : null),
         };
 
         Clips.SurvivalGate gate = null;
@@ -248,8 +248,8 @@ internal static class Photo
             Remember(name, texture);
 
             string caption = !string.IsNullOrEmpty(crew.Name) ? $"{crew.Name} · {crew.Why}" : (crew.Why ?? "");
-            // Captions are cut to 48 characters, the value of Cached.
-            if (caption.Length > Cached) caption = caption.Substring(0, Cached);
+            // Captions are cut to 48 characters.
+            if (caption.Length > 48) caption = caption.Substring(0, 48);
             var info = new PhotoFile
             {
                 File = name, Why = caption, Clock = crew.Clock ?? "", Moon = crew.Moon ?? "",

@@ -317,9 +317,9 @@ namespace BrariDex
             int xp = kind == "lifeline" || kind == "revive" ? BigSave : Save;
             string label = Label(kind);
             // The saver's client gets a note only when Host.Bonus reports more than 0 XP.
-            int popped = Host.Bonus(saver, label + ": " + saved.playerUsername, xp, false);
-            if (popped > 0) Net.SendNote(by.actualClientId, new Note { Label = label.ToUpperInvariant(), Xp = popped });
-            Plugin.Log.LogInfo("SavePay: " + by.playerUsername + " " + label + " " + saved.playerUsername + ": " + popped + " XP");
+            int granted = Host.Bonus(saver, label + ": " + saved.playerUsername, xp, false);
+            if (granted > 0) Net.SendNote(by.actualClientId, new Note { Label = label.ToUpperInvariant(), Xp = granted });
+            Plugin.Log.LogInfo("SavePay: " + by.playerUsername + " " + label + " " + saved.playerUsername + ": " + granted + " XP");
         }
 
         private static string Label(string kind)

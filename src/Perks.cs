@@ -151,12 +151,12 @@ internal static class Perks
             perk.Rarity = Tiers.TryGetValue(perk.Id, out int tier) ? tier : Rarity.Common;
     }
 
-    private static Perk P(string id, string name, string description)
+    private static Perk Common(string id, string name, string description)
     {
         return new Perk { Id = id, Name = name, Description = description };
     }
 
-    private static Perk C(string id, string name, string description)
+    private static Perk Cursed(string id, string name, string description)
     {
         return new Perk { Id = id, Name = name, Description = description, Cursed = true };
     }
@@ -268,7 +268,7 @@ internal static class Perks
 
         // The bonus is capped, not the factor: Bookworm, Butterfingers, Daredevil and Loudmouth
         // sum to 1.2 and give 2, not 2.2.
-        return 1f + Mathf.Min(1f, bonus);
+        return 1f + Mathf.Min(MaxXpBonus, bonus);
     }
 
     /// <summary>The factor on XP for each scrap this player brings in.</summary>

@@ -208,7 +208,7 @@ namespace BrariDex
             var bounds = round.shipInnerRoomBounds.bounds;
             int mask = round.collidersAndRoomMask;
             // Props and placed or interactable objects may not stand in front of the spot either.
-            int keep = mask | LayerMask.GetMask("Props", "InteractableObject", "PlaceableShipObjects");
+            int blockingMask = mask | LayerMask.GetMask("Props", "InteractableObject", "PlaceableShipObjects");
             float height = bounds.min.y + 1.5f;
             Vector3[] walls =
             {
@@ -259,7 +259,7 @@ namespace BrariDex
                     var rotation = Quaternion.LookRotation(-normal, Vector3.up);
                     // Nothing may stand in the box just in front of the card.
                     if (Physics.CheckBox(hit.point + normal * 0.09f, new Vector3(0.37f, 0.47f, 0.06f),
-                        rotation, keep, QueryTriggerInteraction.Ignore)) continue;
+                        rotation, blockingMask, QueryTriggerInteraction.Ignore)) continue;
                     _localPosition = ship.InverseTransformPoint(hit.point + normal * 0.012f);
                     _localRotation = Quaternion.Inverse(ship.rotation) * rotation;
                     Plugin.Log.LogInfo($"Plaque: a clear wall spot {hit.distance:0.0} m from the room's middle, on {hit.collider.name}");

@@ -195,10 +195,10 @@ namespace BrariDex
                 && local.quickMenuManager != null && !local.quickMenuManager.isMenuOpen
                 && !CareerScreen.IsOpen && (ShipBuildModeManager.Instance == null
                     || !ShipBuildModeManager.Instance.InBuildMode);
-            // Despite its name, this means the check is on and this player has a record; the key,
+            // This means the check is on and this player has a record; the key,
             // the prompt and the roster all depend on it.
-            bool ready = Client.Latest != null && Client.Latest.ReadyCheck && me != null;
-            if (free && ready && Plugin.Keys.Ready.WasPressedThisFrame())
+            bool checkOn = Client.Latest != null && Client.Latest.ReadyCheck && me != null;
+            if (free && checkOn && Plugin.Keys.Ready.WasPressedThisFrame())
             {
                 // Unreadying by key sets the hold, so AutoReady does not ready this player again
                 // on its next pass.
@@ -207,7 +207,7 @@ namespace BrariDex
                 DradeBex.Sfx.Play(me.Ready ? DradeBex.Cue.ToggleOff : DradeBex.Cue.ToggleOn);
             }
             // Runs whether or not the key is free, with shown standing for being in orbit.
-            AutoReady(shown, ready, me);
+            AutoReady(shown, checkOn, me);
 
             // A key prompt at the bottom centre of the screen while in orbit; without a ready
             // check it shows only the menu key.
@@ -230,17 +230,17 @@ namespace BrariDex
             // Nothing below runs while the prompt is hidden, so the roster is updated only while
             // the prompt shows.
             if (!want) return;
-            string pressed = Keybinds.Name(Plugin.Keys.Ready);
+            string readyKey = Keybinds.Name(Plugin.Keys.Ready);
             string menu = Keybinds.Name(Plugin.Keys.Menu);
-            bool readied = ready && me.Ready;
+            bool readied = checkOn && me.Ready;
             // With the ready key on R and the menu key on M, an unready player sees "[R] READY UP
             // ·   [M] MENU"; with the check off, only "[M] MENU" shows.
-            if (_hintLine == null || pressed != _hintReady || menu != _hintMenu || ready != _hintCheck
+            if (_hintLine == null || readyKey != _hintReady || menu != _hintMenu || checkOn != _hintCheck
                 || readied != _hintMine)
             {
-                _hintReady = pressed; _hintMenu = menu; _hintCheck = ready; _hintMine = readied;
-                _hintLine = ready
-                    ? "[" + pressed + "] " + (readied ? "NOT READY" : "READY UP") + "   ·   [" + menu + "] MENU"
+                _hintReady = readyKey; _hintMenu = menu; _hintCheck = checkOn; _hintMine = readied;
+                _hintLine = checkOn
+                    ? "[" + readyKey + "] " + (readied ? "NOT READY" : "READY UP") + "   ·   [" + menu + "] MENU"
                     : "[" + menu + "] MENU";
             }
             string line = _hintLine;
@@ -249,11 +249,11 @@ namespace BrariDex
                 _hintText = line;
                 _hint.text = line;
                 // The line of a person who has not readied reads in the warning colour.
-                _hint.color = ready && !me.Ready ? Ui.Warn : Ui.InkSoft;
+                _hint.color = checkOn && !me.Ready ? Ui.Warn : Ui.InkSoft;
             }
             // The roster takes the prompt canvas as its parent, so it can only be built from here,
             // after that canvas exists.
-            Roster(ready && Host.IsHost);
+            Roster(checkOn && Host.IsHost);
         }
 
         // Who has readied, at the top right, shown to the host only, who decides on holding the lever.

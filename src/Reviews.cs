@@ -132,7 +132,7 @@ namespace BrariDex
             "Clean conduct record. Unremarkable, as it should be.",      // 79
         };
         private const int WorstPools = 32;// feedback pools: best areas from 0, worst areas from here; area 0 scrap 1 survival 2 teamwork 3 hazard
-        private const int Events = 64;    // line for a single write-up on file
+        private const int OneWriteUpLine = 64;    // line for a single write-up on file
         private const int PoolSize = 8;
         /// <summary>
         /// Per quota, heals add at most 4 each up to 12, taunts 2 each up to 6, and commends 4 each
@@ -233,7 +233,7 @@ namespace BrariDex
             }
             // Full scrap points come at a share of 1.25. A share of 1.0 gives round(40 × 0.8) =
             // 32, and 1.3 is capped at 40.
-            review.Scrap = Mathf.RoundToInt(ScrapMax * Mathf.Min(1f, (float)stats.Scrap / 1.25f));
+            review.Scrap = Mathf.RoundToInt(ScrapMax * Mathf.Min(1f, stats.Scrap / 1.25f));
             // Surviving 2 of 3 days gives round(30 × 2/3) = 20.
             review.Survival = Mathf.RoundToInt(SurvivalMax * (float)stats.DaysAlive / stats.DaysWorked);
             // Solo days earn their share of TeamworkMax. One solo day in three gives round(20/3) =
@@ -336,14 +336,14 @@ namespace BrariDex
             // Best and worst can only match when all four areas are equal. The worst is then a
             // random other area: with best 0, it becomes 1, 2 or 3.
             if (worst == best) worst = (best + 1 + Dice.Next(3)) % areas.Length; // a tie never gets the same slot worst and best
-            var ids = new List<int>
+            return new List<int>
             {
                 Pick(best * PoolSize, PoolSize),
                 Pick(WorstPools + worst * PoolSize, PoolSize),
                 review.WriteUps >= HearingAt ? Pick(67, 2)               // disciplinary hearing
                 : review.Grade == "F" ? Pick(69, 2)                      // bottom of the barrel, PIP filed today
                 : pipDone ? Pick(71, 2)                                  // home from the PIP with a B or better
-                : review.WriteUps == 1 ? Events                          // one write-up on file
+                : review.WriteUps == 1 ? OneWriteUpLine                  // one write-up on file
                 : review.WriteUps > 1 ? Pick(65, 2)                      // two write-ups
                 : review.Grade == "S" ? Pick(73, 2)                      // S, no write-ups
                 : stats != null && stats.DaysWorked == 1 ? 78            // a single day worked
@@ -352,7 +352,6 @@ namespace BrariDex
                 : review.Grade == "D" ? 77                               // a D, clean
                 : 79,                                                    // clean record
             };
-            return ids;
         }
 
         internal static string Line(int id)
@@ -388,7 +387,7 @@ namespace BrariDex
                         // 40 scrap + 30 survival + 18 teamwork + 10 hazard (7 + 3) = 98, an S.
                         stats.Scrap = 1.3f; stats.DaysAlive = 3; stats.Teamwork = 18; stats.KillXp = 70; stats.Apparatus = 1; break;
                     case "A":
-                        stats.Scrap = 1f; stats.DaysAlive = 3; stats.Teamwork = HazardMax; stats.KillXp = 30; break;
+                        stats.Scrap = 1f; stats.DaysAlive = 3; stats.Teamwork = 10; stats.KillXp = 30; break;
                     case "C":
                         // round(40 × 0.48) = 19, survival 20, teamwork 4 and hazard 1 give 44, a
                         // C.

@@ -121,12 +121,12 @@ namespace BrariDex
         internal static string MoonName(SelectableLevel level)
         {
             if (level == null || string.IsNullOrEmpty(level.PlanetName)) return "";
-            string number = level.PlanetName.Trim();
-            int space = number.IndexOf(' ');
+            string name = level.PlanetName.Trim();
+            int space = name.IndexOf(' ');
             // Only a leading all-digit word is dropped: "71 Dine" gives "DINE", and "Dine" stays
             // "DINE".
-            if (space > 0 && number.Substring(0, space).All(char.IsDigit)) number = number.Substring(space + 1);
-            return number.ToUpperInvariant();
+            if (space > 0 && name.Substring(0, space).All(char.IsDigit)) name = name.Substring(space + 1);
+            return name.ToUpperInvariant();
         }
 
         /// <summary>

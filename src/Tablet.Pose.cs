@@ -190,11 +190,11 @@ namespace BrariDex
 			Vector3 forward = eyes.forward;
 			Vector3 right = eyes.right;
 			// Holds the camera's up vector. Subtracting it moves points below the eyes.
-			Vector3 down = eyes.up;
+			Vector3 up = eyes.up;
 
 			// In front and a little low, rising as the blend eases in.
-			Vector3 tabletPos = eyes.position + forward * 0.36f - down * Mathf.Lerp(0.55f, 0.2f, ease);
-			Quaternion tabletRot = Quaternion.LookRotation(forward * 0.85f - down * 0.5f, down);
+			Vector3 tabletPos = eyes.position + forward * 0.36f - up * Mathf.Lerp(0.55f, 0.2f, ease);
+			Quaternion tabletRot = Quaternion.LookRotation(forward * 0.85f - up * 0.5f, up);
 
 			if (held.Prop == null)
 			{
@@ -208,7 +208,7 @@ namespace BrariDex
 
 			// The grip on its left end, reached for across and inward.
 			Vector3 grip = tabletPos + tabletRot * new Vector3(-0.11f, -0.125f, 0f);
-			Vector3 beyond = eyes.position - right * 0.55f - down * 0.6f;
+			Vector3 beyond = eyes.position - right * 0.55f - up * 0.6f;
 			Reach(held.Arm, grip, beyond, ease);
 		}
 
@@ -371,14 +371,14 @@ namespace BrariDex
 			float cos = Mathf.Clamp((upper * upper + reach * reach - lower * lower) / (2f * upper * reach), -1f, 1f);
 
 			// The elbow turns about the axis across the grip line and the hint.
-			Vector3 eb = Vector3.Cross(grip, hint - shoulder);
+			Vector3 bendAxis = Vector3.Cross(grip, hint - shoulder);
 			// When the hint lies on the grip line the cross product vanishes, so world up picks
 			// the bend plane instead.
-			if (eb.sqrMagnitude < 1e-6f)
+			if (bendAxis.sqrMagnitude < 1e-6f)
 			{
-				eb = Vector3.Cross(grip, Vector3.up);
+				bendAxis = Vector3.Cross(grip, Vector3.up);
 			}
-			Vector3 elbow = shoulder + Quaternion.AngleAxis(Mathf.Acos(cos) * Mathf.Rad2Deg, eb.normalized) * grip * upper;
+			Vector3 elbow = shoulder + Quaternion.AngleAxis(Mathf.Acos(cos) * Mathf.Rad2Deg, bendAxis.normalized) * grip * upper;
 
 			Quaternion shoulderTurn = Quaternion.FromToRotation(arm.Lower.position - shoulder, elbow - shoulder);
 			arm.Upper.rotation = Quaternion.Slerp(arm.Upper.rotation, shoulderTurn * arm.Upper.rotation, weight);
