@@ -51,7 +51,7 @@ internal sealed class ClipPlayer : MonoBehaviour
     internal float PlaySeconds => _frames > 1 && _fps > 0 ? _frames / _fps : 0f;
 
     /// <summary>Seconds of animation in one displayed cycle (one pass + its 1.2 s hold) — the loop period.</summary>
-    internal float Duration => _frames > 1 && _fps > 0 ? _frames / _fps + 1.2f : 0f;
+    internal float Duration => _frames > 1 && _fps > 0 ? _frames / _fps + Clips.Hold : 0f;
 
     /// <summary>Seconds of animation elapsed in the current cycle (the mixer frame scrubber tracks this):
     /// in play-once mode it stops at the first pass's end (never scrolls into the 1.2 s hold); looping it

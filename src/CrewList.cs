@@ -172,7 +172,7 @@ namespace BrariDex
             row.XpFill = Ui.Place(Ui.Panel(row.Rect, "Xp", Ui.Main), nameX, height - 6, 0, 2);
 
             float depIcon = wide ? 22f : 14f;
-            row.DepartmentIcon = Icons.Place(row.Rect, "Unemployed", dep, (height - depIcon) / 2, depIcon, Ui.Main);
+            row.DepartmentIcon = Icons.Place(row.Rect, Tree.Unemployed, dep, (height - depIcon) / 2, depIcon, Ui.Main);
             row.Department = Ui.Place(Ui.Text(row.Rect, "", wide ? 15f : 14f, Ui.Main, TextAlignmentOptions.MidlineLeft, false), dep + depIcon + 6, 0, rank - dep - depIcon - 12, height);
             row.Department.overflowMode = TextOverflowModes.Ellipsis;
             row.InsigniaX = rank;
@@ -300,10 +300,10 @@ namespace BrariDex
                 holder.SetActive(false);
                 _loaders = holder.transform;
             }
-            existing = new GameObject("Picture", typeof(RectTransform)).AddComponent<RawImage>();
-            existing.transform.SetParent(_loaders, false);
-            Loaders[steamId] = existing;
-            HUDManager.FillImageWithSteamProfile(existing, (SteamId)steamId, true);
+            var loader = new GameObject("Picture", typeof(RectTransform)).AddComponent<RawImage>();
+            loader.transform.SetParent(_loaders, false);
+            Loaders[steamId] = loader;
+            HUDManager.FillImageWithSteamProfile(loader, (SteamId)steamId, true);
         }
 
         // The SteamId held in the record's id after its "s". 0 means there's no picture to fetch.

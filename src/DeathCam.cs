@@ -109,10 +109,10 @@ namespace BrariDex
             // ThirdPerson: behind where the player was facing, up and back, looking down at the body.
             Rigidbody chest = parts != null && parts.Length > Chest ? parts[Chest] : null;
             Vector3 target = chest != null ? chest.transform.position : body != null ? body.transform.position : _eye;
-            Vector3 back = _look * Vector3.forward;
-            back.y = 0f;
-            back = back.sqrMagnitude > 0.0001f ? back.normalized : Vector3.forward;
-            Vector3 from = target - back * 2.4f + Vector3.up * 1.6f;
+            Vector3 facing = _look * Vector3.forward;
+            facing.y = 0f;
+            facing = facing.sqrMagnitude > 0.0001f ? facing.normalized : Vector3.forward;
+            Vector3 from = target - facing * 2.4f + Vector3.up * 1.6f;
             cam.position = from;
             cam.rotation = Quaternion.LookRotation(target - from, Vector3.up);
         }

@@ -34,7 +34,7 @@ internal static class LobbyLinks
     /// <summary>
     /// The lobby tag filled in for the player: "careers" and the mod's major version.
     /// </summary>
-    internal static string Tag => "careers" + "1.9.5".Split('.')[0];
+    internal static string Tag => "careers" + Plugin.Version.Split('.')[0];
 
     /// <summary>Registers with LobbyCompatibility when it's installed.</summary>
     internal static void Register()
@@ -117,7 +117,7 @@ internal static class CompatibilityLink
     internal static void Register()
     {
         // Minor strictness: lobbies must match this mod's major and minor version.
-        PluginHelper.RegisterPlugin("braridex", new Version("1.9.5"), CompatibilityLevel.Everyone,
+        PluginHelper.RegisterPlugin(Plugin.Guid, new Version(Plugin.Version), CompatibilityLevel.Everyone,
                                     VersionStrictness.Minor);
         Version pack = PackVersion();
         // Without the pack, only this mod is registered.

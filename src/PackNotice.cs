@@ -41,32 +41,31 @@ namespace BrariDex
 				{
 					return;
 				}
-				string[] files = Directory.GetFiles(BepInEx.Paths.ConfigPath, "*.removed.txt");
+				string[] files = Directory.GetFiles(BepInEx.Paths.ConfigPath, "*" + Suffix);
 				foreach (string path in files)
 				{
-					List<string> list = File.ReadAllLines(path).Select((string line) => line.Trim()).Where((string line) => line != "")
+					List<string> lines = File.ReadAllLines(path).Select((string line) => line.Trim()).Where((string line) => line != "")
 						.ToList();
-					if (list.Count < 2 || !list[0].StartsWith("#"))
+					if (lines.Count < 2 || !lines[0].StartsWith("#"))
 					{
 						continue;
 					}
-					string text = list[0].TrimStart('#').Trim();
+					string pack = lines[0].TrimStart('#').Trim();
 					HashSet<string> needed = Needed();
-					List<string> list2 = list.Skip(1).Where(Installed).ToList();
-					string[] array = list2.Where(needed.Contains).ToArray();
-					foreach (string text2 in array)
+					List<string> installed = lines.Skip(1).Where(Installed).ToList();
+					foreach (string package in installed.Where(needed.Contains))
 					{
-						Plugin.Log.LogInfo("PackNotice: " + text + " lists " + text2 + " as dropped, but an installed mod needs it: not named");
+						Plugin.Log.LogInfo("PackNotice: " + pack + " lists " + package + " as dropped, but an installed mod needs it: not named");
 					}
-					List<string> list3 = list2.Where((string package) => !needed.Contains(package)).ToList();
-					if (list3.Count == 0)
+					List<string> toRemove = installed.Where((string package) => !needed.Contains(package)).ToList();
+					if (toRemove.Count == 0)
 					{
 						continue;
 					}
-					string text3 = string.Join(", ", list3.Select(Name));
-					Plugin.Log.LogInfo("PackNotice: " + text + " dropped " + text3 + ", still installed");
+					string names = string.Join(", ", toRemove.Select(Name));
+					Plugin.Log.LogInfo("PackNotice: " + pack + " dropped " + names + ", still installed");
 					MakeRoom(menu);
-					menu.DisplayMenuNotification(text + " dropped " + text3 + ". Remove " + ((list3.Count == 1) ? "it" : "them") + " in your mod manager, or joining friends can fail.", "[ OK ]", true);
+					menu.DisplayMenuNotification(pack + " dropped " + names + ". Remove " + ((toRemove.Count == 1) ? "it" : "them") + " in your mod manager, or joining friends can fail.", "[ OK ]", true);
 					// Only the first note with installed dropped mods is shown.
 					break;
 				}
@@ -76,29 +75,29 @@ namespace BrariDex
 		private static void MakeRoom(MenuManager menu)
 		{
 			TMPro.TextMeshProUGUI text = menu.menuNotificationText;
-			UnityEngine.UI.Button componentInChildren = menu.menuNotification.GetComponentInChildren<UnityEngine.UI.Button>(includeInactive: true);
-			if (text == null || componentInChildren == null)
+			UnityEngine.UI.Button button = menu.menuNotification.GetComponentInChildren<UnityEngine.UI.Button>(includeInactive: true);
+			if (text == null || button == null)
 			{
 				return;
 			}
-			if (!(text.rectTransform.parent is RectTransform rectTransform))
+			if (!(text.rectTransform.parent is RectTransform parent))
 			{
 				return;
 			}
-			RectTransform rectTransform2 = text.rectTransform;
-			Vector3[] array = new Vector3[4];
-			((RectTransform)componentInChildren.transform).GetWorldCorners(array);
-			float num = rectTransform.InverseTransformPoint(array[1]).y;
-			rectTransform2.GetWorldCorners(array);
+			RectTransform textRect = text.rectTransform;
+			Vector3[] corners = new Vector3[4];
+			((RectTransform)button.transform).GetWorldCorners(corners);
+			float buttonTop = parent.InverseTransformPoint(corners[1]).y;
+			textRect.GetWorldCorners(corners);
 			// Gap between the text's bottom and the button's top, less a 4-unit margin; text
 			// bottom -20 and button top -60 give 36.
-			float num2 = rectTransform.InverseTransformPoint(array[0]).y - (num + 4f);
-			if (num2 > 0f && rectTransform2.localScale.y > 0f)
+			float gap = parent.InverseTransformPoint(corners[0]).y - (buttonTop + 4f);
+			if (gap > 0f && textRect.localScale.y > 0f)
 			{
-				rectTransform2.sizeDelta += new Vector2(0f, num2 / rectTransform2.localScale.y);
+				textRect.sizeDelta += new Vector2(0f, gap / textRect.localScale.y);
 				// Moving down by the part of the growth above the pivot keeps the top edge fixed;
 				// pivot 0.5 with 36 moves 18.
-				rectTransform2.anchoredPosition -= new Vector2(0f, num2 * (1f - rectTransform2.pivot.y));
+				textRect.anchoredPosition -= new Vector2(0f, gap * (1f - textRect.pivot.y));
 			}
 			text.enableAutoSizing = true;
 			text.fontSizeMin = Math.Min(text.fontSizeMin, 5f);
@@ -112,11 +111,11 @@ namespace BrariDex
 			{
 				return false;
 			}
-			string[] array = new string[2] { BepInEx.Paths.PluginPath, BepInEx.Paths.PatcherPluginPath };
-			foreach (string path in array)
+			string[] roots = new string[2] { BepInEx.Paths.PluginPath, BepInEx.Paths.PatcherPluginPath };
+			foreach (string root in roots)
 			{
-				string path2 = Path.Combine(path, package);
-				if (Directory.Exists(path2) && Directory.GetFiles(path2, "*.dll", SearchOption.AllDirectories).Length != 0)
+				string folder = Path.Combine(root, package);
+				if (Directory.Exists(folder) && Directory.GetFiles(folder, "*.dll", SearchOption.AllDirectories).Length != 0)
 				{
 					return true;
 				}
@@ -126,34 +125,34 @@ namespace BrariDex
 
 		private static HashSet<string> Needed()
 		{
-			HashSet<string> hashSet = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-			string[] array = new string[2] { BepInEx.Paths.PluginPath, BepInEx.Paths.PatcherPluginPath };
-			foreach (string path in array)
+			HashSet<string> needed = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+			string[] roots = new string[2] { BepInEx.Paths.PluginPath, BepInEx.Paths.PatcherPluginPath };
+			foreach (string path in roots)
 			{
 				if (!Directory.Exists(path))
 				{
 					continue;
 				}
-				foreach (string item in Directory.GetDirectories(path))
+				foreach (string folder in Directory.GetDirectories(path))
 				{
-					string path2 = Path.Combine(item, "manifest.json");
-					if (!File.Exists(path2))
+					string manifestPath = Path.Combine(folder, "manifest.json");
+					if (!File.Exists(manifestPath))
 					{
 						continue;
 					}
 					try
 					{
-						Manifest manifest = JsonUtility.FromJson<Manifest>(File.ReadAllText(path2));
-						string[] array2 = ((manifest?.dependencies) ?? Array.Empty<string>());
-						foreach (string text in array2)
+						Manifest manifest = JsonUtility.FromJson<Manifest>(File.ReadAllText(manifestPath));
+						string[] dependencies = ((manifest?.dependencies) ?? Array.Empty<string>());
+						foreach (string dependency in dependencies)
 						{
 							// Strips the trailing version, so "Author-Mod-1.0.2" becomes
 							// "Author-Mod", the plugin folder name; entries with no dash or only a
 							// leading dash are skipped.
-							int num = text?.LastIndexOf('-') ?? (-1);
-							if (num > 0)
+							int dash = dependency?.LastIndexOf('-') ?? (-1);
+							if (dash > 0)
 							{
-								hashSet.Add(text.Substring(0, num));
+								needed.Add(dependency.Substring(0, dash));
 							}
 						}
 					}
@@ -162,18 +161,18 @@ namespace BrariDex
 					}
 				}
 			}
-			return hashSet;
+			return needed;
 		}
 
 		private static string Name(string package)
 		{
-			int num = package.IndexOf('-');
+			int dash = package.IndexOf('-');
 			// "Author-Mod" shows as "Mod"; no dash or a trailing dash keeps the whole name.
-			if (num < 0 || num >= package.Length - 1)
+			if (dash < 0 || dash >= package.Length - 1)
 			{
 				return package;
 			}
-			return package.Substring(num + 1);
+			return package.Substring(dash + 1);
 		}
 
 		[Serializable]

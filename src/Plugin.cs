@@ -16,11 +16,11 @@ namespace BrariDex
     /// make it load after them when they are present.
     /// </summary>
     [BepInPlugin(Guid, "BrariDex", Version)]
-    [BepInDependency("com.malco.lethalcompany.moreshipupgrades", DependencyFlags.HardDependency)]
+    [BepInDependency(Lgu.Guid, DependencyFlags.HardDependency)]
     [BepInDependency("com.rune580.LethalCompanyInputUtils", DependencyFlags.HardDependency)]
-    [BepInDependency("bacongamerules", DependencyFlags.SoftDependency)]
-    [BepInDependency("BMX.LobbyCompatibility", DependencyFlags.SoftDependency)]
-    [BepInDependency("uk.1a3.lobbyimprovements", DependencyFlags.SoftDependency)]
+    [BepInDependency(GameRulesLink.Guid, DependencyFlags.SoftDependency)]
+    [BepInDependency(LobbyLinks.CompatibilityGuid, DependencyFlags.SoftDependency)]
+    [BepInDependency(LobbyLinks.ImprovementsGuid, DependencyFlags.SoftDependency)]
     [BepInDependency("FlipMods.HotbarPlus", DependencyFlags.SoftDependency)]
     [BepInDependency("FlipMods.ReservedItemSlotCore", DependencyFlags.SoftDependency)]
     public class Plugin : BaseUnityPlugin
@@ -63,7 +63,7 @@ namespace BrariDex
             ClipAudio.RegisterMicHook(harmony);
             // The link is made only when that plugin is actually loaded; a failure there logs just
             // the message and loading carries on.
-            if (BepInEx.Bootstrap.Chainloader.PluginInfos.ContainsKey("bacongamerules"))
+            if (BepInEx.Bootstrap.Chainloader.PluginInfos.ContainsKey(GameRulesLink.Guid))
             {
                 try { GameRulesLink.Register(); }
                 catch (Exception e) { Log.LogWarning($"BaconGameRules link failed: {e.Message}"); }

@@ -45,14 +45,14 @@ namespace BrariDex
             // Fails and leaves the camera untouched when there is no player, no radar camera yet,
             // or no root to build under.
             if (player == null || radar == null || !Ready(radar)) return false;
-            var head = player.transform.position;
+            var ground = player.transform.position;
             // Stand on the floor the ray finds just below the body, when it finds one.
-            if (Physics.Raycast(head + Vector3.up * 0.1f, Vector3.down, out var hit, 5f,
+            if (Physics.Raycast(ground + Vector3.up * 0.1f, Vector3.down, out var hit, 5f,
                 StartOfRound.Instance.collidersAndRoomMask, QueryTriggerInteraction.Ignore))
-                head = hit.point + Vector3.up * 0.06f;
+                ground = hit.point + Vector3.up * 0.06f;
             // Hover 3.636 m above that floor, facing the way the radar faces.
             _camera.transform.SetPositionAndRotation(
-                new Vector3(head.x, head.y + 3.636f, head.z), radar.transform.rotation);
+                new Vector3(ground.x, ground.y + 3.636f, ground.z), radar.transform.rotation);
             // Same zoom as the radar, so both views cover the same area.
             _camera.orthographicSize = radar.orthographicSize;
             if (player.isInHangarShipRoom)

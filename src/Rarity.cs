@@ -30,12 +30,12 @@ internal static class Rarity
     {
         if (perk == null) return Ui.Main;
         // An out-of-range Rarity is clamped, so 7 uses index 4.
-        return perk.Cursed ? Ui.Warn : Colors[Mathf.Clamp(perk.Rarity, 0, 4)];
+        return perk.Cursed ? Ui.Warn : Colors[Mathf.Clamp(perk.Rarity, Common, Legendary)];
     }
 
     internal static string Kind(Perk perk)
     {
         if (perk == null) return "PERK";
-        return perk.Cursed ? "CURSED PERK" : Names[Mathf.Clamp(perk.Rarity, 0, 4)] + " PERK";
+        return perk.Cursed ? "CURSED PERK" : Names[Mathf.Clamp(perk.Rarity, Common, Legendary)] + " PERK";
     }
 }

@@ -25,7 +25,7 @@ namespace BrariDex
         private const int IconSize = 160; private const float IconWidth = 118f;
         private const float IconHeight = 80f;
         private const float IconSlant = -24f * Mathf.Deg2Rad;   // the game's artistic skew
-        private const float EdgeX = 5f, EdgeY = 6f;             // the shadow's offset, and the key line's gap
+        private const float ShadowX = 5f, ShadowY = 6f;         // the shadow's offset
 
         /// The icon's resting tint, by refit level
         private static readonly Color[] Metals =
@@ -63,13 +63,13 @@ namespace BrariDex
             if (t >= _nextPlace) { _nextPlace = t + 1f; Place(hud); _metal = Metals[Mathf.Clamp(Tablet.RefitLevel(), 0, Metals.Length - 1)]; }
 
             var local = Client.Local;
-            float amber = 1f; Color? call = null;
+            float pulse = 1f; Color? call = null;
             // the attention tint says why this call wants answering
             if (local != null && !local.isPlayerDead)
             {
-                if (Comms.MaydayFromOthers(local)) { call = Ui.Alarm; amber = 0.55f + 0.45f * Mathf.Sin(t * 9f); }
-                else if (Hud.DangerOn) { call = Ui.Warn; amber = 0.7f + 0.3f * Mathf.Sin(t * 5f); }
-                else if (t - _pingedAt < PingSeconds) { call = Ui.Main; amber = 1f - (t - _pingedAt) / PingSeconds; }
+                if (Comms.MaydayFromOthers(local)) { call = Ui.Alarm; pulse = 0.55f + 0.45f * Mathf.Sin(t * 9f); }
+                else if (Hud.DangerOn) { call = Ui.Warn; pulse = 0.7f + 0.3f * Mathf.Sin(t * 5f); }
+                else if (t - _pingedAt < PingSeconds) { call = Ui.Main; pulse = 1f - (t - _pingedAt) / PingSeconds; }
             }
 
             bool shown = local != null && !local.isPlayerDead && Hud.HudShown && !Hud.Busy;
@@ -81,8 +81,8 @@ namespace BrariDex
             if (tinted)
             {
                 var c = call.Value;
-                _icon.color = Color.Lerp(c, Color.white, 0.25f * amber);
-                _glow.color = new Color(c.r, c.g, c.b, 0.45f * amber);
+                _icon.color = Color.Lerp(c, Color.white, 0.25f * pulse);
+                _glow.color = new Color(c.r, c.g, c.b, 0.45f * pulse);
             }
             else _icon.color = _metal;
 
@@ -156,10 +156,10 @@ namespace BrariDex
 
         private static void Place(HUDManager hud)
         {
-            var a = hud.itemSlotIconFrames[0].rectTransform;
-            float w = a.sizeDelta.x;
-            var scaler = a.GetComponentInParent<CanvasScaler>();
-            var fit = a.GetComponentInParent<AspectRatioFitter>();
+            var gameSlot = hud.itemSlotIconFrames[0].rectTransform;
+            float w = gameSlot.sizeDelta.x;
+            var scaler = gameSlot.GetComponentInParent<CanvasScaler>();
+            var fit = gameSlot.GetComponentInParent<AspectRatioFitter>();
             float x;
             if (scaler != null && fit != null && fit.aspectRatio > 0f)
                 x = -(scaler.referenceResolution.x / 2f / fit.aspectRatio - w / 4f);   // the game's own margin, backed out of its layout
@@ -170,28 +170,28 @@ namespace BrariDex
                     if (other != null) outermost = Mathf.Max(outermost, Mathf.Abs(other.rectTransform.anchoredPosition.x));
                 x = -(outermost + 1.5f * w);
             }
-            var at = new Vector2(x, a.anchoredPosition.y);
+            var at = new Vector2(x, gameSlot.anchoredPosition.y);
             foreach (var r in new[] { _slot, _glowRect })
             {
-                r.anchorMin = a.anchorMin;
-                r.anchorMax = a.anchorMax;
-                r.pivot = a.pivot;
-                r.localScale = a.localScale;
+                r.anchorMin = gameSlot.anchorMin;
+                r.anchorMax = gameSlot.anchorMax;
+                r.pivot = gameSlot.pivot;
+                r.localScale = gameSlot.localScale;
                 r.anchoredPosition = at;
             }
-            _slot.sizeDelta = a.sizeDelta;
-            _glowRect.sizeDelta = a.sizeDelta * 2.2f;
+            _slot.sizeDelta = gameSlot.sizeDelta;
+            _glowRect.sizeDelta = gameSlot.sizeDelta * 2.2f;
 
             // "Hold: [G]" to the slot's right
-            var scale = a.localScale;
-            var centre = at + new Vector2((0.5f - a.pivot.x) * w * scale.x,
-                                          (0.5f - a.pivot.y) * a.sizeDelta.y * scale.y);
-            _keyRect.anchorMin = a.anchorMin;
-            _keyRect.anchorMax = a.anchorMax;
+            var scale = gameSlot.localScale;
+            var centre = at + new Vector2((0.5f - gameSlot.pivot.x) * w * scale.x,
+                                          (0.5f - gameSlot.pivot.y) * gameSlot.sizeDelta.y * scale.y);
+            _keyRect.anchorMin = gameSlot.anchorMin;
+            _keyRect.anchorMax = gameSlot.anchorMax;
             _keyRect.pivot = new Vector2(0f, 0.5f);
             _keyRect.localScale = scale;
             _keyRect.sizeDelta = new Vector2(w * 3f, 12f);
-            _keyRect.anchoredPosition = centre + new Vector2(w / 2f * scale.x + EdgeX, 0f);
+            _keyRect.anchoredPosition = centre + new Vector2(w / 2f * scale.x + 5f, 0f);
         }
 
         /// The mark: a tablet with a bezel, screen, lens and lights, rotated by
@@ -222,11 +222,11 @@ namespace BrariDex
         /// a little behind-below it.
         private static float Sample(float x, float y, out float grey)
         {
-            float a = x - IconHeight, b = y - IconHeight;
+            float a = x - IconSize / 2f, b = y - IconSize / 2f;
             float cos = Mathf.Cos(-IconSlant), sin = Mathf.Sin(-IconSlant);
-            float u = a * cos - b * sin + 59f, v = a * sin + b * cos + 40f;
+            float u = a * cos - b * sin + IconWidth / 2f, v = a * sin + b * cos + IconHeight / 2f;
             if (Face(u, v, out grey)) return 1f;
-            if (Face(u - EdgeX, v - EdgeY, out grey)) { grey = 105f; return 1f; }
+            if (Face(u - ShadowX, v - ShadowY, out grey)) { grey = 105f; return 1f; }
             grey = 0f; return 0f;
         }
 
@@ -258,7 +258,7 @@ namespace BrariDex
             else if (Box(20f, 13f, IconWidth - 8f, 67f))
             {
                 float dx = u - 65f, dy = v - 40f, r = Mathf.Sqrt(dx * dx + dy * dy);
-                if (Dot(76f, 31f, PingSeconds) || Dot(54f, 49f, PingSeconds)) grey = 255f;    // the lights
+                if (Dot(76f, 31f, 2.5f) || Dot(54f, 49f, 2.5f)) grey = 255f;    // the lights
                 else if (r <= 19f && dx > 0f && dy < 0f               // the lens: inside the disc, upper right quadrant
                          && Mathf.Abs(dx + dy) * 0.7071f <= 1.1f) grey = 230f;
                 else if (Mathf.Abs(r - 19f) <= 0.9f) grey = 150f;     // its ring

@@ -206,7 +206,7 @@ internal static class Tracker {
 
 		// A body: credited once, to whoever carries it in.
 		if (gObject is RagdollGrabbableObject bag && bag.ragdoll != null) {
-			var body = (int)bag.ragdoll.playerObjectId;
+			var body = bag.ragdoll.playerObjectId;
 			if (bag.ragdoll.playerScript == __instance) return; // somebody's own corpse doesn't count
 			if (!BodiesOutside.Contains(body)) return;          // this body was never seen outside the ship
 			// CreditedBodies.Add is false for a repeat, so each body pays at most once per round,

@@ -52,7 +52,7 @@ internal static partial class WorldPerks
         Duds.Add(__instance);
         __instance.ToggleMine(false);
 
-        HudLane.Status("LUCKY STEP  ·  DUD", Ui.Main, WebSlow, true, Cue.Tip);
+        HudLane.Status("LUCKY STEP  ·  DUD", Ui.Main, 2.5f, true, Cue.Tip);
         Plugin.Log.LogInfo("WorldPerks: Lucky Step made a mine a dud");
         // Id 0 is sent when the mine has no NetworkObject. The host then answers NOTHING THERE,
         // but the local dud stands.

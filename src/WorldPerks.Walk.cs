@@ -122,15 +122,15 @@ internal static partial class WorldPerks
     {
         if (__result == null || __instance is not HoarderBugAI bug) return;
 
-        int shown = 0;
+        int hidden = 0;
         foreach (var player in __result)
-            if (Trusts(bug, player)) shown++;
-        if (shown == 0) return;
+            if (Trusts(bug, player)) hidden++;
+        if (hidden == 0) return;
         // When everyone seen is trusted, the result becomes null rather than an empty array.
-        if (shown >= __result.Length) { __result = null; return; }
+        if (hidden >= __result.Length) { __result = null; return; }
 
         // Sized to exactly the untrusted players counted above.
-        var kept = new PlayerControllerB[__result.Length - shown];
+        var kept = new PlayerControllerB[__result.Length - hidden];
         int at = 0;
         foreach (var player in __result)
             if (!Trusts(bug, player)) kept[at++] = player;
