@@ -98,8 +98,8 @@ namespace BrariDex
             marker.Point = follow != null ? follow.position + offset : point;
             // Lifetime floors at half a second: seconds 0 still shows the mark until now + 0.5.
             marker.Until = Time.unscaledTime + Mathf.Max(0.5f, seconds);
-            // BaseDistort keeps the caller's baseline; Distort is recomputed from it on every Place.
-            marker.Distort = marker.BaseDistort = Mathf.Clamp01(distort);
+            // Garble keeps the caller's baseline; Distort is recomputed from it on every Place.
+            marker.Distort = marker.Garble = Mathf.Clamp01(distort);
             marker.Reach = Mathf.Max(0f, reach);
             marker.Scale = scale;
             // World size, metres across the scene rather than a fixed fraction of the screen. 0 keeps the fixed size.
@@ -347,9 +347,9 @@ namespace BrariDex
                 // Distortion rises with distance past ClearShare of Reach, scaled by Scale, and
                 // never drops below the caller's baseline: Reach 50, Scale 1 and 35 m give
                 // InverseLerp(20, 50, 35) = 0.5.
-                marker.Distort = Mathf.Max(marker.BaseDistort, Mathf.InverseLerp(marker.Reach * ClearShare, marker.Reach, distance) * marker.Scale);
+                marker.Distort = Mathf.Max(marker.Garble, Mathf.InverseLerp(marker.Reach * ClearShare, marker.Reach, distance) * marker.Scale);
             }
-            else { marker.Distort = marker.BaseDistort; }
+            else { marker.Distort = marker.Garble; }
 
             // Pad interference above 0.2 adds on top: an interference of 0.5 raises Distort to at
             // least 0.3.
@@ -572,7 +572,7 @@ namespace BrariDex
             /// The caller's baseline distortion; Distort holds this frame's value after range and
             /// interference.
             /// </summary>
-            internal float BaseDistort;
+            internal float Garble;
             /// <summary>
             /// Last rounded distance written; int.MinValue forces a rewrite.
             /// </summary>

@@ -151,12 +151,12 @@ internal static class Perks
             perk.Rarity = Tiers.TryGetValue(perk.Id, out int tier) ? tier : Rarity.Common;
     }
 
-    private static Perk Common(string id, string name, string description)
+    private static Perk P(string id, string name, string description)
     {
         return new Perk { Id = id, Name = name, Description = description };
     }
 
-    private static Perk Cursed(string id, string name, string description)
+    private static Perk C(string id, string name, string description)
     {
         return new Perk { Id = id, Name = name, Description = description, Cursed = true };
     }

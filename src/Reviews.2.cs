@@ -33,7 +33,7 @@ internal static class Reviews
     /// </summary>
     private const int PoolSize = 8;
     private const int WorstPools = 32;
-    private const int Events = 64;
+    private const int OneWriteUpLine = 64;
 
     /// <summary>
     /// Grades, GradeAt and GradeXp are read by the same index, so they must keep the same length
@@ -384,7 +384,7 @@ internal static class Reviews
         }
         else if (review.WriteUps == 1)
         {
-            third = Events;
+            third = OneWriteUpLine;
         }
         else if (review.WriteUps > 1)
         {

@@ -81,7 +81,7 @@ internal static class Tablet
     // ---- state ----
     static float _t, _nextSearch, _nextList, _nextTabs, _holdStart, _progress;
     static float _glitchUntil, _glitchPower, _statusUntil, _nextNoise;
-    static float _danger, _nextDanger, _nextSync, _lastYaw, _lastPitch, _flickerUntil, _dropUntil;
+    static float _danger, _nextSignal, _nextSync, _lastYaw, _lastPitch, _flickerUntil, _dropUntil;
     static TextMeshProUGUI _mark;
     static int _markShown = -1;
     static int _refit;
@@ -695,7 +695,7 @@ internal static class Tablet
     static void Effects(PlayerControllerB player)
     {
         float now = Time.unscaledTime;
-        if (now >= _nextDanger) { _nextDanger = now + TabsEvery; Signal(player); }
+        if (now >= _nextSignal) { _nextSignal = now + TabsEvery; Signal(player); }
 
         float noise = Interference;
         if (_mark != null && _markShown != _refit) { _markShown = _refit; _mark.text = Model(); }
@@ -891,7 +891,7 @@ internal static class Tablet
     /// <summary>Finds the lock, then the abilities that fit its thing for the MMB rotation.</summary>
     static void Search(PlayerControllerB player)
     {
-        Search2(player);
+        FindLock(player);
         Fitting.Clear();
         TabEntry tab = Selected;
         Component target = _lock?.Target;
@@ -912,7 +912,7 @@ internal static class Tablet
     /// look lands on, then the nearest things on the panel, then anything the
     /// tab has ready, and last a blocked use so the panel can say why.
     /// </summary>
-    static void Search2(PlayerControllerB player)
+    static void FindLock(PlayerControllerB player)
     {
         TabEntry tab = Selected;
         Aim look = Abilities.Look(player);
