@@ -28,13 +28,13 @@ namespace BrariDex
             // The channel is always 500 wide. Each pip takes a 34 step and the last takes only its
             // own size, so this counts how many fit. There is at least one slot, but never more
             // than are online. Players past that get no pip and no entry in ReadyPips.
-            int pips = Mathf.Min(online.Count, Mathf.Max(1, (int)((channelRight - channelLeft + 34f - ReadyPipSize) / 34f)));
+            int pips = Mathf.Min(online.Count, Mathf.Max(1, (int)((channelRight - channelLeft + ReadyPipStep - ReadyPipSize) / ReadyPipStep)));
             // Right-aligned against the end of the channel.
-            float start = channelRight - pips * 34f + 6f;
+            float start = channelRight - pips * ReadyPipStep + 6f;
             for (var i = 0; i < pips; i++)
             {
                 PlayerRecord record = online[i];
-                var rect = Ui.Place<RectTransform>(Ui.Empty(_footer, "Ready pip"), start + i * 34f, 10f, ReadyPipSize, ReadyPipSize);
+                var rect = Ui.Place<RectTransform>(Ui.Empty(_footer, "Ready pip"), start + i * ReadyPipStep, 10f, ReadyPipSize, ReadyPipSize);
                 // Centred pivot, so a pulse scales the pip in place.
                 rect.pivot = new Vector2(0.5f, 0.5f);
                 rect.anchoredPosition += new Vector2(14f, -14f);
@@ -64,7 +64,7 @@ namespace BrariDex
                 {
                     // Only ready pips get a Fill, so the all-ready flash passes over the others.
                     pip.Fill = frame;
-                    Icons.Place(Ui.Place<UnityEngine.UI.Image>(Ui.Panel(rect, "Check", Ui.Main), 16f, 16f, TileGap, TileGap).transform, "check", 1f, 1f, 10f, Ui.Window);
+                    Icons.Place(Ui.Place<UnityEngine.UI.Image>(Ui.Panel(rect, "Check", Ui.Main), 16f, 16f, 12f, 12f).transform, "check", 1f, 1f, 10f, Ui.Window);
                 }
                 // Pips are keyed by id for PopReady. A repeated id replaces the earlier entry,
                 // while both stay in the row list.
@@ -80,7 +80,7 @@ namespace BrariDex
                   + (waiting.Count > 1 ? $" +{waiting.Count - 1}" : "");
             _readyStatus = Ui.Place<TextMeshProUGUI>(
                 Ui.Label(_footer, _readyLine, 15f, _allReady ? Ui.Main : Ui.Warn, TextAlignmentOptions.TopRight),
-                channelLeft, KeyRow, channelRight - channelLeft, Gap);
+                channelLeft, 46f, channelRight - channelLeft, 24f);
             _readyStatus.overflowMode = TextOverflowModes.Ellipsis;
             _readyStatus.characterSpacing = 1f;
             var ready = Ui.MenuButton(_footer, me.Ready ? "READY" : "[ I'M READY ]", 18f,
@@ -95,10 +95,10 @@ namespace BrariDex
             if (me.Ready)
             {
                 var label = ready.GetComponentInChildren<TextMeshProUGUI>();
-                // This is the left edge of the centred word, less a pip's width, where the check
+                // This is the left edge of the centred word, less 28, where the check
                 // goes. The 10 margin pushes the word right to make room.
-                float wordMidX = (196f - label.GetPreferredValues("READY").x) / 2f - ReadyPipSize;
-                Icons.Place(ready.Fill.transform, "check", wordMidX, 17f, 18f, Ui.Window);
+                float checkX = (196f - label.GetPreferredValues("READY").x) / 2f - 28f;
+                Icons.Place(ready.Fill.transform, "check", checkX, 17f, 18f, Ui.Window);
                 label.margin = new Vector4(10f, 0f, 0f, 0f);
             }
         }
@@ -130,11 +130,11 @@ namespace BrariDex
                 var fill = ReadyRowPips[i].Fill;
                 if (fill == null) continue;
                 // Staggered by position: each frame waits its turn, then fades from white back to the main ink.
-                Fx.Run(fill, SegmentStep * i, null, Ease.Linear, 0, () =>
+                Fx.Run(fill, 0.04f * i, null, Ease.Linear, 0, () =>
                 {
                     // The footer can be rebuilt while the delay runs, which destroys the frame.
                     if (fill == null) return;
-                    Fx.Run(fill, CancelAfter, t =>
+                    Fx.Run(fill, 0.25f, t =>
                     {
                         if (fill != null) fill.color = Color.Lerp(Color.white, Ui.Main, t);
                     }, Ease.OutCubic);
@@ -315,7 +315,7 @@ namespace BrariDex
             for (int left = 0; left < Mathf.Min(5, me.Rerolls); left++)
                 RerollTokens.Add(Ui.Place<UnityEngine.UI.Image>(
                     Ui.Panel(reroll.Fill.transform, "Token", usable ? Ui.Main : Ui.Track),
-                    TokenX + left * 14f, Gap / 2f, 10f, 10f));
+                    TokenX + left * TokenStep, 12f, 10f, 10f));
             _rerollButton = reroll;
         }
 
@@ -409,7 +409,7 @@ namespace BrariDex
             // button's height. It is mapped through world space into _fx, since the popped square
             // lives on the overlay.
             var spot = (Vector2)_fx.InverseTransformPoint(fill.TransformPoint(
-                new Vector3(TokenX + left * 14f + 5f, -17f, 0)));
+                new Vector3(TokenX + left * TokenStep + 5f, -17f, 0)));
             var token = Ui.Panel(_fx, "Popped", Ui.Main);
             var rect = token.rectTransform;
             rect.anchorMin = rect.anchorMax = rect.pivot = new Vector2(0.5f, 0.5f);
@@ -436,7 +436,7 @@ namespace BrariDex
             // The promotion header leaves room for the back button.
             var head = Ui.Place<TextMeshProUGUI>(Ui.Label(_body,
                 promotion ? "> PROMOTION BONUS  ·  TAKE ONE PERK" : "> TAKE ONE CARD", 17f,
-                Ui.Main, TextAlignmentOptions.TopLeft), 0f, 0f, promotion ? width - 466f : width - 640f, LogLine);
+                Ui.Main, TextAlignmentOptions.TopLeft), 0f, 0f, promotion ? width - 466f : width - 640f, 26f);
             head.characterSpacing = promotion ? 2f : 4f;
             head.overflowMode = TextOverflowModes.Ellipsis;
             float pileRight = width - 190f;
@@ -452,13 +452,13 @@ namespace BrariDex
                     Sfx.Play(Cue.Press);
                     _tabChanged = true;
                     Refresh();
-                }).Fill, pileRight + 16f, -6f, BodyTop, 34f);
+                }).Fill, pileRight + 16f, -6f, 250f, 34f);
             }
             if (headCount > 1 && !promotion) Pile(headCount, "PICKS WAITING", pileRight - 20f);
             RerollButton(me, width - 190f);
             // 22px gaps between the cards.
-            int deal = Mathf.Max(1, offer.Count);
-            float cardWidth = (width - (deal - 1) * 22f) / deal;
+            int cardCount = Mathf.Max(1, offer.Count);
+            float cardWidth = (width - (cardCount - 1) * 22f) / cardCount;
             float cardHeight = height - 44f;
             string hand = HandKey(me, offer);
             // A hand counts as fresh when its key differs from the last one dealt, which clears
@@ -467,9 +467,9 @@ namespace BrariDex
             _dealtHand = hand;
             if (fresh) _scanAsked = -1;
             if (fresh && _flashId != null && _flashId.StartsWith("draft:")) _flashId = null;
-            bool alike = headCount > 1;
+            bool quick = headCount > 1;
             for (int i = 0; i < offer.Count; i++)
-                Card(me, offer[i], i, i * (cardWidth + 22f), cardWidth, cardHeight, deal, fresh, alike);
+                Card(me, offer[i], i, i * (cardWidth + 22f), cardWidth, cardHeight, cardCount, fresh, quick);
             _skipDeal = false;
             _hint = promotion
                 ? "A promotion bonus: hold a perk down to take it, or set the hand aside for now."

@@ -112,7 +112,7 @@ internal static partial class CareerScreen
 
         // y tracks the top of the next block, and the level line plus pips push the body down by
         // 48.
-        float y = top + FooterHeight;
+        float y = top + 92f;
         if ((kind == CardKind.Upgrade || kind == CardKind.Specialty) && state != null)
         {
             string arrow = UiKit.Glyph('→');
@@ -566,7 +566,7 @@ internal static partial class CareerScreen
             if (Icons.Department(department.Name) != null)
             {
                 Color tint = Icons.Tint(department.Name);
-                Icons.Place(fill, department.Name, tileWidth - PictureSize - 14f, tileHeight - PictureSize - 14f, PictureSize, new Color(tint.r, tint.g, tint.b, 0.12f));
+                Icons.Place(fill, department.Name, tileWidth - 96f - 14f, tileHeight - 96f - 14f, 96f, new Color(tint.r, tint.g, tint.b, 0.12f));
             }
             Ui.Place(Ui.Label(fill, department.Name.ToUpperInvariant(), 24f, Ui.Ink, TextAlignmentOptions.TopLeft, false, false), 20f, 18f, tileWidth - 70f, 32f);
 

@@ -107,8 +107,8 @@ internal static partial class CareerScreen
             {
                 // The NEW chip sits 12 px past the title's text width, capped at cardWidth - 300
                 // so a long name can't push it off the card.
-                float width2 = Mathf.Min(cardWidth - 300, title.GetPreferredValues(ach.Name).x);
-                Chip(card, "NEW", Hud.Gold, 22 + width2 + 12, 20);
+                float titleWidth = Mathf.Min(cardWidth - 300, title.GetPreferredValues(ach.Name).x);
+                Chip(card, "NEW", Hud.Gold, 22 + titleWidth + 12, 20);
             }
             Ui.Place(
                 Ui.Label(card, ach.Description, 17, Ui.InkSoft, TextAlignmentOptions.TopLeft, true, true), 22, 50, cardWidth - 44, 44);

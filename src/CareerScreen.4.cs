@@ -112,20 +112,20 @@ namespace BrariDex
                 if (_viewerPlayer != null)
                 {
                     _viewerPlayer.SetPaused(!_viewerPlayer.Paused);
-                    Sfx.Play(Cue.Press, FlashTime);
+                    Sfx.Play(Cue.Press, 0.35f);
                 }
             });
 
             // The deck under the frame: the scrub track across the top, the
             // action row across the bottom and a quiet audio cluster at its
             // right end. It keeps the same width as the frame.
-            float dockTop = frameTop + frameH + AccordionGap;
-            // The deck shares the frame's left edge and width and sits AccordionGap below it.
+            float dockTop = frameTop + frameH + 10f;
+            // The deck shares the frame's left edge and width and sits 10 below it.
             RectTransform deckFrame = Ui.Place(Ui.Panel(_body, "ViewerDeck", Ui.Surface), frameLeft, dockTop, frameW, deck).rectTransform;
             Ui.Frame(deckFrame, Ui.Line);
 
-            float clipW = frameW - Gap - HeaderShift - 8f; // leaves the time label room at the right edge
-            Image scrubFrame = Ui.Place(Ui.Panel(deckFrame, "ScrubTrack", Ui.Track), 12f, AccordionGap, clipW, 14f);
+            float clipW = frameW - Gap - 112f - 8f; // leaves the time label room at the right edge
+            Image scrubFrame = Ui.Place(Ui.Panel(deckFrame, "ScrubTrack", Ui.Track), 12f, 10f, clipW, 14f);
             Ui.Frame(scrubFrame.transform, Ui.Line);
             scrubFrame.raycastTarget = true;
             _viewerScrubTrack = scrubFrame.rectTransform;
@@ -141,60 +141,58 @@ namespace BrariDex
             scrub.Track = _viewerScrubTrack;
             // `ScrubClick` reports the clicked position as a fraction of the track. The
             // null-conditional call makes scrubbing a still do nothing.
-            scrub.OnScrub = pct => _viewerPlayer?.Seek(pct);
+            scrub.OnScrub = fraction => _viewerPlayer?.Seek(fraction);
 
             // The label starts at zero and shows the clip's total length. For example, PlaySeconds
             // 12.34 gives "0.0s / 12.3s".
             _viewerTime = Ui.Place(Ui.Label(deckFrame,
                 _viewerPlayer != null ? string.Format("0.0s / {0:0.0}s", _viewerPlayer.PlaySeconds) : "STILL",
-                12.5f, Ui.InkSoft, TextAlignmentOptions.TopRight), frameW - 12f - HeaderShift, 9f, HeaderShift, 18f);
+                12.5f, Ui.InkSoft, TextAlignmentOptions.TopRight), frameW - 12f - 112f, 9f, 112f, 18f);
 
             // Transport row, flush on the bottom edge like a dock's running
             // gear.
-            float ax = 12f;
-            float ty = 34f;
-
-            TextMeshProUGUI devNull;
+            float buttonX = 12f;
+            float rowY = 34f;
 
             // Makes one transport button at the cursor, hands its label back through `lbl` so a
             // handler can retitle it later, then moves the cursor by the width plus 10. The last
             // argument, `on`, is false for controls that have nothing to act on here.
-            void Action(string label, float aw, Action onClick, out TextMeshProUGUI lbl, bool on)
+            void TransportButton(string label, float width, Action onClick, out TextMeshProUGUI lbl, bool on)
             {
                 HoverTile tile = Ui.MenuButton(deckFrame, label, TextSize, onClick, false, on);
                 lbl = tile.Fill.GetComponentInChildren<TextMeshProUGUI>();
-                Ui.Place(tile.Fill, ax, ty, aw, 30f);
-                ax += aw + 10f;
+                Ui.Place(tile.Fill, buttonX, rowY, width, 30f);
+                buttonX += width + 10f;
             }
 
             // PREV and NEXT are enabled only when stepping, meaning the playlist has more than one
             // entry and this card is in it.
-            Action("< PREV", 74f, () => StepViewerClip(-1), out _, stepping);
+            TransportButton("< PREV", 74f, () => StepViewerClip(-1), out _, stepping);
             // The initial label matches the paused state at build time. Its text object is kept in
             // `_viewerPauseLbl`.
-            Action(_viewerPlayer != null && _viewerPlayer.Paused ? "PLAY" : "PAUSE",
+            TransportButton(_viewerPlayer != null && _viewerPlayer.Paused ? "PLAY" : "PAUSE",
                 76f, () =>
                 {
                     if (_viewerPlayer == null) return;
                     _viewerPlayer.SetPaused(!_viewerPlayer.Paused);
-                    Sfx.Play(Cue.Press, FlashTime);
+                    Sfx.Play(Cue.Press, 0.35f);
                 }, out _viewerPauseLbl, _viewerPlayer != null);
-            Action("REPLAY", 76f, () =>
+            TransportButton("REPLAY", 76f, () =>
             {
                 _viewerPlayer?.Restart();
-                Sfx.Play(Cue.Press, FlashTime);
-            }, out devNull, _viewerPlayer != null);
-            Action("NEXT >", 74f, () => StepViewerClip(1), out devNull, stepping);
+                Sfx.Play(Cue.Press, 0.35f);
+            }, out _, _viewerPlayer != null);
+            TransportButton("NEXT >", 74f, () => StepViewerClip(1), out _, stepping);
             // The loop toggle changes the shared flag, applies it to the live player and relabels
             // in place without calling `Refresh()`, so playback is not rebuilt or restarted.
-            Action(_viewerLoop ? "LOOP: ON" : "LOOP: OFF", FooterHeight, () =>
+            TransportButton(_viewerLoop ? "LOOP: ON" : "LOOP: OFF", 92f, () =>
             {
                 _viewerLoop = !_viewerLoop;
                 if (_viewerPlayer != null) _viewerPlayer.Loop = _viewerLoop;
                 if (_viewerLoopLbl != null) _viewerLoopLbl.text = _viewerLoop ? "LOOP: ON" : "LOOP: OFF";
-                Sfx.Play(Cue.Press, FlashTime);
+                Sfx.Play(Cue.Press, 0.35f);
             }, out _viewerLoopLbl, _viewerPlayer != null);
-            Action($"SPEED {_viewerSpeed:0.#}x", 98f, () =>
+            TransportButton($"SPEED {_viewerSpeed:0.#}x", 98f, () =>
             {
                 // Speed cycles 1 → 1.5 → 0.5 → 1: below 0.75 goes to 1, below 1.25 goes to 1.5,
                 // and anything else goes to 0.5. The "0.#" format prints these as 1x, 1.5x and
@@ -203,18 +201,18 @@ namespace BrariDex
                                _viewerSpeed < 1.25f ? 1.5f : 0.5f;
                 _viewerPlayer?.SetSpeed(_viewerSpeed);
                 if (_viewerSpeedLbl != null) _viewerSpeedLbl.text = $"SPEED {_viewerSpeed:0.#}x";
-                Sfx.Play(Cue.Press, FlashTime);
+                Sfx.Play(Cue.Press, 0.35f);
             }, out _viewerSpeedLbl, _viewerPlayer != null);
 
             // Audio cluster, bottom-right: mute, -, draggable volume track
             // with a percentage label, +, flush on the deck's right edge.
-            float btnY = ty + 2f;
+            float btnY = rowY + 2f;
             float trackW = 132f;
             // The audio cluster spans 228 units and ends 12 in from the deck's right edge. It is
             // built only if it starts at least 8 past the transport row's end, so on a narrow
             // frame it is left out and the volume handles stay null.
             float volStart = frameW - 12f - 228f;
-            if (volStart >= ax + 8f)
+            if (volStart >= buttonX + 8f)
             {
                 Ui.Place(Ui.MenuButton(deckFrame, "M", 12f,
                     () =>
@@ -223,13 +221,13 @@ namespace BrariDex
                         // and label from the new state.
                         ClipAudio.ToggleMute();
                         RefreshViewerVolume();
-                        Sfx.Play(Cue.Press, FlashTime);
-                    }, false, true).Fill, volStart, btnY, ReadyPipSize, LogLine);
+                        Sfx.Play(Cue.Press, 0.35f);
+                    }, false, true).Fill, volStart, btnY, 28f, 26f);
 
                 Ui.Place(Ui.MenuButton(deckFrame, "-", 14f, () => AdjustViewerVolume(-10), false, true).Fill,
-                    volStart + 33f, btnY, LogLine, LogLine);
+                    volStart + 33f, btnY, 26f, 26f);
 
-                Image volFrame = Ui.Place(Ui.Panel(deckFrame, "VolTrack", Ui.Track), volStart + SettingRow, btnY + 2f, trackW, 22f);
+                Image volFrame = Ui.Place(Ui.Panel(deckFrame, "VolTrack", Ui.Track), volStart + 64f, btnY + 2f, trackW, 22f);
                 Ui.Frame(volFrame.transform, Ui.Line);
                 volFrame.raycastTarget = true;
 
@@ -262,15 +260,15 @@ namespace BrariDex
 
                 ScrubClick vScrub = volFrame.gameObject.AddComponent<ScrubClick>();
                 vScrub.Track = (RectTransform)volFrame.transform;
-                // Dragging scales the fraction by XpBarWidth and rounds it before
+                // Dragging scales the fraction by 100 and rounds it before
                 // `SetViewerVolume`. The wheel moves 5 per notch, while the - and + buttons move
                 // 10.
-                vScrub.OnScrub = pct => SetViewerVolume(Mathf.RoundToInt(pct * XpBarWidth), false);
+                vScrub.OnScrub = fraction => SetViewerVolume(Mathf.RoundToInt(fraction * 100f), false);
                 vScrub.OnPress = _ => Sfx.Play(Cue.Press, 0.3f);
                 vScrub.OnWheel = dir => AdjustViewerVolume(dir * 5);
 
                 Ui.Place(Ui.MenuButton(deckFrame, "+", 14f, () => AdjustViewerVolume(10), false, true).Fill,
-                    volStart + 228f - LogLine, btnY, LogLine, LogLine);
+                    volStart + 228f - 26f, btnY, 26f, 26f);
 
                 // Called once the whole cluster exists, this brings the fill and label up to the
                 // actual volume.
@@ -312,7 +310,7 @@ namespace BrariDex
                 Ui.Place(Ui.Label(side, $"#{idx + 1} / {playlist.Count}", 13f, Ui.InkSoft,
                     TextAlignmentOptions.TopRight), railW - pad - 110f, y + 7f, 110f, 20f).characterSpacing = 1.5f;
             }
-            y += KeyRow;
+            y += 46f;
 
             // Who took it: you, or the crewmate who shared it.
             string owner = shared != null ? "SHARED BY " + shared.Name.ToUpperInvariant()
@@ -327,7 +325,7 @@ namespace BrariDex
                 TextAlignmentOptions.TopLeft, true), pad, y, sw, 54f).characterSpacing = 1.5f;
             y += 58f;
 
-            Ui.Place(Ui.Panel(side, "Sep1", Ui.Accent(CancelAfter)), pad, y, sw, 1f);
+            Ui.Place(Ui.Panel(side, "Sep1", Ui.Accent(0.25f)), pad, y, sw, 1f);
             y += 12f;
             // For your own photo the DAY row is always shown, while MOON and TIME rows are skipped
             // when empty.
@@ -358,9 +356,9 @@ namespace BrariDex
             // one the export is the JPG still.
             string gif = Clips.GifPath(own);
             if (own != null) AttrOn("EXPORT", gif != null ? "GIF READY (DISCORD)" : "JPG STILL");
-            y += AccordionGap;
+            y += 10f;
 
-            Ui.Place(Ui.Panel(side, "Sep2", Ui.Accent(CancelAfter)), pad, y, sw, 1f);
+            Ui.Place(Ui.Panel(side, "Sep2", Ui.Accent(0.25f)), pad, y, sw, 1f);
             y += 14f;
             Ui.Place(Ui.MenuButton(side, "WATCH FULLSCREEN  [F]", 14f, () =>
                 {
@@ -387,17 +385,17 @@ namespace BrariDex
                         _fullPhoto = _photoShown;
                     }
                 }, true, true).Fill, pad, y, sw, 36f);
-            y += AccordionHeaderHeight;
+            y += 44f;
 
             if (own != null)
             {
                 // Sharing is enabled only when the photo hasn't been shared, no cooldown remains
                 // and crew are present. The label checks those conditions in that order. A wait of
                 // 2.3 s rounds up to "SHARE IN 3 s".
-                bool shared2 = PhotoShare.WasShared(own);
+                bool alreadyShared = PhotoShare.WasShared(own);
                 float wait = PhotoShare.WaitLeft;
-                bool can = !shared2 && wait <= 0f && PhotoShare.CrewHere;
-                string label = shared2 ? "SHARED WITH CREW" :
+                bool can = !alreadyShared && wait <= 0f && PhotoShare.CrewHere;
+                string label = alreadyShared ? "SHARED WITH CREW" :
                     wait > 0f ? $"SHARE IN {Mathf.CeilToInt(wait)} s" : PhotoShare.CrewHere ? "SHARE WITH CREW" : "SOLO LOBBY (NO CREW)";
                 Ui.Place(Ui.MenuButton(side, label, 13.5f, () => ShowPhotoToCrew(own), false, can).Fill, pad, y, sw, 34f);
                 y += 42f;
@@ -454,7 +452,7 @@ namespace BrariDex
                         Sfx.Play(Cue.Error);
                         Refresh();
                     }, false, true);
-                    deleteTile.Normal = new Color(Ui.Warn.r, Ui.Warn.g, Ui.Warn.b, WipeTime);
+                    deleteTile.Normal = new Color(Ui.Warn.r, Ui.Warn.g, Ui.Warn.b, 0.12f);
                     deleteTile.Hover = new Color(Ui.Warn.r, Ui.Warn.g, Ui.Warn.b, 0.26f);
                     deleteTile.FrameNormal = deleteTile.FrameHover = Ui.Warn;
                     deleteTile.Fill.color = deleteTile.Normal;
@@ -476,7 +474,7 @@ namespace BrariDex
                         else Sfx.Play(Cue.Error);
                         Refresh();
                     }, savable, savable).Fill, pad, y, sw, 36f);
-                y += AccordionHeaderHeight;
+                y += 44f;
             }
 
             // The note sits at the running `y`, below whichever buttons were built above it.
@@ -487,7 +485,7 @@ namespace BrariDex
 
             // The key hints are pinned to the column's bottom edge, whatever `y` reached.
             Ui.Place(Ui.Label(side, "[SPACE] PLAY/PAUSE  ·  [R] REPLAY\n[A / D] PREV/NEXT  ·  [+ / -] VOL  ·  [M] MUTE",
-                11f, Ui.InkFaint, TextAlignmentOptions.TopLeft, true), pad, H - AccordionHeaderHeight, sw, 34f).characterSpacing = 1f;
+                11f, Ui.InkFaint, TextAlignmentOptions.TopLeft, true), pad, H - 44f, sw, 34f).characterSpacing = 1f;
         }
 
         /// One new-record row: "stat  <old> > <new>" as a stamp. Under a
@@ -498,11 +496,11 @@ namespace BrariDex
             Color gold = Hud.Gold;
             // The chip spans the card's inner width at the given `y`, with a translucent gold fill
             // and a solid gold frame.
-            RectTransform chip = Ui.Place(Ui.Panel(card, "New record", new Color(gold.r, gold.g, gold.b, WipeTime)), Gap, y, inner, 32f).rectTransform;
+            RectTransform chip = Ui.Place(Ui.Panel(card, "New record", new Color(gold.r, gold.g, gold.b, 0.12f)), Gap, y, inner, 32f).rectTransform;
             Ui.Frame(chip, gold);
 
             string flash = "NEW RECORD " + UiKit.Glyph('·') + " " + beaten.Label;
-            Ui.Place(Ui.Label(chip, flash, 13f, gold, TextAlignmentOptions.TopLeft), AccordionGap, 8f, inner - 150f, 18f).overflowMode = TextOverflowModes.Ellipsis;
+            Ui.Place(Ui.Label(chip, flash, 13f, gold, TextAlignmentOptions.TopLeft), 10f, 8f, inner - 150f, 18f).overflowMode = TextOverflowModes.Ellipsis;
 
             // An `Old` below zero marks a first-ever record. Such a chip shows the preformatted
             // `OldText` and `NewText` and gets no number roll. Other chips print `Prefix` plus the
@@ -510,7 +508,7 @@ namespace BrariDex
             bool founding = beaten.Old < 0;
             string oldText = founding ? beaten.OldText : beaten.Prefix + beaten.Old;
             string newText = founding ? beaten.NewText : beaten.Prefix + beaten.New;
-            TextMeshProUGUI newValue = Ui.Place(Ui.Label(chip, newText, 16f, gold, TextAlignmentOptions.TopRight), inner - TileHeight, 6f, 70f, 22f);
+            TextMeshProUGUI newValue = Ui.Place(Ui.Label(chip, newText, 16f, gold, TextAlignmentOptions.TopRight), inner - 80f, 6f, 70f, 22f);
             TextMeshProUGUI old = Ui.Place(Ui.Label(chip, oldText, 13f, Ui.InkFaint, TextAlignmentOptions.TopRight), inner - 150f, 8f, 62f, 18f);
             // The old value is right-aligned in a box ending at inner-88, so the strike starts at
             // inner-88-oldWidth. For example, text 40 wide gives a strike from inner-128 to
@@ -525,17 +523,17 @@ namespace BrariDex
             // The NEW RECORD stamp lands, the old value is struck through,
             // and then the new one spins up (roll ticks).
             float stamp = 0.15f + 0.06f * order;
-            // The strike starts at zero width and grows to `oldWidth` over CancelAfter with
+            // The strike starts at zero width and grows to `oldWidth` over 0.25 s with
             // OutCubic, after the stamp delay.
             strike.rectTransform.sizeDelta = new Vector2(0f, 1f);
-            Fx.Run(strike, CancelAfter, t => strike.rectTransform.sizeDelta = new Vector2(oldWidth * t, 1f), Ease.OutCubic, stamp);
+            Fx.Run(strike, 0.25f, t => strike.rectTransform.sizeDelta = new Vector2(oldWidth * t, 1f), Ease.OutCubic, stamp);
             if (founding) return;
             // The new value first shows the old number. A 0.01 s `Fx.Run` with no step acts as a
             // timer that fires once the strike has finished, and then the roll runs for
             // `Steps(Old, New)`.
             newValue.SetText(beaten.Prefix + "{0}", (float)beaten.Old);
             float roll = Steps(beaten.Old, beaten.New);
-            Fx.Run(newValue, 0.01f, null, Ease.Linear, stamp + CancelAfter, () =>
+            Fx.Run(newValue, 0.01f, null, Ease.Linear, stamp + 0.25f, () =>
             {
                 // The chip may be destroyed before the delay ends, and a destroyed Unity object
                 // compares equal to null.
@@ -573,7 +571,7 @@ namespace BrariDex
             // narrower than 130. The XP line then starts 18 past the chip: for a 130-wide chip,
             // 312+130+18 = 460.
             float chipWidth = Mathf.Max(130f, _department.GetPreferredValues(_department.text).x + 40f + (hasDept ? Gap : 0f));
-            _departmentChip.rectTransform.sizeDelta = new Vector2(chipWidth, InfoPad);
+            _departmentChip.rectTransform.sizeDelta = new Vector2(chipWidth, 30f);
             float rateX = HeaderX + chipWidth + 18f;
             _xp.rectTransform.anchoredPosition = new Vector2(rateX, -128f);
             Picture(me);
@@ -632,13 +630,13 @@ namespace BrariDex
             _nextPerk.color = earn ? Hud.Gold : Ui.InkSoft;
             // The perk line hangs off the end of the rate line.
             float rateW = _rate.GetPreferredValues(_rate.text).x;
-            // The perk line follows the rate line with an InfoPad gap, or takes the rate line's
+            // The perk line follows the rate line with a 30 gap, or takes the rate line's
             // place when that is empty.
-            float perkX = _rate.text.Length == 0 ? prefsX : prefsX + rateW + InfoPad;
+            float perkX = _rate.text.Length == 0 ? prefsX : prefsX + rateW + 30f;
             _nextPerk.rectTransform.anchoredPosition = new Vector2(perkX, -129f);
             // Pips start after the perk text and are spaced 14 apart, and all of them hide at the
             // cap.
-            float pipStart = perkX + _nextPerk.GetPreferredValues(_nextPerk.text).x + AccordionGap;
+            float pipStart = perkX + _nextPerk.GetPreferredValues(_nextPerk.text).x + 10f;
             for (int p = 0; p < PerkPips.Length; p++)
             {
                 PerkPips[p].enabled = !capped;
@@ -646,7 +644,7 @@ namespace BrariDex
                 PerkPips[p].rectTransform.anchoredPosition = new Vector2(pipStart + p * 14f, -136f);
                 // A pip is gold when a pick is ready or its index is below the cycle: at level 8
                 // (cycle 2), the first two light.
-                PerkPips[p].color = earn || p < cycle ? Hud.Gold : Ui.Shade(OpenTime);
+                PerkPips[p].color = earn || p < cycle ? Hud.Gold : Ui.Shade(0.22f);
             }
         }
     }

@@ -255,8 +255,8 @@ internal static partial class CareerScreen
             Ui.Place(Ui.Label(_body, labels[i], 14, Ui.InkSoft, TextAlignmentOptions.TopLeft), columns[i], 0, 300, 20).characterSpacing = 3;
         }
 
-        // The first row starts InfoPad (30) below the top, which clears the 20-high labels.
-        var y = InfoPad;
+        // The first row starts 30 below the top, which clears the 20-high labels.
+        var y = 30f;
         // Only online players get rows, highest level first. OrderByDescending is stable, so
         // players on the same level keep their order from Client.Latest.
         var players = Client.Latest.Players.Where(record => record.Online).OrderByDescending(record => record.Level).ToList();
@@ -320,9 +320,9 @@ internal static partial class CareerScreen
             .Where(pair => pair.node != null).ToList();
         // Non-IsLgu nodes go on the skills line, and the level count is added only when the node
         // can have more than one level.
-        var employee = string.Join(", ", skills.Where(pair => !pair.node.IsLgu).Select(pair => pair.node.MaxLevels > 1 ? $"{pair.node.Label} {pair.levels}" : pair.node.Label));
+        var skillsLine = string.Join(", ", skills.Where(pair => !pair.node.IsLgu).Select(pair => pair.node.MaxLevels > 1 ? $"{pair.node.Label} {pair.levels}" : pair.node.Label));
         // IsLgu nodes go on the upgrades line and always show their level count.
-        var departmentLine = string.Join(", ", skills.Where(pair => pair.node.IsLgu).Select(pair => $"{pair.node.Label} {pair.levels}"));
+        var upgradesLine = string.Join(", ", skills.Where(pair => pair.node.IsLgu).Select(pair => $"{pair.node.Label} {pair.levels}"));
         // A perk id with no known perk is shown as the raw id.
         var perks = string.Join(", ", record.Perks.Select(id => Perks.Get(id)?.Name ?? id));
         // The height is fixed: the header sits at 12 and three parts sit at 46, 86 and 126, each
@@ -334,20 +334,20 @@ internal static partial class CareerScreen
         // An empty department string is shown as NO DEPARTMENT.
         var head = $"PROFILE  ·  {(record.Name ?? "").ToUpperInvariant()}  ·  {(record.Department == "" ? "NO DEPARTMENT" : record.Department.ToUpperInvariant())}  ·  LEVEL {record.Level}  ·  {Levels.Title(record.Level)}";
         Ui.Place(Ui.Label(p, head, 17, Ui.Main, TextAlignmentOptions.TopLeft), 16, 12, width - 32, 24).characterSpacing = 2;
-        // The first part starts at the KeyRow offset of 46, just under the header.
-        var line = KeyRow;
+        // The first part starts at an offset of 46, just under the header.
+        var line = 46f;
         // The local function writes to the card p and to the captured line, moving line down 40
         // after each part, so the parts stack in the order they are called.
         void Part(string kind, string text)
         {
             Ui.Place(Ui.Label(p, kind, 14, Ui.InkSoft, TextAlignmentOptions.TopLeft), 16, line + 2, 160, 20).characterSpacing = 3;
-            // The kind label sits at x 16, and the text sits at GradeBox (180) with a width of the
+            // The kind label sits at x 16, and the text sits at 180 with a width of the
             // card width minus 200. Empty text shows "none yet" in faint ink.
-            Ui.Place(Ui.Label(p, text.Length > 0 ? text : "none yet", 17, text.Length > 0 ? Ui.Ink : Ui.InkFaint, TextAlignmentOptions.TopLeft, true, true), GradeBox, line, width - SettingValueWidth, ViewsHeight);
+            Ui.Place(Ui.Label(p, text.Length > 0 ? text : "none yet", 17, text.Length > 0 ? Ui.Ink : Ui.InkFaint, TextAlignmentOptions.TopLeft, true, true), 180f, line, width - 200f, 38f);
             line += 40;
         }
-        Part("SKILLS", employee);
-        Part("UPGRADES", departmentLine);
+        Part("SKILLS", skillsLine);
+        Part("UPGRADES", upgradesLine);
         Part("PERKS", perks);
         return height;
     }
@@ -363,7 +363,7 @@ internal static partial class CareerScreen
         var hall = Client.Latest.Hall;
         if (hall != null && hall.Count > 0)
         {
-            Ui.Place(Ui.Label(_body, "HALL", 14, Ui.InkSoft, TextAlignmentOptions.TopLeft), 0, y + 4, TileHeight, 20).characterSpacing = 3;
+            Ui.Place(Ui.Label(_body, "HALL", 14, Ui.InkSoft, TextAlignmentOptions.TopLeft), 0, y + 4, 80f, 20).characterSpacing = 3;
             // Each entry reads "DAY <day> <NAME> <reason>", and a missing name becomes an empty
             // string.
             var stamps = string.Join($"   {bullet}   ", hall.Take(5).Select((eotd, i) => (i == 0 ? UiKit.Glyph('★') + " " : "") + $"DAY {eotd.Day} {(eotd.Name ?? "").ToUpperInvariant()} {Awards.Reason(eotd)}"));
@@ -375,7 +375,7 @@ internal static partial class CareerScreen
         var stampedToday = Client.Latest.Players.Where(record => record.Online && record.Commends != null && record.Commends.Count > 0).ToList();
         if (stampedToday.Count > 0)
         {
-            Ui.Place(Ui.Label(_body, "STAMPS", 14, Ui.InkSoft, TextAlignmentOptions.TopLeft), 0, y + 4, TileHeight, 20).characterSpacing = 3;
+            Ui.Place(Ui.Label(_body, "STAMPS", 14, Ui.InkSoft, TextAlignmentOptions.TopLeft), 0, y + 4, 80f, 20).characterSpacing = 3;
             var stamps = string.Join($"   {bullet}   ", stampedToday.Select(record => $"{(record.Name ?? "").ToUpperInvariant()}: {string.Join(", ", record.Commends.Select(stamp => $"{Awards.StampName(stamp.Stamp)} ({(stamp.Name ?? "").ToUpperInvariant()})"))}"));
             Ui.Place(Ui.Label(_body, stamps, 15, Ui.Main, TextAlignmentOptions.TopLeft), 90, y + 3, width - 90, 22).overflowMode = TextOverflowModes.Ellipsis;
             y += 30;
@@ -433,8 +433,8 @@ internal static partial class CareerScreen
             button.Init();
             x += w + gapX;
         }
-        // The chip row takes 44 (AccordionHeaderHeight) of height.
-        y += AccordionHeaderHeight;
+        // The chip row takes 44 of height.
+        y += 44f;
 
         // Stamps appear only once a coworker is picked.
         if (_commendTarget == null) return;
@@ -467,6 +467,6 @@ internal static partial class CareerScreen
             stampTile.OnHold = () => Client.Ask("commend", id, null, false, slot);
             x += w + stampGapX;
         }
-        y += AccordionHeaderHeight;
+        y += 44f;
     }
 }
