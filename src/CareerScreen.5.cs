@@ -37,18 +37,18 @@ internal static partial class CareerScreen
         var parent = _content;
         var left = HeaderX;
         // The name and the title clip with an ellipsis rather than spill past the row.
-        Ui.Place(_name, left, 34f, 1222f - left, KeyRow);
-        Ui.Place(_title, left, 84f, 1222f - left, InfoPad);
-        Ui.Place(_departmentChip, left, 124f, GradeBox, InfoPad);
+        Ui.Place(_name, left, 34f, 1222f - left, 46f);
+        Ui.Place(_title, left, 84f, 1222f - left, 30f);
+        Ui.Place(_departmentChip, left, 124f, 180f, 30f);
         _name.overflowMode = TextOverflowModes.Ellipsis;
         _title.overflowMode = TextOverflowModes.Ellipsis;
         _departmentIcon = Icons.Place(_departmentChip.transform, "Unemployed", 9f, 6f, 18f, Ui.Main);
 
         var frame = Ui.Panel(parent, "Picture", Ui.Shade(0.16f));
-        Ui.Place(frame, SettingValueWidth, KeyRow, PictureSize, PictureSize);
+        Ui.Place(frame, 200f, 46f, PictureSize, PictureSize);
         // The letter fills the frame beneath the picture and stands in until a texture arrives;
         // Picture and PictureCame switch between the two.
-        _pictureLetter = Ui.Label(frame.transform, "", AccordionHeaderHeight, Ui.Main,
+        _pictureLetter = Ui.Label(frame.transform, "", 44f, Ui.Main,
             TextAlignmentOptions.Center, false, false);
         Ui.Stretch(_pictureLetter.rectTransform);
 
@@ -75,7 +75,7 @@ internal static partial class CareerScreen
         // starts 20 to the left and is right-aligned.
         const float barcodeX = 1246f;
         var barcode = Ui.Empty(parent, "Barcode").gameObject.AddComponent<RawImage>();
-        Ui.Place(barcode, barcodeX, AccordionHeaderHeight, BarcodeWidth, ReadyPipSize);
+        Ui.Place(barcode, barcodeX, 44f, BarcodeWidth, 28f);
         barcode.raycastTarget = false;
         // A RawImage colour multiplies its texture, so this tints whatever barcode texture Badge
         // assigns.
@@ -89,18 +89,18 @@ internal static partial class CareerScreen
         _rank = Ui.Empty(parent, "Rank");
         Ui.Place(_rank, 52f, 36f, 40f, 16f);
         _tenure = Ui.Label(parent, "", 15f, Ui.Main, TextAlignmentOptions.TopRight, false, false);
-        Ui.Place(_tenure, PictureSize, 34f, 62f, 18f);
+        Ui.Place(_tenure, 96f, 34f, 62f, 18f);
         _rate = Ui.Label(parent, "", 17f, Ui.Main, TextAlignmentOptions.TopLeft, false, true);
-        Ui.Place(_rate, 0f, 128f, 520f, LogLine);
+        Ui.Place(_rate, 0f, 128f, 520f, 26f);
 
         _nextPerk = Ui.Label(parent, "", 15f, Ui.InkSoft, TextAlignmentOptions.TopLeft, false, true);
-        Ui.Place(_nextPerk, 0f, 129f, 260f, Gap);
+        Ui.Place(_nextPerk, 0f, 129f, 260f, 24f);
         _nextPerk.characterSpacing = 2f;
         // Every pip starts at the same spot with the same shade; nothing here spreads them out.
         for (var i = 0; i < PerkPips.Length; i++)
         {
-            PerkPips[i] = Ui.Panel(parent, "Perk pip", Ui.Shade(OpenTime));
-            Ui.Place(PerkPips[i], 0f, 136f, AccordionGap, AccordionGap);
+            PerkPips[i] = Ui.Panel(parent, "Perk pip", Ui.Shade(0.22f));
+            Ui.Place(PerkPips[i], 0f, 136f, 10f, 10f);
         }
 
         // Resetting the cached level makes the next Rank call draw a mark for whatever level it
@@ -226,17 +226,17 @@ internal static partial class CareerScreen
     }
 
     /// <summary>
-    /// Rate multiplies Speed divided by XpBarWidth by the XP factor and the perk multiplier for the
-    /// current players. Percent undoes the XpBarWidth division.
+    /// Rate multiplies Speed divided by 100 by the XP factor and the perk multiplier for the
+    /// current players. Percent undoes the division by 100.
     /// </summary>
     private static float Rate(PlayerRecord record) =>
-        Client.Latest.Speed / XpBarWidth * RpgApi.XpFactor() * Perks.Xp(record, Client.Latest.Players);
+        Client.Latest.Speed / 100f * RpgApi.XpFactor() * Perks.Xp(record, Client.Latest.Players);
 
     private static string Percent(float rate)
     {
         // The sign is written explicitly: a rounded point of -3 shows "-3%", 0 shows "+0%", and 12
         // shows "+12%".
-        var point = Mathf.RoundToInt((rate - 1f) * XpBarWidth);
+        var point = Mathf.RoundToInt((rate - 1f) * 100f);
         return point < 0 ? $"{point}%" : $"+{point}%";
     }
 
@@ -284,13 +284,13 @@ internal static partial class CareerScreen
         // line counts as new again.
         if (ShipLog.LastId < _logTyped) _logTyped = 0;
 
-        var shown = 0f;
+        var chipX = 0f;
         // Chips run left to right, and each call returns the x where the next chip starts.
-        shown = FilterChip("ALL", !_logMine, shown, () => _logMine = false);
-        shown = FilterChip("MINE", _logMine, shown, () => _logMine = true);
+        chipX = FilterChip("ALL", !_logMine, chipX, () => _logMine = false);
+        chipX = FilterChip("MINE", _logMine, chipX, () => _logMine = true);
         // The notice chip sits 16 further along, and its return value is not used.
         if (Records.Notice != null)
-            FilterChip("TERMINATION NOTICE", false, shown + 16f,
+            FilterChip("TERMINATION NOTICE", false, chipX + 16f,
                 () => _showNotice = true);
         // MINE keeps only entries whose Who equals me.Id, so me must not be null here.
         var lines = ShipLog.Lines.Where(entry => !_logMine || entry.Who == me.Id).ToList();
@@ -309,13 +309,13 @@ internal static partial class CareerScreen
                 ? "The ship's computer writes the run down as it happens: landings, deaths, rescues, awards."
                 : "Nothing about you in the log yet.";
             Ui.Place(Ui.Label(paper.transform, nothing, 18f, Ui.InkSoft, TextAlignmentOptions.Center, true, true),
-                40f, 120f, width - TileHeight, 60f);
+                40f, 120f, width - 80f, 60f);
             return;
         }
 
         // The content height is one LogLine per line plus 6; Scroller makes it at least as tall as
         // the viewport.
-        var content = Scroller(paper.transform, 18f, 12f, width - 36f, height - SettingRow,
+        var content = Scroller(paper.transform, 18f, 12f, width - 36f, height - 64f,
             lines.Count * LogLine + 6f, out var scroll);
         var bullet = UiKit.Glyph('·');
         var fresh = new List<TextMeshProUGUI>();
@@ -346,13 +346,13 @@ internal static partial class CareerScreen
         scroll.verticalNormalizedPosition = 0f;
         // For example, 300 new characters give a speed of 150 and about 2 seconds in all, while 50
         // characters use the floor of 40 and take 1.25 seconds.
-        var speed = Mathf.Max(40f, total / 2f);
+        var speed = Mathf.Max(LogRate, total / LogTypeLimit);
         var delay = 0f;
         foreach (var label in fresh)
         {
             // Each label's delay is the summed length of the labels before it divided by the
             // speed, so the lines follow one another.
-            Fx.Type(label, speed, delay, 4, null, RefuseAfter);
+            Fx.Type(label, speed, delay, 4, null, 0.2f);
             delay += label.text.Length / speed;
         }
     }
@@ -381,10 +381,10 @@ internal static partial class CareerScreen
         Highlight(chip, on);
         var text = chip.GetComponentInChildren<TextMeshProUGUI>();
         text.characterSpacing = 3f;
-        // The chip's width is the label's preferred width plus InfoPad, and the return value adds
-        // an 8 gap. A label 40 wide at x puts the next chip at x+40+InfoPad+8.
-        var width = text.GetPreferredValues(label).x + InfoPad;
-        Ui.Place(chip.Fill, x, 0f, width, ReadyPipSize);
+        // The chip's width is the label's preferred width plus 30, and the return value adds
+        // an 8 gap. A label 40 wide at x puts the next chip at x+40+30+8.
+        var width = text.GetPreferredValues(label).x + 30f;
+        Ui.Place(chip.Fill, x, 0f, width, 28f);
         chip.Init();
         return x + width + 8f;
     }
@@ -489,21 +489,21 @@ internal static partial class CareerScreen
 
         // Two columns: the record down the left, the highlights, stamps and photos on
         // the right.
-        var fore = Mathf.Min(760f, width * 0.5f);
-        // For example, a width of 1400 gives fore = 700, rear = 740 and rearTitle = 660.
-        var rearTitle = width - fore - 40f;
-        var rear = fore + 40f;
+        var sheetWidth = Mathf.Min(760f, width * 0.5f);
+        // For example, a width of 1400 gives sheetWidth = 700, rightX = 740 and rightWidth = 660.
+        var rightWidth = width - sheetWidth - 40f;
+        var rightX = sheetWidth + 40f;
 
-        var sheet = Ui.Place(Ui.Panel(_body, "Notice", Ui.Surface), 0f, 0f, fore, height).transform;
-        Perforation(0f, height - 4f, fore);
+        var sheet = Ui.Place(Ui.Panel(_body, "Notice", Ui.Surface), 0f, 0f, sheetWidth, height).transform;
+        Perforation(0f, height - 4f, sheetWidth);
 
         // Rows are inner wide, starting at a left margin of Gap.
-        var inner = fore - 48f;
+        var inner = sheetWidth - 48f;
         var y = 18f;
         var order = 0;
 
-        var title = Ui.Label(sheet, "TERMINATION NOTICE", Gap, Ui.Warn, TextAlignmentOptions.TopLeft, false, false);
-        Ui.Place(title, Gap, y, inner, InfoPad);
+        var title = Ui.Label(sheet, "TERMINATION NOTICE", 24f, Ui.Warn, TextAlignmentOptions.TopLeft, false, false);
+        Ui.Place(title, Gap, y, inner, 30f);
         title.characterSpacing = 4f;
         var company = Ui.Label(sheet, "THE COMPANY " + bullet + " PERSONNEL DEPARTMENT"
             + (notice.Test ? " " + bullet + " TEST" : ""), 12f, Ui.InkFaint, TextAlignmentOptions.TopLeft, false, false);
@@ -533,28 +533,28 @@ internal static partial class CareerScreen
                 ? "NOT RATED" : notice.ExitGrade),
         };
         // The space left minus 70 is split over the twelve rows and clamped from 20 to
-        // ReadyPipSize; for example, (700-84-70)/12 = 45.5 before the clamp.
-        var left = Mathf.Clamp((height - y - 70f) / rows.Length, 20f, ReadyPipSize);
+        // 28; for example, (700-84-70)/12 = 45.5 before the clamp.
+        var rowHeight = Mathf.Clamp((height - y - 70f) / rows.Length, 20f, 28f);
         foreach (var (label, value) in rows)
         {
             // order rises once per row, so each row's print-in comes after the one above it.
-            NoticeRow(sheet, label, value, y, inner, left, first, order++);
-            y += left;
+            NoticeRow(sheet, label, value, y, inner, rowHeight, first, order++);
+            y += rowHeight;
         }
 
-        var line = Ui.Place(Ui.Empty(sheet, "Row"), 0f, y + 8f, fore, Gap);
+        var line = Ui.Place(Ui.Empty(sheet, "Row"), 0f, y + 8f, sheetWidth, 24f);
         var closing = Ui.Label(line, "Your replacement starts tomorrow. It's you.",
             17f, Ui.Ink, TextAlignmentOptions.TopLeft, false, true);
-        Ui.Place(closing, Gap, 0f, inner, Gap);
+        Ui.Place(closing, Gap, 0f, inner, 24f);
         // The closing line takes the next slot after the last row.
         PrintIn(line, first, order++);
 
         // The right column starts again from the top.
-        var column = 0f;
+        var rightY = 0f;
         var header = Ui.Label(_body, "HIGHLIGHTS", 14f, Ui.Main, TextAlignmentOptions.TopLeft, false, false);
-        Ui.Place(header, rear, column, width - rear, 20f);
+        Ui.Place(header, rightX, rightY, width - rightX, 20f);
         header.characterSpacing = 4f;
-        column += LogLine;
+        rightY += 26f;
 
         // Up to three highlights.
         var highlights = notice.Highlights != null && notice.Highlights.Count > 0
@@ -562,60 +562,60 @@ internal static partial class CareerScreen
         // Only the first three highlights show, in 40-high boxes spaced 42 apart.
         foreach (var story in highlights.Take(3))
         {
-            var row = Ui.Place(Ui.Empty(_body, "Highlight"), rear, column, width - rear, 40f);
+            var row = Ui.Place(Ui.Empty(_body, "Highlight"), rightX, rightY, width - rightX, 40f);
             var detail = Ui.Label(row, story, 16f, Ui.InkSoft, TextAlignmentOptions.TopLeft, true, true);
-            Ui.Place(detail, 0f, 0f, width - rear, 40f);
+            Ui.Place(detail, 0f, 0f, width - rightX, 40f);
             detail.overflowMode = TextOverflowModes.Ellipsis;
             PrintIn(row, first, order++);
-            column += 42f;
+            rightY += 42f;
         }
 
         // The stamps come in once the rows have printed.
-        column += 8f;
+        rightY += 8f;
         // The stamp delay grows with every item counted so far, rows and highlights alike; photos
         // are counted later and don't push the stamps back.
-        var appear = 0.06f * order + RefuseAfter;
+        var appear = 0.06f * order + 0.2f;
         // The same four-per-step rule as the header's stripes; ranked 0 leaves just "REHIRED".
         var ranked = Mathf.Clamp(notice.Tenure / 4, 0, 5);
         var rehired = "REHIRED" + (ranked > 0 ? " " + bullet + " TENURE " + Records.Roman(ranked) : "");
-        // The stamps sit either side of the right column's centre, and the second lands HoldTime
+        // The stamps sit either side of the right column's centre, and the second lands 0.6 s
         // after the first.
-        NoticeStamp("TERMINATED", Ui.Warn, rear + rearTitle * 0.5f - 40f, column + 34f,
-            InfoPad, first, appear, Cue.LevelDown);
-        NoticeStamp(rehired, Ui.Main, rear + rearTitle * 0.5f + 20f, column + 70f,
-            Gap, first, appear + HoldTime, Cue.LevelUp);
+        NoticeStamp("TERMINATED", Ui.Warn, rightX + rightWidth * 0.5f - 40f, rightY + 34f,
+            30f, first, appear, Cue.LevelDown);
+        NoticeStamp(rehired, Ui.Main, rightX + rightWidth * 0.5f + 20f, rightY + 70f,
+            24f, first, appear + 0.6f, Cue.LevelUp);
         // The note shows only for an uncounted run with fewer than two quotas.
         if (!notice.Counted && notice.Quotas < 2)
             Ui.Place(Ui.Label(_body, "Runs with fewer than two quotas met don't count toward tenure.",
-                13f, Ui.InkFaint, TextAlignmentOptions.TopLeft, false, true), rear, column + TokenX, rearTitle, 18f);
+                13f, Ui.InkFaint, TextAlignmentOptions.TopLeft, false, true), rightX, rightY + 104f, rightWidth, 18f);
         // This reserves the band the stamps sit in, so the photos start below it.
-        column += 128f;
+        rightY += 128f;
 
         // The run's photos, newest last, as many as fit.
         var frames = Records.NoticePhotos ?? new List<PhotoFile>();
         // The contact sheet is skipped when there are no photos or less than 120 height remains.
-        if (frames.Count > 0 && column < height - 120f)
+        if (frames.Count > 0 && rightY < height - 120f)
         {
-            var header2 = Ui.Label(_body, "CONTACT SHEET", 14f, Ui.Main, TextAlignmentOptions.TopLeft, false, false);
-            Ui.Place(header2, rear, column, width - rear, 20f);
-            header2.characterSpacing = 4f;
-            column += LogLine;
+            var sheetHeader = Ui.Label(_body, "CONTACT SHEET", 14f, Ui.Main, TextAlignmentOptions.TopLeft, false, false);
+            Ui.Place(sheetHeader, rightX, rightY, width - rightX, 20f);
+            sheetHeader.characterSpacing = 4f;
+            rightY += 26f;
 
             const float tile = 150f;
             const float tileHeight = 90f;
-            // For example, a rearTitle of 660 gives (668)/(158) = 4 columns. Both counts are at
+            // For example, a rightWidth of 660 gives (668)/(158) = 4 columns. Both counts are at
             // least 1 even when space runs short.
-            var cols = Mathf.Max(1, Mathf.FloorToInt((rearTitle + 8f) / (tile + 8f)));
-            var rows2 = Mathf.Max(1, Mathf.FloorToInt((height - 56f - column) / (tileHeight + 8f)));
+            var cols = Mathf.Max(1, Mathf.FloorToInt((rightWidth + 8f) / (tile + 8f)));
+            var sheetRows = Mathf.Max(1, Mathf.FloorToInt((height - 56f - rightY) / (tileHeight + 8f)));
             var shown = 0;
             // Skipping the oldest photos keeps the newest that fit: 10 photos in a 4×2 grid skip
             // 2.
-            foreach (var clip in frames.Skip(Math.Max(0, frames.Count - cols * rows2)))
+            foreach (var clip in frames.Skip(Math.Max(0, frames.Count - cols * sheetRows)))
             {
                 // Tiles fill left to right: shown % cols picks the column and shown / cols picks
                 // the row. Photos here have no caption.
-                PrintIn(PhotoFrame(_body, clip, rear + shown % cols * (tile + 8f),
-                    column + shown / cols * (tileHeight + 8f), tile, tileHeight, false), first, order++);
+                PrintIn(PhotoFrame(_body, clip, rightX + shown % cols * (tile + 8f),
+                    rightY + shown / cols * (tileHeight + 8f), tile, tileHeight, false), first, order++);
                 shown++;
             }
         }
@@ -630,7 +630,7 @@ internal static partial class CareerScreen
             Sfx.Play(Cue.Press, 1f, 1f);
             Refresh();
         }, true, true);
-        Ui.Place(done.Fill, width - 220f, height - 48f, 220f, AccordionHeaderHeight);
+        Ui.Place(done.Fill, width - 220f, height - 48f, 220f, 44f);
         done.Init();
 
         var log = Ui.MenuButton(_body, "SHIP LOG", 16f, () =>
@@ -641,7 +641,7 @@ internal static partial class CareerScreen
             Sfx.Play(Cue.Press, 1f, 1f);
             Refresh();
         }, false, true);
-        Ui.Place(log.Fill, width - 380f, height - 48f, 150f, AccordionHeaderHeight);
+        Ui.Place(log.Fill, width - 380f, height - 48f, 150f, 44f);
         log.Init();
     }
 
@@ -662,11 +662,11 @@ internal static partial class CareerScreen
         // For example, with inner 500, a label 120 wide and a value 60 wide, the line runs from
         // Gap+128 to Gap+432, 304 long. A value wider than its box counts as only the box width.
         var start = Gap + name.GetPreferredValues(label).x + 8f;
-        var width = Gap + inner
+        var end = Gap + inner
                   - Mathf.Min(inner * 0.55f, amount.GetPreferredValues(value).x) - 8f;
         // No line is drawn when 8 points or less would show.
-        if (width - start > 8f)
-            Leader(holder, start, height * 0.55f, width - start, Ui.InkFaint);
+        if (end - start > 8f)
+            Leader(holder, start, height * 0.55f, end - start, Ui.InkFaint);
         PrintIn(holder, print, order);
     }
 
@@ -684,7 +684,7 @@ internal static partial class CareerScreen
         label.fontStyle = FontStyles.Bold;
         label.characterSpacing = 4f;
         var drawn = label.GetPreferredValues(word);
-        holder.sizeDelta = new Vector2(drawn.x + size * 0.9f, drawn.y + size * FlashTime);
+        holder.sizeDelta = new Vector2(drawn.x + size * 0.9f, drawn.y + size * 0.35f);
         Ui.Stretch(label.rectTransform);
         Ui.Frame(holder, color, 2f);
 
@@ -706,7 +706,7 @@ internal static partial class CareerScreen
         // This run has no per-step callback and uses the same delay; it is there so its end plays
         // the cue as the stamp lands.
         Fx.Run(holder, 0.01f, null, Ease.Linear, delay, () =>
-            Sfx.Play(sound, GateLimit, 1f));
+            Sfx.Play(sound, 0.8f, 1f));
     }
 
     /// A photo, with its day, clock and moon and the reason it was taken under it when

@@ -293,13 +293,13 @@ internal static partial class CareerScreen
     /// <summary>Today's card and the last two.</summary>
     private static void BuildReports(PlayerRecord me)
     {
-        var inner = _body.rect.width; var body = _body.rect.height;
+        var bodyWidth = _body.rect.width; var bodyHeight = _body.rect.height;
         if (Client.Reports.Count == 0)
         {
             Ui.Place(Ui.Label(_body,
                 "No reports yet. XP comes at the end of each day, and when a quota is met.",
                 20, Ui.InkSoft, TextAlignmentOptions.Center, false, true),
-                0, 120, inner, 40);
+                0, 120, bodyWidth, 40);
             return;
         }
         // Only the three visible cards are checked; those that come before the last seen report
@@ -308,19 +308,19 @@ internal static partial class CareerScreen
         var unseenCount = unseen.ToArray().Length;
         // Three cards share the width after two 16px gaps. A 1000px body gives cards of about
         // 322.7px, at offsets 0, 338.7 and 677.3.
-        var width = (inner - 32) / 3;
+        var width = (bodyWidth - 32) / 3;
         // While day clips are showing, only today's card is drawn and the clips panel takes the
         // rest of the width to its right.
         var alone = DayClips.Showing;
         var at = 0;
         foreach (var report in Client.Reports.Take(alone ? 1 : 3))
         {
-            Receipt(report, me, at * (width + 16), width, body,
+            Receipt(report, me, at * (width + 16), width, bodyHeight,
                 at < unseenCount && Fx.Mode != FxMode.Off);
             at++;
         }
         if (alone)
-            DayClipsPanel(width + 32, inner - width - 32);
+            DayClipsPanel(width + 32, bodyWidth - width - 32);
     }
 
     /// <summary>A receipt the company issued, laid out the way a receipt is -

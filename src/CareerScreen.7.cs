@@ -96,10 +96,9 @@ namespace BrariDex
                 Fx.Decrypt(_title, rank, 0.45f);
                 var titleParent = _title.rectTransform;
                 // spot is the title's left edge, its local point minus half its width. The stamp
-                // sits 90 units past the rank text's width, capped at the title width minus
-                // TileHeight.
+                // sits 90 units past the rank text's width, capped at the title width minus 80.
                 Vector2 spot = Local(titleParent) - new Vector2(titleParent.rect.width / 2f, 0f);
-                Fx.Stamp(_fx, "PROMOTED", Ui.Main, 22f, 0.6f, spot + new Vector2(Mathf.Min(titleParent.rect.width - TileHeight, _title.GetPreferredValues(rank).x + 90), 0f));
+                Fx.Stamp(_fx, "PROMOTED", Ui.Main, 22f, 0.6f, spot + new Vector2(Mathf.Min(titleParent.rect.width - 80f, _title.GetPreferredValues(rank).x + 90), 0f));
             }
 
             // Reaching the end time finishes exactly like a skip, including the hand-off to the
@@ -181,13 +180,13 @@ namespace BrariDex
             }
             // The quota flag is read and reset before the early returns, so it can never carry
             // into the next debrief.
-            bool failed = _debriefQuota; _debriefQuota = false;
+            bool quota = _debriefQuota; _debriefQuota = false;
 
             if (!toTree || !_open) return;
-            // DebriefEnded may set booted to say it has taken the screen over; then the tab is
+            // DebriefEnded may set handled to say it has taken the screen over; then the tab is
             // left alone.
-            bool booted = false; DebriefEnded(failed, ref booted);
-            if (booted) return;
+            bool handled = false; DebriefEnded(quota, ref handled);
+            if (handled) return;
             // the results are done; the tree follows them
             _tab = Tab.Tree;
             _tabChanged = true;
@@ -237,9 +236,8 @@ namespace BrariDex
         {
             float now = Time.unscaledTime;
             DayReport newest = LatestReview();
-            // The object cast compares the reference itself with null, and ReferenceEquals makes
-            // any new report object count as fresh.
-            if ((object)newest != null && !ReferenceEquals(newest, _reviewKnown))
+            // ReferenceEquals makes any new report object count as fresh.
+            if (newest != null && !ReferenceEquals(newest, _reviewKnown))
             {
                 _reviewKnown = _reviewReport = newest;
                 _reviewPending = true;
@@ -358,7 +356,7 @@ namespace BrariDex
             if (finished) t = 1e6f;
             // The first square lights at 0.15 s, then one more each SegmentStep. Example: with a
             // step of 0.05, t 0.4 gives floor(5) + 1 = 6 lit.
-            int lit = finished ? total : Mathf.Clamp(Mathf.FloorToInt((t - 0.15f) / SegmentStep) + 1, 0, total);
+            int lit = finished ? total : Mathf.Clamp(Mathf.FloorToInt((t - BarsFrom) / SegmentStep) + 1, 0, total);
             int[] rowLit = ReviewRowLit;
             // A shared buffer, cleared each call, that counts the lit squares per row through
             // ReviewRowOf.
@@ -389,7 +387,7 @@ namespace BrariDex
                 if (number == null) continue;
                 // Zero before 0.15 s, full once every square in the row is lit, proportional in
                 // between: a score of 40 over 8 squares with 3 lit shows 15.
-                int score = t < 0.15f ? 0
+                int score = t < BarsFrom ? 0
                     : rowLit[row] >= ReviewRowSegments[row] ? ReviewRowScore[row]
                     : Mathf.RoundToInt((float)ReviewRowScore[row] * rowLit[row] / ReviewRowSegments[row]);
                 number.SetText("{0} / {1}", score, ReviewMax[row]);
@@ -447,7 +445,7 @@ namespace BrariDex
                 CanvasGroup box = ReviewCrewBoxes[index];
                 if (box == null) continue;
                 // Box i appears 0.15 s after box i-1, starting at _reviewCrewAt.
-                bool shown = t >= _reviewCrewAt + index * 0.15f;
+                bool shown = t >= _reviewCrewAt + index * CrewStep;
                 box.alpha = shown ? 1f : 0f;
                 if (shown && sounds && _reviewCrew <= index)
                 {

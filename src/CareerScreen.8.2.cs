@@ -181,9 +181,9 @@ namespace BrariDex
                 ShowHover(true);
             }
 
-            // The hover sound waits SegmentStep on one tile, so sweeping across tiles doesn't blip
+            // The hover sound waits 0.04 s on one tile, so sweeping across tiles doesn't blip
             // each one. Leaving to empty space plays nothing.
-            if (_hoverBlip && now - _hoverSince >= SegmentStep)
+            if (_hoverBlip && now - _hoverSince >= 0.04f)
             {
                 _hoverBlip = false;
                 Sfx.Hover(0.3f);
@@ -332,25 +332,25 @@ namespace BrariDex
             // Reopening the same tile or running with effects off leaves the text fully shown.
             if (!fresh || Fx.Mode == FxMode.Off || !dialog.gameObject.activeInHierarchy) return;
 
-            // Only the very first print in a session uses rate 3.
-            int rate      = _firstPrint ? 3 : 0;
+            // Only the very first print in a session clicks, once every 3 characters.
+            int clickEvery = _firstPrint ? 3 : 0;
             _firstPrint   = false;
             // At 400 characters a second, a 40-character title takes 0.1 s, and the description
             // starts then.
             float titleAt = title != null ? title.text.Length / 400f : 0;
             float descAt  = description != null ? description.text.Length / 400f : 0;
 
-            if (title != null) Fx.Type(title, 400f, 0, rate, null, RefuseAfter);
-            if (description != null) Fx.Type(description, 400f, titleAt, rate, null, RefuseAfter);
+            if (title != null) Fx.Type(title, 400f, 0, clickEvery, null, 0.2f);
+            if (description != null) Fx.Type(description, 400f, titleAt, clickEvery, null, 0.2f);
 
             int step = 0;
             for (int i = 0; i < dialog.childCount; i++)
             {
                 Transform child = dialog.GetChild(i);
-                Graphic parent = child.GetComponent<Graphic>();
+                Graphic graphic = child.GetComponent<Graphic>();
                 // Title, description and the outline are skipped here because they are typed out
                 // or stay visible.
-                if (parent == title || parent == description || child.name == "Outline") continue;
+                if (graphic == title || graphic == description || child.name == "Outline") continue;
 
                 float at = child.name == "Mark" || child.name == "Level"
                     ? titleAt + descAt + 0.035f * (step++ / 2)

@@ -65,32 +65,32 @@ internal static partial class CareerScreen {
         RectTransform content = _content;
 
         // The level badge (XP fills it along the bottom edge), name, title, department
-        Image level = Ui.Place(Ui.Panel(content, "Level", Ui.Surface), 40f, InfoPad, 128f, 128f);
+        Image level = Ui.Place(Ui.Panel(content, "Level", Ui.Surface), Pad, 30f, 128f, 128f);
         Ui.Frame(level.transform, Ui.Main, 2f);
-        Ui.Place(Ui.Panel(level.transform, "XP track", Ui.Track), 14f, 106f, XpBarWidth, 8f);
+        Ui.Place(Ui.Panel(level.transform, "XP track", Ui.Track), XpBarX, 106f, XpBarWidth, 8f);
         // The XP fill starts at zero width. Each open tick sets its width to XpBarWidth *
         // _xpShown.
-        _xpBar = Ui.Place(Ui.Panel(level.transform, "XP", Ui.Main), 14f, 106f, 0f, 8f);
-        _level = Ui.Place(Ui.Label(content, "", 48f, Ui.Ink), 40f, AccordionHeaderHeight, 128f, 56f);
-        Ui.Place(Ui.Label(content, "LEVEL", 14f, Ui.InkSoft), 40f, 102f, 128f, 20f).characterSpacing = 6f;
-        float nameWidth = SettingValueWidth;
-        _name = Ui.Place(Ui.Label(content, "", ViewsHeight, Ui.Ink, TextAlignmentOptions.TopLeft), nameWidth, 34f, 1000f, KeyRow);
-        _title = Ui.Place(Ui.Label(content, "", 22f, Ui.Main, TextAlignmentOptions.TopLeft, false, true), nameWidth, 84f, 1000f, InfoPad);
+        _xpBar = Ui.Place(Ui.Panel(level.transform, "XP", Ui.Main), XpBarX, 106f, 0f, 8f);
+        _level = Ui.Place(Ui.Label(content, "", 48f, Ui.Ink), Pad, 44f, 128f, 56f);
+        Ui.Place(Ui.Label(content, "LEVEL", 14f, Ui.InkSoft), Pad, 102f, 128f, 20f).characterSpacing = 6f;
+        float nameX = 200f;
+        _name = Ui.Place(Ui.Label(content, "", 38f, Ui.Ink, TextAlignmentOptions.TopLeft), nameX, 34f, 1000f, 46f);
+        _title = Ui.Place(Ui.Label(content, "", 22f, Ui.Main, TextAlignmentOptions.TopLeft, false, true), nameX, 84f, 1000f, 30f);
 
         // Department: one framed chip. Built before the XP line.
-        _departmentChip = Ui.Place(Ui.Panel(content, "Department", Ui.Surface), nameWidth, 124f, GradeBox, InfoPad);
+        _departmentChip = Ui.Place(Ui.Panel(content, "Department", Ui.Surface), nameX, 124f, 180f, 30f);
         Ui.Frame(_departmentChip.transform, Ui.Main, 1f);
         _department = Ui.Label(_departmentChip.transform, "", 16f, Ui.Main);
         Ui.Stretch(_department.rectTransform);
 
-        _xp = Ui.Place(Ui.Label(content, "", 17f, Ui.InkSoft, TextAlignmentOptions.TopLeft, false, true), nameWidth + 196f, 128f, 640f, LogLine);
+        _xp = Ui.Place(Ui.Label(content, "", 17f, Ui.InkSoft, TextAlignmentOptions.TopLeft, false, true), nameX + 196f, 128f, 640f, 26f);
 
         // One box for the headline number
-        RectTransform points = Ui.Place(Ui.Panel(content, "Points", Ui.Surface), 1410f, 34f, BodyTop, 120f).rectTransform;
+        RectTransform points = Ui.Place(Ui.Panel(content, "Points", Ui.Surface), 1410f, 34f, 250f, 120f).rectTransform;
         _pointsBox = points;
         Ui.Frame(points.transform, Ui.Line, 1f);
-        _points = Ui.Place(Ui.Label(points.transform, "", 58f, Ui.Main), 0f, AccordionGap, BodyTop, 66f);
-        _pointsLabel = Ui.Place(Ui.Label(points.transform, "POINTS TO SPEND", 14f, Ui.InkSoft), 0f, 84f, BodyTop, 20f);
+        _points = Ui.Place(Ui.Label(points.transform, "", 58f, Ui.Main), 0f, 10f, 250f, 66f);
+        _pointsLabel = Ui.Place(Ui.Label(points.transform, "POINTS TO SPEND", 14f, Ui.InkSoft), 0f, 84f, 250f, 20f);
         _pointsLabel.characterSpacing = 3f;
 
         // Note the views whose methods are missing
@@ -109,7 +109,7 @@ internal static partial class CareerScreen {
         // Button i's left edge ends up at 40 + i * TabStep. Rebuild places the underline at 40 +
         // (int)_tab * TabStep, so the two line up only where each tab's enum value equals its
         // position in this list.
-        float tabX = 40f;
+        float tabX = Pad;
         foreach ((Tab tab, string label) in new[] {
                 (Tab.Tree, "UPGRADES"),
                 (Tab.Crew, "CREW"),
@@ -138,21 +138,21 @@ internal static partial class CareerScreen {
                 // Refresh may postpone this rebuild while an exit animation holds the gate.
                 Refresh();
             }, false, true);
-            Ui.Place(button.Fill, tabX, TabY, TabWidth, KeyRow);
+            Ui.Place(button.Fill, tabX, TabY, TabWidth, 46f);
             // Rebuild walks TabButtons to highlight each button and to show or hide it.
             TabButtons[tab] = button;
             tabX += TabStep;
         }
         // A 3-pixel underline at y 225. Rebuild moves it sideways under the active tab.
-        _tabBar = Ui.Place(Ui.Panel(content, "Tab bar", Ui.Main), 40f, 225f, TabWidth, 3f);
+        _tabBar = Ui.Place(Ui.Panel(content, "Tab bar", Ui.Main), Pad, 225f, TabWidth, 3f);
         // A divider under the tabs
-        Ui.Place(Ui.Box(content, "Line", Ui.Accent(0.10f), false), 40f, 236f, 1620f, 1f);
+        Ui.Place(Ui.Box(content, "Line", Ui.Accent(0.10f), false), Pad, 236f, 1620f, 1f);
 
         // The views strip Refresh opens above the body on the report tabs
-        _views = Ui.Place(Ui.Empty(content, "Views"), 40f, 246f, 1620f, ReadyPipSize);
+        _views = Ui.Place(Ui.Empty(content, "Views"), Pad, 246f, 1620f, 28f);
 
         // What the active tab draws
-        _body = Ui.Place(Ui.Empty(content, "Body"), 40f, BodyTop, 1620f, 628f);
+        _body = Ui.Place(Ui.Empty(content, "Body"), Pad, BodyTop, 1620f, 628f);
         // The mask is added disabled, so the body is not clipped until something turns it on.
         _wipeMask = _body.gameObject.AddComponent<RectMask2D>();
         _wipeMask.enabled = false;
@@ -162,7 +162,7 @@ internal static partial class CareerScreen {
         _info = Ui.Place(Ui.Empty(content, "Info"), 1120f, BodyTop, InfoWidth, 628f);
 
         // The legend line
-        _footer = Ui.Place(Ui.Empty(content, "Footer"), 40f, 888f, 1620f, FooterHeight);
+        _footer = Ui.Place(Ui.Empty(content, "Footer"), Pad, 888f, 1620f, FooterHeight);
 
         // The moving graphics: the cursor, the highlight, the charge bar, the badge
         // ring, the toasts.
@@ -216,14 +216,14 @@ internal static partial class CareerScreen {
             Image pip = Ui.Panel(_fx, "Tab pip", Ui.Main);
             // Sets the pip at the right end of tab t's button. For t = 0 the x is 40 + TabWidth -
             // 4, and each later pip moves right by TabStep.
-            Ui.Place(pip.rectTransform, 40f + t * TabStep + TabWidth - 4f, 172f, 8f, 8f);
+            Ui.Place(pip.rectTransform, Pad + t * TabStep + TabWidth - 4f, 172f, 8f, 8f);
             pip.enabled = false;
             TabPips[pipped[t]] = pip;
         }
         // The glow uses the same rectangle as the points box in Build, but lives on the moving
         // plane so it can animate over the content.
         _pointsGlow = Ui.Frame(Ui.Place(Ui.Empty(_fx, "Points glow"), 1410f, 34f,
-            BodyTop, 120f), Ui.Main, 1f);
+            250f, 120f), Ui.Main, 1f);
         _pointsGlow.enabled = false;
         _pointsCursor = Ui.Place(Ui.Panel(_fx, "Points cursor", Ui.InkSoft), 0f,
             0f, 8f, 14f);
@@ -250,7 +250,7 @@ internal static partial class CareerScreen {
 
         _plus = Ui.Label(_fx, "", 16f, Ui.Main);
         _plus.rectTransform.anchorMin = _plus.rectTransform.anchorMax = new(0.5f, 0.5f);
-        _plus.rectTransform.sizeDelta = new(TileHeight, 22f);
+        _plus.rectTransform.sizeDelta = new(80f, 22f);
         _plus.gameObject.SetActive(false);
 
         // Every token gets four images, each created hidden and anchored at the plane's centre.
@@ -259,7 +259,7 @@ internal static partial class CareerScreen {
             for (int i = 0; i < 4; i++) {
                 Image bit = Ui.Panel(_fx, "Token", Ui.Main);
                 bit.rectTransform.anchorMin = bit.rectTransform.anchorMax = new(0.5f, 0.5f);
-                bit.rectTransform.sizeDelta = new(AccordionGap, AccordionGap);
+                bit.rectTransform.sizeDelta = new(10f, 10f);
                 bit.enabled = false;
                 Tokens[b].Images[i] = bit;
             }
@@ -305,7 +305,7 @@ internal static partial class CareerScreen {
             // anchoredPosition sets the block's bottom-left corner relative to that corner.
             block.anchorMin = block.anchorMax = new(0f, 1f);
             block.pivot = Vector2.zero;
-            block.sizeDelta = new(AccordionGap, 18f);
+            block.sizeDelta = new(10f, 18f);
             _block.gameObject.SetActive(false);
         }
     }
@@ -543,7 +543,7 @@ internal static partial class CareerScreen {
         }
         // The y of -225 matches the underline's placement at 225 in Build. For example, a tab with
         // enum value 2 puts the underline at x 40 + 2 * TabStep.
-        _tabBar.rectTransform.anchoredPosition = new(40f + (int)_tab * TabStep, -225f);
+        _tabBar.rectTransform.anchoredPosition = new(Pad + (int)_tab * TabStep, -225f);
 
         Ui.Clear(_body);
         Ui.Clear(_footer);
@@ -582,8 +582,8 @@ internal static partial class CareerScreen {
         // The body starts at BodyTop, lower by ViewsHeight on the two report tabs. Its height is
         // what remains above the footer and a gap, so it shrinks by the same amount.
         float v = BodyTop + (views ? ViewsHeight : 0f);
-        _body.anchoredPosition = new(40f, -v);
-        _body.sizeDelta = new(wide ? 1056f : 1620f, Height - v - FooterHeight - AccordionGap);
+        _body.anchoredPosition = new(Pad, -v);
+        _body.sizeDelta = new(wide ? 1056f : 1620f, Height - v - FooterHeight - 10f);
         _info.gameObject.SetActive(wide);
         _hint = "";
 
@@ -633,7 +633,7 @@ internal static partial class CareerScreen {
         Stow(_cursor.transform);
         Stow(_charge);
         Stow(_flash.transform);
-        Sfx.Hum(false, 1f, HoldTime);
+        Sfx.Hum(false, 1f, 0.6f);
         UndoTremble();
     }
 
