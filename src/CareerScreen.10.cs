@@ -47,9 +47,9 @@ internal static partial class CareerScreen
         // At most Tokens.Length tokens fly and the rest show as a +N label. With 5 tokens, a cost
         // of 7 flies 5 and shows "+2".
         int count = Mathf.Clamp(cost, 1, Tokens.Length);
-        Vector2 from = Local(_pointsBox), to_ = Local(part.Pips[index].rectTransform);
+        Vector2 from = Local(_pointsBox), target = Local(part.Pips[index].rectTransform);
         // The control point sits 120 units above the midpoint, so every path arcs upward.
-        Vector2 control = (from + to_) * 0.5f + new Vector2(0f, 120f);
+        Vector2 control = (from + target) * 0.5f + new Vector2(0f, 120f);
         float now = Time.unscaledTime;
 
         // Every token is reset, inactive ones included, so a new purchase cancels any flight still
@@ -58,10 +58,10 @@ internal static partial class CareerScreen
         {
             Tokens[k].Active = k < count;
             Tokens[k].From = from;
-            Tokens[k].To = to_;
+            Tokens[k].To = target;
             Tokens[k].Control = control;
             // Launches are staggered by 0.06s, so token 3 leaves 0.18s after token 0.
-            Tokens[k].Start = now + 0.06f * k;
+            Tokens[k].Start = now + TokenGap * k;
             // Only the final active token has Last set, so Arrive runs once per purchase.
             Tokens[k].Last = k == count - 1;
             // Images start hidden until Fly shows them, and they are moved last among their
@@ -154,7 +154,7 @@ internal static partial class CareerScreen
         if (pip == null) return;
         pip.color = Ui.Main;
 
-        // A white spark the size of the pip is placed over it. Over RefuseAfter it shrinks from
+        // A white spark the size of the pip is placed over it. Over 0.2 s it shrinks from
         // 1.8x to 1x and shifts toward the main colour, and it is destroyed when the run
         // completes.
         var spark = Ui.Panel(_fx, "Ignite", Color.white);
@@ -162,21 +162,21 @@ internal static partial class CareerScreen
         rect.anchorMin = rect.anchorMax = new Vector2(0.5f, 0.5f);
         rect.sizeDelta = pip.rectTransform.rect.size;
         rect.anchoredPosition = Local(pip.rectTransform);
-        DradeBex.Fx.Run(null, RefuseAfter, t =>
+        DradeBex.Fx.Run(null, 0.2f, t =>
         {
             if (spark == null) return;                   // screen closed mid-flash
             float size = Mathf.LerpUnclamped(1.8f, 1f, t);
             rect.localScale = new Vector3(size, size, 1f);
-            spark.color = Color.Lerp(Color.white, (Color)Ui.Main, t);
+            spark.color = Color.Lerp(Color.white, Ui.Main, t);
         }, DradeBex.Ease.OutBack, 0f, () => { if (spark != null) UnityEngine.Object.Destroy(spark.gameObject); });
 
         // Gold parts burst in Specialty colour, others in the main colour.
-        DradeBex.Fx.Burst(pip.rectTransform, part.Gold ? Specialty : Ui.Main, 8, SettingValueWidth, part.Gold);
+        DradeBex.Fx.Burst(pip.rectTransform, part.Gold ? Specialty : Ui.Main, 8, 200f, part.Gold);
 
         // The MAX stamp and the bigger burst only happen when this purchase reached the part's Max
         // and the part has a chip to mark.
         if (!_flightMax || part.Chip == null) return;
-        DradeBex.Fx.Stamp(_fx, "MAX", Ui.Main, 14f, HoldTime, Local(part.Chip.rectTransform));
+        DradeBex.Fx.Stamp(_fx, "MAX", Ui.Main, 14f, 0.6f, Local(part.Chip.rectTransform));
         DradeBex.Fx.Burst(part.Chip.rectTransform, part.Gold ? Specialty : Ui.Main, 12, 240f, part.Gold);
         DradeBex.Sfx.Play(DradeBex.Cue.Collect);
     }
@@ -237,7 +237,7 @@ internal static partial class CareerScreen
     // ------------------------------------------------------- the numbers
 
     private static float Steps(float from, float to) =>
-        Mathf.Min(GateLimit, 0.03f * Mathf.Abs(to - from));     // fixed pace, capped: a big payout doesn't drag
+        Mathf.Min(0.8f, 0.03f * Mathf.Abs(to - from));          // fixed pace, capped: a big payout doesn't drag
 
     private static void Numbers(PlayerRecord before, PlayerRecord me, bool flew)
     {
@@ -248,7 +248,7 @@ internal static partial class CareerScreen
         if (from != to)
         {
             // points that flew wait for the tokens
-            float delay = flew ? 0.06f * (Mathf.Clamp(from - to, 1, Tokens.Length) - 1) + FlightTime
+            float delay = flew ? TokenGap * (Mathf.Clamp(from - to, 1, Tokens.Length) - 1) + FlightTime
                                : Steps(from, to);
             DradeBex.Fx.Roll(_points, from, to, delay, "{0}", true);
         }
@@ -347,25 +347,25 @@ internal static partial class CareerScreen
         if (_reasonUntil > 0f)
         {
             float left = _reasonUntil - now;
-            // The reason text fades out over its final CancelAfter seconds and is hidden when its
+            // The reason text fades out over its final 0.25 seconds and is hidden when its
             // time runs out.
-            _reason.alpha = Mathf.Clamp01(left / CancelAfter);
+            _reason.alpha = Mathf.Clamp01(left / 0.25f);
             if (left <= 0f) { _reasonUntil = -1f; _reason.gameObject.SetActive(false); }
         }
         if (_chipFlash != null)
         {
             float since = now - _chipFlashStart;
-            // In full effects the chip flashes between warning and its own colour every half
-            // RefuseAfter and ends after 0.4s. Otherwise it holds the warning colour for WipeTime.
+            // In full effects the chip flashes between warning and its own colour every
+            // 0.1s and ends after 0.4s. Otherwise it holds the warning colour for WipeTime.
             if (since >= (full ? 0.4f : WipeTime)) EndChipFlash();
-            else _chipFlash.color = full ? (Mathf.Repeat(since / RefuseAfter, 1f) < 0.5f ? Ui.Warn : _chipColor) : Ui.Warn;
+            else _chipFlash.color = full ? (Mathf.Repeat(since / 0.2f, 1f) < 0.5f ? Ui.Warn : _chipColor) : Ui.Warn;
         }
         if (_chartNext != null)
-            _chartNext.color = Ui.Accent(!full || Mathf.Repeat(now, 1f) < 0.5f ? HoldTime : CancelAfter);
+            _chartNext.color = Ui.Accent(!full || Mathf.Repeat(now, 1f) < 0.5f ? 0.6f : 0.25f);
 
-        // Visited tab pips pulse in alpha between 0.55 and 1 at GateLimit cycles per second.
+        // Visited tab pips pulse in alpha between 0.55 and 1 at 0.8 cycles per second.
         float visited = full
-            ? Mathf.Lerp(0.55f, 1f, 0.5f + 0.5f * Mathf.Sin(now * GateLimit * 2f * Mathf.PI))
+            ? Mathf.Lerp(0.55f, 1f, 0.5f + 0.5f * Mathf.Sin(now * 0.8f * 2f * Mathf.PI))
             : 1f;                                        // steady, not a pulse
         bool pipsShown = now < _testPipsUntil;
         // When the test preview ends, MarkTabs restores the pips from the real record.
@@ -418,9 +418,9 @@ internal static partial class CareerScreen
         // button spans the last 170 units of the footer.
         float width = _footer.rect.width;
         if (_hint != "")
-            Ui.Place(Ui.Label(_footer, _hint, 15f, Ui.InkSoft, TextAlignmentOptions.TopLeft, false, true), 0f, 22f, 700f, Gap);
+            Ui.Place(Ui.Label(_footer, _hint, 15f, Ui.InkSoft, TextAlignmentOptions.TopLeft, false, true), 0f, 22f, 700f, 24f);
         Ui.Place(Ui.Label(_footer, "K or Escape closes this screen.", 15f, Ui.InkFaint,
-            TextAlignmentOptions.TopLeft, false, true), 0f, _hint != "" ? 48f : 36f, 400f, Gap);
+            TextAlignmentOptions.TopLeft, false, true), 0f, _hint != "" ? 48f : 36f, 400f, 24f);
         Lit(Ui.MenuButton(_footer, "[ CLOSE ]", 18f, Close, false, true), width - 170f, 20f, 170f, 52f);
         // Both pip lists are emptied on every footer build, so they stay empty when the ready
         // check is off.
@@ -443,7 +443,7 @@ internal static partial class CareerScreen
 
     private static void TestMore(string name, ref bool handled)
     {
-        // 6 draft / rerolls
+        // draft / rerolls
         PlayerRecord me = Client.Me;
         // Without a player record handled stays false, and Test logs that no look exists.
         // Otherwise ClearTests drops any earlier test state before the new look is set up.
@@ -469,13 +469,13 @@ internal static partial class CareerScreen
             // a cursed card on the line of cards
             case "cursed":
                 if (!Hand(me)) return;
-                var glitch = Perks.All.FirstOrDefault(perk => perk.Cursed);
+                var cursedPerk = Perks.All.FirstOrDefault(perk => perk.Cursed);
                 // A cursed perk replaces the first card only when the offer holds no cursed perk
                 // already. The look lasts 4 seconds.
-                if (glitch != null && !Offer(me).Any(card => card.Kind == "perk" && Perks.Get(card.Id)?.Cursed == true))
+                if (cursedPerk != null && !Offer(me).Any(card => card.Kind == "perk" && Perks.Get(card.Id)?.Cursed == true))
                 {
                     _testOffer = new List<DraftCard>(Offer(me));
-                    _testOffer[0] = new DraftCard { Kind = "perk", Id = glitch.Id };
+                    _testOffer[0] = new DraftCard { Kind = "perk", Id = cursedPerk.Id };
                     _testLookUntil = now + 4f;
                 }
                 // Here the hand key is recorded, unlike the cases that set it to null, and cursed
@@ -491,10 +491,10 @@ internal static partial class CareerScreen
                 if (!Hand(me)) return;
                 // The stamp lands on the tile keyed "draft:0" when that tile exists.
                 if (Tiles.TryGetValue("draft:0", out var waived) && waived != null)
-                    DradeBex.Fx.Stamp(_fx, "WAIVER SIGNED", Ui.Warn, LogLine, 0.7f, Local((RectTransform)waived.transform));
+                    DradeBex.Fx.Stamp(_fx, "WAIVER SIGNED", Ui.Warn, 26f, 0.7f, Local((RectTransform)waived.transform));
                 return;
 
-            // 6 the cards turning over: take or toss one
+            // the cards turning over: take or toss one
             case "take":
             case "discard":
                 if (!Hand(me)) return;
@@ -519,7 +519,7 @@ internal static partial class CareerScreen
                 if (me.Rerolls > 0) StartReroll();
                 return;
 
-            // 6 the shortlist: the hand filled up to four cards
+            // the shortlist: the hand filled up to four cards
             case "shortlist":
             {
                 // Uncursed, unowned perks not already in the hand are added until it holds four.
@@ -539,7 +539,7 @@ internal static partial class CareerScreen
                 return;
             }
 
-            // 7 a promotion hand on the tree
+            // a promotion hand on the tree
             case "promotion_hand":
                 // The first three uncursed, unowned perks form the hand. Unlike the draft looks it
                 // needs no Hand check, and it switches to the tree with picking and borrowing
@@ -565,7 +565,7 @@ internal static partial class CareerScreen
         }
     }
 
-    // 2 record board
+    // record board looks
     private static void TestRecords(string name, ref bool handled)
     {
         // handled starts true and is reset at the end when no case matches, so TestMore gets its
@@ -641,27 +641,27 @@ internal static partial class CareerScreen
         // open below.
         switch (name)
         {
-            // 8 the settings opened on their own tab
+            // the settings opened on their own tab
             case "settings":
                 if (!_open) Open();
                 ShowTab(Tab.Settings);
                 return;
 
-            // 8 the host tab - only for the host
+            // the host tab - only for the host
             case "host":
                 if (!_open) Open();
                 // Without host status the screen opens, but the tab stays as it was.
                 if (Host.IsHost) ShowTab(Tab.Host);
                 return;
 
-            // 8 the screen opened for settings only
+            // the screen opened for settings only
             case "settingsonly":
                 // Hiding first lets Open run again with the settings-only flag.
                 if (_open) Hide();
                 Open(settingsOnly: true);
                 return;
 
-            // 9 the last photo on its own page
+            // the last photo on its own page
             case "photo":
                 if (!_open) Open();
                 // A test photo is made when none exist, and the newest photo is shown.
@@ -669,30 +669,30 @@ internal static partial class CareerScreen
                 if (Career.Data.Photos.Count > 0) ShowPhoto(Career.Data.Photos[Career.Data.Photos.Count - 1]);
                 return;
 
-            // 10 the Clips page on its own
+            // the Clips page on its own
             case "clips":
                 if (_open) Hide();
                 OpenClips();
                 return;
 
-            // 9 a crewmate's frame, as Achievements lays it out: through the wire
+            // a crewmate's frame, as Achievements lays it out: through the wire
             case "crewclip":
             case "crewphoto":
                 if (!_open) Open();
                 if (Career.Data.Photos.Count == 0) Photo.TestPhoto();
-                var shutter = Career.Data.Photos.Count > 0 ? Career.Data.Photos[Career.Data.Photos.Count - 1] : null;
+                var photo = Career.Data.Photos.Count > 0 ? Career.Data.Photos[Career.Data.Photos.Count - 1] : null;
                 // The newest photo and its strip are sent through PhotoShare.Receive as JSON, as
                 // if a crewmate had shared them. Clip fields are blank or zero when there is no
                 // strip.
-                byte[] bytes = Photo.Bytes(shutter), strip = Clips.Bytes(shutter);
+                byte[] bytes = Photo.Bytes(photo), strip = Clips.Bytes(photo);
                 if (bytes != null)
                 {
                     PhotoShare.Receive(JsonUtility.ToJson(new SharedPhoto
                     {
-                        Data = Convert.ToBase64String(bytes), Moon = shutter.Moon, Clock = shutter.Clock,
-                        Why = shutter.Why, Day = shutter.Day, Name = "TEST CREWMATE",
+                        Data = Convert.ToBase64String(bytes), Moon = photo.Moon, Clock = photo.Clock,
+                        Why = photo.Why, Day = photo.Day, Name = "TEST CREWMATE",
                         Clip = strip != null ? Convert.ToBase64String(strip) : "",
-                        Frames = strip != null ? shutter.Frames : 0, Columns = strip != null ? shutter.Columns : 0, Fps = strip != null ? shutter.Fps : 0,
+                        Frames = strip != null ? photo.Frames : 0, Columns = strip != null ? photo.Columns : 0, Fps = strip != null ? photo.Fps : 0,
                     }));
                     // "crewclip" opens the first crew photo's own page. "crewphoto" shows the
                     // Achievements photo view instead.
@@ -709,7 +709,7 @@ internal static partial class CareerScreen
                 }
                 return;
 
-            // 7 that player's record, opened from the Records pane
+            // that player's record, opened from the Records pane
             case "profile":
                 if (!_open) Open();
                 _profileId = Client.Me?.Id;
@@ -717,7 +717,7 @@ internal static partial class CareerScreen
                 Refresh();
                 return;
 
-            // 1..6 perks, tiers, spending - upgrade looks
+            // upgrade looks: perks, tiers, spending
             case "open":
                 // "open" always hides and reopens, releasing first if the screen was open.
                 if (_open) Release();
@@ -801,7 +801,7 @@ internal static partial class CareerScreen
                 PlayerRecord counted = Client.Me;
                 if (counted == null) return;
                 int stock = Client.Latest.Draft ? counted.Waiting : counted.Points;
-                // Points roll down by 12 over Steps, min(GateLimit, 0.36s). XP rolls up from 60
+                // Points roll down by 12 over Steps, min(0.8s, 0.36s). XP rolls up from 60
                 // below, not under 0, within the same level and silently.
                 DradeBex.Fx.Roll(_points, stock + 12, stock, Steps(stock + 12, stock), "{0}", true);
                 RollXp(new PlayerRecord { Id = counted.Id, Level = counted.Level, Xp = Mathf.Max(0, counted.Xp - 60) }, counted, sound: false);
@@ -816,7 +816,7 @@ internal static partial class CareerScreen
                 Rebuild();
                 return;
 
-            // 6 the upgrade printed itself when you opened it; reopening shows it again
+            // the upgrade printed itself when you opened it; reopening shows it again
             case "print":
                 // Clearing the shown id and setting the first-print flag makes reselecting the
                 // current tile print again.
@@ -833,8 +833,8 @@ internal static partial class CareerScreen
                 // chart values.
                 string charted = mine == null ? null : Tiles.Keys.FirstOrDefault(id =>
                 {
-                    var node = Tree.Get(id); var shown = node != null ? State(mine, node) : null;
-                    return shown != null && !node.IsPassive && ChartValues(Effects(node, shown)) != null;
+                    var node = Tree.Get(id); var state = node != null ? State(mine, node) : null;
+                    return state != null && !node.IsPassive && ChartValues(Effects(node, state)) != null;
                 });
                 Plugin.Log.LogInfo($"CareerScreen.Test chart: {charted ?? "no upgrade here has a chart"}");
                 if (charted == null) return;
@@ -847,7 +847,7 @@ internal static partial class CareerScreen
                 _testPipsUntil = now + 1.2f;
                 return;
 
-            // 9 the check, player by player
+            // the check, player by player
             case "readyfaces":
                 TestReadyFaces();
                 return;

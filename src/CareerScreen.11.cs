@@ -93,22 +93,22 @@ namespace BrariDex
             float bh = _body.rect.height;
 
             // --- sticky banner (the controls hint) + a "expand all / collapse all" toggle ---
-            var bannerText_ = Ui.Place(Ui.Label(_body, bannerText, 13.5f, Ui.InkSoft, TextAlignmentOptions.TopLeft), 0f, 9f, width - 290f, 20f);
-            bannerText_.characterSpacing = 1.8f; // wide tracking reads as a deliberate nav line, not a wrapped caption
+            var bannerLabel = Ui.Place(Ui.Label(_body, bannerText, 13.5f, Ui.InkSoft, TextAlignmentOptions.TopLeft), 0f, 9f, width - 290f, 20f);
+            bannerLabel.characterSpacing = 1.8f; // wide tracking reads as a deliberate nav line, not a wrapped caption
             // Each click adds every current id to OpenSections before opening it, so the state
             // also holds after the next re-render, which reads OpenSections.
             Ui.Place(Ui.MenuButton(_body, "EXPAND ALL", 12.5f, () =>
             {
                 foreach (var item in _accordions) { OpenSections.Add(item.Id); SetAccordionOpen(item, true); }
                 Sfx.Play(Cue.Press);
-            }).Fill, width - 274f, 2f, 130f, InfoPad);
+            }).Fill, width - 274f, 2f, 130f, 30f);
             Ui.Place(Ui.MenuButton(_body, "COLLAPSE ALL", 12.5f, () =>
             {
                 foreach (var item in _accordions) { OpenSections.Remove(item.Id); SetAccordionOpen(item, false); }
                 Sfx.Play(Cue.Press);
-            }).Fill, width - 136f, 2f, 136f, InfoPad);
-            // The scroll area starts below the banner row, at ViewsHeight.
-            float top = ViewsHeight;
+            }).Fill, width - 136f, 2f, 136f, 30f);
+            // The scroll area starts below the banner row, at 38.
+            float top = 38f;
 
             // --- total content height: headers + (open drawers' two-column height) ---
             float contentH = 0f;
@@ -158,7 +158,7 @@ namespace BrariDex
                 var p = header.Fill.transform;
                 item.Header = header;
                 item.HeaderRect = header.Fill.rectTransform;
-                item.Glyph = Ui.Place(Ui.Label(p, "", 16f, Ui.InkSoft, TextAlignmentOptions.Left), 14f, 0f, ViewsHeight, AccordionHeaderHeight);
+                item.Glyph = Ui.Place(Ui.Label(p, "", 16f, Ui.InkSoft, TextAlignmentOptions.Left), 14f, 0f, 38f, AccordionHeaderHeight);
                 item.Title = Ui.Place(Ui.Label(p, cat.Title, 15.5f, Ui.Ink, TextAlignmentOptions.Left), 54f, 0f, 440f, AccordionHeaderHeight);
                 item.Title.characterSpacing = 2.4f;
                 if (!string.IsNullOrEmpty(cat.Subtitle))
@@ -174,7 +174,7 @@ namespace BrariDex
                 }
                 // Placed with empty text; StyleAccordionHeader fills in the count and the
                 // SHOW/HIDE word.
-                item.Badge = Ui.Place(Ui.Label(p, "", 12.5f, Ui.InkSoft, TextAlignmentOptions.Right), width - 196f, 0f, GradeBox, AccordionHeaderHeight);
+                item.Badge = Ui.Place(Ui.Label(p, "", 12.5f, Ui.InkSoft, TextAlignmentOptions.Right), width - 196f, 0f, 180f, AccordionHeaderHeight);
                 StyleAccordionHeader(item);
                 y += AccordionHeaderHeight;
 
@@ -188,7 +188,7 @@ namespace BrariDex
                 // Columns is called while _settingsInto points at this drawer. It is set back to
                 // content straight after, because LayoutAccordions needs content there.
                 _settingsInto = drawer.transform;
-                Columns(cat.Rows.Count, 12f, 12f, column, cat.RowHeight, i => cat.Rows[i]);
+                Columns(cat.Rows.Count, DrawerPad, DrawerPad, column, cat.RowHeight, i => cat.Rows[i]);
                 _settingsInto = content;
                 // A closed drawer is made inactive and adds nothing to y, which matches the first
                 // pass that worked out contentH.
@@ -210,20 +210,20 @@ namespace BrariDex
         {
             // Returns quietly when the item or its header is missing.
             if (item == null || item.Header == null) return;
-            bool o = item.Open;
-            item.Header.Normal        = o ? Ui.Accent(0.15f) : Ui.Surface;
-            item.Header.Hover         = o ? Ui.Accent(0.24f) : Ui.SurfaceHover;
-            item.Header.FrameNormal   = o ? Ui.Main : Ui.Line;
+            bool open = item.Open;
+            item.Header.Normal        = open ? Ui.Accent(0.15f) : Ui.Surface;
+            item.Header.Hover         = open ? Ui.Accent(0.24f) : Ui.SurfaceHover;
+            item.Header.FrameNormal   = open ? Ui.Main : Ui.Line;
             item.Header.FrameHover    = Ui.Main;
             // The fill and frame colors are applied now, using the current hover state, so the
             // change shows without waiting for the pointer to move.
             item.Header.Fill.color    = item.Header.Over ? item.Header.Hover : item.Header.Normal;
             item.Header.Frame.color   = item.Header.Over ? item.Header.FrameHover : item.Header.FrameNormal;
-            if (item.Glyph != null) { item.Glyph.text = o ? "[-]" : "[+]"; item.Glyph.color = o ? Ui.Main : Ui.InkSoft; }
-            if (item.Title != null) item.Title.color = o ? Ui.Main : Ui.Ink;
+            if (item.Glyph != null) { item.Glyph.text = open ? "[-]" : "[+]"; item.Glyph.color = open ? Ui.Main : Ui.InkSoft; }
+            if (item.Title != null) item.Title.color = open ? Ui.Main : Ui.Ink;
             // For example, Count 1 while open gives "1 OPTION  ·  HIDE", and Count 14 while closed
             // gives "14 OPTIONS  ·  SHOW".
-            if (item.Badge != null) { item.Badge.text = $"{item.Count} {(item.Count == 1 ? "OPTION" : "OPTIONS")}  ·  {(o ? "HIDE" : "SHOW")}"; item.Badge.color = o ? Ui.Main : Ui.InkSoft; }
+            if (item.Badge != null) { item.Badge.text = $"{item.Count} {(item.Count == 1 ? "OPTION" : "OPTIONS")}  ·  {(open ? "HIDE" : "SHOW")}"; item.Badge.color = open ? Ui.Main : Ui.InkSoft; }
         }
 
         // open or close one category; with animations on, the frame loop tweens its drawer height
@@ -307,9 +307,9 @@ namespace BrariDex
                 // content.
                 item.HeaderRect.anchoredPosition = new Vector2(0f, -y);
                 y += AccordionHeaderHeight;
-                // Drawers no taller than CancelAfter are left where they are and add no height, so
+                // Drawers no taller than 0.25 are left where they are and add no height, so
                 // collapsed drawers take no space.
-                if (item.CurHeight > CancelAfter)
+                if (item.CurHeight > 0.25f)
                 {
                     item.DrawerRect.anchoredPosition = new Vector2(0f, -y);
                     // Only the height changes; the width set at build time is kept.
@@ -388,9 +388,9 @@ namespace BrariDex
 
             // Each action gives one keybind row, built from the tuple's two items in the order
             // KeyRebind.Actions returns them.
-            var filterListKeys = KeyRebind.Actions().ToArray();
-            var keybinds = new List<Action<float, float>>(filterListKeys.Length);
-            foreach (var bind in filterListKeys)
+            var actions = KeyRebind.Actions().ToArray();
+            var keybinds = new List<Action<float, float>>(actions.Length);
+            foreach (var bind in actions)
             {
                 var capturedBind = bind;
                 // The copy ties each lambda to its own action and not to the loop variable.

@@ -6,7 +6,6 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UI;
-using Input = UnityEngine.InputSystem.Mouse;
 using Object = UnityEngine.Object;
 
 namespace BrariDex
@@ -61,7 +60,7 @@ namespace BrariDex
         private static float Chart(Transform panel, List<string> lines, int owned, float y, float bottom)
         {
             var values = ChartValues(lines);
-            var space = Mathf.Min(70f, bottom - y - LogLine);
+            var space = Mathf.Min(70f, bottom - y - 26f);
             if (values == null || space < 36f)
                 return 0f;
             var least = values.Min();
@@ -75,21 +74,21 @@ namespace BrariDex
                 var h = Mathf.Round(10f + (space - 10f) * f);
                 var done = i < owned;
                 var next = i == owned;
-                var bar = Ui.Place(Ui.Panel(panel, "Chart", done ? Ui.Main : next ? Ui.Accent(HoldTime) : Ui.Track),
-                    InfoPad + i * Gap, y + space - h, 18f, h);
+                var bar = Ui.Place(Ui.Panel(panel, "Chart", done ? Ui.Main : next ? Ui.Accent(0.6f) : Ui.Track),
+                    InfoPad + i * 24f, y + space - h, 18f, h);
                 if (next)
                     _chartNext = bar;
             }
             if (inverse)
-                Ui.Place(Ui.Label(panel, "LOWER IS BETTER", TileGap, Ui.InkFaint, TextAlignmentOptions.TopLeft),
-                    InfoPad + values.Count * Gap + 8f, y + space - 16f, SettingValueWidth, 16).characterSpacing = 2f;
-            return space + TileGap;
+                Ui.Place(Ui.Label(panel, "LOWER IS BETTER", 12f, Ui.InkFaint, TextAlignmentOptions.TopLeft),
+                    InfoPad + values.Count * 24f + 8f, y + space - 16f, 200f, 16).characterSpacing = 2f;
+            return space + 12f;
         }
 
         /// A press that completes fires its action and stays held.
         private static void Hold(float now)
         {
-            var mouse = Input.current;
+            var mouse = Mouse.current;
             HoverTile held = null;
             float amount = 0f;
             if (_holdId != null)
@@ -119,8 +118,8 @@ namespace BrariDex
                     if (!_holdSpent && now - _holdStart >= RefuseAfter)
                     {
                         _holdSpent = true;
-                        if (Parts.TryGetValue(_holdId, out var busy) && busy.Refusal != null)
-                            Refuse(_holdId, busy.Refusal, true);
+                        if (Parts.TryGetValue(_holdId, out var part) && part.Refusal != null)
+                            Refuse(_holdId, part.Refusal, true);
                     }
                 }
                 else if (held.GetComponent<DealIn>() != null || Flipping(_holdId))
@@ -147,9 +146,9 @@ namespace BrariDex
             }
             if (_testHoldId != null)
             {
-                if (now < _testUntil && Tiles.TryGetValue(_testHoldId, out var everyone))
+                if (now < _testUntil && Tiles.TryGetValue(_testHoldId, out var tile))
                 {
-                    held = everyone;
+                    held = tile;
                     amount = _testProgress;
                 }
                 else
@@ -167,7 +166,7 @@ namespace BrariDex
                 if (_charge.gameObject.activeSelf)
                     Stow(_charge);
                 if (!_debriefing || !_open)
-                    Sfx.Hum(false, 1f, HoldTime);
+                    Sfx.Hum(false, 1f, 0.6f);
                 UndoBlink();
                 UndoTremble();
                 return;
@@ -189,7 +188,7 @@ namespace BrariDex
                 _chargeLines.uvRect = new Rect(0, 0, 1, step);
             // The edge strobes while charging.
             _chargeEdge.color = Ui.Accent(Fx.Full && Mathf.Repeat(now * 20f, 1f) < 0.5f ? 0.7f : 1f);
-            Sfx.Hum(true, Mathf.Lerp(0.85f, 1.3f, progress), FlashTime);
+            Sfx.Hum(true, Mathf.Lerp(0.85f, 1.3f, progress), 0.35f);
 
             if (Parts.TryGetValue(_holdId ?? _testHoldId ?? "", out var part) && part.Pips != null
                 && part.Owned < part.Pips.Count)
@@ -259,7 +258,7 @@ namespace BrariDex
             }
             if (!_flash.gameObject.activeSelf)
                 _flash.gameObject.SetActive(true);
-            _flash.color = Color.Lerp(Ui.Shade(HoldTime), tile.Fill.color, (now - _flashStart) / FlashTime);
+            _flash.color = Color.Lerp(Ui.Shade(0.6f), tile.Fill.color, (now - _flashStart) / FlashTime);
         }
 
         private static void Ring(RectTransform tile)
@@ -272,7 +271,7 @@ namespace BrariDex
             _ring.sizeDelta = tile.rect.size;
             var group = _ring.GetComponent<CanvasGroup>();
             Fx.CancelAll(_ring);
-            Fx.Run(_ring, OpenTime, t =>
+            Fx.Run(_ring, 0.22f, t =>
             {
                 var scale = 1f + 0.08f * t;
                 _ring.localScale = new Vector3(scale, scale, 1f);
@@ -293,11 +292,11 @@ namespace BrariDex
             var refused = _pendingReply;
             _pendingReply = null;
             var reason = string.IsNullOrEmpty(refused.Reason) ? "NOT NOW" : refused.Reason.ToUpperInvariant();
-            var was = Time.unscaledTime - _askedAt < 3f ? _askedId : null;
-            if (was != null && Tiles.ContainsKey(was))
+            var askedId = Time.unscaledTime - _askedAt < 3f ? _askedId : null;
+            if (askedId != null && Tiles.ContainsKey(askedId))
             {
                 // This player's own ask bounced: say so on the tile.
-                Refuse(was, reason, local: false);
+                Refuse(askedId, reason, local: false);
                 return;
             }
             Deny(null, null, null, reason, "reply:" + refused.Kind);
@@ -330,7 +329,7 @@ namespace BrariDex
             _lastDenied = key;
             _lastDeniedAt = now;
             Plugin.Log.LogInfo("Career screen: DENIED " + key + ": " + reason);
-            Fx.Shake(shake, 7f, 0.28f, InfoPad);
+            Fx.Shake(shake, 7f, 0.28f, 30f);
             if (chip != null && Fx.Mode != FxMode.Off)
             {
                 EndChipFlash();
@@ -339,7 +338,7 @@ namespace BrariDex
                 _chipFlashStart = now;
             }
             var pos = at != null ? Local(at) : Local(_body);
-            Fx.Stamp(_fx, "DENIED", Ui.Warn, Gap, HoldTime, pos);
+            Fx.Stamp(_fx, "DENIED", Ui.Warn, 24f, 0.6f, pos);
             _reason.text = "<mark=#040804E8 padding=\"8,8,3,3\">" + reason + "</mark>";
             _reason.gameObject.SetActive(true);
             _reason.transform.SetAsLastSibling();

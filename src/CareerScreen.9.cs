@@ -44,15 +44,15 @@ internal static partial class CareerScreen
         // below handles.
         Review mine = day.Reviews.Find(r => r.Id == me.Id);
 
-        ((TMP_Text)Ui.Place(Ui.Label(_body, "QUARTERLY PERFORMANCE REVIEW", Gap, Ui.Main, TextAlignmentOptions.TopLeft), 0f, 0f, width, InfoPad)).characterSpacing = 3f;
+        Ui.Place(Ui.Label(_body, "QUARTERLY PERFORMANCE REVIEW", 24f, Ui.Main, TextAlignmentOptions.TopLeft), 0f, 0f, width, 30f).characterSpacing = 3f;
         Ui.Place(Ui.Label(_body, (me.Name ?? "").ToUpperInvariant() + "  " + UiKit.Glyph('·') + "  THE COMPANY  " + UiKit.Glyph('·') + "  PERSONNEL DEPARTMENT", 13f, Ui.InkFaint, TextAlignmentOptions.TopLeft), 0f, 34f, width, 18f).characterSpacing = 3f;
 
         // A missing review and the grade "-" both mean unrated: no bars or grade are drawn, the
         // end time is zero, and ApplyReview(float.MaxValue) shows the finished state at once.
         if (mine == null || mine.Grade == "-")
         {
-            ((TMP_Text)Ui.Place(Ui.Label(_body, "NOT RATED", 40f, Ui.InkSoft, TextAlignmentOptions.TopLeft), 0f, 90f, width, CharsPerSecond)).characterSpacing = 4f;
-            Ui.Place(Ui.Label(_body, "No days worked this quota, so there's nothing to grade.", 18f, Ui.InkSoft, TextAlignmentOptions.TopLeft, wrap: true), 0f, 146f, width, LogLine);
+            Ui.Place(Ui.Label(_body, "NOT RATED", 40f, Ui.InkSoft, TextAlignmentOptions.TopLeft), 0f, 90f, width, 50f).characterSpacing = 4f;
+            Ui.Place(Ui.Label(_body, "No days worked this quota, so there's nothing to grade.", 18f, Ui.InkSoft, TextAlignmentOptions.TopLeft, wrap: true), 0f, 146f, width, 26f);
             _reviewEnd = 0f;
             ReviewCrewStrip(day, h);
             ApplyReview(float.MaxValue, false);
@@ -68,10 +68,10 @@ internal static partial class CareerScreen
             // Rows sit 70 apart from 74, at 74, 144, 214 and 284, which is why the write-ups block
             // starts at 354.
             float y = 74f + r * 70f;
-            ((TMP_Text)Ui.Place(Ui.Label(_body, stat[r], 18f, Ui.Ink, TextAlignmentOptions.TopLeft), 0f, y + 4f, BarcodeWidth, Gap)).characterSpacing = 2f;
-            // The score's share of ReviewMax for its row is scaled by AccordionGap, rounded, and
+            Ui.Place(Ui.Label(_body, stat[r], 18f, Ui.Ink, TextAlignmentOptions.TopLeft), 0f, y + 4f, 140f, 24f).characterSpacing = 2f;
+            // The score's share of ReviewMax for its row is scaled by 10, rounded, and
             // clamped into the 0 to 10 segments drawn per row.
-            int lit = Mathf.Clamp(Mathf.RoundToInt(AccordionGap * score[r] / ReviewMax[r]), 0, 10);
+            int lit = Mathf.Clamp(Mathf.RoundToInt(10f * score[r] / ReviewMax[r]), 0, 10);
             // A positive score that rounds to zero, such as 1 out of a large maximum, still lights
             // one segment.
             if (score[r] > 0) lit = Mathf.Max(1, lit);                  // earning *something* reads as something
@@ -80,31 +80,31 @@ internal static partial class CareerScreen
             for (int s = 0; s < 10; s++)
             {
                 // every segment is a frame and the ones you earn fill with colour as the sweep passes them
-                var seg = Ui.Place(Ui.Panel(_body, "Segment", Ui.Shade(WipeTime)), 150f + s * 36f, y, InfoPad, ReadyPipSize);
+                var seg = Ui.Place(Ui.Panel(_body, "Segment", Ui.Shade(0.12f)), 150f + s * 36f, y, 30f, 28f);
                 // Only earned segments are queued, in row order, and ReviewRowOf stays parallel,
                 // so ReviewFill[i] belongs to row ReviewRowOf[i].
                 if (s < lit) { ReviewFill.Add(seg); ReviewRowOf.Add(r); }
             }
             // The number label starts blank and is kept in ReviewNumbers so its text can be set
             // later.
-            ReviewNumbers[r] = Ui.Place(Ui.Label(_body, "", 20f, Ui.Main, TextAlignmentOptions.TopRight), 510f, y + 2f, 110f, LogLine);
+            ReviewNumbers[r] = Ui.Place(Ui.Label(_body, "", 20f, Ui.Main, TextAlignmentOptions.TopRight), 510f, y + 2f, 110f, 26f);
         }
 
         // a disciplinary hearing is not a rounding error on your score
         float writeUpsY = 354f;
         // The write-ups live in one container with a CanvasGroup, so the whole block can be shown
         // or hidden as a unit even when it is empty.
-        RectTransform writeUps = Ui.Place(Ui.Empty(_body, "Write-ups"), 0f, writeUpsY, 620f, CharsPerSecond);
+        RectTransform writeUps = Ui.Place(Ui.Empty(_body, "Write-ups"), 0f, writeUpsY, 620f, 50f);
         _reviewWriteUps = writeUps.gameObject.AddComponent<CanvasGroup>();
         if (mine.WriteUps > 0)
         {
-            ((TMP_Text)Ui.Place(Ui.Label(writeUps, $"WRITE-UPS {UiKit.Glyph('·')} {mine.WriteUps}", 18f, Ui.Warn, TextAlignmentOptions.TopLeft), 0f, 4f, 300f, Gap)).characterSpacing = 2f;
+            Ui.Place(Ui.Label(writeUps, $"WRITE-UPS {UiKit.Glyph('·')} {mine.WriteUps}", 18f, Ui.Warn, TextAlignmentOptions.TopLeft), 0f, 4f, 300f, 24f).characterSpacing = 2f;
             // Each write-up is shown as five points off; two write-ups read "-10".
-            Ui.Place(Ui.Label(writeUps, $"-{5 * mine.WriteUps}", 20f, Ui.Warn, TextAlignmentOptions.TopRight), 510f, 2f, 110f, LogLine);
+            Ui.Place(Ui.Label(writeUps, $"-{5 * mine.WriteUps}", 20f, Ui.Warn, TextAlignmentOptions.TopRight), 510f, 2f, 110f, 26f);
             // Three or more write-ups add the cap notice; the grade shown still comes only from
             // mine.Grade.
             if (mine.WriteUps >= 3)
-                ((TMP_Text)Ui.Place(Ui.Label(writeUps, "DISCIPLINARY HEARING  " + UiKit.Glyph('·') + "  GRADE CAPPED AT C", 13f, Ui.Warn, TextAlignmentOptions.TopLeft), 0f, InfoPad, 620f, 18f)).characterSpacing = 2f;
+                Ui.Place(Ui.Label(writeUps, "DISCIPLINARY HEARING  " + UiKit.Glyph('·') + "  GRADE CAPPED AT C", 13f, Ui.Warn, TextAlignmentOptions.TopLeft), 0f, 30f, 620f, 18f).characterSpacing = 2f;
         }
 
         float gx = 690f;
@@ -124,13 +124,13 @@ internal static partial class CareerScreen
         _reviewFlash = Ui.Panel(_reviewGrade, "Flash", Ui.Main);
         Ui.Stretch(_reviewFlash.rectTransform);
         _reviewFlash.enabled = false;
-        ((TMP_Text)Ui.Place(Ui.Label(_body, $"SCORE {mine.Score} / 100", 15f, Ui.InkSoft, TextAlignmentOptions.Center), gx - 20f, 266f, 220f, 20f)).characterSpacing = 2f;
+        Ui.Place(Ui.Label(_body, $"SCORE {mine.Score} / 100", 15f, Ui.InkSoft, TextAlignmentOptions.Center), gx - 20f, 266f, 220f, 20f).characterSpacing = 2f;
 
         // A completed PIP line takes precedence, so a player who finished a PIP sees that rather
         // than a new one even on an F.
         bool pipDone = day.Lines.Exists(l => l.Id == me.Id && l.Label == "PIP completed");
         string pip = pipDone ? "PIP COMPLETED" : mine.Grade == "F" ? "PLACED ON A PIP" : "";
-        if (pip != "") ((TMP_Text)Ui.Place(Ui.Label(_body, pip, 15f, pipDone ? Ui.Main : Ui.Warn, TextAlignmentOptions.Center), gx - 40f, 290f, 260f, 20f)).characterSpacing = 2f;
+        if (pip != "") Ui.Place(Ui.Label(_body, pip, 15f, pipDone ? Ui.Main : Ui.Warn, TextAlignmentOptions.Center), gx - 40f, 290f, 260f, 20f).characterSpacing = 2f;
         // Only this player's bonus lines count, whether labelled from "Review grade" or "PIP
         // completed"; lines worth 50 and 25 show "+75 XP", and a sum of zero shows nothing.
         int bonus = day.Lines.Where(l => l.Id == me.Id && l.Bonus && (l.Label.StartsWith("Review grade") || l.Label == "PIP completed")).Sum(l => l.Xp);
@@ -139,8 +139,8 @@ internal static partial class CareerScreen
         // The feedback column starts 70 to the right of the grade box and runs to the right edge
         // of the body.
         float fx = gx + GradeBox + 70f;
-        ((TMP_Text)Ui.Place(Ui.Label(_body, "COMPANY FEEDBACK", 14f, Ui.InkSoft, TextAlignmentOptions.TopLeft), fx, 74f, width - fx, 18f)).characterSpacing = 3f;
-        Ui.Place(Ui.Panel(_body, "Line", Ui.Accent(CancelAfter)), fx, 98f, width - fx, 1f);
+        Ui.Place(Ui.Label(_body, "COMPANY FEEDBACK", 14f, Ui.InkSoft, TextAlignmentOptions.TopLeft), fx, 74f, width - fx, 18f).characterSpacing = 3f;
+        Ui.Place(Ui.Panel(_body, "Line", Ui.Accent(0.25f)), fx, 98f, width - fx, 1f);
         // Each feedback id becomes a "> " line, separated by a blank line; null feedback yields an
         // empty string.
         string feedback = string.Join("\n\n", (mine.Feedback ?? new List<int>()).Select(id => "> " + Reviews.Line(id)));
@@ -150,12 +150,12 @@ internal static partial class CareerScreen
         // how many discs earned = how many segments carry colour now = where the cascade starts
         ReviewCrewStrip(day, h);
         // The lit segment count sets the timeline: the grade lands after all segments plus
-        // RefuseAfter, typing starts CancelAfter later, and the crew strip FlashTime after the
+        // 0.2 s, typing starts 0.25 s later, and the crew strip 0.35 s after the
         // grade.
         int litSegments = ReviewFill.Count;
-        _reviewGradeAt = 0.15f + litSegments * SegmentStep + RefuseAfter;
-        _reviewTypeAt = _reviewGradeAt + CancelAfter;
-        _reviewCrewAt = _reviewGradeAt + FlashTime;
+        _reviewGradeAt = BarsFrom + litSegments * SegmentStep + 0.2f;
+        _reviewTypeAt = _reviewGradeAt + 0.25f;
+        _reviewCrewAt = _reviewGradeAt + 0.35f;
         // typed in, but never so slowly the comment is still running while the rest of the team has
         // moved on.
         float typeDur = feedback.Length / CharsPerSecond;
@@ -168,7 +168,7 @@ internal static partial class CareerScreen
         // a finished screen waits a beat for everyone
         _reviewEnd = Mathf.Min(5.9f,
             Mathf.Max(_reviewTypeAt + feedback.Length / _reviewCps,
-                      _reviewCrewAt + ReviewCrewBoxes.Count * 0.15f) + RefuseAfter);
+                      _reviewCrewAt + ReviewCrewBoxes.Count * CrewStep) + 0.2f);
 
         // A recorded start time replays from the elapsed unscaled time; without one the review is
         // shown complete.
@@ -189,11 +189,11 @@ internal static partial class CareerScreen
         // ---- personnel card ---------------------------------------------------------------
         Transform card = Ui.Place(Ui.Panel(_body, "Personnel card", Ui.Surface), 0f, 0f, 360f, h).transform;
         Ui.Frame(card, Ui.Line);
-        ((TMP_Text)Ui.Place(Ui.Label(card, "PERSONNEL FILE", 14f, Ui.Main, TextAlignmentOptions.TopLeft), 20f, 16f, 320f, 20f)).characterSpacing = 4f;
+        Ui.Place(Ui.Label(card, "PERSONNEL FILE", 14f, Ui.Main, TextAlignmentOptions.TopLeft), 20f, 16f, 320f, 20f).characterSpacing = 4f;
 
         // The portrait copies the texture of _picture only while that image is enabled; otherwise
         // the box shows the name's first letter, or "?" for an empty name.
-        RectTransform picBox = Ui.Place(Ui.Panel(card, "Picture", Ui.Shade(0.16f)), 20f, KeyRow, 168f, 168f).rectTransform;
+        RectTransform picBox = Ui.Place(Ui.Panel(card, "Picture", Ui.Shade(0.16f)), 20f, 46f, 168f, 168f).rectTransform;
         var steam = Ui.Empty(picBox, "Steam").gameObject.AddComponent<RawImage>();
         Ui.Stretch(steam.rectTransform);
         steam.rectTransform.offsetMin = new Vector2(3f, 3f);
@@ -215,12 +215,12 @@ internal static partial class CareerScreen
         float y = 228f;
         // The name uses Ellipsis so a long display name is cut off instead of spilling into its
         // neighbours.
-        var name = Ui.Place(Ui.Label(card, (me.Name ?? "").ToUpperInvariant(), Gap, Ui.Ink, TextAlignmentOptions.TopLeft), 20f, y, 320f, InfoPad);
+        var name = Ui.Place(Ui.Label(card, (me.Name ?? "").ToUpperInvariant(), 24f, Ui.Ink, TextAlignmentOptions.TopLeft), 20f, y, 320f, 30f);
         name.overflowMode = TextOverflowModes.Ellipsis;                // a long display name doesn't spill across its neighbours
         y += 32f;
         var title = Ui.Place(Ui.Label(card, Levels.Title(me.Level), 16f, Ui.InkSoft, TextAlignmentOptions.TopLeft, wrap: true), 20f, y, 320f, 22f);
         title.overflowMode = TextOverflowModes.Ellipsis;               // nor the lowest rank name into the employee number
-        y += InfoPad;
+        y += 30f;
         // Every 4 quotas of tenure give one numeral, capped at 5. Tenure 9 gives 2, shown as a
         // numeral with chevrons and "(9)"; tenure 3 gives 0 and reads "3 QUOTAS"; tenure 1 reads
         // "1 QUOTA".
@@ -238,15 +238,15 @@ internal static partial class CareerScreen
                 : $"{me.Tenure} QUOTA{(me.Tenure == 1 ? "" : "S")}"),
             ("BEST LEVEL", vets > 0 ? $"{bestLevel} {dot} VETERAN +{vets}" : bestLevel.ToString())
         };
-        // Each key/value row moves the cursor down by LogLine.
+        // Each key/value row moves the cursor down by 26.
         foreach (var (k, v) in rows)
         {
-            FileRow(card, k, v, 20f, y, 320f, Gap, 14f);
-            y += LogLine;
+            FileRow(card, k, v, 20f, y, 320f, 24f, 14f);
+            y += 26f;
         }
         // The footer note is placed from the card's bottom edge, so it stays clear of the rows at
         // any height.
-        Ui.Place(Ui.Label(card, "Kept on this PC. Editing it changes nothing in play.", 13f, Ui.InkFaint, TextAlignmentOptions.TopLeft, true, sans: true), 20f, h - AccordionHeaderHeight, 320f, 36f);
+        Ui.Place(Ui.Label(card, "Kept on this PC. Editing it changes nothing in play.", 13f, Ui.InkFaint, TextAlignmentOptions.TopLeft, true, sans: true), 20f, h - 44f, 320f, 36f);
 
         // ---- records ----------------------------------------------------------------------
         float rx = 390f, ry = 0f, col = (width - 360f - 380f - 90f) / 2f;
@@ -255,25 +255,25 @@ internal static partial class CareerScreen
         void Head(string text, float x, ref float at, float w)
         {
             if (at > 0f) at += Gap;                                            // a real gap, however tall the rows were
-            ((TMP_Text)Ui.Place(Ui.Label(_body, text, 15f, Ui.InkSoft, TextAlignmentOptions.TopLeft), x, at, w, Gap)).characterSpacing = 3f;
-            at += ReadyPipSize;
+            Ui.Place(Ui.Label(_body, text, 15f, Ui.InkSoft, TextAlignmentOptions.TopLeft), x, at, w, 24f).characterSpacing = 3f;
+            at += 28f;
         }
 
         Head("RECORDS", rx, ref ry, col);
-        foreach (var (k, v) in Records.RecordLines()) { FileRow(_body, k, v, rx, ry, col, LogLine, 15f); ry += ReadyPipSize; }
-        ry += AccordionGap;                                                // keeps RECORDS and HOW YOU DIE apart
+        foreach (var (k, v) in Records.RecordLines()) { FileRow(_body, k, v, rx, ry, col, 26f, 15f); ry += 28f; }
+        ry += 10f;                                                         // keeps RECORDS and HOW YOU DIE apart
 
         Head("HOW YOU USUALLY DIE", rx, ref ry, col);
         var deaths = Records.TopDeaths();
         // With no deaths a placeholder takes one row in place of the tallies.
-        if (deaths.Count == 0) { Ui.Place(Ui.Label(_body, "No deaths on file. Yet.", 15f, Ui.InkSoft, TextAlignmentOptions.TopLeft, wrap: true), rx, ry, col, Gap); ry += ReadyPipSize; }
-        foreach (var tally in deaths) { FileRow(_body, tally.Key.ToUpperInvariant(), $"{tally.Count}x", rx, ry, col, LogLine, 15f); ry += ReadyPipSize; }
+        if (deaths.Count == 0) { Ui.Place(Ui.Label(_body, "No deaths on file. Yet.", 15f, Ui.InkSoft, TextAlignmentOptions.TopLeft, wrap: true), rx, ry, col, 24f); ry += 28f; }
+        foreach (var tally in deaths) { FileRow(_body, tally.Key.ToUpperInvariant(), $"{tally.Count}x", rx, ry, col, 26f, 15f); ry += 28f; }
 
-        // The totals column starts at the top again, one column plus InfoPad to the right of
+        // The totals column starts at the top again, one column plus 30 to the right of
         // records.
-        float tx = rx + col + InfoPad, ty = 0f, tcol = col;
+        float tx = rx + col + 30f, ty = 0f, tcol = col;
         Head("TOTALS", tx, ref ty, tcol);
-        foreach (var (k, v) in Records.TotalLines()) { FileRow(_body, k, v, tx, ty, tcol, LogLine, 15f); ty += ReadyPipSize; }
+        foreach (var (k, v) in Records.TotalLines()) { FileRow(_body, k, v, tx, ty, tcol, 26f, 15f); ty += 28f; }
 
         // ---- moons ------------------------------------------------------------------------
         float mx = width - 380f, my = 0f;
@@ -281,20 +281,20 @@ internal static partial class CareerScreen
         // Moons are sorted by most days worked, so the first holds the maximum that the bars are
         // scaled against.
         var moons = Career.Data.Moons.OrderByDescending(m => m.Days).ToList();
-        if (moons.Count == 0) Ui.Place(Ui.Label(_body, "Moon dossiers fill in as you work them.", 15f, Ui.InkSoft, TextAlignmentOptions.TopLeft, wrap: true), mx, my, 380f, Gap);
+        if (moons.Count == 0) Ui.Place(Ui.Label(_body, "Moon dossiers fill in as you work them.", 15f, Ui.InkSoft, TextAlignmentOptions.TopLeft, wrap: true), mx, my, 380f, 24f);
         // The maximum is at least 1, which keeps the bar division below from dividing by zero.
         int most = Math.Max(1, moons.Count > 0 ? moons[0].Days : 1);
         // Only as many 40-tall moon entries as fit below the heading are drawn, with a minimum of
         // one; 370 of free height gives 9.
-        int showing = Mathf.Max(1, Mathf.FloorToInt((h - my - LogLine) / 40f));
+        int showing = Mathf.Max(1, Mathf.FloorToInt((h - my - 26f) / 40f));
         foreach (MoonFile moon in moons.Take(showing))
         {
-            ((TMP_Text)Ui.Place(Ui.Label(_body, moon.Name, 15f, Ui.Ink, TextAlignmentOptions.TopLeft), mx, my, 230f, 20f)).overflowMode = TextOverflowModes.Ellipsis;
+            Ui.Place(Ui.Label(_body, moon.Name, 15f, Ui.Ink, TextAlignmentOptions.TopLeft), mx, my, 230f, 20f).overflowMode = TextOverflowModes.Ellipsis;
             Ui.Place(Ui.Label(_body, $"{moon.Days} DAY{(moon.Days == 1 ? "" : "S")}", 14f, Ui.Main, TextAlignmentOptions.TopRight), mx + 380f - 150f, my, 150f, 20f);
             // Bars round up and are clamped to 1 through 10, so every listed moon shows at least
             // one lit pip.
-            int w = Mathf.Clamp(Mathf.CeilToInt(AccordionGap * moon.Days / most), 1, 10);
-            for (int i = 0; i < 10; i++) Ui.Place(Ui.Panel(_body, "Bar", i < w ? Ui.Main : Ui.Track), mx + i * 11f, my + Gap, 8f, 8f);
+            int lit = Mathf.Clamp(Mathf.CeilToInt(10f * moon.Days / most), 1, 10);
+            for (int i = 0; i < 10; i++) Ui.Place(Ui.Panel(_body, "Bar", i < lit ? Ui.Main : Ui.Track), mx + i * 11f, my + 24f, 8f, 8f);
             Ui.Place(Ui.Label(_body, $"BEST ${moon.BestHaul} {dot} {(moon.Deaths > 0 ? $"DIED {moon.Deaths}x" : "NO DEATHS")}", 12f, Ui.InkSoft, TextAlignmentOptions.TopLeft), mx + 120f, my + 20f, 260f, 16f);
             my += 40f;
         }
@@ -309,7 +309,7 @@ internal static partial class CareerScreen
     {
         built = true;
         float width = _body.rect.width;
-        string now = Records.BadgeName(me.Badge);
+        string wornBadge = Records.BadgeName(me.Badge);
         int earned = Records.Badges.Count(Records.Earned);
 
         // four across is a shelf of them, and the art + caption is what makes it legible.
@@ -317,10 +317,10 @@ internal static partial class CareerScreen
         // Three 12-wide gaps sit between four tiles, so 36 is removed before dividing; a width of
         // 1000 gives tiles of 241.
         float tile = (width - 36f) / cols;
-        float art = PictureSize;                                       // the art square; the caption sits under it
+        float art = 96f;                                               // the art square; the caption sits under it
 
-        ((TMP_Text)Ui.Place(Ui.Label(_body, now != "" ? "WEARING " + UiKit.Glyph('·') + " " + now : "NO BADGE WORN",
-            18f, now != "" ? Ui.Main : Ui.InkSoft, TextAlignmentOptions.TopLeft), 0f, 4f, 500f, Gap)).characterSpacing = 2f;
+        Ui.Place(Ui.Label(_body, wornBadge != "" ? "WEARING " + UiKit.Glyph('·') + " " + wornBadge : "NO BADGE WORN",
+            18f, wornBadge != "" ? Ui.Main : Ui.InkSoft, TextAlignmentOptions.TopLeft), 0f, 4f, 500f, 24f).characterSpacing = 2f;
         Ui.Place(Ui.Label(_body, $"{earned} OF {Records.Badges.Count} EARNED. A badge worn shows on your name tag, in the crew list and on the plaque.",
             14f, Ui.InkFaint, TextAlignmentOptions.TopRight, wrap: true), 500f, 8f, width - 500f, 20f);
 
@@ -328,8 +328,8 @@ internal static partial class CareerScreen
         {
             var b = Records.Badges[i];
             // Index i goes to column i % 4 and row i / 4; badge 5 lands in column 1 of row 1, at y
-            // = 40 + art + AccordionGap.
-            float x = i % cols * (tile + 12f), by = 40f + i / cols * (art + AccordionGap);
+            // = 40 + art + 10.
+            float x = i % cols * (tile + 12f), by = 40f + i / cols * (art + 10f);
             BadgeTile(me, b, x, by, tile, art);
         }
 
@@ -364,17 +364,17 @@ internal static partial class CareerScreen
 
         // the header leaves the pager its 300pt, and the buttons go inert at the ends
         string limit = Settings.PhotosKept.Value <= 0 ? $"{photos.Count} SAVED (UNLIMITED)" : $"{photos.Count} OF {Settings.PhotosKept.Value} KEPT";
-        ((TMP_Text)Ui.Place(Ui.Label(_body, $"LAST CLIPS {dot} {limit} {dot} CLICK ONE TO PLAY OR SHARE IT",
-            14f, Ui.InkSoft, TextAlignmentOptions.TopLeft), 0f, 4f, width - (pages > 1 ? 300f : 0f), 20f)).characterSpacing = 3f;
+        Ui.Place(Ui.Label(_body, $"LAST CLIPS {dot} {limit} {dot} CLICK ONE TO PLAY OR SHARE IT",
+            14f, Ui.InkSoft, TextAlignmentOptions.TopLeft), 0f, 4f, width - (pages > 1 ? 300f : 0f), 20f).characterSpacing = 3f;
         if (pages > 1)
         {
             // Each button is disabled at its end of the range, and the callback clamps too before
             // refreshing.
             Ui.Place(Ui.MenuButton(_body, "< PREV", 13f, () => { _photoPage = Mathf.Max(0, _photoPage - 1); Sfx.Play(Cue.Press); Refresh(); }, false, _photoPage > 0).Fill,
-                width - 290f, 0f, 84f, ReadyPipSize);
+                width - 290f, 0f, 84f, 28f);
             Ui.Place(Ui.Label(_body, $"PAGE {_photoPage + 1} / {pages}", 13f, Ui.Main, TextAlignmentOptions.Center), width - 202f, 4f, 114f, 20f);
             Ui.Place(Ui.MenuButton(_body, "NEXT >", 13f, () => { _photoPage = Mathf.Min(pages - 1, _photoPage + 1); Sfx.Play(Cue.Press); Refresh(); }, false, _photoPage < pages - 1).Fill,
-                width - 84f, 0f, 84f, ReadyPipSize);
+                width - 84f, 0f, 84f, 28f);
         }
 
         // The empty message appears only when there are neither own nor crew clips, and its
@@ -392,14 +392,14 @@ internal static partial class CareerScreen
         bool sharedOn = crew.Count > 0 && _photoPage == 0;
         // The scroll height counts two heading rows and the crew grid when shared clips show, plus
         // your own grid at 194 per row.
-        float contentH = (sharedOn ? ReadyPipSize + crewRows * 194f + ReadyPipSize : 0f) + ownRows * 194f;
+        float contentH = (sharedOn ? 28f + crewRows * 194f + 28f : 0f) + ownRows * 194f;
         RectTransform view = Scroller(_body, 0f, 34f, width, h - 34f, contentH, out _);
 
         float y = 0f;
         if (sharedOn)
         {
-            ((TMP_Text)Ui.Place(Ui.Label(view, "SHARED BY YOUR CREW", 13f, Ui.Main, TextAlignmentOptions.TopLeft), 0f, y + 4f, width, 18f)).characterSpacing = 4f;
-            y += ReadyPipSize;
+            Ui.Place(Ui.Label(view, "SHARED BY YOUR CREW", 13f, Ui.Main, TextAlignmentOptions.TopLeft), 0f, y + 4f, width, 18f).characterSpacing = 4f;
+            y += 28f;
             for (int i = 0; i < crew.Count; i++)
             {
                 var c = crew[i];
@@ -413,8 +413,8 @@ internal static partial class CareerScreen
                 if (!c.Seen) Ui.Place(Ui.Panel(view, "New", Hud.Gold), x + 240f - 14f, py + 6f, 8f, 8f);
             }
             y += crewRows * 194f;
-            ((TMP_Text)Ui.Place(Ui.Label(view, "YOURS", 13f, Ui.Main, TextAlignmentOptions.TopLeft), 0f, y + 4f, width, 18f)).characterSpacing = 4f;
-            y += ReadyPipSize;
+            Ui.Place(Ui.Label(view, "YOURS", 13f, Ui.Main, TextAlignmentOptions.TopLeft), 0f, y + 4f, width, 18f).characterSpacing = 4f;
+            y += 28f;
         }
         for (int i = 0; i < shown.Count; i++)
             Clickable(PhotoFrame(view, shown[i], i % columns * 252f, y + i / columns * 194f, 240f, 144f, caption: true), shown[i]);
@@ -428,16 +428,16 @@ internal static partial class CareerScreen
     {
         if (_reportsView == View.Log)
         {
-            bool yes = false;
-            ViewLog(me, ref yes);
-            if (yes) return;
+            bool built = false;
+            ViewLog(me, ref built);
+            if (built) return;
             Missing.Add(View.Log); _reportsView = View.Today;
         }
         if (_reportsView == View.Review)
         {
-            bool yes = false;
-            ViewReview(me, ref yes);
-            if (yes) return;
+            bool built = false;
+            ViewReview(me, ref built);
+            if (built) return;
             Missing.Add(View.Review); _reportsView = View.Today;
         }
 
@@ -452,9 +452,9 @@ internal static partial class CareerScreen
     /// </summary>
     private static void BuildClipsTab(PlayerRecord me)
     {
-        bool yes = false;
-        ViewPhotos(me, ref yes);
-        if (!yes) EmptyView("Clips aren't available in this build.");
+        bool built = false;
+        ViewPhotos(me, ref built);
+        if (!built) EmptyView("Clips aren't available in this build.");
     }
 
     /// <summary>
@@ -463,13 +463,13 @@ internal static partial class CareerScreen
     /// </summary>
     private static void BuildCareerTab(PlayerRecord me)
     {
-        bool yes = false; // set by ViewFile or ViewBadges
+        bool built = false; // set by ViewFile or ViewBadges
         switch (_careerView)
         {
-            case View.File: ViewFile(me, ref yes); break;
-            case View.Badges: ViewBadges(me, ref yes); break;
+            case View.File: ViewFile(me, ref built); break;
+            case View.Badges: ViewBadges(me, ref built); break;
         }
-        if (!yes)
+        if (!built)
         {
             // Achievements itself is never added to Missing.
             if (_careerView != View.Achievements) Missing.Add(_careerView);
@@ -510,10 +510,10 @@ internal static partial class CareerScreen
             Highlight(tile, view == showing);
             var text = tile.GetComponentInChildren<TextMeshProUGUI>();
             text.characterSpacing = 3f;
-            // Each button is as wide as its label's preferred width plus InfoPad, and buttons are
+            // Each button is as wide as its label's preferred width plus 30, and buttons are
             // spaced 8 apart.
-            float w = text.GetPreferredValues(label).x + InfoPad;
-            Ui.Place(tile.Fill, x, 0f, w, ReadyPipSize);
+            float w = text.GetPreferredValues(label).x + 30f;
+            Ui.Place(tile.Fill, x, 0f, w, 28f);
             tile.Init();
             x += w + 8f;
             shown++;
