@@ -233,17 +233,17 @@ namespace BrariDex {
 
             // Integer stepper for int settings with a fixed step.
             if (setting.IntStep > 0 && entry.SettingType == typeof(int)) {
-                int nowInt;
+                int currentInt;
                 // A value that won't convert to int drops the row instead of throwing.
-                try { nowInt = Convert.ToInt32(entry.BoxedValue); } catch (Exception) { return; }
+                try { currentInt = Convert.ToInt32(entry.BoxedValue); } catch (Exception) { return; }
                 int min = setting.IntMin;
                 int max = setting.IntMax;
                 int step = setting.IntStep;
 
                 Stepper(x, top, width, setting.Label, info,
-                    nowInt.ToString() + unit, nowInt.ToString(CultureInfo.InvariantCulture),
-                    delegate { SetPerf(entry, Mathf.Clamp(nowInt - step, min, max)); },
-                    delegate { SetPerf(entry, Mathf.Clamp(nowInt + step, min, max)); },
+                    currentInt.ToString() + unit, currentInt.ToString(CultureInfo.InvariantCulture),
+                    delegate { SetPerf(entry, Mathf.Clamp(currentInt - step, min, max)); },
+                    delegate { SetPerf(entry, Mathf.Clamp(currentInt + step, min, max)); },
                     delegate(string typed) {
                         int v;
                         // A trailing percent sign is trimmed before parsing; text that doesn't
@@ -255,22 +255,22 @@ namespace BrariDex {
 
             // Without IntStep or any Steps there is nothing to step through, so no row is drawn.
             if (setting.Steps == null || setting.Steps.Length == 0) return;
-            float now;
-            try { now = Convert.ToSingle(entry.BoxedValue); } catch (Exception) { return; }
+            float current;
+            try { current = Convert.ToSingle(entry.BoxedValue); } catch (Exception) { return; }
             float[] steps = setting.Steps;
-            // With ascending Steps {0.5, 1, 2} and now 1, upTo is 2 and downTo is 0.5; at the ends
+            // With ascending Steps {0.5, 1, 2} and current 1, upTo is 2 and downTo is 0.5; at the ends
             // the outermost step is reused, and the 0.001 margin treats near-equal floats as the
             // same step.
-            float upTo = steps.Where(delegate(float step) { return step > now + 0.001f; }).DefaultIfEmpty(steps[steps.Length - 1]).First();
-            float downTo = steps.Where(delegate(float step) { return step < now - 0.001f; }).DefaultIfEmpty(steps[0]).Last();
+            float upTo = steps.Where(delegate(float step) { return step > current + 0.001f; }).DefaultIfEmpty(steps[steps.Length - 1]).First();
+            float downTo = steps.Where(delegate(float step) { return step < current - 0.001f; }).DefaultIfEmpty(steps[0]).Last();
             // Rounded ends of the step list, used only to clamp typed values.
             int lowest = Mathf.RoundToInt(steps[0]);
             int highest = Mathf.RoundToInt(steps[steps.Length - 1]);
 
             // Only int settings get a typed field; float settings can only be stepped.
             bool whole = entry.SettingType == typeof(int);
-            string shownValue = now.ToString("0.##", CultureInfo.InvariantCulture) + unit;
-            string editable = whole ? now.ToString("0", CultureInfo.InvariantCulture) : null;
+            string shownValue = current.ToString("0.##", CultureInfo.InvariantCulture) + unit;
+            string editable = whole ? current.ToString("0", CultureInfo.InvariantCulture) : null;
             Stepper(x, top, width, setting.Label, info, shownValue, editable,
                 delegate { SetPerf(entry, Convert.ChangeType(downTo, entry.SettingType)); },
                 delegate { SetPerf(entry, Convert.ChangeType(upTo, entry.SettingType)); },
@@ -317,11 +317,11 @@ namespace BrariDex {
             // Label space is the row width minus the value column and a 14-pixel gap.
             float labelWidth = width - SettingValueWidth - 14f;
 
-            Ui.Place(Ui.Label(into, label, 17f, Ui.Ink, TextAlignmentOptions.TopLeft, false, true), x, top + 4f, labelWidth, Gap);
+            Ui.Place(Ui.Label(into, label, 17f, Ui.Ink, TextAlignmentOptions.TopLeft, false, true), x, top + 4f, labelWidth, 24f);
             if (!string.IsNullOrEmpty(desc)) {
                 var info = Ui.Label(into, desc, 13f, Ui.InkSoft, TextAlignmentOptions.TopLeft, false, true);
                 info.overflowMode = TextOverflowModes.Ellipsis;
-                Ui.Place(info, x, top + InfoPad, labelWidth, 20f);
+                Ui.Place(info, x, top + 30f, labelWidth, 20f);
             }
 
             // After change runs, a press cue plays and Refresh redraws the page, so the button
@@ -491,30 +491,30 @@ namespace BrariDex {
             string shown, string editable, Action down, Action up, Action<string> typed) {
             Transform into = _settingsInto != null ? _settingsInto : _body;
             float labelWidth = width - SettingValueWidth - 14f;
-            Ui.Place(Ui.Label(into, label, 17f, Ui.Ink, TextAlignmentOptions.TopLeft, false, true), x, top + 4f, labelWidth, Gap);
+            Ui.Place(Ui.Label(into, label, 17f, Ui.Ink, TextAlignmentOptions.TopLeft, false, true), x, top + 4f, labelWidth, 24f);
             if (!string.IsNullOrEmpty(desc)) {
                 var info = Ui.Label(into, desc, 13f, Ui.InkSoft, TextAlignmentOptions.TopLeft, false, true);
                 info.overflowMode = TextOverflowModes.Ellipsis;
-                Ui.Place(info, x, top + InfoPad, labelWidth, 20f);
+                Ui.Place(info, x, top + 30f, labelWidth, 20f);
             }
 
             float valueX = x + width - SettingValueWidth;
-            // The arrow delegates are handed to lb rather than called directly.
-            Ui.Place(Ui.MenuButton(into, "<", 18f, delegate { lb(down); }, framed: true).Fill, valueX, top + 12f, 34f, 34f);
-            Ui.Place(Ui.MenuButton(into, ">", 18f, delegate { lb(up); }, framed: true).Fill, valueX + SettingValueWidth - 34f, top + 12f, 34f, 34f);
+            // The arrow delegates are handed to Apply rather than called directly.
+            Ui.Place(Ui.MenuButton(into, "<", 18f, delegate { Apply(down); }, framed: true).Fill, valueX, top + 12f, ArrowWidth, 34f);
+            Ui.Place(Ui.MenuButton(into, ">", 18f, delegate { Apply(up); }, framed: true).Fill, valueX + SettingValueWidth - ArrowWidth, top + 12f, ArrowWidth, 34f);
 
-            float fieldWidth = SettingValueWidth - 76f; // two 34px arrows and a 4px gap beside each
+            float fieldWidth = SettingValueWidth - (2 * ArrowWidth + 8f); // two 34px arrows and a 4px gap beside each
             // A null typed handler means a read-only value; otherwise an input field shows
             // editable and reports edits back through typed.
             if (typed == null) {
-                var box = Ui.Place(Ui.Panel(into, "Value", Ui.Window), valueX + 34f + 4f, top + 12f, fieldWidth, 34f);
+                var box = Ui.Place(Ui.Panel(into, "Value", Ui.Window), valueX + ArrowWidth + 4f, top + 12f, fieldWidth, 34f);
                 Ui.Frame(box.rectTransform, Ui.Line, 1f);
                 var t = Ui.Label(box.transform, shown, 15f, Ui.Main, TextAlignmentOptions.Center, false, false);
                 t.overflowMode = TextOverflowModes.Ellipsis;
                 Ui.Stretch(t.rectTransform);
             } else {
                 var input = NumberField(into, shown, editable);
-                Ui.Place(input.transform as RectTransform, valueX + 34f + 4f, top + 12f, fieldWidth, 34f);
+                Ui.Place(input.transform as RectTransform, valueX + ArrowWidth + 4f, top + 12f, fieldWidth, 34f);
                 // Fires when editing ends, even if the text is unchanged or won't parse, so the
                 // page is always rebuilt afterwards.
                 input.onEndEdit.AddListener(delegate(string value) { typed(value); Sfx.Play(Cue.Press); Refresh(); });
@@ -573,7 +573,7 @@ namespace BrariDex {
         /// </summary>
         private static void KeyRowOf(float x, float top, float width, string label, InputAction action) {
             Transform into = _settingsInto != null ? _settingsInto : _body;
-            Ui.Place(Ui.Label(into, label, 17f, Ui.Ink, TextAlignmentOptions.TopLeft, false, true), x, top + 8f, width - SettingValueWidth - AccordionGap, LogLine);
+            Ui.Place(Ui.Label(into, label, 17f, Ui.Ink, TextAlignmentOptions.TopLeft, false, true), x, top + 8f, width - SettingValueWidth - 10f, 26f);
             float slotWidth = 97f;
             for (int slotIndex = 0; slotIndex < 2; slotIndex++) {
                 // which is copied per loop pass so each button's handler captures its own slot
@@ -581,11 +581,11 @@ namespace BrariDex {
                 int which = slotIndex;
                 bool waiting = KeyRebind.Waiting == action && KeyRebind.WaitingSlot == which;
                 string shown = KeyRebind.KeyName(action, which);
-                string label2 = waiting ? "PRESS A KEY" : (shown != "" ? shown : "+ ADD");
+                string buttonText = waiting ? "PRESS A KEY" : (shown != "" ? shown : "+ ADD");
                 // Slot 0 starts at the value column and slot 1 sits 103 pixels further right, one
                 // 97-pixel slot plus a 6-pixel gap.
                 float slotOffset = x + width - SettingValueWidth + which * (slotWidth + 6);
-                Ui.Place(Ui.MenuButton(into, label2, waiting ? 12f : 17f, delegate {
+                Ui.Place(Ui.MenuButton(into, buttonText, waiting ? 12f : 17f, delegate {
                     // Clicks are ignored while any rebind is pending, so only one slot waits for a
                     // key at a time; Refresh is passed to KeyRebind.Start as its callback.
                     if (KeyRebind.Waiting != null) return;

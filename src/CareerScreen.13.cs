@@ -4,7 +4,7 @@
  * tree. That choice comes from the server state in Client.Latest and from local flags such as
  * _picking, _borrowing, _perkAside and _testPromotion. State turns each node into a NodeState
  * (owned level, max, cost, block reason, CanBuy), and every tile builder reads it; a null state
- * drops the node from every grid. Tiles go into grids of fixed columns with rows FooterHeight
+ * drops the node from every grid. Tiles go into grids of fixed columns with rows TileHeight + TileGap
  * tall, placed either on _body or inside a Scroller. Holding a tile passes "buy" or "borrow" to
  * Client.Ask, and otherwise a refusal reason is registered; every builder ends by restoring
  * _selected or falling back to the first tile.
@@ -92,8 +92,8 @@ internal static partial class CareerScreen
             // The borrow allowance is the jack_of_all_trades level for Unemployed and 0 for
             // everyone else. For example, level 2 with one borrowed shows the borrow list, while
             // level 2 with two borrowed falls through to the owned list.
-            var quill = me.Department == "Unemployed" ? me.LevelOf("jack_of_all_trades") : 0;
-            if (_borrowing && quill > Tree.BorrowedCount(me)) { BuildBorrow(me, quill); return; }
+            var borrowAllowance = me.Department == "Unemployed" ? me.LevelOf("jack_of_all_trades") : 0;
+            if (_borrowing && borrowAllowance > Tree.BorrowedCount(me)) { BuildBorrow(me, borrowAllowance); return; }
 
             // Clearing the flag here means a spent allowance sends later builds back to the owned
             // list.
@@ -188,8 +188,7 @@ internal static partial class CareerScreen
     {
         // A node belongs to a branch the tree offers it to. The Unemployed section also shows
         // borrowable nodes the player already owns, which is how borrowed passives appear there.
-        var offers = Tree.Offers(node, branch) || (branch == "Unemployed" && Tree.Borrowed(node) && me.LevelOf(node.Id) > 0);
-        return offers;
+        return Tree.Offers(node, branch) || (branch == "Unemployed" && Tree.Borrowed(node) && me.LevelOf(node.Id) > 0);
     }
 
     /// One chapter of the tree: its heading, its buttons, and a grid of tiles. Returns where
@@ -197,7 +196,7 @@ internal static partial class CareerScreen
     private static float Section(PlayerRecord me, string heading, string branch, float y, float width, Action transfer, Action borrow, int columns = 4)
     {
         // The heading leaves 360 units at the right for the section's buttons.
-        Ui.Place(Ui.Label(_body, heading, 17f, Ui.InkSoft, TextAlignmentOptions.TopLeft), 0f, y, width - 360f, LogLine)
+        Ui.Place(Ui.Label(_body, heading, 17f, Ui.InkSoft, TextAlignmentOptions.TopLeft), 0f, y, width - 360f, 26f)
             .characterSpacing = 4f;
         if (Client.Latest.RandomDepartments) transfer = null;
         if (transfer != null)
@@ -213,17 +212,17 @@ internal static partial class CareerScreen
 
         // Each slot is the width minus the 12-unit gaps, split over the columns. For example,
         // width 1000 with 4 columns gives (1000-36)/4 = 241.
-        var slot = (width - (columns - 1) * 12f) / columns;
+        var slot = (width - (columns - 1) * TileGap) / columns;
         var held = 0;
 
         // held counts only placed tiles, so skipped nodes leave no holes; a tile's column is
         // held%columns and its row is held/columns.
         foreach (var node in Tree.Nodes.Where(node => InSection(me, node, branch)))
         {
-            var view = State(me, node);
-            if (view == null) continue;                       // the mod doesn't have this upgrade
+            var state = State(me, node);
+            if (state == null) continue;                      // the mod doesn't have this upgrade
 
-            NodeTile(node, view, held % columns * (slot + 12f), y + held / columns * FooterHeight,
+            NodeTile(node, state, held % columns * (slot + TileGap), y + held / columns * (TileHeight + TileGap),
                 slot, shared: Tree.SharedFrom(node, branch));
             held++;
         }
@@ -231,7 +230,7 @@ internal static partial class CareerScreen
         // This is ceiling division, so 5 tiles in 4 columns make 2 rows. With no tiles the return
         // is 12 above the grid's top.
         var rows = (held + columns - 1) / columns;
-        return y + rows * FooterHeight - 12f;    // the line the next section starts under
+        return y + rows * (TileHeight + TileGap) - TileGap;    // the line the next section starts under
     }
 
     /// One upgrade: what it is, what it costs, how far you've gone. Held down, it buys.
@@ -261,19 +260,19 @@ internal static partial class CareerScreen
         if (node.IsPassive)
         {
             part.Icon = Ui.Place(Ui.Label(face, "★", 20f, Ui.Main, TextAlignmentOptions.TopLeft), 17f, 12f,
-                22f, LogLine).rectTransform;
+                22f, 26f).rectTransform;
             shift = 40f;
         }
         else if (node.IsSpecialty)
         {
-            part.Icon = Diamond(face, LogLine, LogLine, 11f, Specialty);
+            part.Icon = Diamond(face, 26f, 26f, 11f, Specialty);
             shift = 40f;
         }
 
         // the name on top, a pip per level below it
         var label = Ui.Place(Ui.Label(face, node.Label, 19f, state.Owned > 0 ? Ui.Ink : Ui.InkSoft,
                                       TextAlignmentOptions.TopLeft, false, true), shift, 13f,
-                             width - 18f - shift, LogLine);
+                             width - 18f - shift, 26f);
         // The name shrinks between 19 and 14 to fit, and whatever still overflows ends in an
         // ellipsis.
         label.enableAutoSizing = true;
@@ -282,7 +281,7 @@ internal static partial class CareerScreen
         label.overflowMode = TextOverflowModes.Ellipsis;
         part.Name = label;
 
-        part.Pips = Pips(face, 18f, CharsPerSecond, state.Owned, state.Max, 11f);
+        part.Pips = Pips(face, 18f, 50f, state.Owned, state.Max, 11f);
         // The part keeps the counts and the Gold flag alongside the pips it holds.
         part.Owned = state.Owned;
         part.Max = state.Max;
@@ -298,16 +297,16 @@ internal static partial class CareerScreen
             // from x 18. For example, 3 levels start it at 18+48+6 = 72, and the width never drops
             // below 20.
             var after = 18f + state.Max * 16f + 6f;
-            var broke = Ui.Place(Ui.Label(face, node.Branch.ToUpperInvariant(), 11f, Ui.InkFaint,
+            var branchLabel = Ui.Place(Ui.Label(face, node.Branch.ToUpperInvariant(), 11f, Ui.InkFaint,
                                           TextAlignmentOptions.TopLeft),
                                  after, 47f, Mathf.Max(20f, width - 82f - after), 18f);
-            broke.characterSpacing = 2f;
+            branchLabel.characterSpacing = 2f;
             // shrink the text to fit, and trim what still doesn't
-            broke.enableAutoSizing = true;
-            broke.fontSizeMin = 8f;
-            broke.fontSizeMax = 11f;
-            broke.overflowMode = TextOverflowModes.Ellipsis;
-            broke.raycastTarget = false;            // part of the tile, so it hovers with it
+            branchLabel.enableAutoSizing = true;
+            branchLabel.fontSizeMin = 8f;
+            branchLabel.fontSizeMax = 11f;
+            branchLabel.overflowMode = TextOverflowModes.Ellipsis;
+            branchLabel.raycastTarget = false;      // part of the tile, so it hovers with it
         }
 
         // middle bucket: what the level is, unless that says nothing (Operator's own overseer)
@@ -339,12 +338,12 @@ internal static partial class CareerScreen
     private static void BuildOwned(PlayerRecord me)
     {
         var width = _body.rect.width;
-        var quill = me.Department == "Unemployed" ? me.LevelOf("jack_of_all_trades") : 0;
+        var borrows = me.Department == "Unemployed" ? me.LevelOf("jack_of_all_trades") : 0;
         // free is clamped at 0, so borrowing beyond the allowance never shows a negative count.
-        var free = Math.Max(0, quill - Tree.BorrowedCount(me));
+        var free = Math.Max(0, borrows - Tree.BorrowedCount(me));
         // The heading narrows by 290 when the borrow button shares its row.
         Ui.Place(Ui.Label(_body, "> WHAT YOU HAVE", 17f, Ui.InkSoft, TextAlignmentOptions.TopLeft), 0f, 0f,
-                 free > 0 ? width - 290f : width, LogLine).characterSpacing = 4f;
+                 free > 0 ? width - 290f : width, 26f).characterSpacing = 4f;
         if (free > 0)
             Ui.Place(Ui.MenuButton(_body, $"BORROW A PASSIVE ({free} LEFT)", 15f,
                      () => { _borrowing = true; _selected = null; Refresh(); }, true, true).Fill,
@@ -363,25 +362,24 @@ internal static partial class CareerScreen
 
         // Each tile width takes three 12-unit gaps plus 4 spare out of the body and splits the
         // rest by 4.
-        var width1 = (width - 36f - 4f) / 4f;
+        var tileWidth = (width - 36f - 4f) / 4f;
         var height = Mathf.Max(120f, _body.rect.height - 36f);
         // The extra 56 leaves room for the message under the last row.
-        var content = rows * FooterHeight + 56f;
-        ScrollRect view;
-        var list = Scroller(_body, 0f, 36f, width, height, content, out view);
+        var content = rows * (TileHeight + TileGap) + 56f;
+        var list = Scroller(_body, 0f, 36f, width, height, content, out _);
 
         // at carries on from the upgrades into the perks, so perks continue the same grid.
         var at = 0;
         foreach (var (node, state) in owned)
         {
-            NodeTile(node, state, at % 4 * (width1 + 12f), at / 4 * FooterHeight, width1,
+            NodeTile(node, state, at % 4 * (tileWidth + TileGap), at / 4 * (TileHeight + TileGap), tileWidth,
                      shared: Tree.SharedFrom(node, me.Department), parent: list);
             at++;
         }
 
-        foreach (var perk in perks) { PerkTile(perk, at % 4 * (width1 + 12f), at / 4 * FooterHeight, width1, parent: list); at++; }
+        foreach (var perk in perks) { PerkTile(perk, at % 4 * (tileWidth + TileGap), at / 4 * (TileHeight + TileGap), tileWidth, parent: list); at++; }
 
-        var bottom = rows * FooterHeight;
+        var bottom = rows * (TileHeight + TileGap);
         // at is 0 only when neither upgrades nor perks were placed.
         var message = at == 0 ? "Nothing yet. Each level-up deals three cards to take one from." : "Each level-up deals three new cards.";
         Ui.Place(Ui.Label(list, message, 17f, Ui.InkFaint, TextAlignmentOptions.TopLeft, true),
@@ -408,7 +406,7 @@ internal static partial class CareerScreen
         Ui.Place(Ui.Panel(face, "Strip", shade), 0f, 14f, 4f, 52f);
         const float shift = 18f;   // a perk carries no icon
         var label = Ui.Place(Ui.Label(face, perk.Name, 19f, Ui.Ink, TextAlignmentOptions.TopLeft),
-                             shift, 13f, width - 2 * shift, LogLine);
+                             shift, 13f, width - 2 * shift, 26f);
         label.enableAutoSizing = true;
         label.fontSizeMin = 14f;
         label.fontSizeMax = 19f;
@@ -443,7 +441,7 @@ internal static partial class CareerScreen
         var height = _body.rect.height;
         Ui.Place(Ui.Label(_body, $"> BORROW A PASSIVE  ·  {Tree.BorrowedCount(me)} OF {borrows} USED  ·  SCROLL FOR MORE",
                           17f, Ui.InkSoft, TextAlignmentOptions.TopLeft), 0f, 0f,
-                 width - GradeBox, LogLine).characterSpacing = 3.5f;
+                 width - 180f, 26f).characterSpacing = 3.5f;
         Ui.Place(Ui.MenuButton(_body, "CANCEL", 15f, () => { _borrowing = false; _selected = null; Refresh(); }, false, true).Fill,
                  width - 160f, -6f, 160f, 34f);
 
@@ -453,16 +451,15 @@ internal static partial class CareerScreen
         // This is ceiling division by 4, so 9 passives make 3 rows.
         var wrapped = (all.Count + 4 - 1) / 4;                 // how many rows, counting the one a count left part-way
         // The list is at least 120 tall, or the body minus the 36-unit heading strip.
-        var acc = Mathf.Max(120f, height - 36f);
-        var width1 = (width - 36f - 4f) / 4f;
-        var content = wrapped * FooterHeight + 8f;
-        ScrollRect view;
-        var list = Scroller(_body, 0f, 36f, width, acc, content, out view);
+        var listHeight = Mathf.Max(120f, height - 36f);
+        var tileWidth = (width - 36f - 4f) / 4f;
+        var content = wrapped * (TileHeight + TileGap) + 8f;
+        var list = Scroller(_body, 0f, 36f, width, listHeight, content, out _);
 
         for (var at = 0; at < all.Count; at++)
         {
             var (node, state) = all[at];
-            NodeTile(node, state, at % 4 * (width1 + 12f), at / 4 * FooterHeight, width1, parent: list);
+            NodeTile(node, state, at % 4 * (tileWidth + TileGap), at / 4 * (TileHeight + TileGap), tileWidth, parent: list);
         }
 
         _hint = "Click a passive to see it. Scroll for more. Hold it down (or click BORROW) to take it.";

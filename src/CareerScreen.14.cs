@@ -73,7 +73,7 @@ namespace BrariDex
                         : node.IsSpecialty ? node.Branch.ToUpperInvariant() + " SPECIALTY" : node.Branch.ToUpperInvariant() + " UPGRADE";
             if (Tree.SharedFrom(node, me.Department)) { kind += "  ·  SHARED"; }
             Ui.Place<TextMeshProUGUI>(Ui.Label(t, kind, 14, node.IsSpecialty ? Specialty : Ui.Main, TextAlignmentOptions.TopLeft, false, false), InfoPad, y, w, 20f).characterSpacing = 4f;
-            y += ReadyPipSize;
+            y += 28f;
             // Para returns the height it used, so adding it moves y to just below the paragraph,
             // plus a gap.
             y += Para(t, node.Label, 34, Ui.Ink, y) + 6;
@@ -83,15 +83,15 @@ namespace BrariDex
             Pips(t, 230f, y + 3, state.Owned, state.Max, 15);
             y += 36;
 
-            // bottom is the lowest usable y, and column sits TokenX above it. Level rows and the
+            // bottom is the lowest usable y, and column sits 104 above it. Level rows and the
             // about text stop at column, leaving the strip below for the hint and the button.
-            float bottom = _info.rect.height - InfoPad, column = bottom - TokenX;
+            float bottom = _info.rect.height - InfoPad, column = bottom - 104f;
             // Passives without a level list show no level rows at all.
             var lines = node.IsPassive && !node.HasLevels ? new List<string>() : Effects(node, state);
             if (lines.Count > 0)
             {
                 Ui.Place<TextMeshProUGUI>(Ui.Label(t, "EACH LEVEL", 14, Ui.InkSoft, TextAlignmentOptions.TopLeft, false, false), InfoPad, y, w, 20f).characterSpacing = 3f;
-                y += LogLine;
+                y += 26f;
                 float size = 18;
                 // Only one step down is made: if the rows still overflow at 15, they are drawn at
                 // 15 anyway.
@@ -101,9 +101,9 @@ namespace BrariDex
                     // With Owned 2 of 4, rows 1 and 2 are owned (main colour), row 3 is next
                     // (accent), and row 4 is faint.
                     bool owned = i < state.Owned, next = i == state.Owned;
-                    // The mark is a square AccordionGap wide, lowered by a third of the font size
+                    // The mark is a square 10 wide, lowered by a third of the font size
                     // so it lines up with the row's first line.
-                    var mark = Ui.Place<Image>(Ui.Panel(t, "Mark", owned ? Ui.Main : next ? Ui.Accent(0.45f) : Ui.Accent(0.12f)), InfoPad, y + size / 3, AccordionGap, AccordionGap);
+                    var mark = Ui.Place<Image>(Ui.Panel(t, "Mark", owned ? Ui.Main : next ? Ui.Accent(0.45f) : Ui.Accent(0.12f)), InfoPad, y + size / 3, 10f, 10f);
                     // Turning off raycasts keeps the mark from catching clicks meant for the
                     // panel.
                     mark.raycastTarget = false;
@@ -125,7 +125,7 @@ namespace BrariDex
             {
                 y += 8;
                 Ui.Place<TextMeshProUGUI>(Ui.Label(t, node.IsLgu ? "ABOUT" : "HOW IT WORKS", 14, Ui.InkSoft, TextAlignmentOptions.TopLeft, false, false), InfoPad, y, w, 20f).characterSpacing = 3f;
-                y += Gap;
+                y += 24f;
                 var detail = Ui.Label(t, about, 17, node.IsLgu ? Ui.InkFaint : Ui.InkSoft, TextAlignmentOptions.TopLeft, true, true);
                 float height = 0f;
                 // Sizes are tried from 17 down to 14, and the first that fits is kept; if none
@@ -143,15 +143,15 @@ namespace BrariDex
                 Ui.Place<TextMeshProUGUI>(detail, InfoPad, y, w, height);
                 y += height;
             }
-            // The chart starts AccordionGap below the text and may run LogLine past column.
-            if (lines.Count > 0) { y += Chart(t, lines, state.Owned, y + AccordionGap, column + LogLine); }
+            // The chart starts 10 below the text and may run 26 past column.
+            if (lines.Count > 0) { y += Chart(t, lines, state.Owned, y + 10f, column + 26f); }
 
             // During a draft only a card on offer gets a hint. Otherwise a node with Cost 1 reads
             // "Next level: 1 point" and one with Cost 3 reads "3 points".
             string hint = Client.Latest.Draft ? (pick >= 0 ? "A level-up card: taking it ends this pick." : null)
                         : state.Maxed ? "You own every level." : "Next level: " + state.Cost + " " + (state.Cost == 1 ? "point" : "points");
             // The hint sits at a fixed distance above bottom, whatever y has reached.
-            if (hint != null) { Ui.Place<TextMeshProUGUI>(Ui.Label(t, hint, 17, Ui.InkSoft, TextAlignmentOptions.TopLeft, false, true), InfoPad, bottom - PictureSize, w, Gap); }
+            if (hint != null) { Ui.Place<TextMeshProUGUI>(Ui.Label(t, hint, 17, Ui.InkSoft, TextAlignmentOptions.TopLeft, false, true), InfoPad, bottom - 96f, w, 24f); }
 
             // In a draft every branch returns, so the buy button at the end is only drawn outside
             // drafts.
@@ -181,11 +181,11 @@ namespace BrariDex
                 // floored at zero. Level 3 with 1 borrowed gives 2, while level 1 with 2 borrowed
                 // gives 0 and no button. This applies only to an Unemployed player viewing that
                 // node, not from a card.
-                int borrowed = pick < 0 && node.Id == "jack_of_all_trades" && me.Department == "Unemployed"
+                int borrowsLeft = pick < 0 && node.Id == "jack_of_all_trades" && me.Department == "Unemployed"
                     ? System.Math.Max(0, me.LevelOf("jack_of_all_trades") - Tree.BorrowedCount(me)) : 0;
-                if (borrowed > 0)
+                if (borrowsLeft > 0)
                 {
-                    Ui.Place<Image>(Ui.MenuButton(t, "[ BORROW A PASSIVE · " + borrowed + " LEFT ]", 19,
+                    Ui.Place<Image>(Ui.MenuButton(t, "[ BORROW A PASSIVE · " + borrowsLeft + " LEFT ]", 19,
                         () => { _borrowing = true; _selected = null; Refresh(); }, true, true).Fill, InfoPad, bottom - 60, w, 60);
                     return;
                 }
@@ -256,28 +256,28 @@ namespace BrariDex
         }
 
         // A perk: what it does and, for cursed ones, that its downside stays for the rest of the run.
-        static void PerkInfo(Transform p, Perk perk, int take)
+        static void PerkInfo(Transform p, Perk perk, int pick)
         {
             // When there is no perk, the panel stays as ShowInfo left it: framed and empty.
             if (perk == null) { return; }
             float w = 480f; float y = InfoPad;
             var kind = Ui.Label(p, Rarity.Kind(perk), 14, Rarity.Of(perk), TextAlignmentOptions.TopLeft, false, false);
             Ui.Place<TextMeshProUGUI>(kind, InfoPad, y, w, 20f).characterSpacing = 4f;
-            y += ReadyPipSize;
+            y += 28f;
             y += Para(p, perk.Name, 34, Ui.Ink, y) + 12;
             y += Para(p, perk.Description, 22, Ui.InkSoft, y, sans: true) + 16;
             // The rate preview appears only when the perk is a card on offer.
-            string bonus = take >= 0 ? RatePreview(Client.Me, perk.Id) : null;
+            string bonus = pick >= 0 ? RatePreview(Client.Me, perk.Id) : null;
             if (bonus != null) { y += Para(p, bonus, 18, Ui.Main, y) + 12; }
             // The cursed note is the last text, so y is not advanced after it.
             if (perk.Cursed) { Para(p, "Cursed: a bigger upside, with a cost you keep for the rest of the run.", 17, Ui.Warn, y, sans: true); }
             float top = _info.rect.height - InfoPad;
             // The button is live only for a card on offer while in orbit; a perk already held gets
             // a disabled "YOURS FOR THE RUN".
-            bool take2 = take >= 0 && Client.Latest.InOrbit;
-            string label = take >= 0 ? (Client.Latest.InOrbit ? "[ TAKE THIS CARD ]" : "[ TAKE IT IN ORBIT ]") : "[ YOURS FOR THE RUN ]";
-            HoverTile b = Ui.MenuButton(p, label, 20, () => Take(take), take2, take2);
-            if (take >= 0 && !take2)
+            bool canTake = pick >= 0 && Client.Latest.InOrbit;
+            string label = pick >= 0 ? (Client.Latest.InOrbit ? "[ TAKE THIS CARD ]" : "[ TAKE IT IN ORBIT ]") : "[ YOURS FOR THE RUN ]";
+            HoverTile b = Ui.MenuButton(p, label, 20, () => Take(pick), canTake, canTake);
+            if (pick >= 0 && !canTake)
             {
                 b.OnRefuse = () => RefuseButton(b, "TAKE IT IN ORBIT");
             }
@@ -324,11 +324,11 @@ namespace BrariDex
             }
             var noteLabel = Ui.Label(p, note, 16, Ui.InkSoft, TextAlignmentOptions.TopLeft, true, true);
             float noteHeight = noteLabel.GetPreferredValues(note, w, 0).y;
-            // The note is laid out upward from the button: its measured height, plus AccordionGap,
+            // The note is laid out upward from the button: its measured height, plus 10,
             // above the 60-unit button.
-            Ui.Place<TextMeshProUGUI>(noteLabel, InfoPad, top - 60 - AccordionGap - noteHeight, w, noteHeight);
+            Ui.Place<TextMeshProUGUI>(noteLabel, InfoPad, top - 60 - 10f - noteHeight, w, noteHeight);
             // room is the height left for the description column, 14 units above the note.
-            float room = top - 60 - AccordionGap - noteHeight - 14;
+            float room = top - 60 - 10f - noteHeight - 14;
 
             // The description column, rebuilt more compactly while it runs past the room above the note.
             RectTransform newColumn()
@@ -367,7 +367,7 @@ namespace BrariDex
             // full height.
             float w = 480f, y = InfoPad;
             Ui.Place<TextMeshProUGUI>(Ui.Label(p, "DEPARTMENT", 14, Ui.Main, TextAlignmentOptions.TopLeft, false, false), InfoPad, y, w, 20f).characterSpacing = 4f;
-            y += ReadyPipSize;
+            y += 28f;
             y += Para(p, department.Name, 34, Ui.Ink, y) + 8;
             y += Para(p, department.Description, 20, Ui.InkSoft, y, sans: true) + 18;
             // Only the first specialty in Tree.Nodes order whose branch matches is shown.
@@ -375,7 +375,7 @@ namespace BrariDex
             if (specialty != null)
             {
                 Ui.Place<TextMeshProUGUI>(Ui.Label(p, "SPECIALTY", 14, Specialty, TextAlignmentOptions.TopLeft, false, false), InfoPad, y, w, 20f).characterSpacing = 3f;
-                y += LogLine;
+                y += 26f;
                 Diamond(p, InfoPad + 6, y + 12, 9, Specialty);
                 // The two leading spaces leave room for the diamond drawn to the left of the
                 // label.
@@ -383,7 +383,7 @@ namespace BrariDex
                 y += Para(p, specialty.Description, 16, Ui.InkSoft, y, sans: true) + 14;
             }
             Ui.Place<TextMeshProUGUI>(Ui.Label(p, "PASSIVES", 14, Ui.InkSoft, TextAlignmentOptions.TopLeft, false, false), InfoPad, y, w, 20f).characterSpacing = 3f;
-            y += LogLine;
+            y += 26f;
 
             // A passive's name, with how far it reaches.
             string passiveLabel(Node passive) => passive.Label + (passive.IsEscalator ? " · escalates"
@@ -407,15 +407,15 @@ namespace BrariDex
             }
             // Lists, by name only, this branch's plain upgrades: not department nodes, not
             // specialties, no level list, and no LGU levels.
-            var dept = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(System.Linq.Enumerable.Where(Tree.Nodes,
+            var upgrades = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(System.Linq.Enumerable.Where(Tree.Nodes,
                 node => node.Branch == department.Name && !DepartmentNode(node, department) && !node.IsSpecialty && !node.HasLevels && Lgu.Levels(node.Upgrade) == 0),
                 node => node.Label));
             // When no such upgrades exist, the UPGRADES section is left out.
-            if (dept.Count == 0) { return y; }
+            if (upgrades.Count == 0) { return y; }
             y += 6;
             Ui.Place<TextMeshProUGUI>(Ui.Label(p, "UPGRADES", 14, Ui.InkSoft, TextAlignmentOptions.TopLeft, false, false), InfoPad, y, w, 20f).characterSpacing = 3f;
-            y += LogLine;
-            y += Para(p, string.Join(", ", dept), 17, Ui.Ink, y, sans: true);
+            y += 26f;
+            y += Para(p, string.Join(", ", upgrades), 17, Ui.Ink, y, sans: true);
             return y;
         }
 
@@ -427,12 +427,12 @@ namespace BrariDex
             // Every measurement uses _info's and _body's sizes, so both must be laid out first.
             if (me == null || _info == null || _body == null) { return "open the career screen first"; }
             var report = new System.Text.StringBuilder();
-            // probe wraps text for measuring heights; levels does not wrap and is used for
+            // probe wraps text for measuring heights; nameProbe does not wrap and is used for
             // one-line name widths.
             var probe = Ui.Label(_info, "", 18, Ui.Ink, TextAlignmentOptions.TopLeft, true, false);
-            var levels = Ui.Label(_info, "", 17, Ui.Ink, TextAlignmentOptions.TopLeft, false, true);
+            var nameProbe = Ui.Label(_info, "", 17, Ui.Ink, TextAlignmentOptions.TopLeft, false, true);
             // budget is the y where the hint starts; text placed above it must end by this point.
-            float budget = _info.rect.height - InfoPad - PictureSize;
+            float budget = _info.rect.height - InfoPad - 96f;
             // Tree tiles are four across once 36 units of margin are taken out.
             float tileWidth = (_body.rect.width - 36f) / 4f;
             int offenders = 0;
@@ -443,7 +443,7 @@ namespace BrariDex
                 // ShowInfo builds the real layout, which the code below reads back.
                 ShowInfo(node.Id);
                 // Measure the texts ShowInfo laid out above the footer, and count its level rows.
-                int cardRows = 0; float bottom = 0;
+                int levelRows = 0; float bottom = 0;
                 Transform panel = null;
                 // Scanning from the last child finds the panel added most recently, even if older
                 // panels are still present.
@@ -451,19 +451,19 @@ namespace BrariDex
                 if (panel == null) { continue; }
                 foreach (var text in panel.GetComponentsInChildren<TextMeshProUGUI>(true))
                 {
-                    if (text == probe || text == levels) { continue; }
+                    if (text == probe || text == nameProbe) { continue; }
                     var rt = text.rectTransform;
                     float top = -rt.anchoredPosition.y;
                     // Texts starting at or past budget - 1 are the footer's hint and buttons, so
                     // they are not measured.
                     if (top >= budget - 1) { continue; }
-                    if (text.gameObject.name == "Level") { cardRows++; }
+                    if (text.gameObject.name == "Level") { levelRows++; }
                     bottom = Mathf.Max(bottom, top + text.GetPreferredValues(text.text, rt.sizeDelta.x, 0).y);
                 }
                 // && binds before ||, so a passive without levels passes the row check. Otherwise
                 // every effect must have its own "Level" row, and in every case the lowest text
                 // must end within budget.
-                bool fits = (state == null || (node.IsPassive && !node.HasLevels || cardRows == effects.Count)) && bottom <= budget;
+                bool fits = (state == null || (node.IsPassive && !node.HasLevels || levelRows == effects.Count)) && bottom <= budget;
 
                 // The same text on a draft card, three and four to a row: the space below the headline.
                 var cut = new List<string>();
@@ -472,11 +472,11 @@ namespace BrariDex
                     // With a body 1000 wide, three cards get (1000-44)/3 ≈ 318.7 each and four get
                     // (1000-66)/4 = 233.5.
                     var rect = _body.rect; float width = (rect.width - (count - 1) * 22f) / count;
-                    float belowHeader = _body.rect.height - AccordionHeaderHeight;
+                    float belowHeader = _body.rect.height - 44f;
                     bool above = !node.IsPassive;
                     // Fixed heights are reserved: 84 for LGU nodes or 106 otherwise, plus the
                     // footer, plus 48 for non-passives. What remains is floored at 40.
-                    float fields = (node.IsLgu ? 84f : 106f) + FooterHeight + (above ? 48f : 0);
+                    float fields = (node.IsLgu ? 84f : 106f) + 92f + (above ? 48f : 0);
                     float availableHeight = Mathf.Max(40, belowHeader - 60 - fields);
                     // Describe's third out value is the card's body text, which is measured at
                     // size 13 across the card width minus 52.
@@ -486,11 +486,11 @@ namespace BrariDex
                     if (needed > availableHeight) { cut.Add("card x" + count + " " + needed.ToString("0") + "/" + availableHeight.ToString("0")); }
                 }
                 float rail = tileWidth - 18f - (node.IsLgu ? 18f : 40f);
-                levels.fontSize = 14;
+                nameProbe.fontSize = 14;
                 // The unwrapped width of the name is compared with the tile's text rail.
-                float name = levels.GetPreferredValues(node.Label).x;
-                if (name > rail) { cut.Add("name " + name.ToString("0") + "/" + rail.ToString("0")); }
-                if (!fits) { cut.Add("info levels " + cardRows + "/" + effects.Count + ", bottom " + bottom.ToString("0") + "/" + budget.ToString("0")); }
+                float nameWidth = nameProbe.GetPreferredValues(node.Label).x;
+                if (nameWidth > rail) { cut.Add("name " + nameWidth.ToString("0") + "/" + rail.ToString("0")); }
+                if (!fits) { cut.Add("info levels " + levelRows + "/" + effects.Count + ", bottom " + bottom.ToString("0") + "/" + budget.ToString("0")); }
                 if (cut.Count > 0) { offenders++; }
                 // Every node gets a report line, whether or not it fits, with its text lengths and
                 // effects.
@@ -528,7 +528,7 @@ namespace BrariDex
                 }
                 // Four cards leave three gaps of 22, which adds up to the 66 taken out here.
                 var rect = _body.rect; float width = (rect.width - 66f) / 4f;
-                float belowHeader = _body.rect.height - AccordionHeaderHeight;
+                float belowHeader = _body.rect.height - 44f;
                 // 198 units are reserved for a perk card's other fields; unlike node cards, the
                 // result is not floored.
                 float availableHeight = belowHeader - 60 - 198f;
@@ -545,7 +545,7 @@ namespace BrariDex
                 }
             }
 
-            Object.Destroy(probe.gameObject); Object.Destroy(levels.gameObject);
+            Object.Destroy(probe.gameObject); Object.Destroy(nameProbe.gameObject);
             // Puts back the panel for the player's own selection, which the loops above replaced.
             ShowInfo(_selected); // back to what the player had selected
             // The counts come first, and the per-item lines follow, each beginning on a new line.

@@ -178,7 +178,7 @@ namespace BrariDex
             /// <summary>
             /// Each category uses 64 unless it assigns its own value.
             /// </summary>
-            internal float RowHeight = 64f;
+            internal float RowHeight = SettingRow;
         }
 
         private sealed class Perf

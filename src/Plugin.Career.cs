@@ -5,7 +5,7 @@
  * indices that start at negative values before first use. Several tables map other mods' config
  * entries to labels, help text and allowed values, and `ConfigByFile` caches the opened config
  * files by file name. `ScrubClick` turns pointer input into a 0–1 position along a track and a ±1
- * wheel step. `lb` is the shared button path: apply a change, play the press sound, then redraw.
+ * wheel step. `Apply` is the shared button path: apply a change, play the press sound, then redraw.
  */
 using System;
 using System.Collections.Generic;
@@ -188,7 +188,7 @@ internal static partial class CareerScreen {
 	/// <summary>
 	/// Reveal rate for the review screen, in units per second.
 	/// </summary>
-	private static float _reviewCps = 50f;
+	private static float _reviewCps = CharsPerSecond;
 	private static Dictionary<Tab, HoverTile> TabButtons = new Dictionary<Tab, HoverTile>();
 	private static Dictionary<Tab, UnityEngine.UI.Image> TabPips = new Dictionary<Tab, UnityEngine.UI.Image>();
 	private static Dictionary<string, HoverTile> Tiles = new Dictionary<string, HoverTile>();
@@ -267,11 +267,11 @@ internal static partial class CareerScreen {
 
 		new Perf { File = "bodycammaker.OpenBodyCams.cfg", Section = "Camera", Key = "EnableCamera", Label = "Body cam", Desc = "Ship monitor live body camera. [GPU: High]" },
 		new Perf { File = "bodycammaker.OpenBodyCams.cfg", Section = "Camera", Key = "Framerate", Label = "Body cam frame rate", Desc = "Frames per second the body cam renders. [GPU]", Steps = new[] { 10f, 15f, 30f, 60f }, Unit = " fps" },
-		new Perf { File = "bodycammaker.OpenBodyCams.cfg", Section = "Camera", Key = "HorizontalResolution", Label = "Body cam resolution", Desc = "Body cam picture width in pixels. [GPU]", Steps = new[] { TileHeight, 120f, 160f, 240f }, Unit = " px" },
+		new Perf { File = "bodycammaker.OpenBodyCams.cfg", Section = "Camera", Key = "HorizontalResolution", Label = "Body cam resolution", Desc = "Body cam picture width in pixels. [GPU]", Steps = new[] { 80f, 120f, 160f, 240f }, Unit = " px" },
 		new Perf { File = "bodycammaker.OpenBodyCams.cfg", Section = "Camera", Key = "RenderDistance", Label = "Body cam distance", Desc = "How far the body cam renders. [GPU]", Steps = new[] { 15f, 25f, 40f }, Unit = " m" },
 
 		new Perf { File = "com.bloodmaker.bloodfx.cfg", Section = "08 - Blood FX", Key = "Enabled", Label = "Blood FX", Desc = "Blood stains and hit effects. [GPU/CPU]" },
-		new Perf { File = "com.bloodmaker.bloodfx.cfg", Section = "08 - Blood FX", Key = "World Decal Cap", Label = "Blood decals", Desc = "Max blood stains kept in the world. [GPU/RAM]", Steps = new[] { 16f, 32f, 48f, PictureSize } },
+		new Perf { File = "com.bloodmaker.bloodfx.cfg", Section = "08 - Blood FX", Key = "World Decal Cap", Label = "Blood decals", Desc = "Max blood stains kept in the world. [GPU/RAM]", Steps = new[] { 16f, 32f, 48f, 96f } },
 		new Perf { File = "com.bloodmaker.bloodfx.cfg", Section = "08 - Blood FX", Key = "Gib Deaths Enabled", Label = "Blood gibs", Desc = "Bodies burst on explosive deaths. [CPU: Spike]" },
 
 		new Perf { File = "elementsmaker.LethalElementsPlugin.cfg", Section = "Snow Graphics", Key = "snowParticlesMultiplier", Label = "Snow particles", Desc = "Falling snow density in snowy weather. [GPU]", Steps = new[] { 0.25f, 0.5f, 1f }, Later = true },
@@ -326,9 +326,9 @@ internal static partial class CareerScreen {
 		new Perf { File = "mimicsmaker.LethalMimics.cfg", Section = "Mimics (host only)", Key = "MimicChance", Label = "Mimic talk chance", Desc = "[HOST] Probability an enemy speaks when its timer triggers.", Steps = new[] { 0.1f, 0.25f, 0.4f, 0.5f, 0.65f, 0.75f, 0.9f, 1f } },
 		new Perf { File = "mimicsmaker.LethalMimics.cfg", Section = "Mimics (host only)", Key = "MinMimicShare", Label = "Min mimic enemy share", Desc = "[HOST] Minimum fraction of enemies able to mimic (1 = all).", Steps = new[] { 0.25f, 0.5f, 0.75f, 1f } },
 		new Perf { File = "mimicsmaker.LethalMimics.cfg", Section = "Mimics (host only)", Key = "MinInterval", Label = "Min mimic interval", Desc = "[HOST] Shortest gap between voice lines from the same enemy.", Steps = new[] { 5f, 10f, 15f, 25f, 40f, 60f, 90f }, Unit = " s" },
-		new Perf { File = "mimicsmaker.LethalMimics.cfg", Section = "Mimics (host only)", Key = "MaxInterval", Label = "Max mimic interval", Desc = "[HOST] Longest gap between voice lines from the same enemy.", Steps = new[] { 15f, 30f, 45f, 60f, TileHeight, 120f, GradeBox }, Unit = " s" },
+		new Perf { File = "mimicsmaker.LethalMimics.cfg", Section = "Mimics (host only)", Key = "MaxInterval", Label = "Max mimic interval", Desc = "[HOST] Longest gap between voice lines from the same enemy.", Steps = new[] { 15f, 30f, 45f, 60f, 80f, 120f, 180f }, Unit = " s" },
 		new Perf { File = "mimicsmaker.LethalMimics.cfg", Section = "Mimics (host only)", Key = "ListenerCooldown", Label = "Listener cooldown", Desc = "[HOST] Quiet window near a player after hearing a mimic.", Steps = new[] { 0f, 3f, 5f, 7f, 10f, 15f, 25f }, Unit = " s" },
-		new Perf { File = "mimicsmaker.LethalMimics.cfg", Section = "Mimics (host only)", Key = "HearingRange", Label = "Mimic hearing range", Desc = "[HOST] Enemy mimics only when another living player is in range.", Steps = new[] { 15f, 25f, 35f, 50f, 75f, XpBarWidth }, Unit = " m" },
+		new Perf { File = "mimicsmaker.LethalMimics.cfg", Section = "Mimics (host only)", Key = "HearingRange", Label = "Mimic hearing range", Desc = "[HOST] Enemy mimics only when another living player is in range.", Steps = new[] { 15f, 25f, 35f, 50f, 75f, 100f }, Unit = " m" },
 		new Perf { File = "mimicsmaker.LethalMimics.cfg", Section = "Mimics (host only)", Key = "MinOwnerDistance", Label = "Min voice owner distance", Desc = "[HOST] Avoids playing a living player's voice right next to them.", Steps = new[] { 5f, 10f, 15f, 25f, 35f, 50f }, Unit = " m" },
 		new Perf { File = "mimicsmaker.LethalMimics.cfg", Section = "Mimics (host only)", Key = "MaxClipsPerPlayer", Label = "Voice clips per player", Desc = "[HOST · RAM] Recorded voice clips kept per player in lobby.", IntStep = 5, IntMin = 5, IntMax = 100 },
 		new Perf { File = "mimicsmaker.LethalMimics.cfg", Section = "Mimics (host only)", Key = "DeadOwnerWeight", Label = "Dead player voice weight", Desc = "[HOST] How much enemies prefer dead crewmates' voices.", Steps = new[] { 0.5f, 1f, 1.5f, 2f, 3f, 5f } },
@@ -390,5 +390,5 @@ internal static partial class CareerScreen {
 	/// last so it shows the new state. If `change` throws, neither the sound nor the refresh
 	/// happens.
 	/// </summary>
-	internal static void lb(Action change) { change(); Sfx.Play(Cue.Press, 1f, 1f); Refresh(); }
+	internal static void Apply(Action change) { change(); Sfx.Play(Cue.Press, 1f, 1f); Refresh(); }
 }
