@@ -727,9 +727,9 @@ namespace BrariDex
             _pinMark.anchorMin = _pinMark.anchorMax = new Vector2(0.5f, 0.5f);
             _pinMark.sizeDelta = new Vector2(10f, 25f);
 
-            _title = Caption(new Vector2(0f, 1f), new Vector2(16f, Center), 18f, Ui.Main, TextAlignmentOptions.TopLeft);
+            _title = Caption(new Vector2(0f, 1f), new Vector2(16f, -12f), 18f, Ui.Main, TextAlignmentOptions.TopLeft);
             _title.fontStyle = FontStyles.Bold;
-            _count = Caption(new Vector2(1f, 1f), new Vector2(-16f, Center), 16f, Ui.InkSoft, TextAlignmentOptions.TopRight);
+            _count = Caption(new Vector2(1f, 1f), new Vector2(-16f, -12f), 16f, Ui.InkSoft, TextAlignmentOptions.TopRight);
             _foot = Caption(new Vector2(0f, 0f), new Vector2(16f, 10f), 15f, Ui.InkSoft, TextAlignmentOptions.BottomLeft);
             _signalText = Caption(new Vector2(1f, 0f), new Vector2(-16f, 10f), 15f, Ui.InkSoft, TextAlignmentOptions.BottomRight);
 
