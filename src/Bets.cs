@@ -189,11 +189,11 @@ namespace BrariDex
                 // Void means the bet never locked, was locked too close to the ship, or locked
                 // less than 20 s before now. A "doesn't" bet is also void when Awards.VotedOut is
                 // set.
-                bool void_ = !bet.Locked || !bet.Valid || now - bet.LockedAt < VoidBefore
+                bool voided = !bet.Locked || !bet.Valid || now - bet.LockedAt < VoidBefore
                     || (!bet.Back && Awards.VotedOut);
                 // A bet is won when the target's made-it-back state equals its Back flag.
                 // "Doesn't" wins when the target is not in Made.
-                bet.Result = void_ ? "void" : Made.Contains(bet.Target) == bet.Back ? "won" : "lost";
+                bet.Result = voided ? "void" : Made.Contains(bet.Target) == bet.Back ? "won" : "lost";
                 // A bettor with no record still gets a Result for the report but earns nothing.
                 if (record == null) continue;
                 if (bet.Result == "won")

@@ -816,12 +816,12 @@ namespace BrariDex
             // The host keeps a cover half a second past its end and allows 17 m instead of 15 m. A
             // share sent just before a client ends the cover is then still accepted. Example: a
             // cover until 50 s takes shares up to 50.5 s.
-            float break_ = shown ? CoverBreak : CoverBreak + 2;
+            float breakRange = shown ? CoverBreak : CoverBreak + 2;
             foreach (var covered in covers)
             {
                 PlayerControllerB on = PlayerAt(covered.Key), by = PlayerAt(covered.Value.By);
                 if (Time.time < covered.Value.Until + window && Alive(on) && Alive(by)
-                    && Vector3.Distance(on.transform.position, by.transform.position) <= break_) continue;
+                    && Vector3.Distance(on.transform.position, by.transform.position) <= breakRange) continue;
                 Ended.Add(covered.Key);
 
                 if (shown)
