@@ -265,7 +265,7 @@ namespace BrariDex
             Reticle.Arm(chosen.NoChip ? null : chosen.Id);
             // The hold starts over whenever the skill, its target or the watched player changes; a skill
             // still waiting shows the time left instead.
-            var over = chosenUse.Thing ?? (object) chosen;
+            var over = chosenUse.Thing ?? chosen;
             if (chosen != _holding || over != _holdThing || aim.Watched != _watched)
             {
                 _holding   = chosen;
@@ -927,7 +927,7 @@ namespace BrariDex
                 Find = aim =>
                 {
                     var mate = aim.Teammate;
-                    if (mate == null || aim.TeammateAt > 4f) return null;
+                    if (mate == null || aim.TeammateAt > Passives.SkillRange) return null;
                     if (mate.health >= KnownMax(mate)) return null;
                     return new Use
                     {
@@ -942,7 +942,7 @@ namespace BrariDex
                 Wait = 20f, NoChip = true, Hints = true, Approved = "heal",
                 Find = aim =>
                 {
-                    var mate = NearestTeammate(aim.Player, 4f, other => other.health < KnownMax(other));
+                    var mate = NearestTeammate(aim.Player, Passives.SkillRange, other => other.health < KnownMax(other));
                     if (mate == null) return null;
                     return new Use
                     {
@@ -959,7 +959,7 @@ namespace BrariDex
                 {
                     var body = aim.Body;
                     // Only a dead player's body within 4 m counts.
-                    if (body == null || aim.BodyAt > 4f || body.playerScript == null || !body.playerScript.isPlayerDead)
+                    if (body == null || aim.BodyAt > Passives.SkillRange || body.playerScript == null || !body.playerScript.isPlayerDead)
                         return null;
                     var me = Client.Me;
                     // Outside the ship the body is offered as blocked so the reason shows, unless

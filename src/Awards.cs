@@ -184,16 +184,16 @@ namespace BrariDex
             for (int i = 0; i < all.Length; i++)
             {
                 var player = all[i];
-                bool now = Alive(player);
+                bool aliveNow = Alive(player);
                 // Only a change from alive to dead on the player's own slot counts as a death; a
                 // player who stops being controlled without dying adds nothing here.
-                if (_alive[i] && !now && player != null && player.isPlayerDead)
+                if (_alive[i] && !aliveNow && player != null && player.isPlayerDead)
                 {
                     // Noted with the cruisers where they are now; judged half a second later.
                     Deaths.Add(new Death { Player = player, At = Time.time, Cars = Cars() });
                 }
-                _alive[i] = now;
-                if (now) { alive++; lone = player; }
+                _alive[i] = aliveNow;
+                if (aliveNow) { alive++; lone = player; }
             }
 
             for (int i = Deaths.Count - 1; i >= 0; i--)

@@ -253,7 +253,7 @@ namespace BrariDex
             {
                 Vector3 to = aim.Point - player.transform.position;
                 to.y = 0f;
-                distance = Mathf.Clamp(to.magnitude, 2f, reach - HeaveSlack / 10f);
+                distance = Mathf.Clamp(to.magnitude, HeaveMin, reach - HeaveSlack / 10f);
             }
 
             Vector3 from = player.transform.position + Vector3.up * 1.4f;

@@ -537,16 +537,16 @@ namespace BrariDex
                     || query.status == NavMeshPathStatus.PathInvalid || query.corners.Length < 2) continue;
 
                 var path = new List<Vector3> { query.corners[0] };
-                float ran = meters;
+                float left = meters;
                 // Corners are taken until the run length is spent, and the last segment is cut
                 // short. Example: a 12 m run with corners 5, 5 and 10 m apart gives points at 0, 5
                 // and 10 m, then one 2 m into the last segment.
-                for (int i = 1; i < query.corners.Length && ran > .05f; i++)
+                for (int i = 1; i < query.corners.Length && left > .05f; i++)
                 {
                     var at = path[path.Count - 1];
                     float step = Vector3.Distance(at, query.corners[i]);
-                    path.Add(step <= ran ? query.corners[i] : Vector3.Lerp(at, query.corners[i], ran / step));
-                    ran -= step;
+                    path.Add(step <= left ? query.corners[i] : Vector3.Lerp(at, query.corners[i], left / step));
+                    left -= step;
                 }
                 // At most five points are kept: the first four and the last. Example: seven points
                 // keep indices 0 to 3 and 6.
@@ -1102,7 +1102,7 @@ namespace BrariDex
 
             Abilities.Send(blind, new Use { Id = NetId(_blindTarget) });
             // PendingUntil holds off another automatic send for 3 s while the host answers.
-            blind.PendingUntil = now + 3;
+            blind.PendingUntil = now + Abilities.PendingWait;
             Reticle.Fired();
             Plugin.Log.LogInfo("FieldSkills: Deer in Headlights on " + MonsterName(_blindTarget));
             _blindTarget = null;

@@ -27,12 +27,12 @@ namespace BrariDex
         /// Registered callbacks stay for the life of the process; a callback is removed only when
         /// it throws.
         /// </summary>
-        private static readonly List<Func<float>> Factors = new List<Func<float>>();
+        private static readonly List<Func<float>> XpFactors = new List<Func<float>>();
         private static readonly List<Func<bool>> BusyGates = new List<Func<bool>>();
         private static readonly List<Func<float>> ScanFactors = new List<Func<float>>();
         private static readonly List<Func<float>> CooldownFactors = new List<Func<float>>();
 
-        public static void AddXpFactor(Func<float> factor) { if (factor != null) Factors.Add(factor); }
+        public static void AddXpFactor(Func<float> factor) { if (factor != null) XpFactors.Add(factor); }
         /// <summary>
         /// Multiplies all factors, flooring negatives at 0, so a single zero factor zeroes the XP
         /// and an empty list gives 1. Factors of 1.5 and 0.5 give 0.75.
@@ -42,10 +42,10 @@ namespace BrariDex
             float all = 1f;
             // Walking backward lets RemoveAt drop a throwing entry without skipping the one after
             // it.
-            for (int i = Factors.Count - 1; i >= 0; i--)
+            for (int i = XpFactors.Count - 1; i >= 0; i--)
             {
-                try { all *= Mathf.Max(0f, Factors[i]()); }
-                catch (Exception e) { Plugin.Log.LogWarning("An XP factor from another mod threw, so it was removed: " + e.Message); Factors.RemoveAt(i); }
+                try { all *= Mathf.Max(0f, XpFactors[i]()); }
+                catch (Exception e) { Plugin.Log.LogWarning("An XP factor from another mod threw, so it was removed: " + e.Message); XpFactors.RemoveAt(i); }
             }
             return all;
         }

@@ -41,8 +41,7 @@ namespace BrariDex
 				{
 					return;
 				}
-				string[] files = Directory.GetFiles(BepInEx.Paths.ConfigPath, "*" + Suffix);
-				foreach (string path in files)
+				foreach (string path in Directory.GetFiles(BepInEx.Paths.ConfigPath, "*" + Suffix))
 				{
 					List<string> lines = File.ReadAllLines(path).Select((string line) => line.Trim()).Where((string line) => line != "")
 						.ToList();

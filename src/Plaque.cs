@@ -175,8 +175,8 @@ namespace BrariDex
             // The room up to the ceiling above the wall hit, or 1.2 m above the top when nothing's there.
             var normal = hit.normal;
             // The ray starts 0.1 m out so it doesn't begin inside the wall.
-            float ceilingY = Physics.Raycast(hit.point + normal * 0.1f, Vector3.up, out var up, 3f, mask,
-                QueryTriggerInteraction.Ignore) ? up.point.y : top + 1.2f;
+            float ceilingY = Physics.Raycast(hit.point + normal * 0.1f, Vector3.up, out var ceiling, 3f, mask,
+                QueryTriggerInteraction.Ignore) ? ceiling.point.y : top + 1.2f;
             // The slot is the ceiling less a 0.04 m margin, less the charger's top plus Gap. With
             // a top at 1.0 and a ceiling at 1.8 it is 1.8 − 0.04 − 1.08 = 0.68 m, so _scale is
             // 0.68 / 0.9 ≈ 0.76.

@@ -128,10 +128,10 @@ namespace BrariDex
             var target = radar.targetTexture;
             // Keeps the radar texture's format and depth but replaces its size; with no radar
             // texture, a plain ARGB32 one with 24-bit depth is made at the requested size.
-            var size = target != null ? target.descriptor : new RenderTextureDescriptor(_width, _height, RenderTextureFormat.ARGB32, 24);
-            size.width = _width;
-            size.height = _height;
-            _texture = new RenderTexture(size) { name = "BrariDex " + _name };
+            var descriptor = target != null ? target.descriptor : new RenderTextureDescriptor(_width, _height, RenderTextureFormat.ARGB32, 24);
+            descriptor.width = _width;
+            descriptor.height = _height;
+            _texture = new RenderTexture(descriptor) { name = "BrariDex " + _name };
             _texture.Create();
             cam.targetTexture = _texture;
             // The aspect is recomputed from the new texture, replacing the radar's aspect that

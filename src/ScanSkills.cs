@@ -467,7 +467,7 @@ static class ScanSkills
     {
         // Zero always means no object, matching what NetId returns for unspawned components.
         if (id == 0 || NetworkManager.Singleton == null) return null;
-        return NetworkManager.Singleton.SpawnManager.SpawnedObjects.TryGetValue((ulong)id, out var node) ? node : null;
+        return NetworkManager.Singleton.SpawnManager.SpawnedObjects.TryGetValue((ulong)id, out var found) ? found : null;
     }
     /// <summary>
     /// Gives 0 for components that are not network behaviours or whose network object is not

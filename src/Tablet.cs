@@ -1167,7 +1167,7 @@ namespace BrariDex
                 Signal (player);
             }
 
-            var signal = Interference;
+            var noise = Interference;
             // The model mark is rewritten only when the refit level changes.
             if (_mark != null && _markShown != _refit)
             {
@@ -1179,22 +1179,22 @@ namespace BrariDex
             // with each refit.
             if (now >= _nextNoise)
             {
-                // Example: at signal 0 and refit 0 the next burst is 4 to 10 s away; at signal 1
+                // Example: at noise 0 and refit 0 the next burst is 4 to 10 s away; at noise 1
                 // it is 0.6 to 1.5 s; refit 3 multiplies the wait by 2.05.
-                _nextNoise = now + UnityEngine.Random.Range (4f, 10f) * (1f - 0.85f * signal) * (1f + 0.35f * _refit);
+                _nextNoise = now + UnityEngine.Random.Range (4f, 10f) * (1f - 0.85f * noise) * (1f + 0.35f * _refit);
                 // The timer moves on every time, but a burst happens only in full mode with the
                 // tablet fully up.
-                if (Fx.Mode == FxMode.Full && _t >= 1f) Glitch (0.15f + 0.7f * signal, 0.06f + 0.2f * signal);
+                if (Fx.Mode == FxMode.Full && _t >= 1f) Glitch (0.15f + 0.7f * noise, 0.06f + 0.2f * noise);
             }
-            // Above 0.35 signal, the chance per frame is signal × 1.5 × frame time, about signal ×
+            // Above 0.35 noise, the chance per frame is noise × 1.5 × frame time, about noise ×
             // 1.5 flickers a second, each 30 to 90 ms.
-            if (Fx.Mode == FxMode.Full && signal > 0.35f && now >= _flickerUntil && UnityEngine.Random.value < signal * 1.5f * Time.unscaledDeltaTime)
+            if (Fx.Mode == FxMode.Full && noise > 0.35f && now >= _flickerUntil && UnityEngine.Random.value < noise * 1.5f * Time.unscaledDeltaTime)
                 _flickerUntil = now + UnityEngine.Random.Range (0.03f, 0.09f);
 
             var glitching = now < _glitchUntil && Fx.Mode != FxMode.Off;
             var power = glitching ? _glitchPower : 0f;
-            // Example: signal 0.5 with no glitch gives alpha 0.0015 + 0.0125, about 0.014.
-            _noise.color = new Color (Ui.Main.r, Ui.Main.g, Ui.Main.b, 0.0015f + 0.05f * signal * signal + 0.06f * power);
+            // Example: noise 0.5 with no glitch gives alpha 0.0015 + 0.0125, about 0.014.
+            _noise.color = new Color (Ui.Main.r, Ui.Main.g, Ui.Main.b, 0.0015f + 0.05f * noise * noise + 0.06f * power);
             // A random UV offset each frame animates the noise, tiled 3 by 2.
             _noise.uvRect = new Rect (UnityEngine.Random.value, UnityEngine.Random.value, 3f, 2f);
 
@@ -1235,9 +1235,9 @@ namespace BrariDex
             // plain colour.
             _led.color = now < _statusUntil && _status.color == Ui.Warn ? Ui.Warn : blink ? Ui.Shade (0.3f) : lamp;
 
-            // Example: signal 0 lights 4 bars, 0.3 lights 3, 0.9 lights none; a single lit bar
+            // Example: noise 0 lights 4 bars, 0.3 lights 3, 0.9 lights none; a single lit bar
             // shows in the warning colour.
-            var lit = Mathf.RoundToInt (4f - 4f * signal);
+            var lit = Mathf.RoundToInt (4f - 4f * noise);
             for (var i = 0; i < Bars.Count; i++)
                 Bars[i].color = i < lit ? (lit <= 1 ? Ui.Warn : Ui.Main) : Ui.Shade (0.2f);
         }
@@ -2231,8 +2231,8 @@ namespace BrariDex
             var local = Client.Local;
             if (local == null || RoundManager.Instance == null) return "no player";
 
-            var line = Abilities.Look (local);
-            var report = new StringBuilder ("look: " + (line?.Monster != null ? line.Monster.name + " at " + line.MonsterAt.ToString ("0.0") + " m" : "no monster"));
+            var look = Abilities.Look (local);
+            var report = new StringBuilder ("look: " + (look?.Monster != null ? look.Monster.name + " at " + look.MonsterAt.ToString ("0.0") + " m" : "no monster"));
             var eye = local.gameplayCamera.transform.position;
             foreach (var monster in RoundManager.Instance.SpawnedEnemies)
             {

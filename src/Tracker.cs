@@ -91,8 +91,8 @@ internal static class Tracker {
 	// Remembers that this employee hit this monster, and when.
 	static void Helped(EnemyAI monster, PlayerControllerB player) {
 		if (monster == null || player == null) return;
-		if (!Hitters.TryGetValue(monster, out var list)) Hitters[monster] = list = new();
-		list[player] = Time.time;
+		if (!Hitters.TryGetValue(monster, out var hitters)) Hitters[monster] = hitters = new();
+		hitters[player] = Time.time;
 	}
 
 	// What a kill is worth: from the monster's power level and its prefab's health, between 3 and 100.
