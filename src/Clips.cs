@@ -151,7 +151,7 @@ namespace BrariDex
         private static void ActivePreset(out int w, out int h, out int fps, out int jpgQuality, out int maxBytes)
         {
             ClipVideoQuality preset = Settings.ClipVideoQuality != null
-                ? (ClipVideoQuality)Settings.ClipVideoQuality.Value
+                ? Settings.ClipVideoQuality.Value
                 : ClipVideoQuality.Medium;
             switch (preset)
             {
@@ -948,7 +948,7 @@ namespace BrariDex
             float ch = 1f / rows;
             picture.texture = sheet;
             picture.uvRect = new Rect((end % columns) * cw, 1f - ((end / columns) + 1) * ch, cw, ch);
-            ((Behaviour)picture).enabled = true;
+            picture.enabled = true;
             return true;
         }
 
@@ -964,7 +964,7 @@ namespace BrariDex
             if (picture == null || sheet == null || frames < 2 || columns < 1) return false;
             int rows = Mathf.Max(1, (frames + columns - 1) / columns);
             picture.texture = sheet;
-            ((Behaviour)picture).enabled = true;
+            picture.enabled = true;
             // An existing player is reused and restarted with the new settings.
             var player = picture.GetComponent<ClipPlayer>() ?? picture.gameObject.AddComponent<ClipPlayer>();
             // fps is clamped to 1 to 30, as SaveCrewSheet also does.

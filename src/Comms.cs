@@ -110,10 +110,9 @@ namespace BrariDex
         /// </summary>
         private static readonly float[] DangerGarble = { 0.55f, 0.25f, 0f };
         /// <summary>
-        /// Base of the host's danger ping reach, DangerReachBase + 6·level + 6: 20 m at level 1, 26 at 2
-        /// and 32 at 3.
+        /// Seconds between danger pings for one monster.
         /// </summary>
-        internal const float DangerReachBase = 8f;
+        internal const float DangerGap = 8f;
         /// <summary>
         /// Host-side time of the last danger ping per "recordId:objectId", so the 7-second limit
         /// applies per monster and not across different ones.
@@ -650,7 +649,8 @@ namespace BrariDex
             if (monster == null || monster.isEnemyDead) return "NOTHING THERE";
             // The distance is measured from the sender's real position to the monster's real
             // position, not from the point the client sent.
-            if (Vector3.Distance(by.transform.position, monster.transform.position) > DangerReachBase + 6f * level + 6f) return "TOO FAR";
+            // The reach is 20 m at level 1, 26 at 2 and 32 at 3.
+            if (Vector3.Distance(by.transform.position, monster.transform.position) > 8f + 6f * level + 6f) return "TOO FAR";
             string key = record.Id + ":" + ask.Id;
             // One ping per sender per monster every 7 s; pings at different monsters are not
             // limited by each other.

@@ -518,9 +518,9 @@ namespace BrariDex
             if (used >= GhostUses) return "NO WARNINGS LEFT TODAY";
 
             float at;
-            // A second warning from the same player within GhostSeconds (4 s) of the last is
+            // A second warning from the same player within 4 s of the last is
             // refused.
-            if (HostGhostAt.TryGetValue(record.Id, out at) && Time.time - at < GhostSeconds) return "NOT READY";
+            if (HostGhostAt.TryGetValue(record.Id, out at) && Time.time - at < 4f) return "NOT READY";
 
             var net = Spawned(ask.Id);
             var monster = net != null ? net.GetComponentInChildren<EnemyAI>() : null;

@@ -17,8 +17,7 @@ namespace BrariDex;
 internal static class HackerTablet
 {
     /// <summary>
-    /// Base trap reach in metres, scaled by the antenna; the marker size in Describe also scales
-    /// from 3 m up to this distance.
+    /// Base trap reach in metres, scaled by the antenna.
     /// </summary>
     internal const float Reach = 25f;
     private const float SpoofReach = 15f;
@@ -375,7 +374,7 @@ internal static class HackerTablet
 
         // The marker shrinks with distance: 3 m or nearer gives 26, 25 m or more gives 12, and 14
         // m gives 19.
-        float size = Mathf.Lerp(26f, 12f, Mathf.InverseLerp(3f, Reach, meters));
+        float size = Mathf.Lerp(26f, 12f, Mathf.InverseLerp(3f, 25f, meters));
         mark.Box.sizeDelta = new Vector2(size, size);
         // The label hangs 2 px below the box.
         mark.Label.rectTransform.anchoredPosition = new Vector2(0f, -size / 2f - 2f);

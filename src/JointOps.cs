@@ -227,7 +227,7 @@ namespace BrariDex
             PlayerControllerB scout = PlayerAt(skill.By);
             if (scout == null) return;
             HudLane.Lane($"SCOUT IN DANGER  ·  {Name(scout)}  ·  {Mathf.RoundToInt(skill.X)} m",
-                null, Ui.Warn, false, true, 3f);
+                null, Ui.Warn, false, true, RelaySeconds);
             Sfx.Play(Cue.Alert, 0.6f, 1f);
         }
 
@@ -336,7 +336,7 @@ namespace BrariDex
                 }
                 // The check ran half a second after the hack, so the feed is shortened by that
                 // much, but never below 0.5 s.
-                Skill feed = new Skill { Kind = "hackfeed", By = pending.By, Id = Off[0], X = Mathf.Max(0.5f, pending.Seconds - 0.5f) };
+                Skill feed = new Skill { Kind = "hackfeed", By = pending.By, Id = Off[0], X = Mathf.Max(0.5f, pending.Seconds - HackCheck) };
                 feed.Ids.AddRange(Off);
                 Abilities.Approve(record, feed);
                 Plugin.Log.LogInfo($"JointOps: {Off.Count} trap(s) {record.Name} switched off fed to every radar for {feed.X:0} s");

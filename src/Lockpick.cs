@@ -310,7 +310,7 @@ namespace BrariDex
             _root.SetAsLastSibling();
             ShowTip(false);
             Sfx.Play(Cue.Tune, 0.4f, 1.3f);
-            Tablet.Glitch(SlipFlash, 0.1f);
+            Tablet.Glitch(0.3f, 0.1f);
             Plugin.Log.LogInfo($"Lockpick: {(mode == Mode.Crack ? "cracking" : "picking")} a lock: {tumblers} tumblers, {_notch:0} degree notches, {spin:0} degrees a second");
         }
 
@@ -473,7 +473,7 @@ namespace BrariDex
                 lost.Angle = lost.Shown = Random.Range(120f, 240f);
             }
 
-            Sfx.Play(Cue.Deny, NoiseLoudness, 1f);
+            Sfx.Play(Cue.Deny, 0.6f, 1f);
             Tablet.Glitch(0.5f, 0.15f);
             Fx.Shake(_panel, 9f, SlipFlash, 30f);
             // An id of 0 means the door isn't a spawned network object, so no noise can be asked
@@ -493,7 +493,7 @@ namespace BrariDex
 
             Sfx.Play(Cue.TickDone, 0.7f, 1f);
             Tablet.Glitch(0.4f, 0.12f);
-            Fx.Flash(_flash, Ui.Main, SlipFlash, 0.5f, false);
+            Fx.Flash(_flash, Ui.Main, 0.3f, 0.5f, false);
             Fx.Stamp(_panel, _mode == Mode.Crack ? "ACCESS GRANTED" : "UNLOCKED", Ui.Main, 30f,
                 0.45f, new Vector2(0f, Center));
 

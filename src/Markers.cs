@@ -443,8 +443,8 @@ namespace BrariDex
             if (lockBox.width > 0f && lockBox.Overlaps(new Rect(onCanvas - new Vector2(boxSize, boxSize) / 2f, new Vector2(boxSize, boxSize))))
             {
                 // Offsets are relative to the mark's root at onCanvas: the label goes 28 above
-                // LockTop if that stays within LockRoof, otherwise Far below LockBottom.
-                labelY = Tablet.LockTop + 28f <= Tablet.LockRoof ? Tablet.LockTop + 28f - onCanvas.y : Tablet.LockBottom - Far - onCanvas.y;
+                // LockTop if that stays within LockRoof, otherwise 30 below LockBottom.
+                labelY = Tablet.LockTop + 28f <= Tablet.LockRoof ? Tablet.LockTop + 28f - onCanvas.y : Tablet.LockBottom - 30f - onCanvas.y;
             }
             marker.Label.rectTransform.anchoredPosition = new Vector2(0f, labelY);
             // Above 0.05 distortion the label shows noise and the clear distance text is skipped.

@@ -187,11 +187,11 @@ namespace BrariDex
             var round = StartOfRound.Instance;
             var local = Client.Local;
             var me = Client.Me;
-            // shown means the ship phase with a living local player; free also needs that no
+            // orbit means the ship phase with a living local player; free also needs that no
             // terminal, chat, quick menu, career screen or build mode is open, so the key is not
             // read while typing or inside a menu.
-            bool shown = round != null && round.inShipPhase && local != null && !local.isPlayerDead;
-            bool free = shown && !local.inTerminalMenu && !local.isTypingChat
+            bool orbit = round != null && round.inShipPhase && local != null && !local.isPlayerDead;
+            bool free = orbit && !local.inTerminalMenu && !local.isTypingChat
                 && local.quickMenuManager != null && !local.quickMenuManager.isMenuOpen
                 && !CareerScreen.IsOpen && (ShipBuildModeManager.Instance == null
                     || !ShipBuildModeManager.Instance.InBuildMode);
@@ -206,8 +206,8 @@ namespace BrariDex
                 Client.Ask("ready", null, null, !me.Ready);
                 DradeBex.Sfx.Play(me.Ready ? DradeBex.Cue.ToggleOff : DradeBex.Cue.ToggleOn);
             }
-            // Runs whether or not the key is free, with shown standing for being in orbit.
-            AutoReady(shown, checkOn, me);
+            // Runs whether or not the key is free.
+            AutoReady(orbit, checkOn, me);
 
             // A key prompt at the bottom centre of the screen while in orbit; without a ready
             // check it shows only the menu key.
@@ -215,7 +215,7 @@ namespace BrariDex
             {
                 // The prompt canvas is built the first time it is needed and kept afterwards;
                 // until then nothing below runs, including the roster.
-                if (!shown) return;
+                if (!orbit) return;
                 _hintCanvas = Hud.NewCanvas("BrariDex Orbit hint", 40);
                 _hint = Hud.HudText(_hintCanvas.transform, 17f, Ui.InkSoft, TextAlignmentOptions.Center);
                 var rect = _hint.rectTransform;

@@ -160,7 +160,7 @@ static class Specialties
 		{
 			if (_dangerMonster == null) JointOps.Danger(player, nearest);
 
-			if (!DangerPinged.TryGetValue(chasing, out var pinged) || Time.time - pinged >= 8f)
+			if (!DangerPinged.TryGetValue(chasing, out var pinged) || Time.time - pinged >= Comms.DangerGap)
 			{
 				DangerPinged[chasing] = Time.time;
 				Comms.DangerPing(chasing);
