@@ -124,7 +124,7 @@ namespace BrariDex
             RectTransform deckFrame = Ui.Place(Ui.Panel(_body, "ViewerDeck", Ui.Surface), frameLeft, dockTop, frameW, deck).rectTransform;
             Ui.Frame(deckFrame, Ui.Line);
 
-            float clipW = frameW - Gap - 112f - 8f; // leaves the time label room at the right edge
+            float clipW = frameW - Gap - HeaderShift - 8f; // leaves the time label room at the right edge
             Image scrubFrame = Ui.Place(Ui.Panel(deckFrame, "ScrubTrack", Ui.Track), 12f, 10f, clipW, 14f);
             Ui.Frame(scrubFrame.transform, Ui.Line);
             scrubFrame.raycastTarget = true;
@@ -147,7 +147,7 @@ namespace BrariDex
             // 12.34 gives "0.0s / 12.3s".
             _viewerTime = Ui.Place(Ui.Label(deckFrame,
                 _viewerPlayer != null ? string.Format("0.0s / {0:0.0}s", _viewerPlayer.PlaySeconds) : "STILL",
-                12.5f, Ui.InkSoft, TextAlignmentOptions.TopRight), frameW - 12f - 112f, 9f, 112f, 18f);
+                12.5f, Ui.InkSoft, TextAlignmentOptions.TopRight), frameW - 12f - HeaderShift, 9f, HeaderShift, 18f);
 
             // Transport row, flush on the bottom edge like a dock's running
             // gear.
